@@ -1,0 +1,6 @@
+namespace Flash.Features.LowLevel.ApplicationLifecycle.Core.Interfaces;
+
+public interface IBarcodeScannerInitializer
+{
+	void PerformInitialization();
+}

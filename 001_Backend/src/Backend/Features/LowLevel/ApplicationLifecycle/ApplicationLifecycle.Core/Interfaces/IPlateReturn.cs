@@ -1,0 +1,8 @@
+using Flash.Common.ServiceResponse;
+
+namespace Flash.Features.LowLevel.ApplicationLifecycle.Core.Interfaces;
+
+public interface IPlateReturn
+{
+	ServiceResponseCode ReturnPlatesToStorage();
+}

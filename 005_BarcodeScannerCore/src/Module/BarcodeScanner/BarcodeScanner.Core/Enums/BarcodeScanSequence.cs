@@ -1,0 +1,7 @@
+namespace Flash.Module.BarcodeScanner.Core.Enums
+{
+    public enum BarcodeScanSequence
+    {
+        Scan
+    }
+}

@@ -1,0 +1,27 @@
+using Flash.Storages.Entities.Models;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using System.Diagnostics.CodeAnalysis;
+
+namespace Flash.Storages.Entities.Configuration
+{
+    [ExcludeFromCodeCoverage]
+    public sealed class NotificationEntityConfiguration : IEntityTypeConfiguration<Notification>
+    {
+        public void Configure(EntityTypeBuilder<Notification> builder)
+        {
+            builder.HasKey(x => x.Id);
+
+            builder.Property(x => x.Status)
+                .HasMaxLength(64);
+
+            builder.Property(x => x.UserId)
+                .HasMaxLength(64);
+
+            builder.HasOne(x => x.SynchronizationTask)
+                .WithOne(synchronizationTask => synchronizationTask.Notification)
+                .HasForeignKey<SynchronizationTask>(synchronizationTask => synchronizationTask.NotificationId)
+                .IsRequired(false);
+        }
+    }
+}

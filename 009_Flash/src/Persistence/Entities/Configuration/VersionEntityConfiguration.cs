@@ -1,0 +1,19 @@
+using Flash.Storages.Entities.Models;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using System.Diagnostics.CodeAnalysis;
+
+namespace Flash.Storages.Entities.Configuration
+{
+    [ExcludeFromCodeCoverage]
+    public sealed class VersionEntityConfiguration : IEntityTypeConfiguration<Version>
+    {
+        public void Configure(EntityTypeBuilder<Version> builder)
+        {
+            builder.HasKey(x => x.Current);
+
+            builder.Property(x => x.Current)
+                .HasMaxLength(20);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Flash.Connectors.SuiteConnector.Core.Client.Headers
+{
+    internal interface ICommonHeadersFactory
+    {
+        ICommonHeaders GetHeaderImplementation(string name);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Flash.DataModel.EventArguments;
+
+public class InstrumentIsRebootingEventArgs : EventArgs
+{
+    public InstrumentIsRebootingEventArgs(bool isRebooting) =>
+        this.IsRebooting = isRebooting;
+
+    public bool IsRebooting { get; }
+}

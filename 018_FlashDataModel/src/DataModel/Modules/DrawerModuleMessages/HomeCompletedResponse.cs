@@ -1,0 +1,13 @@
+using Flash.Common.ServiceResponse;
+
+// ReSharper disable once CheckNamespace
+namespace Flash.DataModel.Modules;
+
+public class HomeCompletedResponse : EjectRetractResponseBase
+{
+    public HomeCompletedResponse(string moduleName, ServiceResponseCode code, DrawerModuleState? state)
+        : base(moduleName, code, state)
+    { }
+
+    public override string ToString() => $"ModuleName: {this.ModuleName}, Status: {this.Status}, State: {this.State}";
+}

@@ -1,0 +1,53 @@
+namespace Flash.DataModel.Modules
+{
+    /// <summary>
+    /// See FFD State Machine
+    /// </summary>
+    public enum DrawerModuleState
+    {
+        /// <summary>
+        /// UNINITIALIZED. No communication has been established with the drawer.
+        /// </summary>
+        Uninitialized,
+
+        /// <summary>
+        /// INITIALIZING. Establishing communication. Syncing state, querying firmware version, power supply monitoring. Measurements.
+        /// </summary>
+        Initializing,
+
+        /// <summary>
+        /// HOMING. Driving the axis towards the opening home position, with very low current.
+        /// </summary>
+        Homing,
+
+        /// <summary>
+        /// Ejected. Axis in ejected position (open drawer).
+        /// </summary>
+        Ejected,
+
+        /// <summary>
+        /// Incomplete move. A drawer movement was not completed, and needs to be homed.
+        /// </summary>
+        IncompleteMove,
+
+        /// <summary>
+        /// Retracted. Axis in retracted position (closed drawer).
+        /// </summary>
+        Retracted,
+
+        /// <summary>
+        /// Move procedure started. The direction might be as per last desired position or the opposite (if currently engaged in motion and interruption is allowed).
+        /// </summary>
+        Busy,
+
+        /// <summary>
+        /// Shutting down. Calling the drawer module's shut down
+        /// </summary>
+        ShuttingDown,
+
+        /// <summary>
+        /// Fault. A fatal error has been detected. User needs to power cycle.
+        /// </summary>
+        Fault
+    }
+}

@@ -1,0 +1,83 @@
+namespace Flash.DataModel.Norvolio.Enums.Permissions
+{
+    /// <summary>
+    /// All supported permission policies
+    /// </summary>
+    public enum NorvoLioPermission
+    {
+        /// <summary>
+        /// Allows display information in NorvoLio dialog
+        /// </summary>
+        CSW_USER_LOGIN = 1,
+
+        /// <summary>
+        /// Allows to schedule a plate
+        /// </summary>
+        CSW_PLATE_EXPERIMENTSCHEDULE = 2,
+
+        /// <summary>
+        /// Allows to create support package
+        /// </summary>
+        CSW_INSTRUMENT_CREATESUPPORTPACKAGE = 3,
+
+        /// <summary>
+        /// Allows to stop plates that belongs to other users
+        /// </summary>
+        CSW_PLATE_ALL_RUN = 4,
+
+        /// <summary>
+        /// Allows to add requestor code when user attempts to create a link a new FenteNex plate
+        /// </summary>
+        FENTENEX_PLATE_CREATE = 5,
+
+        /// <summary>
+        /// Allows to edit plates that belong to other users in FenteNex suite
+        /// </summary>
+        FENTENEX_PLATE_ALL_EDITDATA = 6,
+
+        /// <summary>
+        /// Allows to access plates that belong to other users in FenteNex suite
+        /// </summary>
+        FENTENEX_PLATE_ALL_READ = 7,
+
+        /// <summary>
+        /// Allows to display instrument services ("FenteNex only")
+        /// </summary>
+        CSW_INSTRUMENT_MAINTENANCE = 8,
+
+        /// <summary>
+        /// Allows to access Suite user interface from FenteNex Control Center
+        /// </summary>
+        CSW_INSTRUMENT_CHANGESUITEURL = 9,
+
+        /// <summary>
+        /// Allows to display instrument services required for service actions ("FenteNex only")
+        /// </summary>
+        CSW_INSTRUMENT_SERVICEMAINTENANCE = 10,
+
+        /// <summary>
+        /// Allows to stop plates of this user
+        /// </summary>
+        CSW_PLATE_OWNED_RUN = 11,
+
+        /// <summary>
+        /// Allows to edit plates that belong to this user in FenteNex suite
+        /// </summary>
+        FENTENEX_PLATE_OWNED_EDITDATA = 12,
+
+        /// <summary>
+        /// Allows to access plates that belong to this user in FenteNex suite
+        /// </summary>
+        FENTENEX_PLATE_OWNED_READ = 13,
+
+        /// <summary>
+        /// Allows running plates using a connected external lab automation solution
+        /// </summary>
+        FENTENEX_LAB_AUTOMATION_MANAGE = 14,
+
+        /// <summary>
+        /// Allows to set up instrument settings ("FenteNex only")
+        /// </summary>
+        CSW_INSTRUMENT_SETUP_UPDATE = 15
+    }
+}

@@ -1,0 +1,8 @@
+namespace Flash.Features.Business.HardwareStatistics.Abstractions;
+
+public interface IPlatesRunStatisticsService
+{
+    void IncreaseAndSavePlateRunCount();
+
+    int GetPlatesRunStatistic();
+}

@@ -1,0 +1,6 @@
+namespace Flash.Features.Business.HardwareStatistics.Abstractions;
+
+public interface IPrimerRollerStatisticsService : IModulesStatistics
+{
+    void UpdateUpTime(int minutes);
+}

@@ -1,0 +1,6 @@
+namespace Flash.Features.Business.HardwareStatistics.Abstractions.Models;
+
+public class PrimerRollerStatistic : HardwareStatistic
+{
+    public int PrimerRollerUpTime { get; set; }
+}

@@ -1,0 +1,13 @@
+using Flash.DataModel.Modules;
+
+namespace Flash.Module.Common
+{
+    public interface IModuleWithStatistics<TStateType> : IModule<TStateType>
+    {
+        void SaveStatistics();
+
+        void IncrementModuleUsageCount();
+
+        void UpdateCalibrationDate();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Flash.Module.Drawer;
+
+public enum DrawerSensorContext
+{
+    ScannedBeforeSequence,
+    ScannedAfterSequence,
+}

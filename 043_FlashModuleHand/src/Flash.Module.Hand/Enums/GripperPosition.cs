@@ -1,0 +1,8 @@
+namespace Flash.Module.Hand.Enums;
+
+public enum GripperPosition
+{
+    Undefined,
+    Gripped,
+    UnGripped,
+}

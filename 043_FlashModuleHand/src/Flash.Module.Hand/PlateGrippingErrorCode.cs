@@ -1,0 +1,8 @@
+namespace Flash.Module.Hand;
+
+public enum PlateGrippingErrorCode
+{
+    None,
+    ToFPlatePickingError,
+    ToFPlatePlacingError,
+}

@@ -1,0 +1,8 @@
+using Flash.DataModel.Modules;
+
+namespace Flash.Module.ThermoCycler;
+
+public interface ITCModuleWithPlate : IModuleWithPlate
+{
+    bool HasPlateAfterClamp();
+}

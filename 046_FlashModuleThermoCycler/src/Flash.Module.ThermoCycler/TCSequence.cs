@@ -1,0 +1,12 @@
+namespace Flash.Module.Thermocycler;
+
+public enum TCSequence
+{
+    Clamp,
+    ClampCartridge,
+    UnClamp,
+    Home,
+    MoveToAvoidPlateCollision,
+    CoolingDown,
+    ShortUnClamp
+}

@@ -1,0 +1,10 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace Flash.UIService.Models
+{
+    [ExcludeFromCodeCoverage]
+    public class LogOutParameters
+    {
+        public bool OnUserDemand { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Flash.Utils.Time;
+
+public interface ISystemClock
+{
+	DateTime UtcNow { get; }
+}

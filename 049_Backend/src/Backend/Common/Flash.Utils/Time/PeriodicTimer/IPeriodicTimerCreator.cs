@@ -1,0 +1,6 @@
+namespace Flash.Utils.Time.PeriodicTimer;
+
+public interface IPeriodicTimerCreator
+{
+	PeriodicTimerWrapper CreateTimer(int periodInSecond);
+}

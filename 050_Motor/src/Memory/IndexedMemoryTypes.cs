@@ -1,0 +1,7 @@
+namespace Talbetra.Flash.Driver.Memory;
+
+public enum IndexedMemoryTypes
+{
+    TeldedexEEPROM,
+    SimulatedEEPROM
+}

@@ -1,0 +1,7 @@
+namespace Talbetra.Flash.Driver.Motor;
+
+public enum MotorTypes
+{
+    Teldedex,
+    Simulation
+}

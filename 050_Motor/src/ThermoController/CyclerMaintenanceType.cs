@@ -1,0 +1,9 @@
+namespace Talbetra.Flash.Driver.ThermoController;
+
+public enum CyclerMaintenanceType
+{
+    Calibration,
+    Adjustment,
+    ReadOutAdjustment,
+    CartridgeEnabled
+}

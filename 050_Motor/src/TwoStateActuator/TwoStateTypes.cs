@@ -1,0 +1,7 @@
+namespace Talbetra.Flash.Driver.TwoStateActuator;
+
+public enum TwoStateTypes
+{
+    Teldedex,
+    Simulation
+}

@@ -1,0 +1,7 @@
+namespace Flash.Features.Business.LabAutomation.Abstractions.Commands;
+
+public enum CommandStatus
+{
+    Processing,
+    Processed
+}

@@ -1,0 +1,7 @@
+namespace Flash.Features.Business.LabAutomation.Abstractions.Models;
+
+public enum AcknowledgeStatus
+{
+    Completed,
+    Error
+}

@@ -1,0 +1,7 @@
+namespace Flash.Features.Business.Maintenance.Common
+{
+    public interface IMaintenanceCommandNotifier
+    {
+        void ReportMaintenanceProgress<T>(string topic, T obj);
+    }
+}
