@@ -78,6 +78,31 @@ namespace Flash.DataModel.Norvolio.Enums.Permissions
         /// <summary>
         /// Allows to set up instrument settings ("FenteNex only")
         /// </summary>
-        CSW_INSTRUMENT_SETUP_UPDATE = 15
+        CSW_INSTRUMENT_SETUP_UPDATE = 15,
+
+        // Permissions the instrument's own endpoints and services check
+        RunTask = 16,
+        SettingsAccess = 17,
+        ChangeSettings = 18,
+        Maintenance = 19,
+        ManageBarcodes = 20,
+        Manageusers = 21,
+        Schedule = 22,
+        ViewScheduled = 23,
+        QLAbortSelf = 24,
+        QLAbortAll = 25,
+        QLPauseSelf = 26,
+        QLPauseAll = 27,
+        QLResumeSelf = 28,
+        QLResumeAll = 29,
+        RW_CREATE_NEW_PLATE = 30,
+        RW_EDIT_PLATE_INFO = 31,
+        RW_LOAD_PLATE = 32,
+        RW_PLATE_RELOAD = 33,
+        RW_PLATE_UPLOAD = 34,
+        R_LINK_SUITE_PLATE = 35,
+        R_LINK_SPECIFIC_SUITE_PLATE_ONLY = 36,
+        LibraryTubePartialUnloading = 37,
+        OverrideDrawerStatus = 38
     }
 }

@@ -1,0 +1,7 @@
+namespace Flash.Common.ServiceResponse
+{
+    public interface IServiceResponse
+    {
+        ServiceResponseCode Code { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Flash.Features.Business.ResourcesAvailability.Abstractions
+{
+    public interface IInstrumentDiskSpaceService
+    {
+        long FreeSpaceInBytes { get; }
+    }
+}

@@ -1,0 +1,68 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using Flash.Common.Configuration.InstrumentSettings;
+using Flash.Storages.Cache.Abstractions;
+using Newtonsoft.Json;
+
+namespace Flash.Storages.Cache.Core
+{
+    /// <summary>
+    /// Reads each settings file of the config folder (one JSON file a key) on first use,
+    /// keeps it in memory, and writes it back when saved.
+    /// </summary>
+    public class CacheService : ICacheService, IConfigFileSaver
+    {
+        public const string CONFIG_DIRECTORY = "Config";
+
+        // keys that stand under several names: the file is named once
+        private static readonly IReadOnlyDictionary<ConfigCacheKey, string> FileNames = new Dictionary<ConfigCacheKey, string>
+        {
+            { ConfigCacheKey.ApplicationSettings, "ApplicationSettings" },
+            { ConfigCacheKey.SuiteConnectionSettings, "SuiteConnectionSettings" },
+            { ConfigCacheKey.HandModuleSettings, "HandModuleSettings" },
+            { ConfigCacheKey.ImagerModuleSettings, "ImagerModuleSettings" },
+            { ConfigCacheKey.PrimerRollerModuleSettings, "PrimerRollerModuleSettings" },
+            { ConfigCacheKey.CalibrationPlateTypes, "CalibrationPlateTypes" }
+        };
+
+        private readonly ConcurrentDictionary<ConfigCacheKey, object> _items = new ConcurrentDictionary<ConfigCacheKey, object>();
+        private readonly string _configDirectory;
+
+        public CacheService()
+            : this(CONFIG_DIRECTORY)
+        {
+        }
+
+        public CacheService(string configDirectory)
+        {
+            _configDirectory = configDirectory;
+        }
+
+        public T GetConfigCacheItem<T>(ConfigCacheKey key)
+        {
+            return (T)_items.GetOrAdd(key, k => JsonConvert.DeserializeObject<T>(File.ReadAllText(GetFilePath(k))));
+        }
+
+        public void SetConfigCacheItem(ConfigCacheKey key, object item)
+        {
+            _items[key] = item;
+        }
+
+        public InstrumentSettingsJson GetInstrumentSettingsJson()
+        {
+            return GetConfigCacheItem<InstrumentSettingsJson>(ConfigCacheKey.InstrumentSettings);
+        }
+
+        public void Save(object item, ConfigCacheKey key)
+        {
+            File.WriteAllText(GetFilePath(key), JsonConvert.SerializeObject(item, Formatting.Indented));
+        }
+
+        private string GetFilePath(ConfigCacheKey key)
+        {
+            string name = FileNames.TryGetValue(key, out var fileName) ? fileName : key.ToString();
+            return Path.Combine(_configDirectory, name + ".json");
+        }
+    }
+}

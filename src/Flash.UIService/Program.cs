@@ -1,0 +1,175 @@
+using System.IdentityModel.Tokens.Jwt;
+using System.Runtime.InteropServices;
+using Flash.Common.Services.LoggedUser;
+using Flash.Common.Services.LoggedUser.Abstractions;
+using Flash.DataModel.Norvolio.Attributes;
+using Flash.Features.Business.ResourcesAvailability.Abstractions;
+using Flash.Features.Business.ResourcesAvailability.Core;
+using Flash.Features.Business.SuiteConnectionConfigurator.Abstractions;
+using Flash.Features.Business.SuiteConnectionConfigurator.Core;
+using Flash.Features.LowLevel.Logging.Registrations;
+using Flash.Infrastructure.Messaging.Abstractions;
+using Flash.Infrastructure.Messaging.Core;
+using Flash.Infrastructure.SignalRMessaging.Abstractions;
+using Flash.Storages.Cache.Abstractions;
+using Flash.Storages.Cache.Abstractions.Extensions;
+using Flash.Storages.Cache.Core;
+using Flash.UIService.Configuration;
+using Flash.UIService.Helpers;
+using Flash.UIService.Middlewares;
+using Flash.Utils.Platform;
+using Flash.Utils.Platform.Interfaces;
+using log4net;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.Extensions.Options;
+using Microsoft.Net.Http.Headers;
+using SignalRMessaging.Core;
+using Talbetra.Flash.Common.Logger;
+
+namespace Flash.UIService
+{
+    public class Program
+    {
+        public const string HubRoute = "/hubs/flash";
+
+        private const string SchemeNorvoLio = "scheme-norvolio";
+        private const string SchemeLocal = "scheme-local";
+        private const string SchemeSelector = "scheme-selector";
+        private const string LocalIssuer = "local";
+
+        private static PosixSignalRegistration _sigTermRegistration;
+
+        public static void Main(string[] args)
+        {
+            WebApplication app = CreateApplication(args);
+
+            if (CswProcessHelper.CountInstances() > 1)
+            {
+                if (!ConsoleHelper.YesOrNoQuestion("Another instance of the application service is running. Stop it and start this one?"))
+                {
+                    return;
+                }
+
+                CswProcessHelper.KillOtherInstances();
+            }
+
+            app.Run();
+        }
+
+        /// <summary>
+        /// Everything the start does before the host runs: logging, services and the request pipeline.
+        /// The working directory is the application's folder, where its settings are.
+        /// </summary>
+        public static WebApplication CreateApplication(string[] args)
+        {
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+
+            LoggingConfigurator.Configure();
+            ILog persistentLog = LogManager.GetLogger(typeof(Program).Assembly, LoggerNames.CSW_LOGGER_NAME);
+            UnhandledExceptionsListener.SubscribeToEvents((message, isError) =>
+            {
+                if (isError)
+                {
+                    persistentLog.Error(message);
+                }
+                else
+                {
+                    persistentLog.Info(message);
+                }
+            });
+
+            var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+            {
+                Args = args,
+                ContentRootPath = AppContext.BaseDirectory
+            });
+            builder.Configuration.AddJsonFile(FilePathResolver.ResolvePath("Config/appsettings.json"), optional: false);
+
+            var cacheService = new CacheService();
+            if (string.IsNullOrEmpty(builder.Configuration["urls"]))
+            {
+                int port = cacheService.GetApplicationSettingsConfigJson().ControlSoftwareSettings.WebServicePort;
+                builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+            }
+
+            ConfigureServices(builder.Services, cacheService);
+
+            WebApplication app = builder.Build();
+            ConfigurePipeline(app);
+            return app;
+        }
+
+        private static void ConfigureServices(IServiceCollection services, CacheService cacheService)
+        {
+            services.AddSingleton<ICacheService>(cacheService);
+            services.AddSingleton<IConfigFileSaver>(cacheService);
+            services.AddSingleton<IInstrumentDiskSpaceService, InstrumentDiskSpaceService>();
+            services.AddSingleton<IEnvironmentVariableProvider, EnvironmentVariableProvider>();
+            services.AddCswLogging();
+
+            services.AddMemoryCache();
+            services.AddMediatR(cfg => cfg.RegisterServicesFromAssembly(typeof(Program).Assembly));
+            services.AddSingleton<IMessageBus, MessageBus>();
+
+            services.AddControllers().AddNewtonsoftJson();
+            services.AddSignalR().AddNewtonsoftJsonProtocol(options =>
+                options.PayloadSerializerSettings.ContractResolver = new SignalRContractResolver());
+            services.AddSingleton<ISignalRMessageSender, SignalRMessageSender>();
+            services.AddSingleton<ISignalRConnectionVerifier, SignalRConnectionVerifier>();
+            services.AddSingleton<ISignalRWebSocketRegistrations, SignalRWebSocketRegistration>();
+
+            services.AddSingleton<ILoggedUserService, LoggedUserService>();
+            services.AddSingleton<ISoftwareSuiteConfiguration, SoftwareSuiteConfiguration>();
+
+            // A token issued by LocalTokenService goes to scheme-local, any other to NorvoLio.
+            services.AddAuthentication(SchemeSelector)
+                .AddPolicyScheme(SchemeSelector, null, options =>
+                    options.ForwardDefaultSelector = context => IsLocalToken(context) ? SchemeLocal : SchemeNorvoLio)
+                .AddJwtBearer(SchemeNorvoLio)
+                .AddJwtBearer(SchemeLocal);
+            services.AddSingleton<IPostConfigureOptions<JwtBearerOptions>, JwtBearerOptionsPostConfiguration>();
+            services.AddAuthorization();
+            services.AddSingleton<IAuthorizationHandler, NorvoLioPermissionHandler>();
+        }
+
+        private static void ConfigurePipeline(WebApplication app)
+        {
+            app.UseMiddleware<LoggingMiddleware>();
+            app.UseMiddleware<ResponseHeadersMiddleware>();
+            app.UseMiddleware<ErrorHandlingMiddleware>();
+
+            app.UseStaticDirectory(app.Environment, "wwwroot", string.Empty);
+            app.UseStaticDirectory(app.Environment, "static", "/static");
+            app.UseStaticDirectory(app.Environment, "_configs", "/_configs");
+
+            app.UseRouting();
+            app.UseAuthentication();
+            app.UseMiddleware<SecurityMiddleware>();
+            app.UseAuthorization();
+
+            app.MapControllers();
+            app.MapHub<FlashHub>(HubRoute);
+
+            app.Services.GetRequiredService<ISignalRWebSocketRegistrations>().Register();
+
+            ICSWLogger logger = app.Services.GetRequiredService<ICSWLogger>();
+            _sigTermRegistration = PosixSignalRegistration.Create(PosixSignal.SIGTERM,
+                _ => logger.LogInfoForLogAnalyzer("Received unix signal (SIGTERM), stopping application service"));
+        }
+
+        private static bool IsLocalToken(HttpContext context)
+        {
+            string authorization = context.Request.Headers[HeaderNames.Authorization];
+            const string bearer = "Bearer ";
+            if (authorization == null || !authorization.StartsWith(bearer, StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+
+            var handler = new JwtSecurityTokenHandler();
+            string token = authorization[bearer.Length..].Trim();
+            return handler.CanReadToken(token) && handler.ReadJwtToken(token).Issuer == LocalIssuer;
+        }
+    }
+}

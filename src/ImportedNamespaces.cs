@@ -1,0 +1,3 @@
+// Namespaces that first-commit files import but from which the files built so far use no type.
+// Each goes from this list once a type of its own stands in it.
+namespace Flash.Features.LowLevel.Logging.Abstractions { }

@@ -1,0 +1,75 @@
+using System;
+using System.Runtime.CompilerServices;
+
+namespace Talbetra.Flash.Common.Logger
+{
+    public interface ICSWLogger
+    {
+        bool IsDebugEnabled { get; }
+        bool IsWarnEnabled { get; }
+        bool IsInfoEnabled { get; }
+        bool IsErrorEnabled { get; }
+        bool IsFatalEnabled { get; }
+
+        void LogDebug(string message,
+            [CallerFilePath] string filePath = "",
+            [CallerMemberName] string methodName = "",
+            [CallerLineNumber] int lineNumber = 0);
+
+        void LogError(string message, Exception ex = null,
+            [CallerFilePath] string filePath = "",
+            [CallerMemberName] string methodName = "",
+            [CallerLineNumber] int lineNumber = 0);
+
+        void LogException(string additionalInfo, Exception ex, int errorCode = 0,
+            [CallerFilePath] string filePath = "",
+            [CallerMemberName] string methodName = "",
+            [CallerLineNumber] int lineNumber = 0);
+
+        void LogInfo(string message,
+            [CallerFilePath] string filePath = "",
+            [CallerMemberName] string methodName = "",
+            [CallerLineNumber] int lineNumber = 0);
+
+        void LogInfoForLogAnalyzer(string message,
+            [CallerFilePath] string filePath = "",
+            [CallerMemberName] string methodName = "",
+            [CallerLineNumber] int lineNumber = 0);
+
+        void LogWarn(string message,
+            [CallerFilePath] string filePath = "",
+            [CallerMemberName] string methodName = "",
+            [CallerLineNumber] int lineNumber = 0);
+
+        // Call shapes some callers use; they go to the members above.
+        void LogWarning(string message,
+            [CallerFilePath] string filePath = "",
+            [CallerMemberName] string methodName = "",
+            [CallerLineNumber] int lineNumber = 0)
+            => LogWarn(message, filePath, methodName, lineNumber);
+
+        void LogWarning(Exception ex, string message,
+            [CallerFilePath] string filePath = "",
+            [CallerMemberName] string methodName = "",
+            [CallerLineNumber] int lineNumber = 0)
+            => LogWarn($"{message} {ex?.Message}", filePath, methodName, lineNumber);
+
+        void LogExceptionAsWarning(string additionalInfo, Exception ex, int errorCode = 0,
+            [CallerFilePath] string filePath = "",
+            [CallerMemberName] string methodName = "",
+            [CallerLineNumber] int lineNumber = 0)
+            => LogWarn($"{additionalInfo}.{(errorCode != 0 ? $" ErrorCode {errorCode}." : "")} {ex?.Message}", filePath, methodName, lineNumber);
+
+        void LogTrace(string message,
+            [CallerFilePath] string filePath = "",
+            [CallerMemberName] string methodName = "",
+            [CallerLineNumber] int lineNumber = 0)
+            => LogDebug(message, filePath, methodName, lineNumber);
+
+        void LogCritical(string message,
+            [CallerFilePath] string filePath = "",
+            [CallerMemberName] string methodName = "",
+            [CallerLineNumber] int lineNumber = 0)
+            => LogError(message, null, filePath, methodName, lineNumber);
+    }
+}
