@@ -37,10 +37,10 @@ namespace Flash.Configuration
 
         public bool IgnoreRegisterInstrumentApiFailure { get; set; }
 
-        public SynchronizationSettings Synchronization { get; set; } = new SynchronizationSettings();
+        public SoftwareSuiteSynchronizationSettings Synchronization { get; set; } = new SoftwareSuiteSynchronizationSettings();
     }
 
-    public class SynchronizationSettings
+    public class SoftwareSuiteSynchronizationSettings
     {
         public int ConnectionTimeoutInSeconds { get; set; }
 

@@ -23,7 +23,8 @@ namespace Flash.Storages.Cache.Core
             { ConfigCacheKey.HandModuleSettings, "HandModuleSettings" },
             { ConfigCacheKey.ImagerModuleSettings, "ImagerModuleSettings" },
             { ConfigCacheKey.PrimerRollerModuleSettings, "PrimerRollerModuleSettings" },
-            { ConfigCacheKey.CalibrationPlateTypes, "CalibrationPlateTypes" }
+            { ConfigCacheKey.CalibrationPlateTypes, "CalibrationPlateTypes" },
+            { ConfigCacheKey.NorvoLioSettings, "appsettings" }
         };
 
         private readonly ConcurrentDictionary<ConfigCacheKey, object> _items = new ConcurrentDictionary<ConfigCacheKey, object>();
@@ -52,6 +53,17 @@ namespace Flash.Storages.Cache.Core
         public InstrumentSettingsJson GetInstrumentSettingsJson()
         {
             return GetConfigCacheItem<InstrumentSettingsJson>(ConfigCacheKey.InstrumentSettings);
+        }
+
+        public void ClearIf(Func<KeyValuePair<string, CacheItem>, bool> predicate)
+        {
+            foreach (var item in _items)
+            {
+                if (predicate(new KeyValuePair<string, CacheItem>(item.Key.ToString(), new CacheItem(item.Value))))
+                {
+                    _items.TryRemove(item.Key, out _);
+                }
+            }
         }
 
         public void Save(object item, ConfigCacheKey key)

@@ -8,5 +8,15 @@ namespace Flash.Storages.Cache.Abstractions.Extensions
         {
             return cacheService.GetConfigCacheItem<ApplicationSettingsConfigJson>(ConfigCacheKey.ApplicationSettings);
         }
+
+        public static HandModuleSettings GetHandModuleSettings(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<HandModuleSettings>(ConfigCacheKey.HandModuleSettings);
+        }
+
+        public static NorvoLioSettings GetNorvoLioSettingsConfigJson(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<NorvoLioSettings>(ConfigCacheKey.NorvoLioSettings);
+        }
     }
 }

@@ -23,6 +23,12 @@ namespace Flash.Storages.Cache.Abstractions
         HandTeachingOffset,
         PlatesRun,
         DrawerSlotsStatus1,
-        DrawerSlotsStatus2
+        DrawerSlotsStatus2,
+        DrawerModuleSettings1,
+        DrawerModuleSettings2,
+        TCModuleSettings1,
+        TCModuleSettings2,
+        NorvoLioSettings,
+        HardcodedUsers
     }
 }

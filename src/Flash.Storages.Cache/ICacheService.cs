@@ -12,6 +12,26 @@ namespace Flash.Storages.Cache.Abstractions
         void SetConfigCacheItem(ConfigCacheKey key, object item);
 
         InstrumentSettingsJson GetInstrumentSettingsJson();
+
+        /// <summary>
+        /// Drops the kept items the predicate picks (by key name); they are read again from their files on next use.
+        /// </summary>
+        void ClearIf(Func<KeyValuePair<string, CacheItem>, bool> predicate);
+    }
+
+    /// <summary>
+    /// An item the cache keeps; settings read from their files do not expire.
+    /// </summary>
+    public sealed class CacheItem
+    {
+        public CacheItem(object value)
+        {
+            Value = value;
+        }
+
+        public object Value { get; }
+
+        public bool IsExpired => false;
     }
 
     public interface IConfigFileSaver

@@ -7,18 +7,32 @@ using Flash.Features.Business.ResourcesAvailability.Abstractions;
 using Flash.Features.Business.ResourcesAvailability.Core;
 using Flash.Features.Business.SuiteConnectionConfigurator.Abstractions;
 using Flash.Features.Business.SuiteConnectionConfigurator.Core;
+using Flash.Features.LowLevel.AuditTrail.Abstractions;
+using Flash.Features.LowLevel.AuditTrail.Core;
+using Flash.Features.LowLevel.HardcodedUsers.Abstractions;
+using Flash.Features.LowLevel.HardcodedUsers.Core;
 using Flash.Features.LowLevel.Logging.Registrations;
+using Flash.Features.LowLevel.PlateOwnership.Abstractions;
+using Flash.Features.LowLevel.PlateOwnership.Core;
+using Flash.Infrastructure.DeviceAdapters.Registrations;
 using Flash.Infrastructure.Messaging.Abstractions;
 using Flash.Infrastructure.Messaging.Core;
 using Flash.Infrastructure.SignalRMessaging.Abstractions;
+using Flash.NorvoLio.Client;
 using Flash.Storages.Cache.Abstractions;
 using Flash.Storages.Cache.Abstractions.Extensions;
 using Flash.Storages.Cache.Core;
+using Flash.Storages.Entities.Configuration;
+using Flash.Storages.Entities.Handlers;
+using Flash.Storages.Entities.Services.Interfaces;
+using Flash.Storages.PlateStore.Abstractions;
+using Flash.Storages.PlateStore.Core;
 using Flash.UIService.Configuration;
 using Flash.UIService.Helpers;
 using Flash.UIService.Middlewares;
 using Flash.Utils.Platform;
 using Flash.Utils.Platform.Interfaces;
+using Flash.Utils.Serialization.Json;
 using log4net;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Authorization;
@@ -109,8 +123,15 @@ namespace Flash.UIService
             services.AddCswLogging();
 
             services.AddMemoryCache();
-            services.AddMediatR(cfg => cfg.RegisterServicesFromAssembly(typeof(Program).Assembly));
+            services.AddMediatR(cfg =>
+            {
+                cfg.RegisterServicesFromAssembly(typeof(Program).Assembly);
+                // ConfigureFlashEntitiesServices registers this handler itself, as one singleton.
+                cfg.TypeEvaluator = type => type != typeof(ImageCapturedHandler);
+            });
             services.AddSingleton<IMessageBus, MessageBus>();
+            services.AddSingleton<IJsonConverter, JsonNetSerializer>();
+            services.ConfigureFlashEntitiesServices();
 
             services.AddControllers().AddNewtonsoftJson();
             services.AddSignalR().AddNewtonsoftJsonProtocol(options =>
@@ -121,20 +142,38 @@ namespace Flash.UIService
 
             services.AddSingleton<ILoggedUserService, LoggedUserService>();
             services.AddSingleton<ISoftwareSuiteConfiguration, SoftwareSuiteConfiguration>();
+            services.AddSingleton<IHardcodedUsersProvider, HardcodedUsersProvider>();
+            services.ConfigureNorvoLioServices();
+            services.AddDeviceAdapters();
 
+            // The plate store: plate infos by drawer slot (kept here and told to the UI) and the barcodes tracker.
+            services.AddSingleton<FlashPlateInfoStore>();
+            services.AddSingleton<IFlashPlateInfoRepository>(sp => sp.GetRequiredService<FlashPlateInfoStore>());
+            services.AddSingleton<IFlashPlateUpdateNotifier>(sp => sp.GetRequiredService<FlashPlateInfoStore>());
+            services.AddSingleton<IBarcodesTracker, BarcodesTracker>();
+            services.AddScoped<IPlatePermissionInfoService, PlatePermissionInfoService>();
+            services.AddSingleton<IAuditTrailService, AuditTrailService>();
+
+            // Before AddJwtBearer: the authority must be set when JwtBearer's own post-configuration reads it.
+            services.AddSingleton<IPostConfigureOptions<JwtBearerOptions>, JwtBearerOptionsPostConfiguration>();
             // A token issued by LocalTokenService goes to scheme-local, any other to NorvoLio.
             services.AddAuthentication(SchemeSelector)
                 .AddPolicyScheme(SchemeSelector, null, options =>
                     options.ForwardDefaultSelector = context => IsLocalToken(context) ? SchemeLocal : SchemeNorvoLio)
                 .AddJwtBearer(SchemeNorvoLio)
                 .AddJwtBearer(SchemeLocal);
-            services.AddSingleton<IPostConfigureOptions<JwtBearerOptions>, JwtBearerOptionsPostConfiguration>();
             services.AddAuthorization();
             services.AddSingleton<IAuthorizationHandler, NorvoLioPermissionHandler>();
         }
 
         private static void ConfigurePipeline(WebApplication app)
         {
+            using (IServiceScope scope = app.Services.CreateScope())
+            {
+                scope.ServiceProvider.GetRequiredService<IDatabaseMigrator>().MigrateAsync().GetAwaiter().GetResult();
+                scope.ServiceProvider.GetRequiredService<IDatabaseConfigurator>().ConfigureAsync().GetAwaiter().GetResult();
+            }
+
             app.UseMiddleware<LoggingMiddleware>();
             app.UseMiddleware<ResponseHeadersMiddleware>();
             app.UseMiddleware<ErrorHandlingMiddleware>();

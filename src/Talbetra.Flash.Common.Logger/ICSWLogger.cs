@@ -71,5 +71,30 @@ namespace Talbetra.Flash.Common.Logger
             [CallerMemberName] string methodName = "",
             [CallerLineNumber] int lineNumber = 0)
             => LogError(message, null, filePath, methodName, lineNumber);
+
+        void LogError(Exception ex, string message = null,
+            [CallerFilePath] string filePath = "",
+            [CallerMemberName] string methodName = "",
+            [CallerLineNumber] int lineNumber = 0)
+            => LogError(message ?? ex?.Message, ex, filePath, methodName, lineNumber);
+
+        void LogDebug(Exception ex, string message,
+            [CallerFilePath] string filePath = "",
+            [CallerMemberName] string methodName = "",
+            [CallerLineNumber] int lineNumber = 0)
+            => LogDebug($"{message} {ex?.Message}", filePath, methodName, lineNumber);
+
+        // message templates: each {Name} takes the next argument
+        void Error(string template, params object[] args)
+            => LogError(FillTemplate(template, args));
+
+        void Error(Exception ex, string template, params object[] args)
+            => LogError(FillTemplate(template, args), ex);
+
+        private static string FillTemplate(string template, object[] args)
+        {
+            int index = 0;
+            return System.Text.RegularExpressions.Regex.Replace(template, @"\{\w+\}", m => index < args.Length ? $"{args[index++]}" : m.Value);
+        }
     }
 }

@@ -24,5 +24,9 @@ public enum MotorErrorCode
     Disabled = 19,
     DeviceRestarted = 20,
     EnforcedMovementStop = 21,
-    ForceValueExceededThresholdOnApproach = 22
+    ForceValueExceededThresholdOnApproach = 22,
+    Busy = 23,
+    CommunicationTimeout = 24,
+    MotorCannotMove = 25,
+    MotorForceLimit = 26
 }

@@ -5,5 +5,8 @@ public enum CyclerMaintenanceType
     Calibration,
     Adjustment,
     ReadOutAdjustment,
-    CartridgeEnabled
+    CartridgeEnabled,
+    Cal,
+    Adjst,
+    Universal
 }

@@ -124,5 +124,11 @@ public enum TCErrorCode
     ///     Cycler Communication Error,\n 
     ///     check that Cycler Cable is plugged on both sides, Power supply ON or OFF 
     /// </summary>
-    PeriodicStatusMonitoringSignalTimeoutExceeded = 0x00000013
+    PeriodicStatusMonitoringSignalTimeoutExceeded = 0x00000013,
+
+    MaintenanceProcessError = 0x00000014,
+    MaintenanceProcessStillActive = 0x00000015,
+    MaintenanceUnknownProcessError = 0x00000016,
+    CyclerWrongStateForThisMaintenance = 0x00000017,
+    CyclerFailedToCompleteMaintenanceProcess = 0x00000018
 }

@@ -18,5 +18,9 @@ namespace Flash.DataModel.AuditTrail
         /// </summary>
         [Description("software")]
         Software,
+
+        Ui,
+
+        NA
     };
 }

@@ -22,6 +22,8 @@ namespace Flash.DataModel.AuditTrail
         /// Opening: drawer ejection.
         /// </summary>
         [Description("ejected")]
-        Open
+        Open,
+
+        NA
     }
 }

@@ -20,6 +20,13 @@ namespace Flash.DataModel.Database.Enums
 
         [Description("Waiting")]
         Waiting = 4005,
+
+        // The same statuses as the plate management service names them.
+        NEW = Waiting,
+        RUNNING = Running,
+        FAIL = Failed,
+        CANCELED = Canceled,
+        COMPLETED = Finished
     }
 
     #endregion PlateTaskStatusEnum
@@ -39,6 +46,12 @@ namespace Flash.DataModel.Database.Enums
 
         [Description(" HW Error")]
         HWError = 4104,
+
+        MACHINE = 4105,
+        NoAction = 4106,
+        ScriptRun = 4107,
+        USER_UNLOCK_RUN_FAIL = 4108,
+        USER_UNLOCK_RUN_RETRY = 4109
     }
 
     #endregion StateChangeEnum

@@ -31,7 +31,29 @@ namespace Flash.DataModel.Database.Enums
         AuditTrail = 5009,
 
         [Description("LabwareFiles")]
-        LabwareFiles = 5010
+        LabwareFiles = 5010,
+
+        // The same activities as named by the parts that queue or process them.
+        NOTIFICATION = Notification,
+        PlateNotifications = Notification,
+        PublishPlateToUpload = PostPlate,
+        CreateImageToUpload = UploadImage,
+        UploadMicroscopyImage = UploadImage,
+        LockPlateToUpload = LockPlate,
+        UnlockPlateToUpload = UnlockPlate,
+        UNLOCK_PLATE_EXPERIMENT = UnlockPlate,
+        RegisterToSuite = RegisterInstrument,
+        ScheduledCreateSupportPackage = ScheduledSupportPackageUpload,
+        SupportPackageUpload = ScheduledSupportPackageUpload,
+        CreateAuditTrail = AuditTrail,
+        SyncLabwareFilesFromTC = LabwareFiles,
+        GetLabwareFiles = LabwareFiles,
+
+        TemperatureTelemetryUpdate = 5011,
+
+        LockedRequestPending = 5012,
+
+        LockedExpendedRequestPending = 5013
     }
 
     #endregion SynchronizationActivityEnum
@@ -83,7 +105,9 @@ namespace Flash.DataModel.Database.Enums
         SetAutoLogOff = 14,
 
         [Description("INSTRUMENT_ERROR")]
-        InstrumentError = 15
+        InstrumentError = 15,
+
+        ReadTelemetryStart = 16
     }
 
     #endregion SynchronizationAuditEnum
@@ -103,6 +127,15 @@ namespace Flash.DataModel.Database.Enums
 
         [Description("Canceled")]
         Canceled = 5104,
+
+        CREATED = 5105,
+        Ready = 5106,
+        WaitingForProcess = 5107,
+        Obsolete = 5108,
+        Success = 5109,
+        Failure = 5110,
+        Suite_InProgress = 5111,
+        Suite_ErrorUnknownTaskType = 5112
     }
 
     #endregion SynchronizationStatusEnum

@@ -14,6 +14,12 @@ namespace Flash.DataModel.Database.Enums
         Imaging = 1003,
 
         [Description("Invalid profile !!!")]
-        None = 1099
+        None = 1099,
+
+        FA = 1004,
+
+        NONE = None,
+        IMAGE = Imaging,
+        TCB = Thermocycling
     }
 }

@@ -48,6 +48,24 @@ namespace Flash.DataModel.Modules
         /// <summary>
         /// Fault. A fatal error has been detected. User needs to power cycle.
         /// </summary>
-        Fault
+        Fault,
+
+        // States as the drawer module and its users name them. The state is sent by name, so each is a value of its own.
+        NotInitialized,
+        Idle,
+        IdleEjected,
+        IdleRetracted,
+        Moving,
+        InternalServiceError,
+        Open,
+        Opened,
+        OPENED,
+        OpenedNoCarrier,
+        OpenedWithCarrier,
+        Closed,
+        ClosedNoCarrier,
+        RETRACTED,
+        Faulted,
+        Faulty
     }
 }

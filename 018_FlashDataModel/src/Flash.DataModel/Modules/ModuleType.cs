@@ -15,6 +15,26 @@ namespace Flash.DataModel.Modules
 
         Drawer = 4,
 
-        BarcodeScanner = 5
+        BarcodeScanner = 5,
+
+        // Other names of the same module types.
+        Cycler = Thermocycler,
+        ThermoCycler = Thermocycler,
+        TC = Thermocycler,
+        IMAGER = Imager,
+        HandModule = Hand,
+        PrimerRollerModule = PrimerRoller,
+        ThermoCyclerModule = Thermocycler,
+        ImagerModule = Imager,
+        DrawerModule = Drawer,
+        BarcodeScannerModule = BarcodeScanner,
+
+        // Where a plate is while the hand carries it.
+        ProcessModule = Hand,
+        Transition = Hand,
+
+        RailLeft = 6,
+        LocatorVision = 7,
+        Vspin = 8
     }
 }

@@ -65,6 +65,16 @@ namespace Flash.DataModel.Modules
         /// <summary>
         /// The module is shutting down
         /// </summary>
-        ShuttingDown
+        ShuttingDown,
+
+        UnInitialized,
+        Unclamped,
+        Uncamp,
+        ClampP2,
+        PrepareRoll,
+        PostRoll,
+        Maintenance,
+        Faulted,
+        FaultPrimerRoller
     }
 }

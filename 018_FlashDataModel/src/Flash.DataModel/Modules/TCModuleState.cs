@@ -58,6 +58,13 @@ namespace Flash.DataModel.Modules
         /// <summary>
         /// The module is busy performing some task
         /// </summary>
-        Busy
+        Busy,
+
+        Idle,
+        Activated,
+        Unclamped,
+        Cooling,
+        Faulted,
+        TCError
     }
 }

@@ -103,6 +103,32 @@ namespace Flash.DataModel.Plates
         STOP_FAILED = 9,        // never used as there is no current path that sets the state back to IDLE.
 
         // STOP_REQUESTED and ABORT_REQUESTED drop instantly when the matching check, e.g.
-        // HasBacktoMachine, has been passed.
+        // HasBacktoMachine, has been passed.,
+
+        // States as the plate sequencer and the plate services name them. The state is sent by name, so each is a value of its own.
+        Idle = 10,
+        Queued,
+        Running,
+        Aborting,
+        Aborted,
+        Success,
+        Failed,
+        Error,
+        AbortedWithPendingError,
+        FailedWithPendingError,
+        Completed,
+        Faulted,
+        Waiting,
+        Ready,
+        None,
+        Preparing,
+        Stopped,
+        Active,
+        Inactive,
+        RunAborted,
+        Successful,
+        RunSuccessful,
+        InProgress,
+        Repeating
     }
 }

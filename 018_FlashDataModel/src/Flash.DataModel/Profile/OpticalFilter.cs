@@ -28,6 +28,8 @@ namespace Flash.DataModel.Profile
         Crimson,
 
         [EnumMember(Value = "FARRED")]
-        FarRed
+        FarRed,
+
+        Empty
     }
 }

@@ -18,6 +18,12 @@ namespace Flash.DataModel.Profile
         /// <summary>
         /// Include temperature waiting for heating transmission to stop
         /// </summary>
-        None
+        None,
+
+        Over = Overshoot,
+
+        Under = Undershoot,
+
+        NoOverUnderShoot = None
     }
 }

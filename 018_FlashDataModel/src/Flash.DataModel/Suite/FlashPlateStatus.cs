@@ -20,5 +20,7 @@ namespace Flash.DataModel.Suite
         RUN_FAILED,
 
         RUN_STOPPED,
+
+        PlateCreated
     }
 }

@@ -9,6 +9,8 @@ namespace Flash.DataModel.Suite
 
         INSTRUMENT,
 
-        ROBOT
+        ROBOT,
+
+        FileSource
     }
 }

@@ -75,5 +75,28 @@ namespace Flash.DataModel.Suite
         /// End of image
         /// </summary>
         IMAGE_TRANSFER_COMPLETED,
+
+        INITIALIZING,
+        REMOVED,
+        CANCELED,
+        FLUORESCENCE_ACQUISITION_FAILED,
+        IMAGE_X_Y_MOTION_FAIL,
+        TCB_MOTION_FAIL,
+        Added,
+        Removed,
+        Active,
+        Inactive,
+        Failure,
+        Success,
+        CycleStarted,
+        CycleCompleted,
+        PrimeAndRollStarted,
+        PrimeAndRollCompleted,
+        ImagingStarted,
+        ImagingCompleted,
+        ImagesTransferStarted,
+        ImagesTransferCompleted,
+        ImageTransferCompleted,
+        ProtocolCompleted
     }
 }

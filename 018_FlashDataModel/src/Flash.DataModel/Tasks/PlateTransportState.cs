@@ -13,6 +13,8 @@ namespace Flash.DataModel.Tasks
 
         Retrieving,
 
-        Storing
+        Storing,
+
+        PlateInTargetModule
     }
 }

@@ -24,6 +24,15 @@ namespace Flash.DataModel.Tasks
         /// After the plate is returned into the drawer, there will be no more task given for it.
         /// The plate is only in the grip and not ejected yet.
         /// </summary>
-        SubsequentErrorReturnPlate
+        SubsequentErrorReturnPlate,
+
+        ReturnPlateToDrawer,
+        Normal,
+        EmergencyRestore,
+        ReturnPlateAfterRun,
+        PreReturnPlateFromWorkcell,
+        PreReturnPlateFromDrawer,
+        PlateIsNotRelocated,
+        AtDrawer
     }
 }

@@ -35,4 +35,8 @@ public enum DeviceType : ushort
     LedDriver = 20,
 
     InstrumentControl = 32,
+
+    DrawerUnit1 = 33,
+    DrawerUnit2 = 34,
+    TwoStateArmBase = 35,
 }

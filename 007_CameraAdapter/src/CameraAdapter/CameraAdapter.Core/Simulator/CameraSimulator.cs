@@ -230,8 +230,8 @@ internal class CameraSimulator : ICamera
             var frameOut = DateTime.UtcNow;
             return new DefaultFrame(
                 data, _width, _height, _bitPerPixel,rotationFlag: _rotationFlag,
-                frameRequestedAt: frameIn, acquiredAt: frameOut,
-                exposureTimeMS: GetExposureTime(),
+                imageCapturingStartTime: frameIn, imageCapturingEndTime: frameOut,
+                shutterInMicroseconds: GetExposureTime(),
                 gain: GetCaptureGain(),
                 blackLevels: GetBlackLevel(),
                 sharpening: GetSharpening());

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using Flash.DataModel.Database.Enums;
 using Flash.DataModel.Database.Interface;
 using Flash.DataModel.Suite;
 using Flash.Storages.Entities.Models;

@@ -14,14 +14,14 @@ public sealed class FlashImageTransferStateNotification : FlashNotification,
         NotificationStatus.ImageTransferCompleted, NotificationStatus.ProtocolCompleted
     };
 
-    public FlashImageTransferStateNotification(string uuid, int runStepId, int counter,
-        DateTime creationDate, NotificationStatus status, string barcode) : base(uuid, runStepId,
-        counter, creationDate)
+    public FlashImageTransferStateNotification(string plateUuid, int runStepIdx, int runStepProgress,
+        DateTime timestamp, NotificationStatus notification, string barcode) : base(plateUuid, runStepIdx,
+        runStepProgress, timestamp)
     {
-        if (!notificationStatuses.Contains(status))
+        if (!notificationStatuses.Contains(notification) && notification is not (NotificationStatus.ImagesTransferStarted or NotificationStatus.ImagesTransferCompleted))
             throw new ArgumentException("Incorrect status of ImagingNotification");
 
-        Notification = status.ToString();
+        Notification = notification.ToString();
         Barcode = barcode;
     }
 

@@ -2,6 +2,7 @@ using Flash.Storages.Entities.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using System.Diagnostics.CodeAnalysis;
+using Version = Flash.Storages.Entities.Models.Version;
 
 namespace Flash.Storages.Entities.Configuration
 {

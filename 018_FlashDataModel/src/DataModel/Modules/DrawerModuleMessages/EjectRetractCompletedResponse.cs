@@ -10,7 +10,7 @@ public class EjectRetractCompletedResponse : EjectRetractResponseBase
     [JsonProperty(DefaultValueHandling = DefaultValueHandling.Populate)]
     public int DrawerID { get; }
 
-    public EjectRetractCompletedResponse(string moduleName, int drawerID, ServiceResponseCode code, DrawerModuleState? state)
+    public EjectRetractCompletedResponse(string moduleName, int drawerID, ServiceResponseCode code, DrawerModuleState? state = null)
         : base(moduleName, code, state)
     {
         this.DrawerID = drawerID;

@@ -11,7 +11,7 @@ public class EjectRetractResponseWithSlot : EjectRetractCompletedResponse
         string moduleName,
         int drawerID,
         ServiceResponseCode code,
-        DrawerModuleState? state)
+        DrawerModuleState? state = null)
         : base(moduleName, drawerID, code, state) =>
         this.Slots = slots;
 

@@ -5,7 +5,7 @@ namespace Flash.DataModel.Modules;
 
 public class HomeCompletedResponse : EjectRetractResponseBase
 {
-    public HomeCompletedResponse(string moduleName, ServiceResponseCode code, DrawerModuleState? state)
+    public HomeCompletedResponse(string moduleName, ServiceResponseCode code = ServiceResponseCode.Success, DrawerModuleState? state = null)
         : base(moduleName, code, state)
     { }
 

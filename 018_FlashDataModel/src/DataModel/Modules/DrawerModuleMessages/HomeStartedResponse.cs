@@ -5,7 +5,7 @@ namespace Flash.DataModel.Modules;
 
 public class HomeStartedResponse : EjectRetractResponseBase
 {
-    public HomeStartedResponse(string moduleName, ServiceResponseCode code, DrawerModuleState? state)
+    public HomeStartedResponse(string moduleName, ServiceResponseCode code = ServiceResponseCode.Success, DrawerModuleState? state = null)
         : base(moduleName, code, state)
     { }
 

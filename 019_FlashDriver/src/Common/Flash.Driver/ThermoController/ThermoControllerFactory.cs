@@ -21,7 +21,7 @@ namespace Flash.Driver.ThermoController
             {
                 ThermoControllerType.Teldedex => new TeldedexThermoController(_dependenciesProvider.InstrumentFunction,
                     setting, _logger),
-                ThermoControllerType.Simulator => new ThermoControllerSimulator(setting, _logger),
+                ThermoControllerType.Simulation => new ThermoControllerSimulator(setting, _logger),
                 _ => throw new ArgumentOutOfRangeException()
             };
         }

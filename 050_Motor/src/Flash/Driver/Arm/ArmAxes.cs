@@ -8,5 +8,7 @@ public enum ArmAxes
 {
     X,
     Y,
-    Z
+    Z,
+    Axis1,
+    Axis2
 }

@@ -32,8 +32,8 @@ namespace Flash.Connectors.SuiteConnector.Core.Api.AuditTrail.ConnectionVerifier
                 var healthCheckResponse = await _commonHttpClient
                    .SendGetAsync<AuditTrailHealthResponse>(SuiteEndpoints.AUDIT_TRAIL_HEALTH_CHECK, false);
 
-                if (healthCheckResponse.IsSucceeded &&
-                    healthCheckResponse.Result is { Status: "OK" })
+                if (healthCheckResponse.IsSuccessStatusCode &&
+                    healthCheckResponse.Content is { Status: "OK" })
                     return true;
 
                 _logger.Error("{Id} {Message}", _norvoLioStatus.Id,

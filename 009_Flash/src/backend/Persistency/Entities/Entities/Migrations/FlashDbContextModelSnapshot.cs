@@ -139,6 +139,24 @@ namespace Flash.Entities.Migrations
                     b.ToTable("FlashUserLoginAttempts");
                 });
 
+            modelBuilder.Entity("Flash.Storages.Entities.Models.FlashUserToken", b =>
+                {
+                    b.Property<string>("Login")
+                        .HasMaxLength(20)
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("RefreshToken")
+                        .HasMaxLength(32)
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTimeOffset?>("TokenExpiration")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Login");
+
+                    b.ToTable("FlashUserTokens");
+                });
+
             modelBuilder.Entity("Flash.Storages.Entities.Models.Notification", b =>
                 {
                     b.Property<int>("Id")

@@ -40,10 +40,7 @@ public class SuiteConnectionSustainerWorker : BackgroundService
     {
         bool requestCacheClearNextLoop = false;
             
-        PeriodicTimerWrapper periodicTimer = _timerFactory.CreatePeriodicTimer(
-            TimeSpan.FromSeconds(TEST_INTERVAL_SECONDS),
-            "SuiteWorkerLoop"
-        );
+        PeriodicTimerWrapper periodicTimer = _timerFactory.CreateTimer(TEST_INTERVAL_SECONDS);
             
         while (await periodicTimer.WaitForNextTickAsync(cancellationToken))
         {

@@ -1,0 +1,49 @@
+namespace Flash.DataModel.Tasks;
+
+/// <summary>
+/// State of a task and of the run step it executes (a run step shares its <see cref="TaskProgressInfo"/> with its task).
+/// The parts of the program name some states differently; such names are aliases of one value, so that e.g. a command
+/// ending its task with Finished lets the plate sequencer (waiting for Completed) and the task sequencer (waiting for
+/// Done) go on.
+/// </summary>
+public enum TaskState
+{
+    Idle,
+    Pending,
+    Running,
+    Completed,
+    CompletedDueError,
+    Aborted,
+    AbortFailed,
+    Cancelled,
+    CancelledDuringTransport,
+    CompletedWithPendingError,
+    FinishedAfterAbortDuringTransport,
+    Interrupted,
+    MustBeRedone,
+    PartiallyProcessed,
+    Postponed,
+    Skipped,
+    SubsequentError,
+    Termated,
+    Timeout,
+    TransportError,
+    Warning,
+
+    Queued = Idle,
+    Ready = Idle,
+    Submitted = Idle,
+    Transporting = Pending,
+    InProgress = Running,
+    Processing = Running,
+    ProcessActionRunning = Running,
+    Started = Running,
+    Done = Completed,
+    Finished = Completed,
+    Error = CompletedDueError,
+    Exception = CompletedDueError,
+    Failed = CompletedDueError,
+    Faulted = CompletedDueError,
+    Stopped = Interrupted,
+    Timedout = Timeout
+}

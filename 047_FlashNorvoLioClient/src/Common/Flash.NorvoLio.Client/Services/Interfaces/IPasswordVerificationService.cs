@@ -1,0 +1,7 @@
+namespace Flash.NorvoLio.Client.Services.Interfaces
+{
+    public interface IPasswordVerificationService
+    {
+        bool Verify(string password, string storedHash);
+    }
+}

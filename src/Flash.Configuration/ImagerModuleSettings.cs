@@ -1,0 +1,21 @@
+using Flash.Common.Configuration;
+using Flash.Driver.Illuminator;
+using Flash.Infrastructure.DeviceAdapters.CameraAdapter.Abstraction.Settings;
+using Talbetra.Flash.Driver.Arm;
+
+namespace Flash.Configuration
+{
+    /// <summary>
+    /// ImagerModuleSettings.json: the imager's camera, filter wheels (X: LED, Y: camera) and light source.
+    /// </summary>
+    public class ImagerModuleSettings : ConfigJson<ImagerModuleSettings>
+    {
+        public int ModuleID { get; set; }
+
+        public CameraSettings CameraSetting { get; set; }
+
+        public LinearArmSetting FilterArmSetting { get; set; }
+
+        public IlluminatorSetting LightSourceSetting { get; set; }
+    }
+}

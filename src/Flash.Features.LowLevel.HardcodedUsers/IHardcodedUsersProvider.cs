@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using Flash.DataModel.Norvolio.Dtos;
+
+namespace Flash.Features.LowLevel.HardcodedUsers.Abstractions
+{
+    /// <summary>
+    /// The instrument's built-in users, who can log in locally when NorvoLio is not there.
+    /// </summary>
+    public interface IHardcodedUsersProvider
+    {
+        IReadOnlyList<MigrationUser> GetHardCodedUsers();
+    }
+}

@@ -1,0 +1,5 @@
+namespace Talbetra.Flash.Driver.Diagnostics;
+
+public class CyclerDiagnosticInfo : DiagnosticInfo
+{
+}

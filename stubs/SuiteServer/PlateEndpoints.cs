@@ -1,0 +1,60 @@
+using System.Text.Json.Nodes;
+
+namespace SuiteServer;
+
+/// <summary>
+/// The plates: a plate posted can be read back, locked, unlocked and given a barcode.
+/// </summary>
+public static class PlateEndpoints
+{
+    public static void MapPlates(this WebApplication app)
+    {
+        const string plates = $"{ConnectionEndpoints.Instrument}/v2/plate";
+
+        app.MapGet(plates, (SuiteState state, string barcode, string status) =>
+            state.Plates.Values.Where(p => Matches(p, "barcode", barcode) && Matches(p, "status", status)).ToArray());
+
+        app.MapGet($"{plates}/{{uuid}}", (SuiteState state, string uuid) =>
+            state.Plates.TryGetValue(uuid, out JsonObject plate) ? Results.Ok(plate) : Results.NotFound());
+
+        app.MapPost(plates, async (SuiteState state, HttpRequest request) =>
+        {
+            JsonObject plate = (await JsonNode.ParseAsync(request.Body))!.AsObject();
+            if (string.IsNullOrEmpty((string)plate["uuid"]))
+            {
+                plate["uuid"] = Guid.NewGuid().ToString();
+            }
+
+            state.Plates[(string)plate["uuid"]] = plate;
+            return plate;
+        });
+
+        app.MapPost($"{ConnectionEndpoints.Instrument}/v2/lockPlate/{{uuid}}", (SuiteState state, string uuid) => SetLocked(state, uuid, true));
+        app.MapDelete($"{ConnectionEndpoints.Instrument}/lockPlate/{{uuid}}", (SuiteState state, string uuid) => SetLocked(state, uuid, false));
+
+        app.MapPut($"{ConnectionEndpoints.Instrument}/plate-barcode/{{uuid}}", async (SuiteState state, string uuid, HttpRequest request) =>
+        {
+            if (!state.Plates.TryGetValue(uuid, out JsonObject plate))
+            {
+                return Results.NotFound();
+            }
+
+            plate["barcode"] = (string)(await JsonNode.ParseAsync(request.Body))?["barcode"];
+            return Results.Ok();
+        });
+    }
+
+    private static bool Matches(JsonObject plate, string name, string value) =>
+        string.IsNullOrEmpty(value) || string.Equals(plate[name]?.ToString(), value, StringComparison.OrdinalIgnoreCase);
+
+    private static IResult SetLocked(SuiteState state, string uuid, bool locked)
+    {
+        if (!state.Plates.TryGetValue(uuid, out JsonObject plate))
+        {
+            return Results.NotFound();
+        }
+
+        plate["locked"] = locked;
+        return Results.Ok(plate);
+    }
+}

@@ -1,0 +1,192 @@
+using System.IO.Compression;
+using System.Text;
+using Flash.Common.Coordinate;
+using Flash.Configuration;
+using Flash.Driver;
+using Flash.Driver.Sensor;
+using Flash.Driver.ThermoController;
+using Flash.Driver.TwoStateArm;
+using Flash.Infrastructure.DeviceAdapters.BarcodeScannerAdapter.Abstractions;
+using Flash.Infrastructure.DeviceAdapters.CameraAdapter.Abstraction;
+using Flash.Infrastructure.DeviceAdapters.CameraAdapter.Abstraction.Models;
+using Flash.Storages.Cache.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
+using Talbetra.Flash.Common.Logger;
+using Talbetra.Flash.Driver.Arm;
+using Talbetra.Flash.Driver.Motor;
+using Talbetra.Flash.Driver.Sensor;
+using Talbetra.Flash.Driver.ThermoController;
+using Talbetra.Flash.Driver.TwoStateActuator;
+
+namespace Flash.Tests;
+
+/// <summary>
+/// The simulated devices, made by the program's own builders and factories from the shipped settings.
+/// </summary>
+[Collection(FlashHostCollection.Name)]
+public class DriverTests
+{
+    private readonly FlashHost _host;
+
+    public DriverTests(FlashHost host)
+    {
+        _host = host;
+    }
+
+    private ICacheService Cache => Get<ICacheService>();
+
+    private ICSWLogger Logger => Get<ICSWLogger>();
+
+    private ITeldedexDependenciesProvider Dependencies { get; } = new SimulatedTeldedexDependenciesProvider();
+
+    [Fact]
+    public void HandArmHomesMovesToATargetAndRefusesOnePastItsTravelLimit()
+    {
+        var settings = Cache.GetConfigCacheItem<HandModuleSettings>(ConfigCacheKey.HandModuleSettings);
+        var arm = new Axis3DArm(settings.ArmSetting, Logger);
+        new ArmBuilder(Dependencies, Cache, Logger).Build(arm, settings.ArmSetting.AxisSetting);
+        arm.Initialize();
+
+        arm.Home();
+        Assert.Equal(new Coordinates(0, 0, 0), arm.Position);
+
+        arm.MoveAbsolute(new Coordinates(100, 50, 20), new[] { Axis.Z, Axis.Y, Axis.X }, double.NaN, double.NaN, true);
+        Assert.Equal(new Coordinates(100, 50, 20), arm.Position);
+
+        arm.GetTravelLimits(out _, out var upper);
+        var error = Assert.Throws<ArmException>(() => arm.MoveAbsolute(ArmAxes.X, upper[Axis.X] + 1, double.NaN, double.NaN, true));
+        Assert.Equal(MotorErrorCode.UpperLimit, error.ErrCode);
+        Assert.Equal(100, arm.Position[Axis.X]);
+    }
+
+    [Fact]
+    public void DrawerActuatorActivatesDeactivatesAndPassesOnAPush()
+    {
+        var settings = Cache.GetConfigCacheItem<DrawerModuleSettings>(ConfigCacheKey.DrawerModuleSettings1);
+        var drawer = new Axis1DTwoStateArm(settings.ArmSetting, Logger);
+        new ArmBuilder(Dependencies, Cache, Logger).Build(drawer, settings.ArmSetting.AxisSetting);
+        drawer.Initialize();
+        drawer.Home();
+        Assert.True(drawer.IsHomed());
+
+        drawer.Activate();
+        Assert.True(drawer.Actuator.BaseActuator.IsFullyActivated);
+        Assert.Equal("UPPER_LIMIT_SWITCH_ACTIVATED", DrawerMotorStatus(drawer));
+
+        drawer.Deactivate();
+        Assert.False(drawer.Actuator.BaseActuator.IsFullyActivated);
+        Assert.Equal("LOWER_LIMIT_SWITCH_ACTIVATED", DrawerMotorStatus(drawer));
+
+        bool? requestToEject = null;
+        drawer.ChangeStateRequested += value => requestToEject = value;
+        ((TwoStateActuatorSimulator)drawer.Actuator.BaseActuator).Push();
+        Assert.False(requestToEject);
+    }
+
+    [Fact]
+    public async Task ThermoControllerSimulatorReachesTheSetTemperatureAndFinishesAMaintenanceProcess()
+    {
+        var settings = Cache.GetConfigCacheItem<TCModuleSettings>(ConfigCacheKey.TCModuleSettings1);
+        var cycler = new ThermoControllerFactory(Dependencies, Logger).Create(settings.CyclerSetting);
+        var reached = new TaskCompletionSource<TCFinalTemperaturesDto>();
+        var completed = new TaskCompletionSource<CyclerMaintenanceCompletedEventArgs>();
+        cycler.TemperatureReached += (_, e) => reached.TrySetResult(e);
+        cycler.CyclerMaintenanceCompleted += (_, e) => completed.TrySetResult(e);
+        cycler.Initialize();
+        try
+        {
+            cycler.Enable();
+            cycler.SetTargetTemperature(40, cycler.MaxRampSpeed);
+            var temperatures = await reached.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal(new[] { 40f }, temperatures.Temperatures);
+            Assert.Equal(40f, cycler.GetTemperature());
+
+            cycler.StartMaintenanceProcess(CyclerMaintenanceType.Calibration);
+            var maintenance = await completed.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal(CyclerMaintenanceType.Calibration, maintenance.Type);
+        }
+        finally
+        {
+            cycler.Shutdown();
+        }
+    }
+
+    [Fact]
+    public void ScannerReadsTheBarcodeTheSimulationFilePutsInASlotAndNoneForAnEmptySlot()
+    {
+        var drawer = Cache.GetConfigCacheItem<DrawerModuleSettings>(ConfigCacheKey.DrawerModuleSettings1);
+        var scannerSettings = Cache.GetConfigCacheItem<BarcodeScannerModuleSettings>(ConfigCacheKey.BarcodeScanner);
+        var scanner = Get<IBarcodeScannerFactory>().Create(scannerSettings.ScannerSetting);
+        var sensors = new SensorFactory(Dependencies, Logger);
+        string scanned = null;
+        scanner.BarcodeScanned += (_, barcode) => scanned = barcode;
+
+        // as the scan barcode command does: the slot, and whether its plate sensor sees a plate
+        string Scan(int slot)
+        {
+            var plateSensor = new DetectionSensor(sensors.Create(drawer.SlotSettings[slot].PlateSensor), Logger);
+            ((ISimulatorBarcodeScanner)scanner).SetSlotToScan(slot);
+            ((ISimulatorBarcodeScanner)scanner).SetShouldScanBarcode(plateSensor.IsDetected());
+            scanned = null;
+            scanner.StartScan();
+            scanner.StopScan();
+            return scanner.GetScanResult(8).FirstOrDefault();
+        }
+
+        Assert.Equal("SIM-PLATE-0001", Scan(0));
+        Assert.Equal("SIM-PLATE-0001", scanned);
+        Assert.Null(Scan(1));
+        Assert.Null(scanned);
+    }
+
+    [Fact]
+    public void CapturedSimulatorFrameIsSavedAsAReadablePng()
+    {
+        var settings = Cache.GetConfigCacheItem<ImagerModuleSettings>(ConfigCacheKey.ImagerModuleSettings);
+        var camera = Get<ICameraFactory>().Create(settings.CameraSetting);
+        camera.Initialize();
+        camera.SetRotationFlag(RotationFlag.Rotate90Clockwise);
+        using var frame = camera.CaptureImage();
+        string path = Path.Combine(Path.GetTempPath(), $"flash-frame-{Guid.NewGuid():N}.png");
+        try
+        {
+            Get<ICapturedFrameSaver>().Save(frame, path);
+
+            var (width, height, pixels) = ReadGrayscalePng(File.ReadAllBytes(path));
+            Assert.Equal((frame.Height, frame.Width), (width, height));
+            Assert.Equal(height * (width + 1), pixels.Length);
+        }
+        finally
+        {
+            File.Delete(path);
+            camera.Shutdown();
+        }
+    }
+
+    private static string DrawerMotorStatus(Axis1DTwoStateArm drawer) =>
+        drawer.GetDiagnosticInfo().MotorDiagnostics.Single(m => m.Identifier == "DrawerUnit1").MotorStatus;
+
+    // signature, IHDR (8-bit grayscale) and the inflated IDAT data of a PNG file
+    private static (int Width, int Height, byte[] Rows) ReadGrayscalePng(byte[] png)
+    {
+        Assert.Equal(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, png[..8]);
+        int BigEndian(int offset) => (png[offset] << 24) | (png[offset + 1] << 16) | (png[offset + 2] << 8) | png[offset + 3];
+        Assert.Equal("IHDR", Encoding.ASCII.GetString(png, 12, 4));
+        Assert.Equal((8, 0), (png[24], png[25]));
+
+        using var compressed = new MemoryStream();
+        for (int offset = 8; offset < png.Length; offset += 12 + BigEndian(offset))
+        {
+            if (Encoding.ASCII.GetString(png, offset + 4, 4) == "IDAT")
+                compressed.Write(png, offset + 8, BigEndian(offset));
+        }
+
+        compressed.Position = 0;
+        using var zlib = new ZLibStream(compressed, CompressionMode.Decompress);
+        using var rows = new MemoryStream();
+        zlib.CopyTo(rows);
+        return (BigEndian(16), BigEndian(20), rows.ToArray());
+    }
+
+    private T Get<T>() => _host.App.Services.GetRequiredService<T>();
+}
