@@ -6,7 +6,7 @@ namespace Flash.Configuration
     /// <summary>
     /// BarcodeScanner.json: the barcode scanner.
     /// </summary>
-    public class BarcodeScannerModuleSettings : ConfigJson<BarcodeScannerModuleSettings>
+    public class BarcodeScannerModuleSettings : ModuleConfigJson<BarcodeScannerModuleSettings>
     {
         public int ModuleID { get; set; }
 

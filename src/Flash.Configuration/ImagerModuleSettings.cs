@@ -1,4 +1,5 @@
 using Flash.Common.Configuration;
+using Flash.Features.Business.HardwareStatistics.Abstractions.Models;
 using Flash.Driver.Illuminator;
 using Flash.Infrastructure.DeviceAdapters.CameraAdapter.Abstraction.Settings;
 using Talbetra.Flash.Driver.Arm;
@@ -8,7 +9,7 @@ namespace Flash.Configuration
     /// <summary>
     /// ImagerModuleSettings.json: the imager's camera, filter wheels (X: LED, Y: camera) and light source.
     /// </summary>
-    public class ImagerModuleSettings : ConfigJson<ImagerModuleSettings>
+    public class ImagerModuleSettings : ModuleConfigJson<ImagerModuleSettings>
     {
         public int ModuleID { get; set; }
 
@@ -17,5 +18,7 @@ namespace Flash.Configuration
         public LinearArmSetting FilterArmSetting { get; set; }
 
         public IlluminatorSetting LightSourceSetting { get; set; }
+
+        public ImagerStatistic HardwareStatistic { get; set; } = new ImagerStatistic();
     }
 }

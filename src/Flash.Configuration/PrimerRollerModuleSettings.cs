@@ -1,4 +1,5 @@
 using Flash.Common.Configuration;
+using Flash.Features.Business.HardwareStatistics.Abstractions.Models;
 using Flash.Driver.Arm;
 using Flash.Driver.PressureArm;
 using Flash.Driver.Sensor;
@@ -10,7 +11,7 @@ namespace Flash.Configuration
     /// PrimerRollerModuleSettings.json: the fill arm (mandrel), the pressure arm (press), the roller and the plate
     /// sensor.
     /// </summary>
-    public class PrimerRollerModuleSettings : ConfigJson<PrimerRollerModuleSettings>
+    public class PrimerRollerModuleSettings : ModuleConfigJson<PrimerRollerModuleSettings>
     {
         public int ModuleID { get; set; }
 
@@ -21,5 +22,7 @@ namespace Flash.Configuration
         public TwoStateArmSetting RollerSetting { get; set; }
 
         public SensorSetting PlateSensor { get; set; }
+
+        public PrimerRollerStatistic HardwareStatistic { get; set; } = new PrimerRollerStatistic();
     }
 }

@@ -1,4 +1,5 @@
 using Flash.Common.Configuration;
+using Flash.Features.Business.HardwareStatistics.Abstractions.Models;
 using Flash.Driver.Sensor;
 using Flash.Driver.ThermoController;
 using Talbetra.Flash.Driver.Arm;
@@ -8,7 +9,7 @@ namespace Flash.Configuration
     /// <summary>
     /// TCModuleSettings1.json (and 2): a thermocycler's clamper, thermo controller and plate sensor.
     /// </summary>
-    public class TCModuleSettings : ConfigJson<TCModuleSettings>
+    public class TCModuleSettings : ModuleConfigJson<TCModuleSettings>
     {
         public int ModuleID { get; set; }
 
@@ -17,5 +18,12 @@ namespace Flash.Configuration
         public ThermoControllerSetting CyclerSetting { get; set; }
 
         public SensorSetting PlateSensor { get; set; }
+
+        public ThermocyclerStatistic HardwareStatistic { get; set; } = new ThermocyclerStatistic();
+
+        /// <summary>
+        /// Why the thermocycler was faulted, when it was.
+        /// </summary>
+        public string Reason { get; set; }
     }
 }

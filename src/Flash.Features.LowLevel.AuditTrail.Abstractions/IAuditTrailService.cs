@@ -11,4 +11,9 @@ public interface IAuditTrailService
     /// The run queue changed; <paramref name="plateIds"/> are the uuids of the scheduled plates in their new order.
     /// </summary>
     void AuditPlateScheduleUpdate(IEnumerable<string> plateIds);
+
+    /// <summary>
+    /// A software update was started.
+    /// </summary>
+    void AuditUpdateStarted();
 }

@@ -23,4 +23,10 @@ public sealed class AuditTrailService : IAuditTrailService
         _repositoryBridge.CreateSynchronizationTask(SynchronizationActivityEnum.CreateAuditTrail, null, -1, null,
             string.Join(",", plateIds), SynchronizationAuditEnum.PlateScheduleUpdate);
     }
+
+    public void AuditUpdateStarted()
+    {
+        _repositoryBridge.CreateSynchronizationTask(SynchronizationActivityEnum.CreateAuditTrail, null, -1, null, null,
+            SynchronizationAuditEnum.UpdateStarted);
+    }
 }

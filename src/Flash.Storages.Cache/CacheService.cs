@@ -28,6 +28,7 @@ namespace Flash.Storages.Cache.Core
         };
 
         private readonly ConcurrentDictionary<ConfigCacheKey, object> _items = new ConcurrentDictionary<ConfigCacheKey, object>();
+        private readonly ConcurrentDictionary<Flash.Configuration.Sequence.SequenceCacheKey, object> _sequences = new();
         private readonly string _configDirectory;
 
         public CacheService()
@@ -43,6 +44,12 @@ namespace Flash.Storages.Cache.Core
         public T GetConfigCacheItem<T>(ConfigCacheKey key)
         {
             return (T)_items.GetOrAdd(key, k => JsonConvert.DeserializeObject<T>(File.ReadAllText(GetFilePath(k))));
+        }
+
+        public T GetSequenceCacheItem<T>(Flash.Configuration.Sequence.SequenceCacheKey key)
+        {
+            return (T)_sequences.GetOrAdd(key, k =>
+                JsonConvert.DeserializeObject<T>(File.ReadAllText(Path.Combine(_configDirectory, "Sequences", k + ".json"))));
         }
 
         public void SetConfigCacheItem(ConfigCacheKey key, object item)
@@ -69,6 +76,12 @@ namespace Flash.Storages.Cache.Core
         public void Save(object item, ConfigCacheKey key)
         {
             File.WriteAllText(GetFilePath(key), JsonConvert.SerializeObject(item, Formatting.Indented));
+        }
+
+        public (string filePath, bool saved) SavePartial<T>(T item, ConfigCacheKey key)
+        {
+            Save(item, key);
+            return (GetFilePath(key), true);
         }
 
         private string GetFilePath(ConfigCacheKey key)

@@ -1,4 +1,5 @@
 using Flash.Configuration;
+using Flash.DataModel.MechanicalTeaching;
 
 namespace Flash.Storages.Cache.Abstractions.Extensions
 {
@@ -14,9 +15,106 @@ namespace Flash.Storages.Cache.Abstractions.Extensions
             return cacheService.GetConfigCacheItem<HandModuleSettings>(ConfigCacheKey.HandModuleSettings);
         }
 
+        public static ImagerModuleSettings GetImagerModuleSettings(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<ImagerModuleSettings>(ConfigCacheKey.ImagerModuleSettings);
+        }
+
+        public static PrimerRollerModuleSettings GetPrimerRollerModuleSettings(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<PrimerRollerModuleSettings>(ConfigCacheKey.PrimerRollerModuleSettings);
+        }
+
+        public static BarcodeScannerModuleSettings GetBarcodeScannerModuleSettings(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<BarcodeScannerModuleSettings>(ConfigCacheKey.BarcodeScanner);
+        }
+
+        /// <summary>
+        /// The settings of the drawer a name ends with the index of ("Drawer0", "Drawer1"; "Drawer" is the first),
+        /// and their key.
+        /// </summary>
+        public static (DrawerModuleSettings settings, ConfigCacheKey key) GetDrawerModuleSettings(this ICacheService cacheService, string name)
+        {
+            var key = IndexedKey("DrawerModuleSettings", name);
+            return (cacheService.GetConfigCacheItem<DrawerModuleSettings>(key), key);
+        }
+
+        /// <summary>
+        /// The settings of the thermocycler a name ends with the index of ("TC0", "Thermocycler1"; "Thermocycler" is
+        /// the first), and their key.
+        /// </summary>
+        public static (TCModuleSettings settings, ConfigCacheKey key) GetThermocyclerModuleSettings(this ICacheService cacheService, string name)
+        {
+            var key = IndexedKey("TCModuleSettings", name);
+            return (cacheService.GetConfigCacheItem<TCModuleSettings>(key), key);
+        }
+
+        /// <summary>
+        /// The slot status of the drawer a name ends with the index of ("DrawerSlotsStatus0" is the first drawer's).
+        /// </summary>
+        public static DrawerSlotsStatus GetDrawerSlotsStatus(this ICacheService cacheService, string name)
+        {
+            return cacheService.GetConfigCacheItem<DrawerSlotsStatus>(IndexedKey("DrawerSlotsStatus", name));
+        }
+
+        public static IluminatorConfigJson GetIluminatorConfig(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<IluminatorConfigJson>(ConfigCacheKey.IluminatorConfig);
+        }
+
+        public static OverUndershootSettings GetOverUndershootSettings(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<OverUndershootSettings>(ConfigCacheKey.OverUndershootSettings);
+        }
+
+        public static SystemSettings GetSystemSettings(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<SystemSettings>(ConfigCacheKey.SystemSettings);
+        }
+
+        public static ImagingSettings GetImagingSettings(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<ImagingSettings>(ConfigCacheKey.ImagingSettings);
+        }
+
+        public static PlatesRun GetPlatesRun(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<PlatesRun>(ConfigCacheKey.PlatesRun);
+        }
+
+        public static RollerExchangeSettings GetRollerExchangeSettings(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<RollerExchangeSettings>(ConfigCacheKey.RollerExchangeSettings);
+        }
+
+        /// <summary>
+        /// The hand teaching settings of a target (PlatePosition.GetTargetName), key "HandTeaching{target}".
+        /// </summary>
+        public static HandTeachingSettings GetHandTeachingSettings(this ICacheService cacheService, string targetName)
+        {
+            return cacheService.GetConfigCacheItem<HandTeachingSettings>(Enum.Parse<ConfigCacheKey>("HandTeaching" + targetName));
+        }
+
+        private static ConfigCacheKey IndexedKey(string prefix, string name)
+        {
+            int index = name.Length > 0 && char.IsDigit(name[^1]) ? name[^1] - '0' : 0;
+            return Enum.Parse<ConfigCacheKey>(prefix + (index + 1));
+        }
+
         public static NorvoLioSettings GetNorvoLioSettingsConfigJson(this ICacheService cacheService)
         {
             return cacheService.GetConfigCacheItem<NorvoLioSettings>(ConfigCacheKey.NorvoLioSettings);
+        }
+
+        public static SupportPackageConfigJson GetSupportPackageSettings(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<SupportPackageConfigJson>(ConfigCacheKey.SupportPackageSettings);
+        }
+
+        public static RemovableDiskSettings GetRemovableDiskSettings(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<RemovableDiskSettings>(ConfigCacheKey.RemovableDiskSettings);
         }
     }
 }

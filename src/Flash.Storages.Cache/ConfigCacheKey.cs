@@ -29,6 +29,14 @@ namespace Flash.Storages.Cache.Abstractions
         TCModuleSettings1,
         TCModuleSettings2,
         NorvoLioSettings,
-        HardcodedUsers
+        HardcodedUsers,
+        IluminatorConfig,
+        OverUndershootSettings,
+        SystemSettings,
+        ImagingSettings,
+        RollerExchangeSettings,
+        SystemFeature,
+        SupportPackageSettings,
+        RemovableDiskSettings
     }
 }

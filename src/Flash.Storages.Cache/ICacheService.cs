@@ -14,6 +14,11 @@ namespace Flash.Storages.Cache.Abstractions
         InstrumentSettingsJson GetInstrumentSettingsJson();
 
         /// <summary>
+        /// A module's sequence file (Config/Sequences/{key}.json).
+        /// </summary>
+        T GetSequenceCacheItem<T>(Flash.Configuration.Sequence.SequenceCacheKey key);
+
+        /// <summary>
         /// Drops the kept items the predicate picks (by key name); they are read again from their files on next use.
         /// </summary>
         void ClearIf(Func<KeyValuePair<string, CacheItem>, bool> predicate);
@@ -37,5 +42,10 @@ namespace Flash.Storages.Cache.Abstractions
     public interface IConfigFileSaver
     {
         void Save(object item, ConfigCacheKey key);
+
+        /// <summary>
+        /// Saves a settings item the program changed (statistics, latching errors) to its file.
+        /// </summary>
+        (string filePath, bool saved) SavePartial<T>(T item, ConfigCacheKey key);
     }
 }

@@ -2,6 +2,10 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Runtime.InteropServices;
 using Flash.Common.Services.LoggedUser;
 using Flash.Common.Services.LoggedUser.Abstractions;
+using Flash.Common.Services.JournalLogs.Abstractions;
+using Flash.Common.Services.JournalLogs.Core;
+using Flash.Common.Services.RemovableDisk.Abstractions;
+using Flash.Common.Services.RemovableDisk.Core;
 using Flash.Connectors.SuiteConnector.Registrations;
 using Flash.DataModel.Norvolio.Attributes;
 using Flash.Feature.LowLevel.SuiteSynchronization.Core.Worker;
@@ -9,6 +13,8 @@ using Flash.Feature.LowLevel.SuiteSynchronization.Registrations;
 using Flash.Features.Business.LabwareFiles.Registrations;
 using Flash.Features.Business.ResourcesAvailability.Abstractions;
 using Flash.Features.Business.ResourcesAvailability.Core;
+using Flash.Features.Business.SoftwareUpdate.Registrations;
+using Flash.Features.Business.SupportPackages.Registrations;
 using Flash.Features.Business.SuiteConnectionConfigurator.Abstractions;
 using Flash.Features.Business.SuiteConnectionConfigurator.Core;
 using Flash.Features.LowLevel.AuditTrail.Abstractions;
@@ -21,6 +27,8 @@ using Flash.Features.LowLevel.PlateOwnership.Core;
 using Flash.Features.LowLevel.SuiteConnectionTesting.Core.Worker;
 using Flash.Features.LowLevel.SuiteConnectionTesting.Registrations;
 using Flash.Infrastructure.DeviceAdapters.Registrations;
+using Flash.Common.Services.HardwareInfo.Abstractions;
+using Flash.Features.LowLevel.InstrumentBuilder.Registrations;
 using Flash.Infrastructure.Messaging.Abstractions;
 using Flash.Infrastructure.Messaging.Core;
 using Flash.Infrastructure.SignalRMessaging.Abstractions;
@@ -153,17 +161,24 @@ namespace Flash.UIService
             services.AddSuiteConnectionTesting();
             services.AddSuiteSynchronization();
             services.AddLabwareFiles();
+            services.AddSingleton<IRemovableDiskService, RemovableDiskService>();
+            services.AddSingleton<IJournalLogsService, JournalLogsService>();
+            services.AddSupportPackages();
+            services.AddSoftwareUpdate();
             services.AddHostedService<SuiteConnectionSustainerWorker>();
             services.AddHostedService<SuiteSynchronizerWorker>();
             services.AddSingleton<IHardcodedUsersProvider, HardcodedUsersProvider>();
             services.ConfigureNorvoLioServices();
             services.AddDeviceAdapters();
+            // The instrument built from the shipped settings (issue 4). Not yet here: AddApplicationLifecycleHandlers
+            // and the HandHomingWorker hosted service, which need the plate processing of issue 10 (README).
+            services.AddInstrument();
 
             // The plate store: plate infos by drawer slot (kept here and told to the UI) and the barcodes tracker.
             services.AddSingleton<FlashPlateInfoStore>();
             services.AddSingleton<IFlashPlateInfoRepository>(sp => sp.GetRequiredService<FlashPlateInfoStore>());
             services.AddSingleton<IFlashPlateUpdateNotifier>(sp => sp.GetRequiredService<FlashPlateInfoStore>());
-            services.AddSingleton<IBarcodesTracker, BarcodesTracker>();
+            services.AddSingleton<IBarcodesTracker>(sp => new BarcodesTracker(sp.GetRequiredService<IHardwareInfo>().AllModules));
             services.AddScoped<IPlatePermissionInfoService, PlatePermissionInfoService>();
             services.AddSingleton<IAuditTrailService, AuditTrailService>();
 
@@ -202,6 +217,7 @@ namespace Flash.UIService
 
             app.MapControllers();
             app.MapHub<FlashHub>(HubRoute);
+            app.PrintApplicationInfo();
 
             app.Services.GetRequiredService<ISignalRWebSocketRegistrations>().Register();
 

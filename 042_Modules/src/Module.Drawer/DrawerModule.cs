@@ -25,7 +25,7 @@ using Talbetra.Flash.Driver.Utility;
 // ReSharper disable once CheckNamespace
 namespace Flash.Module.Drawer
 {
-    public class DrawerModule : ModuleBase<DrawerModuleState>, IDrawerModule
+    public partial class DrawerModule : ModuleBase<DrawerModuleState>, IDrawerModule
     {
         private readonly DrawerSlotsStatus _drawerSlotsStatuses;
 

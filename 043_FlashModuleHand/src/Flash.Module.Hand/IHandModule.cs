@@ -47,13 +47,13 @@ public interface IHandModule : IModule<ModuleState>, IModuleWithDebugInfos, IExc
     GripperPosition GetGripperPosition();
     void Abort();
     Coordinates ClampTargetPosition(Coordinates targetPosition);
-    (Coordinates, Coordinates) GetTravelLimits();
+    (Coordinates Lower, Coordinates Upper) GetTravelLimits();
     
     /// <summary>
     /// Returns min and max Z travel limits based on imager clamping wheels distance compared to microplate height.
     /// </summary>
     /// <returns> min travel limit as an item 1 and max travel limit as an item 2 of tuple</returns>
-    (double, double) GetZAxisTravelLimitsForImaging();
+    (double Lower, double Upper) GetZAxisTravelLimitsForImaging();
 
     void Grip();
 

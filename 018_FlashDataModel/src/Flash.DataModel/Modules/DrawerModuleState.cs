@@ -10,6 +10,9 @@ namespace Flash.DataModel.Modules
         /// </summary>
         Uninitialized,
 
+        // The drawer module's name of the same state (right after it, so that ToString gives the first name).
+        NotInitialized = Uninitialized,
+
         /// <summary>
         /// INITIALIZING. Establishing communication. Syncing state, querying firmware version, power supply monitoring. Measurements.
         /// </summary>
@@ -51,12 +54,12 @@ namespace Flash.DataModel.Modules
         Fault,
 
         // States as the drawer module and its users name them. The state is sent by name, so each is a value of its own.
-        NotInitialized,
         Idle,
         IdleEjected,
         IdleRetracted,
         Moving,
         InternalServiceError,
+        Faulted = InternalServiceError, // the module's fault state (StateOnFault) as its users name it
         Open,
         Opened,
         OPENED,
@@ -65,7 +68,6 @@ namespace Flash.DataModel.Modules
         Closed,
         ClosedNoCarrier,
         RETRACTED,
-        Faulted,
         Faulty
     }
 }

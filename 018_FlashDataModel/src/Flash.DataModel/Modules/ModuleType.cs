@@ -5,33 +5,32 @@ namespace Flash.DataModel.Modules
     /// </summary>
     public enum ModuleType
     {
+        // Each other name of a module type stands right after it: with the values in ascending order,
+        // ToString (the module's Name, the sequence cache keys) gives the first name.
         PrimerRoller = 0,
+        PrimerRollerModule = PrimerRoller,
 
         Thermocycler = 1,
-
-        Imager = 2,
-
-        Hand = 3,
-
-        Drawer = 4,
-
-        BarcodeScanner = 5,
-
-        // Other names of the same module types.
         Cycler = Thermocycler,
         ThermoCycler = Thermocycler,
         TC = Thermocycler,
-        IMAGER = Imager,
-        HandModule = Hand,
-        PrimerRollerModule = PrimerRoller,
         ThermoCyclerModule = Thermocycler,
-        ImagerModule = Imager,
-        DrawerModule = Drawer,
-        BarcodeScannerModule = BarcodeScanner,
 
+        Imager = 2,
+        IMAGER = Imager,
+        ImagerModule = Imager,
+
+        Hand = 3,
+        HandModule = Hand,
         // Where a plate is while the hand carries it.
         ProcessModule = Hand,
         Transition = Hand,
+
+        Drawer = 4,
+        DrawerModule = Drawer,
+
+        BarcodeScanner = 5,
+        BarcodeScannerModule = BarcodeScanner,
 
         RailLeft = 6,
         LocatorVision = 7,

@@ -5,6 +5,7 @@ namespace Flash.DataModel.Modules
     /// </summary>
     public enum TCModuleState
     {
+        // The module's other names of these states stand right after each (so that ToString gives the first name).
         /// <summary>
         /// No communication have been established with this module
         /// </summary>
@@ -14,6 +15,7 @@ namespace Flash.DataModel.Modules
         /// Module has been initialized, sensors ready to use
         /// </summary>
         Initialized,
+        Idle = Initialized,
 
         /// <summary>
         /// Thermocycler module has done homing
@@ -24,6 +26,7 @@ namespace Flash.DataModel.Modules
         /// Module no longer grip a plate
         /// </summary>
         UnClamped,
+        Unclamped = UnClamped,
 
         /// <summary>
         /// The module has grip a plate
@@ -39,16 +42,20 @@ namespace Flash.DataModel.Modules
         /// Doing The Thermo PCR profile
         /// </summary>
         ThermoEnabled,
+        Activated = ThermoEnabled,
 
         /// <summary>
         /// The module cool-down and waiting for plate unload
         /// </summary>
         CoolingDown,
+        Cooling = CoolingDown,
 
         /// <summary>
         /// Something goes wrong. Error code is provided
         /// </summary>
         Fault,
+        Faulted = Fault,
+        TCError = Fault,
 
         /// <summary>
         /// The module is shutting down
@@ -58,13 +65,6 @@ namespace Flash.DataModel.Modules
         /// <summary>
         /// The module is busy performing some task
         /// </summary>
-        Busy,
-
-        Idle,
-        Activated,
-        Unclamped,
-        Cooling,
-        Faulted,
-        TCError
+        Busy
     }
 }

@@ -6,12 +6,26 @@ namespace Flash.Module.Common.States
     /// </summary>
     public enum ModuleState
     {
+        // The modules name some of these states otherwise; each other name stands right after its state,
+        // so that ToString gives the first name.
         Uninitialized,
+        Unknown = Uninitialized,
+        Stopped = Uninitialized,
+        Initial = Uninitialized,
         Initializing,
         Homing,
         Idle,
+        Ready = Idle,
+        Standby = Idle,
         Busy,
         Fault,
-        ShuttingDown
+        Faulted = Fault,
+        ShuttingDown,
+
+        /// <summary>
+        /// Initialized, not homed yet.
+        /// </summary>
+        Initialized,
+        NotReady = Initialized
     }
 }

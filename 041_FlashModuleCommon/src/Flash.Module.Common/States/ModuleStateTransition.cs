@@ -24,7 +24,7 @@ namespace Flash.Module.Common.States
 
         public ModuleStateTransitionCheck<TStateType> Prerequisite { get; }
 
-        [UsedImplicitly(ImplicitUseTargetFlags.WithSelf)]
+        [UsedImplicitly(ImplicitUseTargetFlags.Itself)]
         public ModuleStateTransition<TStateType> Begin(TStateType state)
         {
             _beginState = state;
@@ -33,7 +33,7 @@ namespace Flash.Module.Common.States
             return this;
         }
 
-        [UsedImplicitly(ImplicitUseTargetFlags.WithSelf)]
+        [UsedImplicitly(ImplicitUseTargetFlags.Itself)]
         public ModuleStateTransition<TStateType> End(TStateType state)
         {
             _endState = state;
@@ -42,7 +42,7 @@ namespace Flash.Module.Common.States
             return this;
         }
 
-        [UsedImplicitly(ImplicitUseTargetFlags.WithSelf)]
+        [UsedImplicitly(ImplicitUseTargetFlags.Itself)]
         public ModuleStateTransition<TStateType> OnException(Func<Exception, bool> actionOnException)
         {
             _onExceptionAction = actionOnException;
@@ -50,7 +50,7 @@ namespace Flash.Module.Common.States
             return this;
         }
 
-        [UsedImplicitly(ImplicitUseTargetFlags.WithSelf)]
+        [UsedImplicitly(ImplicitUseTargetFlags.Itself)]
         public ModuleStateTransition<TStateType> WaitForExecutionFinish(ManualResetEventSlim manualResetEventSlim)
         {
             _manualResetEventSlim = manualResetEventSlim;

@@ -16,7 +16,7 @@ namespace Flash.Module.Common.States
             _module = module;
         }
 
-        [UsedImplicitly(ImplicitUseTargetFlags.WithSelf)]
+        [UsedImplicitly(ImplicitUseTargetFlags.Itself)]
         public ModuleStateTransition<TStateType> Any(params TStateType[] states)
         {
             var isInStates = states.Any(c => c.Equals(_module.CurrentState));
@@ -31,7 +31,7 @@ namespace Flash.Module.Common.States
                 _module.ErrorCode);
         }
 
-        [UsedImplicitly(ImplicitUseTargetFlags.WithSelf)]
+        [UsedImplicitly(ImplicitUseTargetFlags.Itself)]
         public ModuleStateTransition<TStateType> Except(params TStateType[] states)
         {
             var isInStates = states.Any(c => c.Equals(_module.CurrentState));

@@ -36,7 +36,7 @@ namespace Flash.Module.Imager
     /// <summary>
     /// Modul yang menjadi bagian dari Desain Imager Sub-System Falcon2
     /// </summary>
-    public class ImagerModule : ModuleBase<ModuleState>, IImagerModule
+    public partial class ImagerModule : ModuleBase<ModuleState>, IImagerModule
     {
         private readonly AfCompensationService _afCompensationService;
         private readonly Dictionary<OpticalFilter, double> _afCompensationForFilters = new Dictionary<OpticalFilter, double>();

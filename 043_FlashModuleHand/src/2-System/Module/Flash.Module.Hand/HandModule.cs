@@ -31,7 +31,7 @@ using Flash.DataModel.Plates;
 
 namespace Flash.Module.Hand
 {
-    public class HandModule : ModuleWithSequence<HandSequence, ModuleState>, IHandModule
+    public partial class HandModule : ModuleWithSequence<HandSequence, ModuleState>, IHandModule
     {
         private const string HAND_MODULE_LAST_HOMING_TIME = nameof(HAND_MODULE_LAST_HOMING_TIME);
         private readonly bool _advancedHomingEnabled;

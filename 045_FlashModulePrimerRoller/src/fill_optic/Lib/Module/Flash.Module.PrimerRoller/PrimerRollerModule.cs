@@ -32,7 +32,7 @@ using Talbetra.Flash.Common.Utility;
 
 namespace Flash.Module.PrimerRoller
 {
-    public class PrimerRollerModule :
+    public partial class PrimerRollerModule :
         ModuleWithSequence<PrimerRollerSequence, PrimerRollerModuleState>, IPrimerRollerModule,
         IExchangeRollerModule
     {

@@ -1,6 +1,7 @@
 using Flash.Common.ServiceResponse;
 using Flash.Common.Services.HardwareInfo.Abstractions;
 using Flash.Configuration;
+using Flash.DataModel.Modules;
 using Flash.Features.LowLevel.ApplicationLifecycle.Core.Interfaces;
 using Flash.Module.Drawer;
 using Flash.Storages.Cache.Abstractions;

@@ -106,7 +106,7 @@ public sealed class InitializeOperator : IInitializeOperator
 		_logger.LogInfo("SaveFirmwareInfoOnDevicesForFirmwareUpdateOrDowngrade have ended");
 
 		// Skip firmware update if DI is selected as interface for instrument
-		if (_cacheService.GetInstrumentSettingsJson().InstrumentInterface != InstrumentSettings.InstrumentInterfaceType.DirectElectricalInterface)
+		if (_cacheService.GetInstrumentSettingsJson().InstrumentInterface != Common.Configuration.InstrumentSettings.InstrumentInterfaceType.DirectElectricalInterface)
 		{
 			_logger.LogInfo("FW compatibility check start");
 			var firmwareUpdateResult = await _firmwareUpdater.UpdateFirmwareIfNecessary();

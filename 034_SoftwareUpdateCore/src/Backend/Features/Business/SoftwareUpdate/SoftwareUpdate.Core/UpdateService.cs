@@ -350,7 +350,7 @@ namespace Flash.Features.Business.SoftwareUpdate.Core
 						_logger.LogInfo($"{DELETED_DIRECTORY_MESSAGE} {_targetPath}");
 					}
 
-					_fileSystemUtility.CopyDirectory(sourcePath: _sourcePath, targetPath: _targetPath, (tgt, isDirectory) =>
+					_fileSystemUtility.CopyDirectory(sourcePath: _sourcePath, destinationPath: _targetPath, (tgt, isDirectory) =>
 					{
 						lock (_sync)
 						{

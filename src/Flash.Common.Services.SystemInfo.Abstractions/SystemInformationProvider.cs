@@ -1,0 +1,22 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Flash.Common.Services.SystemInfo.Abstractions
+{
+    public interface ISystemInformationProvider
+    {
+        /// <summary>
+        /// One line about the machine: operating system, runtime, processors and host name.
+        /// </summary>
+        string GetSystemInformation();
+    }
+
+    public sealed class SystemInformationProvider : ISystemInformationProvider
+    {
+        public string GetSystemInformation()
+        {
+            return $"{RuntimeInformation.OSDescription} ({RuntimeInformation.OSArchitecture}), " +
+                   $"{RuntimeInformation.FrameworkDescription}, {Environment.ProcessorCount} processors, host {Environment.MachineName}";
+        }
+    }
+}

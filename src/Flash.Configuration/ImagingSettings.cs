@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+using Flash.Common.Configuration;
+using Flash.DataModel.Profile;
+
+namespace Flash.Configuration
+{
+    /// <summary>
+    /// ImagingSettings.json: where each optical filter stands on the imager's LED (X) and camera (Y) filter wheels.
+    /// </summary>
+    public class ImagingSettings : ConfigJson<ImagingSettings>
+    {
+        public ChannelSetting ChannelSetting { get; set; }
+
+        /// <summary>
+        /// The camera's exposure (ms) when none is asked for.
+        /// </summary>
+        public double ExposureDuration { get; set; }
+
+        /// <summary>
+        /// The autofocus offset (µm) of each camera filter.
+        /// </summary>
+        public IDictionary<OpticalFilter, double> AfCompensations { get; set; }
+    }
+
+    public class ChannelSetting
+    {
+        public IDictionary<OpticalFilter, double> LedChannelPositions { get; set; }
+
+        public IDictionary<OpticalFilter, double> CamChannelPositions { get; set; }
+    }
+
+    /// <summary>
+    /// The filters of the LED and of the camera wheels used together.
+    /// </summary>
+    public class OpticalFilterPair
+    {
+        public OpticalFilter Led { get; set; }
+
+        public OpticalFilter Camera { get; set; }
+    }
+}

@@ -1,0 +1,105 @@
+using Flash.Common.ServiceResponse;
+using Flash.Common.Services.HardwareInfo.Abstractions;
+using Flash.Common.Coordinate;
+using Flash.DataModel.Modules;
+using Flash.Features.Business.HardwareStatistics.Abstractions;
+using Flash.Features.LowLevel.ApplicationLifecycle.Core;
+using Flash.Module.Common.States;
+using Flash.Storages.Cache.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
+using Talbetra.Flash.Common.Logger;
+
+namespace Flash.Tests;
+
+/// <summary>
+/// The instrument the start builds from the shipped settings, its modules brought up by the program's initializers.
+/// Each test works with modules no other test touches.
+/// </summary>
+[Collection(FlashHostCollection.Name)]
+public class InstrumentTests
+{
+    private readonly FlashHost _host;
+
+    public InstrumentTests(FlashHost host)
+    {
+        _host = host;
+    }
+
+    private IHardwareInfo Hardware => Get<IHardwareInfo>();
+
+    private ICacheService Cache => Get<ICacheService>();
+
+    private ICSWLogger Logger => Get<ICSWLogger>();
+
+    [Fact]
+    public void TheStartBuildsTheShippedInstrumentAndItsInitializersBringUpEachModule()
+    {
+        Assert.Equal("TCLA", Hardware.InstrumentSettings.Type.ToString());
+        Assert.Equal(4, Assert.Single(Hardware.DrawerModules).SlotCount);
+        var cycler = Assert.Single(Hardware.ThermoCyclerModules);
+
+        new ThermoCyclerInitializer(Hardware, Cache, Logger).PerformInitialization(cycler);
+        new PrimerRollerInitializer(Hardware, Logger, Cache).PerformInitialization();
+        new ImagerInitializer(Hardware, Logger, Cache).PerformInitialization();
+        new BarcodeScannerInitializer(Hardware, Logger, Cache).PerformInitialization();
+
+        Assert.Equal(TCModuleState.Unclamped, cycler.CurrentState);
+        Assert.Equal(PrimerRollerModuleState.Uncamp, Hardware.PrimerRollerModule.CurrentState);
+        Assert.Equal(ModuleState.Ready, Hardware.ImagerModule.CurrentState);
+        Assert.Equal(ModuleState.Standby, Hardware.BarcodeScannerModule.CurrentState);
+        Assert.False(Hardware.PrimerRollerModule.HasPlate());
+        Assert.False(Hardware.AllModules.Any(module => module.IsFaulted));
+        Assert.Contains(cycler.ThermoController.TCDeviceID, Hardware.GetDeviceSerialNumber().Keys);
+    }
+
+    [Fact]
+    public void TheHandInitializesAndHomesToItsOrigin()
+    {
+        var hand = Hardware.HandModule;
+
+        hand.Initialize();
+        Assert.Equal(ModuleState.NotReady, hand.CurrentState);
+        hand.Home();
+
+        Assert.Equal(ModuleState.Ready, hand.CurrentState);
+        Assert.Equal(new Coordinates(0, 0, 0), hand.Position);
+        Assert.False(hand.HasPlate());
+    }
+
+    [Fact]
+    public void TheDrawerRefusesToEjectBeforeItIsUpThenEjectsAndRetracts()
+    {
+        var drawer = Assert.Single(Hardware.DrawerModules);
+        Assert.Throws<ServiceResponseException>(() => drawer.Eject());
+
+        new DrawerInitializer(Hardware, Cache, Logger).PerformInitialization(drawer);
+        Assert.Equal(DrawerModuleState.IdleRetracted, drawer.CurrentState);
+
+        drawer.Eject();
+        Assert.Equal(DrawerModuleState.IdleEjected, drawer.CurrentState);
+        Assert.True(drawer.DrawerArm.Actuator.BaseActuator.IsFullyActivated);
+
+        drawer.Retract();
+        Assert.Equal(DrawerModuleState.IdleRetracted, drawer.CurrentState);
+        Assert.False(drawer.DrawerArm.Actuator.BaseActuator.IsFullyActivated);
+        Assert.False(drawer.IsFaulted);
+    }
+
+    [Fact]
+    public void HardwareStatisticsCountAModulesUseAndAResetZeroesIt()
+    {
+        var statistics = Get<IHardwareStatisticsService>();
+        var cycler = Assert.Single(Hardware.ThermoCyclerModules);
+
+        cycler.IncrementModuleUsageCount();
+        var collection = statistics.GetHardwareStatistics();
+        Assert.Equal(cycler.Name, collection.Thermocycler0Statistic.ModuleName);
+        Assert.True(collection.Thermocycler0Statistic.HardwareStatistic.ModuleUsageCount > 0);
+        Assert.Equal(Hardware.HandModule.Name, collection.HandStatistic.ModuleName);
+
+        statistics.ResetStatistic(cycler);
+        Assert.Equal(0, statistics.GetHardwareStatistics().Thermocycler0Statistic.HardwareStatistic.ModuleUsageCount);
+    }
+
+    private T Get<T>() => _host.App.Services.GetRequiredService<T>();
+}
