@@ -19,6 +19,11 @@ namespace Flash.Common.ControllerBase
             return ToResponse(action());
         }
 
+        protected ServiceResponse<T> Execute<T>(Func<T> action)
+        {
+            return new ServiceResponse<T>(action());
+        }
+
         protected async Task<ServiceResponse<bool>> ExecuteAsync(Func<Task<ServiceResponseCode>> action)
         {
             return ToResponse(await action());

@@ -191,7 +191,7 @@ namespace Flash.Common.ServiceResponse
         RunFailedSampleStatus = 1176,
         RunInProgressBeforePowerFailure = 1177,
         RunLocationUnknown = 1178,
-        RunStepGeneralError = 1179,
+        RunStepGeneralError = 1299, // after UnknownRunStepError: FlashErrorNotification takes the run step errors as the range between them
         RunStepsEmpty = 1180,
         SalCloseFailed = 1181,
         SampleStatusUnknown = 1182,
@@ -246,12 +246,13 @@ namespace Flash.Common.ServiceResponse
         UnhandledException = 1224,
         Unknown = 1225,
         UnknownModuleError = 1226,
-        UnknownRunStepError = 1227,
+        UnknownRunStepError = 1298,
         UserDoorOpenDuringRun = 1228,
         UserNotLoggedIn = 1229,
         ValidationMinimumLength = 1230,
         WarningResuming = 1231,
         WorkInProgress = 1232,
         WrongContentOfSealedPlate = 1233,
+        ConfigurationException = 1234,
     }
 }

@@ -30,7 +30,7 @@ namespace Flash.Common.Services.HardwareInfo.Abstractions
 
         ITCModule[] ThermoCyclerModules { get; }
 
-        IEnumerable<IModule> AllModules { get; }
+        IReadOnlyList<IModule> AllModules { get; }
 
         /// <summary>
         /// The modules a plate can be left in (imager, primer/roller, thermocyclers).
@@ -70,36 +70,77 @@ namespace Flash.Common.Services.HardwareInfo.Abstractions
     }
 
     /// <summary>
-    /// One holder at a time works with the modules; disposing what Lock gives releases them.
+    /// One holder at a time works with the modules; disposing what Lock gives releases them. The lock is re-entrant for
+    /// the thread holding it through Lock (the operator's notifications take it again inside a drawer command the drawer
+    /// service started under it); a holder through LockAsync may continue on another thread, so it does not re-enter.
     /// </summary>
     public sealed class ModulesLock
     {
         private readonly SemaphoreSlim _semaphore = new(1, 1);
+        private readonly object _sync = new();
+        private int _ownerThreadId;
+        private int _count;
 
         public IDisposable Lock()
         {
+            int threadId = Environment.CurrentManagedThreadId;
+            lock (_sync)
+            {
+                if (_count > 0 && _ownerThreadId == threadId)
+                {
+                    _count++;
+                    return new Releaser(this);
+                }
+            }
+
             _semaphore.Wait();
-            return new Releaser(_semaphore);
+            return Acquired(threadId);
         }
 
         public async Task<IDisposable> LockAsync()
         {
             await _semaphore.WaitAsync();
-            return new Releaser(_semaphore);
+            return Acquired(0);
+        }
+
+        private IDisposable Acquired(int ownerThreadId)
+        {
+            lock (_sync)
+            {
+                _ownerThreadId = ownerThreadId;
+                _count = 1;
+            }
+
+            return new Releaser(this);
+        }
+
+        private void Release()
+        {
+            lock (_sync)
+            {
+                if (--_count > 0)
+                {
+                    return;
+                }
+
+                _ownerThreadId = 0;
+            }
+
+            _semaphore.Release();
         }
 
         private sealed class Releaser : IDisposable
         {
-            private SemaphoreSlim _semaphore;
+            private ModulesLock _owner;
 
-            public Releaser(SemaphoreSlim semaphore)
+            public Releaser(ModulesLock owner)
             {
-                _semaphore = semaphore;
+                _owner = owner;
             }
 
             public void Dispose()
             {
-                Interlocked.Exchange(ref _semaphore, null)?.Release();
+                Interlocked.Exchange(ref _owner, null)?.Release();
             }
         }
     }

@@ -56,10 +56,11 @@ namespace Flash.Common.Services.HardwareInfo
 
         public ITCModule[] ThermoCyclerModules { get; }
 
-        public IEnumerable<IModule> AllModules =>
+        public IReadOnlyList<IModule> AllModules =>
             new IModule[] { HandModule, ImagerModule, PrimerRollerModule, BarcodeScannerModule }
                 .Concat(DrawerModules)
-                .Concat(ThermoCyclerModules);
+                .Concat(ThermoCyclerModules)
+                .ToList();
 
         public IEnumerable<IModule> ModulesWithPlate => new IModule[] { PrimerRollerModule }.Concat(ThermoCyclerModules);
 

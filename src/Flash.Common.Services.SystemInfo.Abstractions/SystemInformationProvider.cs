@@ -9,10 +9,14 @@ namespace Flash.Common.Services.SystemInfo.Abstractions
         /// One line about the machine: operating system, runtime, processors and host name.
         /// </summary>
         string GetSystemInformation();
+
+        bool IsLinux { get; }
     }
 
     public sealed class SystemInformationProvider : ISystemInformationProvider
     {
+        public bool IsLinux => OperatingSystem.IsLinux();
+
         public string GetSystemInformation()
         {
             return $"{RuntimeInformation.OSDescription} ({RuntimeInformation.OSArchitecture}), " +

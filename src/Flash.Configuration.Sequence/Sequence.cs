@@ -180,6 +180,11 @@ namespace Flash.Configuration.Sequence
         public static string AxisPickupPlatePositionName(Axis axis) => $"{axis}PickupPlatePosition";
 
         public static string AxisInitialPositionName(Axis axis) => $"{axis}InitialPosition";
+
+        // words in the names of a scan sequence's moves (e.g. "ZSafePosition", "XScanPosition")
+        public const string SafePosition = "SafePosition";
+
+        public const string ScanPosition = "ScanPosition";
     }
 
     public enum ScannerAction

@@ -20,6 +20,28 @@ namespace Flash.Configuration
         /// The autofocus offset (µm) of each camera filter.
         /// </summary>
         public IDictionary<OpticalFilter, double> AfCompensations { get; set; }
+
+        /// <summary>
+        /// Binning and rotation of the imaging captures.
+        /// </summary>
+        public Flash.Infrastructure.DeviceAdapters.CameraAdapter.Abstraction.Settings.CaptureSettings CaptureSetting { get; set; }
+
+        /// <summary>
+        /// How long (ms) the hand is let settle after a move before a capture.
+        /// </summary>
+        public int MovementFullStopDelayMs { get; set; }
+
+        public Flash.Features.LowLevel.AutoFocus.Abstractions.Settings.AFSettings AFSettings { get; set; }
+
+        /// <summary>
+        /// The relative light source power (0..1) of each LED filter for imaging.
+        /// </summary>
+        public IDictionary<OpticalFilter, double> RelativeLedPowers { get; set; }
+
+        /// <summary>
+        /// The hand position (mm) at which the camera sees the plate's origin (its imaging offsets are from there).
+        /// </summary>
+        public Flash.Common.Coordinate.Position3D ImagingOrigin { get; set; }
     }
 
     public class ChannelSetting

@@ -1,4 +1,5 @@
 using Flash.Common.Configuration;
+using Flash.DataModel.MechanicalTeaching;
 using Flash.Features.Business.HardwareStatistics.Abstractions.Models;
 using Flash.Driver.Arm;
 using Flash.Driver.PressureArm;
@@ -22,6 +23,11 @@ namespace Flash.Configuration
         public TwoStateArmSetting RollerSetting { get; set; }
 
         public SensorSetting PlateSensor { get; set; }
+
+        /// <summary>
+        /// The saved roll calibration (press force and offset); none until a roll calibration is saved.
+        /// </summary>
+        public RollCalibrationSettings RollCalibration { get; set; }
 
         public PrimerRollerStatistic HardwareStatistic { get; set; } = new PrimerRollerStatistic();
     }

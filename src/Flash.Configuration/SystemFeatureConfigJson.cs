@@ -1,4 +1,5 @@
 using Flash.Common.Configuration;
+using Flash.DataModel.Profile;
 
 namespace Flash.Configuration
 {
@@ -39,5 +40,23 @@ namespace Flash.Configuration
     public class ImagingFeature
     {
         public bool Enabled { get; set; }
+
+        /// <summary>
+        /// The reference channels the imaging adds to a plate's channels (REF1 always, REF2 when chosen as the plate's reference).
+        /// </summary>
+        public ReferenceFilterDefinition[] AvailableReferenceFilters { get; set; } = [];
+    }
+
+    public class ReferenceFilterDefinition
+    {
+        public string FilterName { get; set; }
+
+        public OpticalFilter LedFilter { get; set; }
+
+        public OpticalFilter CameraFilter { get; set; }
+
+        public float Exposure { get; set; }
+
+        public float Gain { get; set; }
     }
 }

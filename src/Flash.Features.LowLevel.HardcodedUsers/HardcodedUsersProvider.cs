@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Flash.DataModel.Norvolio.Dtos;
 using Flash.Features.LowLevel.HardcodedUsers.Abstractions;
 using Flash.Storages.Cache.Abstractions;
@@ -20,6 +21,11 @@ namespace Flash.Features.LowLevel.HardcodedUsers.Core
         public IReadOnlyList<MigrationUser> GetHardCodedUsers()
         {
             return _cacheService.GetConfigCacheItem<List<MigrationUser>>(ConfigCacheKey.HardcodedUsers);
+        }
+
+        public Flash.DataModel.Service.HardcodedUserInfo GetHardcodedUserInfo()
+        {
+            return new Flash.DataModel.Service.HardcodedUserInfo { UserNames = GetHardCodedUsers().Select(user => user.UserName).ToList() };
         }
     }
 }

@@ -9,5 +9,10 @@ namespace Flash.Features.LowLevel.HardcodedUsers.Abstractions
     public interface IHardcodedUsersProvider
     {
         IReadOnlyList<MigrationUser> GetHardCodedUsers();
+
+        /// <summary>
+        /// The built-in users for the UI: their names only.
+        /// </summary>
+        Flash.DataModel.Service.HardcodedUserInfo GetHardcodedUserInfo();
     }
 }

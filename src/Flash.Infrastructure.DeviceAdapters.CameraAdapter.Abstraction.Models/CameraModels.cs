@@ -78,7 +78,7 @@ public class CameraInfo
 
     public double DeviceTemperature { get; set; }
 
-    public double DeviceUptime { get; set; }
+    public uint DeviceUptime { get; set; }
 
     public double PowerSupplyVoltage { get; set; }
 

@@ -78,10 +78,33 @@ namespace Flash.Storages.Cache.Core
             File.WriteAllText(GetFilePath(key), JsonConvert.SerializeObject(item, Formatting.Indented));
         }
 
-        public (string filePath, bool saved) SavePartial<T>(T item, ConfigCacheKey key)
+        public (string filePath, string fileContent) SavePartial<T>(T item, ConfigCacheKey key)
         {
             Save(item, key);
-            return (GetFilePath(key), true);
+            return (GetFilePath(key), File.ReadAllText(GetFilePath(key)));
+        }
+
+        public (string filePath, string fileContent) Save(Flash.Configuration.Sequence.ModuleSequence sequence, Flash.Configuration.Sequence.SequenceCacheKey key)
+        {
+            // each step names its kind ("Type"), as the sequence files are read
+            var steps = new Newtonsoft.Json.Linq.JArray();
+            foreach (var step in sequence.Sequences)
+            {
+                var json = Newtonsoft.Json.Linq.JObject.FromObject(step);
+                json.AddFirst(new Newtonsoft.Json.Linq.JProperty("Type", step.GetType().Name));
+                steps.Add(json);
+            }
+
+            sequence.SequenceFileName = key.ToString();
+            var content = new Newtonsoft.Json.Linq.JObject
+            {
+                ["SequenceFileName"] = sequence.SequenceFileName,
+                ["Sequences"] = steps
+            }.ToString(Formatting.Indented);
+            string path = Path.Combine(_configDirectory, "Sequences", key + ".json");
+            File.WriteAllText(path, content);
+            _sequences[key] = sequence;
+            return (path, content);
         }
 
         private string GetFilePath(ConfigCacheKey key)

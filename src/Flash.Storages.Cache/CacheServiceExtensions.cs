@@ -116,5 +116,54 @@ namespace Flash.Storages.Cache.Abstractions.Extensions
         {
             return cacheService.GetConfigCacheItem<RemovableDiskSettings>(ConfigCacheKey.RemovableDiskSettings);
         }
+
+        /// <summary>
+        /// The labware of the thermocycler calibration cartridge: its barcode pattern tells a cartridge from a plate.
+        /// </summary>
+        public static Flash.Configuration.Microplate.MicroplateReference GetCyclerCartridgeLabware(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<Flash.Configuration.Microplate.MicroplateReference>(ConfigCacheKey.CyclerCartridgeLabware);
+        }
+
+        public static ThermocycleCalibrationSettings GetCyclerCalibrationSettings(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<ThermocycleCalibrationSettings>(ConfigCacheKey.ThermocycleCalibrationSettings);
+        }
+
+        public static HandTeachingOffset GetHandTeachingOffset(this ICacheService cacheService)
+        {
+            return cacheService.GetConfigCacheItem<HandTeachingOffset>(ConfigCacheKey.HandTeachingOffset);
+        }
+
+        /// <summary>
+        /// The hand teaching settings of every target that has a settings file, by key.
+        /// </summary>
+        public static IDictionary<ConfigCacheKey, HandTeachingSettings> GetAllHandTeachingSettings(this ICacheService cacheService)
+        {
+            var settings = new Dictionary<ConfigCacheKey, HandTeachingSettings>();
+            foreach (var key in Enum.GetValues<ConfigCacheKey>().Where(k => k.ToString().StartsWith("HandTeaching") && k != ConfigCacheKey.HandTeachingOffset))
+            {
+                try
+                {
+                    settings[key] = cacheService.GetConfigCacheItem<HandTeachingSettings>(key);
+                }
+                catch (System.IO.FileNotFoundException)
+                {
+                    // a target this instrument does not have
+                }
+            }
+
+            return settings;
+        }
+
+        public static IList<Flash.Configuration.Sequence.SequenceTemplate> GetHandSequenceTemplate(this ICacheService cacheService, Flash.DataModel.Modules.ModuleType moduleType)
+        {
+            return cacheService.GetConfigCacheItem<List<Flash.Configuration.Sequence.SequenceTemplate>>(Enum.Parse<ConfigCacheKey>("HandSequenceTemplate" + moduleType));
+        }
+
+        public static PlateReferenceData GetPlateReferenceSettings(this ICacheService cacheService, Flash.DataModel.Modules.ModuleType moduleType)
+        {
+            return cacheService.GetConfigCacheItem<PlateReferenceData>(Enum.Parse<ConfigCacheKey>("PlateReference" + moduleType));
+        }
     }
 }

@@ -37,6 +37,33 @@ namespace Flash.Storages.Cache.Abstractions
         RollerExchangeSettings,
         SystemFeature,
         SupportPackageSettings,
-        RemovableDiskSettings
+        RemovableDiskSettings,
+        ThermocycleCalibrationSettings,
+        CyclerCartridgeLabware,
+
+        // hand teaching settings per target, "HandTeaching{PlatePosition.GetTargetName()}"
+        HandTeachingDrawer1Slot1,
+        HandTeachingDrawer1Slot2,
+        HandTeachingDrawer1Slot3,
+        HandTeachingDrawer1Slot4,
+        HandTeachingDrawer2Slot1,
+        HandTeachingDrawer2Slot2,
+        HandTeachingDrawer2Slot3,
+        HandTeachingDrawer2Slot4,
+        HandTeachingPrimerRoller,
+        HandTeachingCycler1,
+        HandTeachingCycler2,
+
+        // the hand sequences a hand calibration writes, per target module type: "HandSequenceTemplate{ModuleType}"
+        HandSequenceTemplatePrimerRoller,
+        HandSequenceTemplateThermocycler,
+        HandSequenceTemplateImager,
+        HandSequenceTemplateDrawer,
+        HandSequenceTemplateBarcodeScanner,
+
+        // the calibration plate's dimensions per target module type: "PlateReference{ModuleType}"
+        PlateReferencePrimerRoller,
+        PlateReferenceThermocycler,
+        PlateReferenceDrawer
     }
 }

@@ -44,8 +44,14 @@ namespace Flash.Storages.Cache.Abstractions
         void Save(object item, ConfigCacheKey key);
 
         /// <summary>
-        /// Saves a settings item the program changed (statistics, latching errors) to its file.
+        /// Saves a settings item the program changed (statistics, latching errors, calibration) to its file; gives the
+        /// file and what was written.
         /// </summary>
-        (string filePath, bool saved) SavePartial<T>(T item, ConfigCacheKey key);
+        (string filePath, string fileContent) SavePartial<T>(T item, ConfigCacheKey key);
+
+        /// <summary>
+        /// Saves a module's sequence file (Config/Sequences/{key}.json) and keeps it; gives the file and what was written.
+        /// </summary>
+        (string filePath, string fileContent) Save(Flash.Configuration.Sequence.ModuleSequence sequence, Flash.Configuration.Sequence.SequenceCacheKey key);
     }
 }

@@ -6,10 +6,24 @@ using Flash.Common.Services.JournalLogs.Abstractions;
 using Flash.Common.Services.JournalLogs.Core;
 using Flash.Common.Services.RemovableDisk.Abstractions;
 using Flash.Common.Services.RemovableDisk.Core;
+using Flash.Common.Services.Rebooting.Abstractions;
+using Flash.Common.Services.Rebooting.Core;
+using Flash.Features.Business.Maintenance.ErrorClearing.Abstractions;
+using Flash.Features.Business.Maintenance.Common.Maintenance.Registrations;
+using Flash.Features.Business.Maintenance.ErrorClearing.Core;
+using Flash.Features.Business.DataBackup.Abstractions;
+using Flash.Features.Business.DataBackup.Core;
+using Flash.Features.Business.InternalReporting.Abstractions;
+using Flash.Features.Business.InternalReporting.Core;
+using Flash.Features.Business.TemporaryDataCleaners.Abstractions;
+using Flash.Features.Business.TemporaryDataCleaners.Core;
+using Flash.Features.Debugging.ModuleDebugInfoDump;
+using Flash.Operator.FirmwareCompatibility;
 using Flash.Connectors.SuiteConnector.Registrations;
 using Flash.DataModel.Norvolio.Attributes;
 using Flash.Feature.LowLevel.SuiteSynchronization.Core.Worker;
 using Flash.Feature.LowLevel.SuiteSynchronization.Registrations;
+using Flash.Features.Business.LabAutomation.Registrations;
 using Flash.Features.Business.LabwareFiles.Registrations;
 using Flash.Features.Business.ResourcesAvailability.Abstractions;
 using Flash.Features.Business.ResourcesAvailability.Core;
@@ -29,6 +43,18 @@ using Flash.Features.LowLevel.SuiteConnectionTesting.Registrations;
 using Flash.Infrastructure.DeviceAdapters.Registrations;
 using Flash.Common.Services.HardwareInfo.Abstractions;
 using Flash.Features.LowLevel.InstrumentBuilder.Registrations;
+using Flash.Features.LowLevel.ApplicationLifecycle.Abstractions;
+using Flash.Features.LowLevel.ApplicationLifecycle.Registrations;
+using Flash.Features.Business.NetworkConfigurator.Abstractions;
+using Flash.Features.Business.NetworkConfigurator.Core;
+using Flash.Features.Business.PlateProcessing.Abstractions;
+using Flash.Features.Business.SystemSettingsManager.Abstractions;
+using Flash.Features.Business.SystemSettingsManager.Core;
+using Flash.Features.Business.PlateProcessing.Core;
+using Flash.Features.Business.PlateProcessing.Registrations;
+using Flash.Features.LowLevel.AutoFocus.Registrations;
+using Flash.Features.LowLevel.ImagingPosition.Abstractions;
+using Flash.Features.LowLevel.ImagingPosition.Core;
 using Flash.Infrastructure.Messaging.Abstractions;
 using Flash.Infrastructure.Messaging.Core;
 using Flash.Infrastructure.SignalRMessaging.Abstractions;
@@ -71,6 +97,7 @@ namespace Flash.UIService
         public static void Main(string[] args)
         {
             WebApplication app = CreateApplication(args);
+            Start(app);
 
             if (CswProcessHelper.CountInstances() > 1)
             {
@@ -128,6 +155,20 @@ namespace Flash.UIService
             return app;
         }
 
+        /// <summary>
+        /// What the start adds for the host's run: the finalizer on stopping and, once started, the application's
+        /// initialization (modules, recovery of abandoned plates, workers).
+        /// </summary>
+        public static void Start(WebApplication app)
+        {
+            app.Services.GetRequiredService<IApplicationFinalizer>().RegisterShutdown();
+            IApplicationInitializer initializer = app.Services.GetRequiredService<IApplicationInitializer>();
+            ICSWLogger logger = app.Services.GetRequiredService<ICSWLogger>();
+            app.Lifetime.ApplicationStarted.Register(() => Task.Run(initializer.InitializeAsync).ContinueWith(
+                task => logger.LogException("The application initialization failed.", task.Exception),
+                TaskContinuationOptions.OnlyOnFaulted));
+        }
+
         private static void ConfigureServices(IServiceCollection services, CacheService cacheService)
         {
             services.AddSingleton<ICacheService>(cacheService);
@@ -147,7 +188,8 @@ namespace Flash.UIService
             services.AddSingleton<IJsonConverter, JsonNetSerializer>();
             services.ConfigureFlashEntitiesServices();
 
-            services.AddControllers().AddNewtonsoftJson();
+            // The controllers are in this assembly, also when another one (a test host) is the entry assembly.
+            services.AddControllers().AddApplicationPart(typeof(Program).Assembly).AddNewtonsoftJson();
             services.AddSignalR().AddNewtonsoftJsonProtocol(options =>
                 options.PayloadSerializerSettings.ContractResolver = new SignalRContractResolver());
             services.AddSingleton<ISignalRMessageSender, SignalRMessageSender>();
@@ -165,14 +207,41 @@ namespace Flash.UIService
             services.AddSingleton<IJournalLogsService, JournalLogsService>();
             services.AddSupportPackages();
             services.AddSoftwareUpdate();
+            services.AddSingleton<IRebootingService, RebootingService>();
             services.AddHostedService<SuiteConnectionSustainerWorker>();
             services.AddHostedService<SuiteSynchronizerWorker>();
             services.AddSingleton<IHardcodedUsersProvider, HardcodedUsersProvider>();
             services.ConfigureNorvoLioServices();
             services.AddDeviceAdapters();
-            // The instrument built from the shipped settings (issue 4). Not yet here: AddApplicationLifecycleHandlers
-            // and the HandHomingWorker hosted service, which need the plate processing of issue 10 (README).
+            // The instrument built from the shipped settings (issue 4), its initializers and the start's initializer
+            // and finalizer (Start).
             services.AddInstrument();
+            services.AddApplicationLifecycleHandlers();
+            // Plate processing (issue 10): the operator and its commands, the task sequencer, autofocus and imaging positions.
+            services.AddAutoFocus();
+            services.AddSingleton<IImagingHandPositionService, ImagingHandPositionService>();
+            services.AddSingleton<IPlateProgressService, PlateProgressService>();
+            services.AddPlateProcessingFeature();
+            services.ConfigureFlashOperatorServices();
+            services.AddHostedService<Flash.Features.Business.Maintenance.Common.Maintenance.BackgroundWorkers.HandHomingWorker>();
+            // The instrument's status for the UI (InstrumentController).
+            services.AddSingleton<IFlashDeviceInfoCreator, FlashDeviceInfoCreator>();
+            services.AddSingleton<ISystemSettingsReader, SystemSettingsReader>();
+            services.AddSingleton<INetworkService, NetworkService>();
+            // Lab automation (issue 9): Suite's robot commands, the heartbeat and the booking endpoint; ApplicationInitializer starts its workers.
+            services.AddLabAutomation();
+            services.AddSingleton<IErrorClearingService, ErrorClearingService>();
+            services.AddSingleton<IErrorClearingProgressNotifier, ErrorClearingProgressNotifier>();
+            services.AddSingleton<IErrorClearingRequestHandler, ErrorClearingRequestHandler>();
+            services.AddSingleton<SimulatedFirmwareUpdater>();
+            services.AddSingleton<IFirmwareUpdater>(sp => sp.GetRequiredService<SimulatedFirmwareUpdater>());
+            services.AddSingleton<IFirmwareUpdateInfoService>(sp => sp.GetRequiredService<SimulatedFirmwareUpdater>());
+            services.AddSingleton<ITemporaryDataCleanerWorker, TemporaryDataCleanerWorker>();
+            services.AddSingleton<IModulesDebugInfosDumper, ModulesDebugInfosDumper>();
+            services.AddSingleton<IBackupService, BackupService>();
+            services.AddSingleton<IImageTransferManager, ImageTransferManager>();
+            services.AddSingleton<IResourcesAvailabilityChecker, ResourcesAvailabilityChecker>();
+            services.AddSingleton<IFlashErrorNotification, FlashErrorNotification>();
 
             // The plate store: plate infos by drawer slot (kept here and told to the UI) and the barcodes tracker.
             services.AddSingleton<FlashPlateInfoStore>();
@@ -181,6 +250,9 @@ namespace Flash.UIService
             services.AddSingleton<IBarcodesTracker>(sp => new BarcodesTracker(sp.GetRequiredService<IHardwareInfo>().AllModules));
             services.AddScoped<IPlatePermissionInfoService, PlatePermissionInfoService>();
             services.AddSingleton<IAuditTrailService, AuditTrailService>();
+            services.AddMaintenanceAndCyclerCalibration();
+            services.AddPrimerRollerMaintenance();
+            services.AddServicingAndHandCalibration();
 
             // Before AddJwtBearer: the authority must be set when JwtBearer's own post-configuration reads it.
             services.AddSingleton<IPostConfigureOptions<JwtBearerOptions>, JwtBearerOptionsPostConfiguration>();
@@ -218,6 +290,7 @@ namespace Flash.UIService
             app.MapControllers();
             app.MapHub<FlashHub>(HubRoute);
             app.PrintApplicationInfo();
+            app.SetupModuleEvents();
 
             app.Services.GetRequiredService<ISignalRWebSocketRegistrations>().Register();
 

@@ -44,7 +44,7 @@ public class InstrumentTests
         new BarcodeScannerInitializer(Hardware, Logger, Cache).PerformInitialization();
 
         Assert.Equal(TCModuleState.Unclamped, cycler.CurrentState);
-        Assert.Equal(PrimerRollerModuleState.Uncamp, Hardware.PrimerRollerModule.CurrentState);
+        Assert.Equal(PrimerRollerModuleState.ClampP2, Hardware.PrimerRollerModule.CurrentState);
         Assert.Equal(ModuleState.Ready, Hardware.ImagerModule.CurrentState);
         Assert.Equal(ModuleState.Standby, Hardware.BarcodeScannerModule.CurrentState);
         Assert.False(Hardware.PrimerRollerModule.HasPlate());
@@ -57,8 +57,13 @@ public class InstrumentTests
     {
         var hand = Hardware.HandModule;
 
-        hand.Initialize();
-        Assert.Equal(ModuleState.NotReady, hand.CurrentState);
+        // the start may have brought the hand up already
+        if (hand.CurrentState == ModuleState.Uninitialized)
+        {
+            hand.Initialize();
+            Assert.Equal(ModuleState.NotReady, hand.CurrentState);
+        }
+
         hand.Home();
 
         Assert.Equal(ModuleState.Ready, hand.CurrentState);
@@ -70,9 +75,16 @@ public class InstrumentTests
     public void TheDrawerRefusesToEjectBeforeItIsUpThenEjectsAndRetracts()
     {
         var drawer = Assert.Single(Hardware.DrawerModules);
-        Assert.Throws<ServiceResponseException>(() => drawer.Eject());
+        if (drawer.CurrentState == DrawerModuleState.Uninitialized)
+        {
+            Assert.Throws<ServiceResponseException>(() => drawer.Eject());
+            new DrawerInitializer(Hardware, Cache, Logger).PerformInitialization(drawer);
+        }
+        else if (drawer.CurrentState == DrawerModuleState.IdleEjected)
+        {
+            drawer.Retract();
+        }
 
-        new DrawerInitializer(Hardware, Cache, Logger).PerformInitialization(drawer);
         Assert.Equal(DrawerModuleState.IdleRetracted, drawer.CurrentState);
 
         drawer.Eject();

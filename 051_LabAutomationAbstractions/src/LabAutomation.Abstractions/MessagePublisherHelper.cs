@@ -21,7 +21,7 @@ public class MessagePublisherHelper
         bool userHasPermission = _loggedUserService.HasPermission(NorvoLioPermission.OverrideDrawerStatus.ToString());
         if (drawerPushedManually || userHasPermission)
         {
-            if (response.State == DrawerModuleState.Open)
+            if (response.State == DrawerModuleState.ClosedNoCarrier)
             {
                 await _messageBus.PublishRequest(new CloseDrawerManuallyPayload { DrawerName = drawer!.Name });
             }
@@ -29,7 +29,7 @@ public class MessagePublisherHelper
 
         if (userHasPermission)
         {
-            if (response.State == DrawerModuleState.Closed)
+            if (response.State == DrawerModuleState.OpenedNoCarrier)
             {
                 await _messageBus.PublishRequest(new OpenDrawerManuallyPayload() { DrawerName = drawer.Name });
             }

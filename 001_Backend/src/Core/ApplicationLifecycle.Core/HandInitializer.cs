@@ -104,7 +104,7 @@ namespace Flash.Features.LowLevel.ApplicationLifecycle.Core
       {
         var itcModuleWithPlate = moduleWithPlate as ITCModuleWithPlate;
         var needReturnPlate = itcModuleWithPlate != null ? new NeedReturnPlate(itcModuleWithPlate.HasPlateAfterClamp) : new NeedReturnPlate(moduleWithPlate.HasPlate);
-        returnResultCsAdapters.Add(ReturnPlateIfNeeded(needReturnPlate, moduleWithPlate));
+        returnResultCsAdapters.Add(ReturnPlateIfNeeded(needReturnPlate, (IModule)moduleWithPlate));
       }
 
       var firstError = returnResultCsAdapters.FirstOrDefault(c => c != ServiceResponseCode.Success, ServiceResponseCode.Success);

@@ -67,7 +67,7 @@ namespace Flash.Features.Business.HandCalibration.Core
 
         public bool IsHandGripped()
         {
-            return _handModule.GetGripperPosition() == GripperPosition.Grip;
+            return _handModule.GetGripperPosition() == GripperPosition.Gripped;
         }
 
         public async Task<ServiceResponseCode> HomeHandAsync()

@@ -19,5 +19,9 @@ public enum SubsequentContext
     /// This plate is under subsequent context and has been handled?. 
     /// (Already postponed and other plate is running).
     /// </summary>
-    Handled= 2
+    Handled= 2,
+
+    // The names the task sequencer uses.
+    Postponing = Handling,
+    ProcessingFinished = Handled
 }

@@ -424,7 +424,7 @@ namespace Flash.Features.Business.PlateProcessing.Operator.Operator
             IDrawerModule drawerModule = initial.Module as IDrawerModule;
             IDrawerSlot drawerSlot = drawerModule?.Slots[initial.DrawerSlot];
 
-            if (drawerModule is { CurrentState: DrawerModuleState.Retracted } && drawerSlot != null)
+            if (drawerModule is { CurrentState: DrawerModuleState.IdleRetracted } && drawerSlot != null)
             {
                 try
                 {
@@ -781,7 +781,7 @@ namespace Flash.Features.Business.PlateProcessing.Operator.Operator
             {
                 ScanBarcodeTask scanBarcodeTask = _tasksContainer.ScanBarcodeTasks[i];
 
-                bool isDrawerStateRetracted = _drawerModules[scanBarcodeTask.DrawerID].CurrentState == DrawerModuleState.Retracted;
+                bool isDrawerStateRetracted = _drawerModules[scanBarcodeTask.DrawerID].CurrentState == DrawerModuleState.IdleRetracted;
                 bool isBooked = _drawerModules[scanBarcodeTask.DrawerID].Booked;
 
                 if (isDrawerStateRetracted && !isBooked)

@@ -17,6 +17,7 @@ namespace Flash.Module.Common.States
         Idle,
         Ready = Idle,
         Standby = Idle,
+        Deactivated = Idle,
         Busy,
         Fault,
         Faulted = Fault,

@@ -33,7 +33,7 @@ namespace Flash.Module.Imager
         void CaptureImage(out IFrame frame);
 
         void CaptureImage(out IFrame frame, float gain, float durationOfExposure, RotationFlag rotationFlag,
-            Binning binning, double lightSourcePower, out CameraInfo cameraInfo, bool ignoreMaxCurrentLimitation = false);
+            Binning binning, double lightSourcePower, out CameraInfo cameraInfo, bool liveStreamTrigger = false);
 
         void CaptureImage(out IFrame frame, float gain, float durationOfExposure, RotationFlag rotationFlag,
             Binning binning, double lightSourcePower);

@@ -47,9 +47,8 @@ namespace Flash.Module.Imager
 
             var lightSource = new IlluminatorFactory(DependenciesProvider, _logger).Create(setting.LightSourceSetting, _delayer);
 
-            // The LED power selector belongs with the imaging command (plate processing); none is built here yet.
             return new ImagerModule(setting.ModuleID, camera, filterArm, lightSource, new AfCompensationService(_cacheService),
-                _cacheService, _logger, _statisticsService, _systemInformationProvider, null, _delayer);
+                _cacheService, _logger, _statisticsService, _systemInformationProvider, new LedPowerSelector(_cacheService), _delayer);
         }
     }
 
@@ -76,6 +75,10 @@ namespace Flash.Module.Imager
     /// </summary>
     public interface ILedPowerSelector
     {
+        /// <summary>
+        /// The relative power (0..1) of the light source for each LED filter.
+        /// </summary>
+        IReadOnlyDictionary<Flash.DataModel.Profile.OpticalFilter, double> GetOptimalLedPowers(Flash.DataModel.Profile.OpticalFilter[] ledFilters);
     }
 
     public class ImagerModuleDiagnosticInfo : Talbetra.Flash.Driver.Diagnostics.DiagnosticInfo

@@ -12,7 +12,7 @@ internal static class DrawerHelper
 
     public static bool CanBook(string drawerName, IEnumerable<IDrawerModule> drawers)
     {
-        return drawers.Any(c => c.Name == drawerName && c is { CurrentState: DrawerModuleState.OPENED, Booked: false });
+        return drawers.Any(c => c.Name == drawerName && c is { CurrentState: DrawerModuleState.IdleRetracted, Booked: false });
     }
 
     public static Dictionary<string, IEnumerable<int>> GetDrawersFreeSlots(IEnumerable<IDrawerModule> drawers) =>

@@ -8,7 +8,7 @@ namespace Flash.Features.Business.Maintenance.Common
 {
     public static class ValidationHelper
     {
-        public static bool IsModuleHealthy(IModule module, out ServiceResponseCode errorCode)
+        public static bool IsModuleHealthy(this IModule module, out ServiceResponseCode errorCode)
         {
             errorCode = module.ErrorCode;
             return !module.IsFaulted;
@@ -28,7 +28,7 @@ namespace Flash.Features.Business.Maintenance.Common
             return true;
         }
 
-        public static bool ValidateSlotState(IDrawerModule drawer, int slotIndex, out ServiceResponseCode errorCode)
+        public static bool ValidateSlotState(this IDrawerModule drawer, int slotIndex, out ServiceResponseCode errorCode)
         {
             errorCode = drawer.Slots[slotIndex].Status;
             return errorCode == ServiceResponseCode.Ok;

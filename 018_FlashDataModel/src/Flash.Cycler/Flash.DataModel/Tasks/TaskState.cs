@@ -33,6 +33,7 @@ public enum TaskState
     Queued = Idle,
     Ready = Idle,
     Submitted = Idle,
+    ToDo = Idle,
     Transporting = Pending,
     InProgress = Running,
     Processing = Running,

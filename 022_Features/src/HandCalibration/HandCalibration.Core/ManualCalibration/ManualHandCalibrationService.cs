@@ -50,7 +50,7 @@ namespace Flash.Features.Business.HandCalibration.Core.ManualCalibration
             _commonOperationsService = commonOperationsService;
             _saveSequenceFileService = saveSequenceFileService;
             _handModule = modulesAccessor.HandModule;
-            _allModules = modulesAccessor.AllModules;
+            _allModules = modulesAccessor.AllModules.ToList();
         }
 
         public async Task<FloatPosition> MoveToInitialPositionAsync(string moduleName, int? slot = null, bool isBarcodeScannerPositionCalibration = false)

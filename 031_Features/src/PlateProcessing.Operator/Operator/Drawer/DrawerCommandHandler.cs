@@ -45,8 +45,8 @@ internal sealed class DrawerCommandHandler
         string moduleName = drawer.Name;
         string action = drawer.CurrentState switch
         {
-            DrawerModuleState.OpenedNoCarrier => "Retract",
-            DrawerModuleState.ClosedNoCarrier => "Eject",
+            DrawerModuleState.IdleEjected => "Retract",
+            DrawerModuleState.IdleRetracted => "Eject",
             _ => $"...problem, drawer in state {drawer.CurrentState}"
         };
 
@@ -71,11 +71,11 @@ internal sealed class DrawerCommandHandler
 
         switch (drawer.CurrentState)
         {
-            case DrawerModuleState.OpenedNoCarrier:
+            case DrawerModuleState.IdleEjected:
             case DrawerModuleState.OpenedWithCarrier:
                 currentState = DrawerModuleState.OpenedNoCarrier;
                 return RetractDrawer(drawerID, moduleName); // Retract the drawer if it is open
-            case DrawerModuleState.ClosedNoCarrier:
+            case DrawerModuleState.IdleRetracted:
                 currentState = DrawerModuleState.ClosedNoCarrier;
                 return EjectDrawer(drawerID, moduleName); // Eject the drawer if the state is ClosedNoCarrier
             default:
@@ -125,7 +125,7 @@ internal sealed class DrawerCommandHandler
             .Any(x => x.BookedBy is DrawerCommand cmd && cmd.CurrentTask.Type == DrawerTaskType.Eject);
 
         // Check if another drawer is already in the ejected state
-        bool isAnotherDrawerEjected = _hardwareInfo.DrawerModules.Any(x => x.ID != drawerID && x.CurrentState == DrawerModuleState.OpenedNoCarrier);
+        bool isAnotherDrawerEjected = _hardwareInfo.DrawerModules.Any(x => x.ID != drawerID && x.CurrentState == DrawerModuleState.IdleEjected);
 
         // If either condition is met, reject the eject request
         if (isBeingEjected || isAnotherDrawerEjected)

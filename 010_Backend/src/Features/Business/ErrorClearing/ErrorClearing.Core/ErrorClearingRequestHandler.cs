@@ -192,7 +192,7 @@ namespace Flash.Features.Business.Maintenance.ErrorClearing.Core
 						PerformPlateRecognitionInSlots();
 
 						ServiceResponseCode scanPlatesResponse =
-							_serviceOperatorHelper.ScanAll(out _, includeDrawerPlatesTemperature: true);
+							_serviceOperatorHelper.ScanAll(out _, afterErrorClearing: true);
 
 						switch (scanPlatesResponse)
 						{
@@ -432,7 +432,7 @@ namespace Flash.Features.Business.Maintenance.ErrorClearing.Core
 				if (!drawerModule.IsFaulted)
 				{
 					drawerModule.Home();
-					drawerModule.ReadCurrentToFSensorsValues(DrawerSensorContext.PlatePresence, true, false);
+					drawerModule.ReadCurrentToFSensorsValues(DrawerSensorContext.ScannedBeforeSequence, true, false);
 				}
 			}
 		}
@@ -444,7 +444,7 @@ namespace Flash.Features.Business.Maintenance.ErrorClearing.Core
 		{
 			foreach (IDrawerModule drawerModule in _hardwareInfo.DrawerModules)
 			{
-				drawerModule.ReadCurrentToFSensorsValues(DrawerSensorContext.Status, false, false);
+				drawerModule.ReadCurrentToFSensorsValues(DrawerSensorContext.ScannedAfterSequence, false, false);
 				drawerModule.PerformPlateRecognitionInSlots(false);
 			}
 		}

@@ -2,6 +2,7 @@ using Flash.Common.ServiceResponse;
 using Flash.DataModel.Modules;
 using Flash.Driver.PressureArm;
 using Flash.Driver.TwoStateArm;
+using Flash.Features.Business.Maintenance.ExchangeRoller.Abstractions;
 using Flash.Module.Common;
 using Talbetra.Flash.Driver.Arm;
 using Talbetra.Flash.Driver.Diagnostics;
@@ -14,7 +15,7 @@ namespace Flash.Module.PrimerRoller
     /// The primer/roller: it clamps the plate, fills it through the fill arm and seals it with the roller.
     /// </summary>
     public interface IPrimerRollerModule : IModuleWithStatistics<PrimerRollerModuleState>, IModuleWithClamper,
-        IModuleWithHome, IModuleWithSequence, IModuleWithPlate, ISelfTestModule
+        IModuleWithHome, IModuleWithSequence, IModuleWithPlate, ISelfTestModule, IExchangeRollerModule
     {
         Axis1DMultiTargetArm FillArm { get; }
 

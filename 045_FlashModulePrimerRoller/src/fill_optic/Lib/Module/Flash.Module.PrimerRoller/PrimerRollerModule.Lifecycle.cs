@@ -49,7 +49,8 @@ namespace Flash.Module.PrimerRoller
         }
 
         /// <summary>
-        /// Runs the home sequence; the module ends unclamped, ready to take a plate.
+        /// Runs the home sequence; the module ends clamped (its safe position), from where it is unclamped to take a
+        /// plate (plate processing starts a prime and roll only then) or its pressure arm is opened (roller exchange).
         /// </summary>
         public void Home()
         {
@@ -59,7 +60,7 @@ namespace Flash.Module.PrimerRoller
                 .Prerequisite
                 .Except(PrimerRollerModuleState.UnInitialized)
                 .Begin(PrimerRollerModuleState.Homing)
-                .End(PrimerRollerModuleState.Uncamp)
+                .End(PrimerRollerModuleState.ClampP2)
                 .Execute(() =>
                 {
                     try

@@ -22,7 +22,7 @@ namespace Flash.Features.Business.PlateProcessing.Operator.Commands.Concrete.Nor
 /// </summary>
 public abstract class PrimerThermocyclerImagerCommandBase<TTask, TModule, TModuleState, TNotifier> : CommandBaseWithHandMovement<TTask, TNotifier>, IAbortableCommand, IPCRCommand, INormalProtocolCommand
     where TTask : ProgressiveTaskBase
-    where TModule : IModuleWithStatistics<TModuleState>
+    where TModule : class, IModuleWithStatistics<TModuleState>
     where TNotifier : ITriggerNotifier
 {
     protected readonly CancellationTokenSource SoftwareShutdownTokenSource;

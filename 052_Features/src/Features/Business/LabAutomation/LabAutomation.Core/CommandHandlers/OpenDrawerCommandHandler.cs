@@ -65,7 +65,7 @@ namespace Flash.Features.Business.LabAutomation.Core.CommandHandlers
                 }
             }
 
-            if (response.State == DrawerModuleState.Ejected)
+            if (response.State == DrawerModuleState.OpenedNoCarrier)
             {
                 _logger.LogInfo(Constant.HandlerLogPrefix(request) + $" done: drawer name: {targetDrawer!.Name} is ejected !!! ");
                 RedbusMessageBus.Instance.EventBus.PublishAsync(new Redbus.Events.PayloadEvent<EjectRetractCompletedResponse>(response));
@@ -109,10 +109,10 @@ namespace Flash.Features.Business.LabAutomation.Core.CommandHandlers
             var otherDrawer = _drawers.FirstOrDefault(c => c.Name != request.DrawerName);
             _logger.LogInfo($"{Constant.HandlerLogPrefix(request)}: otherDrawer: {otherDrawer?.Name}, currentState: {otherDrawer?.CurrentState}");
 
-            if (otherDrawer != null && otherDrawer.CurrentState == DrawerModuleState.Ejected)
+            if (otherDrawer != null && otherDrawer.CurrentState == DrawerModuleState.IdleEjected)
             {
                 using var timer = new WaitUntilDone(TimeSpan.FromSeconds(15), cancellationToken);
-                await timer.Wait(() => otherDrawer.CurrentState == DrawerModuleState.Retracted, TimeSpan.FromMinutes(5));
+                await timer.Wait(() => otherDrawer.CurrentState == DrawerModuleState.IdleRetracted, TimeSpan.FromMinutes(5));
 
                 _logger.LogDebug(Constant.HandlerLogPrefix(request) + " Drawer Opened");
             }
@@ -149,7 +149,7 @@ namespace Flash.Features.Business.LabAutomation.Core.CommandHandlers
                 return false;
             }
 
-            if (drawer.CurrentState == DrawerModuleState.Ejected)
+            if (drawer.CurrentState == DrawerModuleState.IdleEjected)
             {
                 _logger.LogInfo(Constant.HandlerLogPrefix(request) + " done: is already ejected ");
                 var serializedEventDataDrawerOpened =
@@ -165,7 +165,7 @@ namespace Flash.Features.Business.LabAutomation.Core.CommandHandlers
                 return false;
             }
 
-            var otherDrawerIsOpen = _drawers.Any(c => c.ID != drawer.ID && c is { IsExternallyBooked: true } && c.CurrentState == DrawerModuleState.Ejected);
+            var otherDrawerIsOpen = _drawers.Any(c => c.ID != drawer.ID && c is { IsExternallyBooked: true } && c.CurrentState == DrawerModuleState.IdleEjected);
 
             if (_drawers.All(c => c.IsExternallyBooked) && otherDrawerIsOpen)
             {

@@ -70,7 +70,7 @@ public class HandGripperCalibrationService : IHandGripperCalibrationService
                 $"Gripper calibration: Starting grip with parameters: [activatedPosition: {activatedPosition:##.#}]");
 
             var task = new HandGripperCalibrationTask(activatedPosition,
-                _handModuleSettings.GripperSetting.AxisSetting[Talbetra.Flash.Driver.Arm.ArmAxes.Z]
+                _handModuleSettings.GripperSetting.AxisSetting[Talbetra.Flash.Driver.Arm.ArmAxes.X]
                     .ValidatedMoveSetting.IterationToError);
 
             var command = new HandGripperCalibrationCommand(_handModule, task, notifier: null, _logger);
@@ -111,7 +111,7 @@ public class HandGripperCalibrationService : IHandGripperCalibrationService
         try
         {
             Validate(activatedPosition);
-            _handModuleSettings.GripperSetting.AxisSetting[Talbetra.Flash.Driver.Arm.ArmAxes.Z]
+            _handModuleSettings.GripperSetting.AxisSetting[Talbetra.Flash.Driver.Arm.ArmAxes.X]
                     .ValidatedMoveSetting
                     .ActivatedPosition =
                 Math.Round(activatedPosition, 1);
@@ -139,10 +139,10 @@ public class HandGripperCalibrationService : IHandGripperCalibrationService
 
     private void Validate(double activatedPosition)
     {
-        var min = _handModuleSettings.GripperSetting.AxisSetting[Talbetra.Flash.Driver.Arm.ArmAxes.Z]
+        var min = _handModuleSettings.GripperSetting.AxisSetting[Talbetra.Flash.Driver.Arm.ArmAxes.X]
             .ValidatedMoveSetting
             .MinActivatedPosition;
-        var max = _handModuleSettings.GripperSetting.AxisSetting[Talbetra.Flash.Driver.Arm.ArmAxes.Z]
+        var max = _handModuleSettings.GripperSetting.AxisSetting[Talbetra.Flash.Driver.Arm.ArmAxes.X]
             .ValidatedMoveSetting
             .MaxActivatedPosition;
 

@@ -37,6 +37,7 @@ using HardwareInfo = Flash.Common.Services.HardwareInfo.Abstractions.IHardwareIn
 
 namespace Flash.Features.Business.PlateProcessing.Core.TaskSequencer
 {
+    using PlateSequencer = Flash.Features.Business.PlateProcessing.Abstractions.PlateSequencer.PlateSequencer;
     internal sealed class TaskSequencer : ITaskSequencer, IPlatePriorityController
     {
         private static readonly object _sync = new object();
@@ -323,7 +324,7 @@ namespace Flash.Features.Business.PlateProcessing.Core.TaskSequencer
             if (plateSequencer != null)
             {
                 plateSequencer.SubsequentContext = SubsequentContext.Postponing;
-                plateSequencer.PostponePlate(notify: false);
+                plateSequencer.PostponePlate(withoutResetTask: false);
                 plateSequencer.SubsequentContext = SubsequentContext.ProcessingFinished;
             }
         }
@@ -334,7 +335,7 @@ namespace Flash.Features.Business.PlateProcessing.Core.TaskSequencer
             PlateSequencer plateSequencer = _platesContainer.FindPlateByBarcode(task.PlateInfo.Barcode);
             if (plateSequencer != null)
             {
-                plateSequencer.PostponePlate(notify: true);
+                plateSequencer.PostponePlate(withoutResetTask: true);
                 plateSequencer.SubsequentContext = SubsequentContext.Postponing;
             }
         }
@@ -393,7 +394,7 @@ namespace Flash.Features.Business.PlateProcessing.Core.TaskSequencer
             {
                 case 1:
                     _logger.LogWarn("[SUBSEQUENT] Postponing plate. Plate=" + plateSequencer.PlateInfo.Barcode + " task=" + task.Name);
-                    plateSequencer.PostponePlate(notify: false);
+                    plateSequencer.PostponePlate(withoutResetTask: false);
                     SetPriorityToLast(plateSequencer.PlateInfo.Barcode);
                     NotifyRunStepChanged(task, plateSequencer);
                     _triggerNotifier?.TriggerProcessNextTask(); // Warning: This might just retrigger instead of starting from scratch!
@@ -714,7 +715,7 @@ namespace Flash.Features.Business.PlateProcessing.Core.TaskSequencer
 
                         TryUpdateMicroplateReference(result.Barcode);
                         ValidatePlateDefinitionAndExpiry(result.Barcode);
-                        currentPlate.ChangePlateState(PlateState.Idle, notify: false);
+                        currentPlate.ChangePlateState(PlateState.Idle, withNotification: false);
 
                         ReloadPlateInfo?.Invoke(this, currentPlate);
                         switch (currentPlate.ErrorStatus)

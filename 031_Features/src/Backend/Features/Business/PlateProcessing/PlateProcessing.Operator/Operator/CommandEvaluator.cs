@@ -156,7 +156,7 @@ internal sealed class CommandEvaluator
 
         if (destinationDrawerModule is
                 {
-                    CurrentState: DrawerModuleState.Open,
+                    CurrentState: DrawerModuleState.IdleRetracted,
                     Booked: false
                 } &&
             platePositionAtDrawer is
@@ -426,7 +426,7 @@ internal sealed class CommandEvaluator
 
         if (fromPlatePosition?.Module.IsFaulted == false)
         {
-            bool drawerState = _modules.DrawerModules.All(x => x.CurrentState == DrawerModuleState.Open);
+            bool drawerState = _modules.DrawerModules.All(x => x.CurrentState == DrawerModuleState.IdleRetracted);
             bool drawerNotBooked = _modules.DrawerModules.All(x => x.Booked is false);
             bool imagerIdle = _modules.ImagerModule.CurrentState == ModuleState.Idle;
             bool imagerNotBooked = _modules.ImagerModule.Booked is false;
@@ -528,7 +528,7 @@ internal sealed class CommandEvaluator
         if (fromPlatePosition is PlatePositionAtDrawer)
         {
             IDrawerModule drawerModule = _modules.DrawerModules[fromPlatePosition.Module.ID];
-            if ((drawerModule is { CurrentState: DrawerModuleState.Open, Booked: false } is false) ||
+            if ((drawerModule is { CurrentState: DrawerModuleState.IdleRetracted, Booked: false } is false) ||
                 fromPlatePosition.Module.Name == _operator.InvalidPlatePosition?.ModuleName)
             {
                 _logger.LogInfo($"Drawer condition is not satisfied (barcode: {barcode}).");

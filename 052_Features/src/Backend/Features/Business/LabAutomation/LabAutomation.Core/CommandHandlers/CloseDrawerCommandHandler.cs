@@ -50,7 +50,7 @@ public sealed class CloseDrawerCommandHandler : IMessageWithResponseHandler<Clos
         var response = CloseDrawer(request, targetDrawer!);
 
         await WaitUntilDrawerIsClosedAndPlatesScanned(request, cancellationToken, targetDrawer!);
-        if (response.State == DrawerModuleState.RETRACTED)
+        if (response.State == DrawerModuleState.ClosedNoCarrier)
         {
             _logger.LogInfo($"{Constant.HandlerLogPrefix((PayloadBase)request)} done: drawer name: " +
                             $"{targetDrawer!.Name} is retracted !!!");
@@ -75,7 +75,7 @@ public sealed class CloseDrawerCommandHandler : IMessageWithResponseHandler<Clos
         CancellationToken cancellationToken, IDrawerModule targetDrawer)
     {
         using var timer = new WaitUntilDone(TimeSpan.FromMilliseconds(500), cancellationToken);
-        await timer.Wait(() => targetDrawer.CurrentState == DrawerModuleState.RETRACTED, TimeSpan.FromMinutes(1));
+        await timer.Wait(() => targetDrawer.CurrentState == DrawerModuleState.IdleRetracted, TimeSpan.FromMinutes(1));
         await timer.Wait(() => _barcodeScanner.Booked, TimeSpan.FromMinutes(1));
         await timer.Wait(() => !_barcodeScanner.Booked, TimeSpan.FromMinutes(1));
 
@@ -105,7 +105,7 @@ public sealed class CloseDrawerCommandHandler : IMessageWithResponseHandler<Clos
             return false;
         }
 
-        if (targetDrawer.CurrentState == DrawerModuleState.RETRACTED)
+        if (targetDrawer.CurrentState == DrawerModuleState.IdleRetracted)
         {
             _logger.LogInfo($"{Constant.HandlerLogPrefix((PayloadBase)request)} done: is already retracted");
             var serializedEventDataDrawerClosed = _jsonConverter.SerializeObject(new { drawer_name = request.DrawerName });

@@ -20,6 +20,11 @@ using Flash.Features.Business.Maintenance.Servicing.Core.Thermocycler.Concrete;
 using Flash.Features.Business.Maintenance.Calibration.Core.PrimerRoller.Concrete;
 using Flash.Module.PrimerRoller;
 using Flash.Storages.MicroplateStore.Abstractions;
+using Flash.Features.Business.Maintenance.ExchangeRoller.Core;
+using Flash.Features.Business.Maintenance.Servicing.Core.PrimerRoller.Concrete;
+using Flash.Features.Business.Maintenance.Calibration.Core.Imager.Concrete;
+using Flash.Features.Business.HandCalibration.Core.AutomaticCalibration.Concrete;
+using Flash.Features.Business.HandCalibration.Core.ManualCalibration.Concrete;
 
 namespace Flash.Features.Business.Maintenance.Common.Maintenance.Operator
 {
@@ -187,7 +192,7 @@ namespace Flash.Features.Business.Maintenance.Common.Maintenance.Operator
                     return responseCode;
                 }
 
-                return (drawerModule.Booked || drawerModule.CurrentState != DrawerModuleState.Closed) switch
+                return (drawerModule.Booked || drawerModule.CurrentState != DrawerModuleState.IdleRetracted) switch
                 {
                     true => ServiceResponseCode.ModuleIsBusy850,
                     false => ServiceResponseCode.None
@@ -218,7 +223,7 @@ namespace Flash.Features.Business.Maintenance.Common.Maintenance.Operator
                     return responseCode;
                 }
 
-                return (drawerModule.Booked || drawerModule.CurrentState != DrawerModuleState.Closed) switch
+                return (drawerModule.Booked || drawerModule.CurrentState != DrawerModuleState.IdleRetracted) switch
                 {
                     true => ServiceResponseCode.ModuleIsBusy850,
                     false => ServiceResponseCode.None

@@ -61,6 +61,12 @@ namespace Flash.Features.Business.Maintenance.Servicing.Core
                 _hardwareInfo.HandModule);
         }
 
+        public ServiceResponseCode HomeArm()
+        {
+            return this.RunWithFaultCleaningAndHoming(() => _handCalibrationCommonOperations.HomeHandAsync().GetAwaiter().GetResult(),
+                _hardwareInfo.HandModule);
+        }
+
         public ServiceResponseCode ChangeFilters(string ledFilter, string cameraFilter)
         {
             return RunWithFaultCleaningAndHoming(() => _imagerCalibration.ChangeFilter(ledFilter, cameraFilter), _hardwareInfo.ImagerModule);

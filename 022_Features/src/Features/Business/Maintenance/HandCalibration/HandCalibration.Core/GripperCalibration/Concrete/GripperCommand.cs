@@ -12,7 +12,7 @@ namespace Flash.Features.Business.HandCalibration.Core.GripperCalibration.Concre
 /// <summary>
 ///     Command to hand gripper.
 /// </summary>
-public class GripperCommand : CommandBase<GripperTask, ICommandNotifier>
+public class GripperCommand : CommandBase<GripperTask, ICommandNotifier>, Flash.DataModel.Modules.ICommand
 {
     private readonly IHandModule _handModule;
 
@@ -30,7 +30,7 @@ public class GripperCommand : CommandBase<GripperTask, ICommandNotifier>
     }
 
     /// <inheritdoc />
-    public override Task RunAsync()
+    public Task RunAsync()
     {
         _handModule.BookedBy = this;
 

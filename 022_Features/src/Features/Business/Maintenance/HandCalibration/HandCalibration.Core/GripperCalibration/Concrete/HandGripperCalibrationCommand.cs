@@ -11,7 +11,7 @@ namespace Flash.Features.Business.HandCalibration.Core.GripperCalibration.Concre
 /// <summary>
 ///     Command to hand gripper with calibration task.
 /// </summary>
-public class HandGripperCalibrationCommand : CommandBase<HandGripperCalibrationTask, ITriggerNotifier>
+public class HandGripperCalibrationCommand : CommandBase<HandGripperCalibrationTask, ITriggerNotifier>, Flash.DataModel.Modules.ICommand
 {
     private readonly IHandModule _handModule;
 
@@ -30,7 +30,7 @@ public class HandGripperCalibrationCommand : CommandBase<HandGripperCalibrationT
     }
 
     /// <inheritdoc />
-    public override Task RunAsync()
+    public Task RunAsync()
     {
         _handModule.BookedBy = this;
 

@@ -19,7 +19,7 @@ namespace Flash.Features.Business.HandCalibration.Core.ManualCalibration.Concret
 /// <summary>
 ///     Command used to calibrate the hand manually.
 /// </summary>
-public class ManualHandCalibrationCommand : CommandBase<HandToCalibrationTask, ITriggerNotifier>
+public class ManualHandCalibrationCommand : CommandBase<HandToCalibrationTask, ITriggerNotifier>, Flash.DataModel.Modules.ICommand
 {
     private const string SCAN_CACHE_KEY_FORMAT = "HandSequencesScan{0}";
     private const string RETRIEVE_CACHE_KEY_FORMAT = "HandSequencesRetrieveFrom{0}";
@@ -58,7 +58,7 @@ public class ManualHandCalibrationCommand : CommandBase<HandToCalibrationTask, I
     public FloatPosition SafeHandRecoveryCoordinates => GetSafeHandRecoveryCoordinates();
 
     /// <inheritdoc />
-    public override Task RunAsync()
+    public Task RunAsync()
     {
         // Nothing to do.
         return Task.CompletedTask;

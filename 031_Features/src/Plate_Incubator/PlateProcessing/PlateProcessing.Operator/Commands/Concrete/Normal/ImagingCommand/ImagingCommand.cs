@@ -333,8 +333,8 @@ namespace Flash.Features.Business.PlateProcessing.Operator.Commands.Concrete.Nor
 
                     if (result != null)
                     {
-                        var ledEncoderChangePosition = result[ArmAxes.Led];
-                        var cameraFilterEncoderChangePosition = result[ArmAxes.CameraFilter];
+                        var ledEncoderChangePosition = result[ArmAxes.X];
+                        var cameraFilterEncoderChangePosition = result[ArmAxes.Y];
 
                         metadata.SetFiltersData(channel, ledEncoderChangePosition, cameraFilterEncoderChangePosition);
                     }

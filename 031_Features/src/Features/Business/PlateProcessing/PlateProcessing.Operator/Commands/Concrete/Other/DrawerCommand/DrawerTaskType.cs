@@ -4,6 +4,9 @@ namespace Flash.Features.Business.PlateProcessing.Operator.Commands.Concrete.Oth
     {
         Eject,
         Retract,
-        Home
+        Home,
+
+        // The name the task sequencer uses for the drawer moving out.
+        ExtendDrawer = Eject
     }
 }

@@ -74,7 +74,7 @@ namespace Flash.Features.Business.Maintenance.Common.Maintenance.Registrations.C
         [HttpPost("abort")]
         public async Task<ServiceResponse<bool>> CancelCyclerCalibration()
         {
-            return await ExecuteAsync(() => _thermocycleCalibration.CancelCyclerCalibrationAsync());
+            return await ExecuteAsync(() => _thermocycleCalibration.CancelThermoCalibrationAsync());
         }
 
         [ProducesResponseType(typeof(ServiceResponse<bool>), 200)]

@@ -1,0 +1,9 @@
+using Flash.DataModel.Service;
+
+namespace Flash.Features.Business.NetworkConfigurator.Abstractions
+{
+    public interface INetworkService
+    {
+        LanInfo GetLanInfo();
+    }
+}

@@ -1,0 +1,255 @@
+using Flash.Common.ServiceResponse;
+using Flash.Common.Services.HardwareInfo.Abstractions;
+using Flash.Configuration;
+using Flash.DataModel.Modules;
+using Flash.Features.Business.Maintenance.Calibration.Abstractions;
+using Flash.Features.Business.Maintenance.Calibration.Abstractions.Models;
+using Flash.Features.Business.Maintenance.Servicing.Abstractions;
+using Flash.Features.LowLevel.ApplicationLifecycle.Core;
+using Flash.Module.Thermocycler;
+using Flash.NorvoLio.Client.Dtos;
+using Flash.NorvoLio.Client.Services.Interfaces;
+using Flash.Storages.Cache.Abstractions;
+using Flash.Storages.Cache.Abstractions.Extensions;
+using Flash.Storages.PlateStore.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Talbetra.Flash.Common.Logger;
+
+namespace Flash.Tests;
+
+/// <summary>
+/// Thermocycler calibration (api/calibration/cycler) and servicing (api/servicing/cycler) on the simulated cycler.
+/// Each test puts a calibration plate in the cycler (Config/Simulation.json and the barcodes tracker) and leaves the
+/// cycler without a plate.
+/// </summary>
+[Collection(FlashHostCollection.Name)]
+public class CalibrationTests : IDisposable
+{
+    private const string Barcode = "SIM-PLATE-0001";
+    private static readonly string SimulationPath = Path.Combine(AppContext.BaseDirectory, "Config", "Simulation.json");
+
+    private readonly FlashHost _host;
+    private readonly string _disk = Path.Combine(Path.GetTempPath(), "flash-tests-disk-" + Guid.NewGuid().ToString("N"));
+    private readonly RemovableDiskSettings _shippedDisk;
+
+    public CalibrationTests(FlashHost host)
+    {
+        _host = host;
+        _shippedDisk = Cache.GetRemovableDiskSettings();
+        Directory.CreateDirectory(_disk);
+        Cache.SetConfigCacheItem(ConfigCacheKey.RemovableDiskSettings, new RemovableDiskSettings { RootDirectory = _disk });
+    }
+
+    private IHardwareInfo Hardware => Get<IHardwareInfo>();
+
+    private ICacheService Cache => Get<ICacheService>();
+
+    [Fact]
+    public async Task ACalibrationPlateIsStoredCalibratedWithAReportSavedToTheRemovableDiskAdjustedAndReturned()
+    {
+        var cycler = BringUpCycler();
+        BringUpHandAndDrawer();
+        var calibration = Get<IThermocycleCalibrationService>();
+        var token = await TokenAsync();
+        try
+        {
+            Assert.Equal(ServiceResponseCode.Success, await PostAsync("api/calibration/cycler/remove-reports", token));
+            var store = new JObject { ["Barcode"] = Barcode, ["ModuleName"] = cycler.Name };
+            Assert.Equal(ServiceResponseCode.Success, await PostAsync("api/calibration/cycler/store", token, store));
+            Assert.Equal(Barcode, Get<IBarcodesTracker>().GetPlateInfo(cycler.Name).Barcode);
+            Assert.True(Get<ICalibrationStatusService>().IsCalibrationInProgress);
+            SetCyclerPlate(Barcode);
+
+            var (code, result) = await calibration.StartThermoCalibrationAsync(cycler.Name);
+            Assert.Equal(ServiceResponseCode.Success, code);
+            Assert.Equal(cycler.ThermoController.GetSerialNumber(), result.CyclerSerialNumber);
+            Assert.Equal(Barcode, Assert.Single(result.MaintenanceOutputs).CartridgeBarcode);
+            Assert.True(result.GenerateCyclerCalibrationReportSuccess);
+
+            Assert.Equal(ServiceResponseCode.Success, await PostAsync("api/calibration/cycler/save-report", token));
+            var report = Assert.Single(Directory.GetFiles(_disk, "*.pdf"));
+            Assert.StartsWith("%PDF-", File.ReadAllText(report));
+            Assert.Contains(Barcode, File.ReadAllText(report));
+
+            Assert.Equal(ServiceResponseCode.Success, await PostAsync($"api/calibration/cycler/adjust/{cycler.Name}", token));
+            Assert.Equal(TCModuleState.Clamped, cycler.CurrentState);
+            Assert.Null(cycler.BookedBy);
+
+            Assert.Equal(ServiceResponseCode.Success, await PostAsync($"api/calibration/cycler/return/{cycler.Name}", token));
+            Assert.Null(Get<IBarcodesTracker>().GetPlateInfo(cycler.Name));
+        }
+        finally
+        {
+            RemovePlateFromCycler(cycler);
+            Get<ICalibrationStatusService>().SetCalibrationStopped();
+            Get<IThermocyclerCalibrationReportService>().RemoveReportFiles();
+        }
+    }
+
+    [Fact]
+    public async Task ACalibrationIsRefusedWithoutAPlateInTheCyclerAndAnAbortCancelsARunningOne()
+    {
+        var cycler = BringUpCycler();
+        var calibration = Get<IThermocycleCalibrationService>();
+
+        var (code, result) = await calibration.StartThermoCalibrationAsync(cycler.Name);
+        Assert.Equal(ServiceResponseCode.ModuleHasNotSetPlateState800, code);
+        Assert.Null(result);
+
+        cycler = PutCalibrationPlateInCycler();
+        try
+        {
+            var run = calibration.StartThermoCalibrationAsync(cycler.Name);
+            await Task.Delay(500);
+            Assert.Equal(ServiceResponseCode.Success, await calibration.CancelThermoCalibrationAsync());
+            (_, result) = await run;
+            Assert.Null(result.MaintenanceOutputs);
+        }
+        finally
+        {
+            RemovePlateFromCycler(cycler);
+        }
+    }
+
+    [Fact]
+    public async Task AServicingPlateIsHeatedToTheTargetUntilCancelledAndItsHeatLogsAreBackedUpToTheRemovableDisk()
+    {
+        var cycler = BringUpCycler();
+        BringUpHandAndDrawer();
+        var servicing = Get<IThermocyclerServicingService>();
+        var token = await TokenAsync();
+        try
+        {
+            var store = new JObject { ["Barcode"] = Barcode, ["ModuleName"] = cycler.Name };
+            Assert.Equal(ServiceResponseCode.Success, await PostAsync("api/servicing/cycler/store", token, store));
+            Assert.Equal(TCModuleState.Clamped, cycler.CurrentState);
+            Assert.Equal(Barcode, await GetPayloadAsync<string>("api/servicing/cycler/info/plate", token));
+            Assert.Equal(ServiceResponseCode.ThereIsOtherServicingCommandInProgress813,
+                (await Get<IThermocycleCalibrationService>().StartThermoCalibrationAsync(cycler.Name)).Item1);
+
+            var heat = new JObject { ["TargetTemperature"] = 30, ["RampingSpeed"] = 10, ["Duration"] = 600 };
+            Assert.Equal(ServiceResponseCode.Success, await PostAsync("api/servicing/cycler/heating/start", token, heat));
+            var reached = DateTime.Now.AddSeconds(10);
+            while (cycler.GetThermoTemperature() < 30 && DateTime.Now < reached)
+            {
+                await Task.Delay(100);
+            }
+
+            Assert.Equal(30f, cycler.GetThermoTemperature());
+            Assert.True(await GetPayloadAsync<bool>("api/servicing/cycler/heating/info", token));
+            Assert.Equal(ServiceResponseCode.Success, await PostAsync("api/servicing/cycler/heating/cancel", token));
+            Assert.False(servicing.IsHeating(cycler.Name));
+
+            var backup = new JObject { ["ModuleName"] = cycler.Name };
+            Assert.Equal(ServiceResponseCode.Success, await PostAsync("api/servicing/cycler/heating/backup-logs", token, backup));
+            Assert.NotEmpty(Directory.GetFiles(_disk, $"{cycler.Name}_*.csv"));
+
+            Assert.Equal(ServiceResponseCode.Success, await PostAsync($"api/servicing/cycler/return/{cycler.Name}", token));
+            Assert.Null(servicing.GetSelectedModuleName(cycler.Name));
+        }
+        finally
+        {
+            RemovePlateFromCycler(cycler);
+        }
+    }
+
+    public void Dispose()
+    {
+        Cache.SetConfigCacheItem(ConfigCacheKey.RemovableDiskSettings, _shippedDisk);
+        Directory.Delete(_disk, true);
+    }
+
+    private ITCModule BringUpCycler()
+    {
+        var cycler = Assert.Single(Hardware.ThermoCyclerModules);
+        if (cycler.CurrentState == TCModuleState.Uninitialized || cycler.IsFaulted)
+        {
+            new ThermoCyclerInitializer(Hardware, Cache, Get<ICSWLogger>()).PerformInitialization(cycler);
+        }
+
+        return cycler;
+    }
+
+    /// <summary>
+    /// The hand homed and the drawer retracted, the calibration plate known in its first slot.
+    /// </summary>
+    private void BringUpHandAndDrawer()
+    {
+        var hand = Hardware.HandModule;
+        if (hand.CurrentState != Flash.Module.Common.States.ModuleState.Ready)
+        {
+            hand.Initialize();
+            hand.Home();
+        }
+
+        var drawer = Hardware.DrawerModules[0];
+        if (drawer.CurrentState == DrawerModuleState.IdleEjected)
+        {
+            drawer.Retract();
+        }
+        else if (drawer.CurrentState != DrawerModuleState.IdleRetracted)
+        {
+            new DrawerInitializer(Hardware, Cache, Get<ICSWLogger>()).PerformInitialization(drawer);
+        }
+
+        Get<IBarcodesTracker>().SetPlateBarcodeAt(0, 0, Barcode);
+    }
+
+    /// <summary>
+    /// The cycler holds the calibration plate, clamped, as a store leaves it.
+    /// </summary>
+    private ITCModule PutCalibrationPlateInCycler()
+    {
+        var cycler = BringUpCycler();
+        SetCyclerPlate(Barcode);
+        var drawer = Hardware.DrawerModules[0];
+        Get<IBarcodesTracker>().ReportPlatePosition(cycler.Name,
+            new Flash.DataModel.Plates.PlateInfo(Barcode, null, null, new Flash.DataModel.Plates.PlatePositionAtDrawer(drawer, 0)));
+        cycler.ClampCartridge();
+        return cycler;
+    }
+
+    private void RemovePlateFromCycler(ITCModule cycler)
+    {
+        SetCyclerPlate(null);
+        Get<IBarcodesTracker>().PlateLeftModule(Barcode);
+        if (cycler.CurrentState == TCModuleState.Clamped)
+        {
+            cycler.UnClamp();
+        }
+    }
+
+    private static void SetCyclerPlate(string barcode)
+    {
+        var simulation = JObject.Parse(File.ReadAllText(SimulationPath));
+        simulation["Plates"]!["Cycler1"] = new JArray(barcode is null ? JValue.CreateNull() : new JValue(barcode));
+        File.WriteAllText(SimulationPath, simulation.ToString());
+    }
+
+    private async Task<string> TokenAsync()
+    {
+        var tokens = Get<ILocalTokenService>();
+        return Assert.IsType<TokenGrantedResult<TokenResponse>>(await tokens.GetUserAccessTokenAsync("DPCRService", "Service-1234")).Value.AccessToken;
+    }
+
+    private async Task<ServiceResponseCode> PostAsync(string path, string token, JObject body = null)
+    {
+        var request = _host.Request(HttpMethod.Post, path, token);
+        request.Content = new StringContent((body ?? new JObject()).ToString(), System.Text.Encoding.UTF8, "application/json");
+        var response = await _host.Client.SendAsync(request);
+        response.EnsureSuccessStatusCode();
+        var json = JObject.Parse(await response.Content.ReadAsStringAsync());
+        return json.GetValue("code", StringComparison.OrdinalIgnoreCase)!.ToObject<ServiceResponseCode>();
+    }
+
+    private async Task<T> GetPayloadAsync<T>(string path, string token)
+    {
+        var response = await _host.Client.SendAsync(_host.Request(HttpMethod.Get, path, token));
+        response.EnsureSuccessStatusCode();
+        var json = JObject.Parse(await response.Content.ReadAsStringAsync());
+        return json.GetValue("payload", StringComparison.OrdinalIgnoreCase)!.ToObject<T>();
+    }
+
+    private T Get<T>() => _host.App.Services.GetRequiredService<T>();
+}
