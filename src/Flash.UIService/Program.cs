@@ -156,11 +156,12 @@ namespace Flash.UIService
         }
 
         /// <summary>
-        /// What the start adds for the host's run: the finalizer on stopping and, once started, the application's
-        /// initialization (modules, recovery of abandoned plates, workers).
+        /// What the start adds for the host's run: the modules' and drawers' event handling, the finalizer on stopping
+        /// and, once started, the application's initialization (modules, recovery of abandoned plates, workers).
         /// </summary>
         public static void Start(WebApplication app)
         {
+            app.SetupModuleEvents();
             app.Services.GetRequiredService<IApplicationFinalizer>().RegisterShutdown();
             IApplicationInitializer initializer = app.Services.GetRequiredService<IApplicationInitializer>();
             ICSWLogger logger = app.Services.GetRequiredService<ICSWLogger>();
@@ -290,7 +291,6 @@ namespace Flash.UIService
             app.MapControllers();
             app.MapHub<FlashHub>(HubRoute);
             app.PrintApplicationInfo();
-            app.SetupModuleEvents();
 
             app.Services.GetRequiredService<ISignalRWebSocketRegistrations>().Register();
 
