@@ -133,10 +133,23 @@ public class DriverTests
             return scanner.GetScanResult(8).FirstOrDefault();
         }
 
-        Assert.Equal("SIM-PLATE-0001", Scan(0));
-        Assert.Equal("SIM-PLATE-0001", scanned);
-        Assert.Null(Scan(1));
-        Assert.Null(scanned);
+        // the shipped file places no plate: put one in slot 0 for this test
+        string simulationPath = Path.Combine(AppContext.BaseDirectory, "Config", "Simulation.json");
+        string shipped = File.ReadAllText(simulationPath);
+        var simulation = Newtonsoft.Json.Linq.JObject.Parse(shipped);
+        simulation["Plates"]!["Drawer1"]![0] = "SIM-PLATE-0001";
+        File.WriteAllText(simulationPath, simulation.ToString());
+        try
+        {
+            Assert.Equal("SIM-PLATE-0001", Scan(0));
+            Assert.Equal("SIM-PLATE-0001", scanned);
+            Assert.Null(Scan(1));
+            Assert.Null(scanned);
+        }
+        finally
+        {
+            File.WriteAllText(simulationPath, shipped);
+        }
     }
 
     [Fact]

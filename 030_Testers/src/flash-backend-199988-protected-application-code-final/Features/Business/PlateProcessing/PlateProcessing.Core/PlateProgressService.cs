@@ -31,7 +31,7 @@ internal sealed class PlateProgressService : IPlateProgressService
     {
         lock (_sync)
         {
-            _plates = plates.ToList();
+            _plates = plates.Where(plate => plate != null).ToList();
         }
 
         return RecalculateEstimations($"Plates in instrument: {plates.Count}");
