@@ -38,6 +38,21 @@ namespace Flash.Configuration
         /// After this many hours without homing, the hand is homed again.
         /// </summary>
         public double HandHomingTimeIntervalInHours { get; set; }
+
+        /// <summary>
+        /// The lab seals plates with an automatic sealer: a plate found with its top seal on is reported.
+        /// </summary>
+        public bool PlateAutomaticSealerEnabled { get; set; }
+
+        public RuntimeMode RuntimeMode { get; set; } = new();
+    }
+
+    public class RuntimeMode
+    {
+        /// <summary>
+        /// Silent mode: top seal recognition is off.
+        /// </summary>
+        public bool IsSilentModeEnabled { get; set; }
     }
 
     /// <summary>

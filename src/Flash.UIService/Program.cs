@@ -37,6 +37,9 @@ using Flash.Features.LowLevel.HardcodedUsers.Abstractions;
 using Flash.Features.LowLevel.HardcodedUsers.Core;
 using Flash.Features.LowLevel.Logging.Registrations;
 using Flash.Features.LowLevel.PlateOwnership.Abstractions;
+using Flash.Features.Business.PlateCreating.Abstractions;
+using Flash.Features.Business.PlateCreating.Core;
+using Flash.Common.Configuration;
 using Flash.Features.LowLevel.PlateOwnership.Core;
 using Flash.Features.LowLevel.SuiteConnectionTesting.Core.Worker;
 using Flash.Features.LowLevel.SuiteConnectionTesting.Registrations;
@@ -142,6 +145,7 @@ namespace Flash.UIService
             builder.Configuration.AddJsonFile(FilePathResolver.ResolvePath("Config/appsettings.json"), optional: false);
 
             var cacheService = new CacheService();
+            ConfigurationHolder.Configuration = cacheService.GetSystemSettings();
             if (string.IsNullOrEmpty(builder.Configuration["urls"]))
             {
                 int port = cacheService.GetApplicationSettingsConfigJson().ControlSoftwareSettings.WebServicePort;
@@ -250,6 +254,9 @@ namespace Flash.UIService
             services.AddSingleton<IFlashPlateUpdateNotifier>(sp => sp.GetRequiredService<FlashPlateInfoStore>());
             services.AddSingleton<IBarcodesTracker>(sp => new BarcodesTracker(sp.GetRequiredService<IHardwareInfo>().AllModules));
             services.AddScoped<IPlatePermissionInfoService, PlatePermissionInfoService>();
+            // Plate creating and linking with Suite (issue 8): SuiteController and the plate processing's linking.
+            services.AddSingleton<IPlateSuiteService, PlateSuiteService>();
+            services.AddScoped<IPlateService, PlateService>();
             services.AddSingleton<IAuditTrailService, AuditTrailService>();
             services.AddMaintenanceAndCyclerCalibration();
             services.AddPrimerRollerMaintenance();

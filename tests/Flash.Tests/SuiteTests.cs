@@ -16,6 +16,10 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using SuiteServer;
+using System.Net;
+using System.Text;
+using Flash.NorvoLio.Client.Dtos;
+using Newtonsoft.Json.Linq;
 
 namespace Flash.Tests;
 
@@ -123,6 +127,32 @@ public sealed class SuiteTests : IAsyncLifetime
         {
             cacheService.SetConfigCacheItem(ConfigCacheKey.ApplicationSettings, shipped);
         }
+    }
+
+    [Fact]
+    public async Task APlateUploadedThroughTheSuiteControllerReachesSuiteAndItsBarcodeIsThenTaken()
+    {
+        PointInstrumentAt(_suiteUrl);
+        await WaitUntil(() => _connectionStatus.IsConnected, "connected");
+        var token = Assert.IsType<TokenGrantedResult<TokenResponse>>(await Services.GetRequiredService<ILocalTokenService>()
+            .GetUserAccessTokenAsync("DPCRService", "Service-1234")).Value.AccessToken;
+
+        using var upload = _host.Request(HttpMethod.Post, "api/suite/plates/upload", token);
+        upload.Content = new StringContent("{\"barcode\":\"SUITE-TESTS-1\",\"name\":\"tests\",\"plateType\":\"NP96\",\"dpcrRunSteps\":[{\"index\":0,\"velocityProfile\":\"default\"}]}", Encoding.UTF8, "application/json");
+        using var uploaded = await _host.Client.SendAsync(upload);
+        Assert.Equal(HttpStatusCode.OK, uploaded.StatusCode);
+        Assert.Contains(_suite.Services.GetRequiredService<SuiteState>().Plates.Values, p => (string)p["barcode"] == "SUITE-TESTS-1");
+
+        Assert.False(await BarcodeIsFreeAsync("SUITE-TESTS-1", token));
+        Assert.True(await BarcodeIsFreeAsync("SUITE-TESTS-2", token));
+    }
+
+    private async Task<bool> BarcodeIsFreeAsync(string barcode, string token)
+    {
+        using var request = _host.Request(HttpMethod.Post, "api/suite/plate-ext/validatebarcode", token);
+        request.Content = new FormUrlEncodedContent(new Dictionary<string, string> { [barcode] = string.Empty });
+        using var response = await _host.Client.SendAsync(request);
+        return JObject.Parse(await response.Content.ReadAsStringAsync()).Value<bool>("payload");
     }
 
     private void PointInstrumentAt(string url)

@@ -49,7 +49,7 @@ namespace Flash.Module.Thermocycler
         /// </summary>
         public void Home()
         {
-            StateTransition.Prerequisite.Any(TCModuleState.Idle, TCModuleState.Unclamped)
+            StateTransition.Prerequisite.Any(TCModuleState.Idle, TCModuleState.Unclamped, TCModuleState.HalfClamped)
                 .Begin(TCModuleState.Busy)
                 .End(TCModuleState.Unclamped)
                 .Execute(() => RunClamperSequence(TCSequence.Home, ServiceResponseCode.ModuleHomingError));

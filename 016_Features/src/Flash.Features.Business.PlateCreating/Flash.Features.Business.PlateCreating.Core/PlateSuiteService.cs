@@ -18,6 +18,7 @@ using Talbetra.Flash.Common.Logger;
 using Flash.Common.ServiceResponse;
 using Flash.Common.Services.HardwareInfo.Abstractions;
 using Flash.Common.Configuration;
+using Flash.Configuration.Extensions;
 using Flash.Connectors.SuiteConnector.Abstractions.Dtos.Exceptions;
 using Flash.DataModel.RunSteps;
 using Flash.Features.Business.HumanMachineInterfaces.Abstractions.LED.Bus;

@@ -69,6 +69,9 @@ namespace Flash.DataModel.Suite
 
         [JsonProperty("plateOwners")]
         public IList<PlateOwner> PlateOwners { get; set; } = new List<PlateOwner>();
+
+        [JsonProperty("topSealState")]
+        public TopSealState TopSealState { get; set; }
     }
 
     public class FlashUuidSource
