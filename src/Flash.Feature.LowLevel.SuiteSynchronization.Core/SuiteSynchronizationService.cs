@@ -72,6 +72,8 @@ namespace Flash.Feature.LowLevel.SuiteSynchronization.Core
 
         public Task RunFlashImageUploadAsync(IFlashImageToUpload imageToUpload)
         {
+            // a queued image carries the date its task was created; Suite takes it in its time format
+            imageToUpload.CreatedDate ??= imageToUpload.GetCreatedDateUTC(_softwareSuiteConfiguration.TimeFormat);
             return _uploadApiService.UploadImageAsync(imageToUpload);
         }
 

@@ -109,7 +109,7 @@ namespace Flash.Features.Business.Maintenance.Calibration.Core.Imager
             catch (ServiceResponseException e)
             {
                 _logger.LogException("Imager calibration failed.", e);
-                return e.ResponseCode;
+                return e.ResponseCode == ServiceResponseCode.Success ? failure : e.ResponseCode;
             }
             catch (Exception e)
             {

@@ -1,9 +1,6 @@
-using System;
-using System.Threading.Tasks;
 using Flash.DataModel.MechanicalTeaching;
 using Flash.DataModel.Modules;
 using Flash.DataModel.Tasks;
-using Flash.Features.Business.PlateProcessing.Operator.Commands;
 using Flash.Features.Business.PlateProcessing.Operator.Commands.Notifiers;
 using Flash.Module.PrimerRoller;
 using Talbetra.Flash.Common.Logger;
@@ -32,53 +29,30 @@ namespace Flash.Features.Business.Maintenance.Calibration.Core.PrimerRoller.Conc
     /// the offset is set (the fill arm homes), the plate is clamped, the travel current is set, the fill arm moves to
     /// the destination, and the module homes.
     /// </summary>
-    public class PrimerFillingCalibrationCommand : CommandBase<PrimerFillingCalibrationTask, ITriggerNotifier>, ICommand
+    public class PrimerFillingCalibrationCommand : PrimerRollerCommand<PrimerFillingCalibrationTask>
     {
-        private readonly IPrimerRollerModule _module;
-
         public PrimerFillingCalibrationCommand(IPrimerRollerModule module, PrimerFillingCalibrationTask task,
             ITriggerNotifier notifier, ICSWLogger logger)
-            : base(task, notifier, logger)
+            : base(module, task, notifier, logger)
         {
-            _module = module;
         }
 
-        public Task RunAsync()
+        protected override void Run()
         {
-            _module.BookedBy = this;
-            NotifyTaskStart();
+            FillingCalibrationSettings settings = CommandTask.Settings;
+            _logger.LogInfo($"Primer filling calibration: offset={settings.Offset}, travel current={settings.MotorTravelCurrent}, " +
+                            $"destination={settings.Destination}");
 
-            return Task.Run(() =>
+            Module.SetFillArmHomeOffset((short)settings.Offset);
+            Module.Clamp();
+            Module.SetFillArmTravelCurrent(settings.MotorTravelCurrent);
+            Module.FillCalibration(new FlashMotorTarget
             {
-                try
-                {
-                    FillingCalibrationSettings settings = CommandTask.Settings;
-                    _logger.LogInfo($"Primer filling calibration: offset={settings.Offset}, travel current={settings.MotorTravelCurrent}, " +
-                                    $"destination={settings.Destination}");
-
-                    _module.SetFillArmHomeOffset((short)settings.Offset);
-                    _module.Clamp();
-                    _module.SetFillArmTravelCurrent(settings.MotorTravelCurrent);
-                    _module.FillCalibration(new FlashMotorTarget
-                    {
-                        Position = settings.Destination,
-                        Velocity = settings.Velocity,
-                        Acceleration = settings.Acceleration
-                    });
-                    _module.Home();
-
-                    CommandTask.State = TaskState.Done;
-                }
-                catch (Exception e)
-                {
-                    HandleError(e);
-                }
-                finally
-                {
-                    NotifyTaskEnd();
-                    _module.BookedBy = null;
-                }
+                Position = settings.Destination,
+                Velocity = settings.Velocity,
+                Acceleration = settings.Acceleration
             });
+            Module.Home();
         }
     }
 }

@@ -1,9 +1,6 @@
-using System;
-using System.Threading.Tasks;
 using Flash.DataModel.MechanicalTeaching;
 using Flash.DataModel.Modules;
 using Flash.DataModel.Tasks;
-using Flash.Features.Business.PlateProcessing.Operator.Commands;
 using Flash.Features.Business.PlateProcessing.Operator.Commands.Notifiers;
 using Flash.Module.Common;
 using Flash.Module.PrimerRoller;
@@ -25,49 +22,26 @@ namespace Flash.Features.Business.Maintenance.Calibration.Core.PrimerRoller.Conc
     /// <summary>
     /// A roll with the press force of the task: the module clamps (when unclamped), prepares, rolls and homes.
     /// </summary>
-    public class PrimerRollCalibrationCommand : CommandBase<PrimerRollCalibrationTask, ITriggerNotifier>, ICommand
+    public class PrimerRollCalibrationCommand : PrimerRollerCommand<PrimerRollCalibrationTask>
     {
-        private readonly IPrimerRollerModule _module;
-
         public PrimerRollCalibrationCommand(IPrimerRollerModule module, PrimerRollCalibrationTask task,
             ITriggerNotifier notifier, ICSWLogger logger)
-            : base(task, notifier, logger)
+            : base(module, task, notifier, logger)
         {
-            _module = module;
         }
 
-        public Task RunAsync()
+        protected override void Run()
         {
-            _module.BookedBy = this;
-            NotifyTaskStart();
+            _logger.LogInfo($"Primer roll calibration: force={CommandTask.Settings.Force}, offset={CommandTask.Settings.Offset}");
 
-            return Task.Run(() =>
+            if (Module.CurrentState == PrimerRollerModuleState.Unclamped)
             {
-                try
-                {
-                    _logger.LogInfo($"Primer roll calibration: force={CommandTask.Settings.Force}, offset={CommandTask.Settings.Offset}");
+                Module.Clamp();
+            }
 
-                    if (_module.CurrentState == PrimerRollerModuleState.Unclamped)
-                    {
-                        _module.Clamp();
-                    }
-
-                    _module.PrepareToRoll();
-                    _module.Roll(new SequenceOverrides { Force = CommandTask.Settings.Force });
-                    _module.Home();
-
-                    CommandTask.State = TaskState.Done;
-                }
-                catch (Exception e)
-                {
-                    HandleError(e);
-                }
-                finally
-                {
-                    NotifyTaskEnd();
-                    _module.BookedBy = null;
-                }
-            });
+            Module.PrepareToRoll();
+            Module.Roll(new SequenceOverrides { Force = CommandTask.Settings.Force });
+            Module.Home();
         }
     }
 }

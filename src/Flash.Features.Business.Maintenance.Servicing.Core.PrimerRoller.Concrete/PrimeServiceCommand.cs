@@ -1,10 +1,8 @@
-using System;
 using System.Linq;
-using System.Threading.Tasks;
 using Flash.DataModel.Microplate;
 using Flash.DataModel.Modules;
 using Flash.DataModel.Tasks;
-using Flash.Features.Business.PlateProcessing.Operator.Commands;
+using Flash.Features.Business.Maintenance.Calibration.Core.PrimerRoller.Concrete;
 using Flash.Features.Business.PlateProcessing.Operator.Commands.Notifiers;
 using Flash.Module.PrimerRoller;
 using Talbetra.Flash.Common.Logger;
@@ -26,55 +24,32 @@ namespace Flash.Features.Business.Maintenance.Servicing.Core.PrimerRoller.Concre
     /// Primes the plate in the primer/roller with a velocity profile: the module clamps (when unclamped), prepares,
     /// fills along the profile's waypoints (if it has any), rolls and homes.
     /// </summary>
-    public class PrimeServiceCommand : CommandBase<PrimeServiceTask, ITriggerNotifier>, ICommand
+    public class PrimeServiceCommand : PrimerRollerCommand<PrimeServiceTask>
     {
-        private readonly IPrimerRollerModule _module;
-
         public PrimeServiceCommand(IPrimerRollerModule module, PrimeServiceTask task, ITriggerNotifier notifier,
             ICSWLogger logger)
-            : base(task, notifier, logger)
+            : base(module, task, notifier, logger)
         {
-            _module = module;
         }
 
-        public Task RunAsync()
+        protected override void Run()
         {
-            _module.BookedBy = this;
-            NotifyTaskStart();
+            VelocityProfile profile = CommandTask.VelocityProfile;
+            _logger.LogInfo($"Prime servicing with velocity profile {profile.Uuid} ({profile.Name})");
 
-            return Task.Run(() =>
+            if (Module.CurrentState == PrimerRollerModuleState.Unclamped)
             {
-                try
-                {
-                    VelocityProfile profile = CommandTask.VelocityProfile;
-                    _logger.LogInfo($"Prime servicing with velocity profile {profile.Uuid} ({profile.Name})");
+                Module.Clamp();
+            }
 
-                    if (_module.CurrentState == PrimerRollerModuleState.Unclamped)
-                    {
-                        _module.Clamp();
-                    }
+            Module.PrepareToRoll();
+            if (profile.Waypoints?.Any() == true)
+            {
+                Module.Fill(profile.Waypoints.ToArray());
+            }
 
-                    _module.PrepareToRoll();
-                    if (profile.Waypoints?.Any() == true)
-                    {
-                        _module.Fill(profile.Waypoints.ToArray());
-                    }
-
-                    _module.Roll();
-                    _module.Home();
-
-                    CommandTask.State = TaskState.Done;
-                }
-                catch (Exception e)
-                {
-                    HandleError(e);
-                }
-                finally
-                {
-                    NotifyTaskEnd();
-                    _module.BookedBy = null;
-                }
-            });
+            Module.Roll();
+            Module.Home();
         }
     }
 }

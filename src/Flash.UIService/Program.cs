@@ -40,6 +40,7 @@ using Flash.Features.LowLevel.PlateOwnership.Abstractions;
 using Flash.Features.Business.PlateCreating.Abstractions;
 using Flash.Features.Business.PlateCreating.Core;
 using Flash.Common.Configuration;
+using Flash.Module.ThermoCycler;
 using Flash.Features.LowLevel.PlateOwnership.Core;
 using Flash.Features.LowLevel.SuiteConnectionTesting.Core.Worker;
 using Flash.Features.LowLevel.SuiteConnectionTesting.Registrations;
@@ -221,6 +222,7 @@ namespace Flash.UIService
             // The instrument built from the shipped settings (issue 4), its initializers and the start's initializer
             // and finalizer (Start).
             services.AddInstrument();
+            services.ConfigureFlashModuleThermocyclerServices();
             services.AddApplicationLifecycleHandlers();
             // Plate processing (issue 10): the operator and its commands, the task sequencer, autofocus and imaging positions.
             services.AddAutoFocus();

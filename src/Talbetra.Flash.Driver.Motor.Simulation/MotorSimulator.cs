@@ -196,6 +196,7 @@ public class MotorSimulator : IMotor, IReconfigurableDevice<MotorSetting>, ISimu
             MotionStarted?.Invoke();
             double change = position - Position;
             Position = position;
+            PlateSimulation.MotorMoved(_setting.DeviceType, position);
             PositionChanged?.Invoke(change);
             MotionStopped?.Invoke();
         }

@@ -3,7 +3,8 @@ using System.Text.Json.Nodes;
 namespace SuiteServer;
 
 /// <summary>
-/// Lab automation: the next queued robot command (an empty object when none), acknowledgements, events and heartbeats.
+/// Lab automation: the next queued robot command (an empty object when none); acknowledgements, unsolicited events and
+/// heartbeats are kept to be read back (stand-in/robot/...).
 /// </summary>
 public static class LabAutomationEndpoints
 {
@@ -14,8 +15,14 @@ public static class LabAutomationEndpoints
         app.MapGet($"{instrument}/robot/command/next", (SuiteState state) =>
             state.Commands.TryDequeue(out JsonObject command) ? command : new JsonObject());
 
-        app.MapPost($"{instrument}/robot/command/complete/{{commandId}}", () => Results.Ok());
-        app.MapPost($"{instrument}/robot/unsolicited-event/send", () => Results.Ok());
-        app.MapPost($"{instrument}/heartbeat", () => true);
+        app.MapPost($"{instrument}/robot/command/complete/{{commandId}}", (SuiteState state, string commandId, JsonObject acknowledgement) =>
+            state.Acknowledgements.Enqueue(new JsonObject { ["commandId"] = commandId, ["acknowledgement"] = acknowledgement }));
+        app.MapPost($"{instrument}/robot/unsolicited-event/send", (SuiteState state, JsonObject unsolicitedEvent) =>
+            state.UnsolicitedEvents.Enqueue(unsolicitedEvent));
+        app.MapPost($"{instrument}/heartbeat", (SuiteState state, JsonObject heartbeat) =>
+        {
+            state.Heartbeats.Enqueue(heartbeat);
+            return true;
+        });
     }
 }

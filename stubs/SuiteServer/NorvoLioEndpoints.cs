@@ -21,7 +21,8 @@ public static class NorvoLioEndpoints
     private static readonly IReadOnlyDictionary<string, (string Password, string[] Permissions)> Users =
         new Dictionary<string, (string, string[])>
         {
-            ["labmanager"] = ("labmanager", new[] { "CSW_USER_LOGIN", "RunTask", "SettingsAccess", "ChangeSettings", "Maintenance", "ManageBarcodes" }),
+            ["labmanager"] = ("labmanager", new[] { "CSW_USER_LOGIN", "RunTask", "SettingsAccess", "ChangeSettings", "Maintenance", "ManageBarcodes",
+                "LibraryTubePartialUnloading", "OverrideDrawerStatus" }),
             ["guest"] = ("guest", new[] { "CSW_USER_LOGIN" })
         };
 

@@ -3,7 +3,8 @@ using System.Text.Json.Nodes;
 namespace SuiteServer;
 
 /// <summary>
-/// The stand-in's own calls (not Suite's): what it received, and the labware files and robot commands to hand out.
+/// The stand-in's own calls (not Suite's): what it received, the labware files and robot commands to hand out, and what
+/// the instrument answered to the robot commands.
 /// </summary>
 public static class StandInEndpoints
 {
@@ -21,6 +22,9 @@ public static class StandInEndpoints
         });
 
         app.MapPost("stand-in/robot/commands", (SuiteState state, JsonObject command) => state.Commands.Enqueue(command));
+        app.MapGet("stand-in/robot/acknowledgements", (SuiteState state) => state.Acknowledgements);
+        app.MapGet("stand-in/robot/unsolicited-events", (SuiteState state) => state.UnsolicitedEvents);
+        app.MapGet("stand-in/robot/heartbeats", (SuiteState state) => state.Heartbeats);
     }
 
     public sealed record LabwareFile(string FileName, string FileContent);

@@ -4,7 +4,8 @@ using System.Text.Json.Nodes;
 namespace SuiteServer;
 
 /// <summary>
-/// What the stand-in was sent: every request, the plates, the labware files and the queued lab automation commands.
+/// What the stand-in was sent: every request, the plates, the labware files, the queued lab automation commands and
+/// what the instrument answered to them (acknowledgements, unsolicited events, heartbeats).
 /// </summary>
 public sealed class SuiteState
 {
@@ -28,6 +29,12 @@ public sealed class SuiteState
     public ConcurrentDictionary<string, string> LabwareFiles { get; } = new();
 
     public ConcurrentQueue<JsonObject> Commands { get; } = new();
+
+    public ConcurrentQueue<JsonObject> Acknowledgements { get; } = new();
+
+    public ConcurrentQueue<JsonObject> UnsolicitedEvents { get; } = new();
+
+    public ConcurrentQueue<JsonObject> Heartbeats { get; } = new();
 
     public async Task RecordAsync(HttpRequest request)
     {

@@ -223,6 +223,12 @@ public class CalibrationTests : IDisposable
     private static void SetCyclerPlate(string barcode)
     {
         var simulation = JObject.Parse(File.ReadAllText(SimulationPath));
+        // the simulated hand moves the plate in the file: a return leaves it in its drawer slot
+        foreach (var place in simulation.SelectTokens("Plates.*[*]").Where(p => (string)p == Barcode).ToList())
+        {
+            place.Replace(JValue.CreateNull());
+        }
+
         simulation["Plates"]!["Cycler1"] = new JArray(barcode is null ? JValue.CreateNull() : new JValue(barcode));
         File.WriteAllText(SimulationPath, simulation.ToString());
     }

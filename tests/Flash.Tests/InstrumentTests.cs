@@ -43,7 +43,7 @@ public class InstrumentTests
         new ImagerInitializer(Hardware, Logger, Cache).PerformInitialization();
         new BarcodeScannerInitializer(Hardware, Logger, Cache).PerformInitialization();
 
-        Assert.Equal(TCModuleState.Unclamped, cycler.CurrentState);
+        Assert.Equal(TCModuleState.Clamped, cycler.CurrentState);
         Assert.Equal(PrimerRollerModuleState.ClampP2, Hardware.PrimerRollerModule.CurrentState);
         Assert.Equal(ModuleState.Ready, Hardware.ImagerModule.CurrentState);
         Assert.Equal(ModuleState.Standby, Hardware.BarcodeScannerModule.CurrentState);

@@ -1,14 +1,22 @@
 using System.Net;
 using System.Text;
+using System.Text.Json.Nodes;
 using Flash.Common.Services.HardwareInfo.Abstractions;
+using Flash.Configuration;
+using Flash.DataModel.Modules;
 using Flash.DataModel.Suite;
 using Flash.Features.Business.LabAutomation.Abstractions;
+using Flash.Features.Business.LabAutomation.Abstractions.Commands;
 using Flash.Features.Business.LabAutomation.Abstractions.Commands.RunExperiment;
 using Flash.Features.Business.LabAutomation.Abstractions.Models;
+using Flash.Features.Business.LabAutomation.Core.Workers;
 using Flash.Features.Business.SuiteConnectionConfigurator.Abstractions;
 using Flash.Features.LowLevel.SuiteConnectionTesting.Abstractions;
+using Flash.Module.Drawer;
 using Flash.NorvoLio.Client.Dtos;
 using Flash.NorvoLio.Client.Services.Interfaces;
+using Flash.Storages.Cache.Abstractions;
+using Flash.Storages.Cache.Abstractions.Extensions;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -54,38 +62,99 @@ public sealed class LabAutomationTests
     }
 
     [Fact]
-    public async Task ACommandFromTheRobotQueueIsHandledAndAcknowledgedAndOneForAnUnknownDrawerWithTheHandlersFailure()
+    public async Task TheWorkersFetchRobotCommandsFromSuiteAcknowledgeThemAndSendTheBookingInTheHeartbeat()
     {
+        IDrawerModule drawer = ReadyDrawer();
         var suiteConfiguration = Services.GetRequiredService<ISoftwareSuiteConfiguration>();
         var connectionStatus = Services.GetRequiredService<ISuiteConnectionStatusService>();
+        ApplicationSettingsConfigJson settings = Services.GetRequiredService<ICacheService>().GetApplicationSettingsConfigJson();
+        LabAutomationSettings shippedSettings = settings.LabAutomation;
+        var worker = Services.GetRequiredService<LabAutomationWorker>();
+        var heartBeatWorker = Services.GetRequiredService<LabAutomationHeartBeatWorker>();
         string shippedUrl = suiteConfiguration.Url;
         await using WebApplication suite = SuiteServerApp.Create(new[] { "--urls", "http://127.0.0.1:0" });
         await suite.StartAsync();
         string address = suite.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        SuiteState received = suite.Services.GetRequiredService<SuiteState>();
         using var stop = new CancellationTokenSource();
         Task tokenKeeper = KeepTokenAsync(stop.Token);
         suiteConfiguration.ConnectionSetting = new SuiteConnectionSettings { Url = $"{address}/instrument/v1/" };
         try
         {
             await WaitUntil(() => connectionStatus.IsConnected);
+            settings.LabAutomation = new LabAutomationSettings
+                { Enable = true, DefaultWorkerWaitingTime = 1, HeartbeatIntervalInSeconds = 1, RepeatIntervalInSeconds = 1 };
+            worker.StartWorker();
+            heartBeatWorker.StartWorker();
 
-            JObject released = await RunNextCommandAsync(suite, address, "RELEASE_DRAWER_BOOKING", DrawerName);
-            Assert.Equal(Constants.EventType.DRAWER_BOOKING_RELEASED, released.Value<string>("eventType"));
-            Assert.Equal(DrawerName, JObject.Parse(released.Value<string>("event")).Value<string>("DrawerName"));
-            Assert.False(Services.GetRequiredService<IHardwareInfo>().DrawerModules.Single().IsExternallyBooked);
+            Guid booking = await QueueAsync(address, "BOOK_DRAWER", DrawerName);
+            Guid unknownDrawer = await QueueAsync(address, "OPEN_DRAWER", "NoSuchDrawer");
+            await WaitUntil(() => received.Acknowledgements.Count == 2);
+            JsonObject[] acknowledgements = received.Acknowledgements.ToArray();
+            Assert.Equal((booking.ToString(), Constants.EventType.DRAWER_BOOKED),
+                ((string)acknowledgements[0]["commandId"], (string)acknowledgements[0]["acknowledgement"]!["eventType"]));
+            Assert.Equal((unknownDrawer.ToString(), Constants.EventType.DRAWER_NOT_OPENED),
+                ((string)acknowledgements[1]["commandId"], (string)acknowledgements[1]["acknowledgement"]!["eventType"]));
+            Assert.Equal(Constants.Reason.INVALID_MODULE_ID,
+                JObject.Parse((string)acknowledgements[1]["acknowledgement"]!["event"]).Value<string>("Reason"));
+            await WaitUntil(() => received.Heartbeats.Any(h => (bool)h["drawers"]![DrawerName]!["isBooked"]!));
 
-            JObject notReleased = await RunNextCommandAsync(suite, address, "RELEASE_DRAWER_BOOKING", "NoSuchDrawer");
-            Assert.Equal(Constants.EventType.DRAWER_BOOKING_NOT_RELEASED, notReleased.Value<string>("eventType"));
-
-            Assert.Equal(NextCommandResult.EmptyObject(), await Services.GetRequiredService<ILabAutomationApiService>().GetNextCommandAsync());
+            // with Suite connected, only a user holding LibraryTubePartialUnloading releases the booking
+            string path = $"api/lab-automation/booking?drawerName={DrawerName}";
+            using var denied = await _host.Client.SendAsync(_host.Request(HttpMethod.Delete, path, await LocalTokenAsync("Operator", "Operator-1234")));
+            Assert.Equal(HttpStatusCode.OK, denied.StatusCode);
+            Assert.True(drawer.IsExternallyBooked);
+            using var released = await _host.Client.SendAsync(_host.Request(HttpMethod.Delete, path, await LocalTokenAsync("DPCRService", "Service-1234")));
+            Assert.Equal(HttpStatusCode.OK, released.StatusCode);
+            Assert.False(drawer.IsExternallyBooked);
         }
         finally
         {
+            worker.StopWorker();
+            heartBeatWorker.StopWorker();
+            settings.LabAutomation = shippedSettings;
+            drawer.ReleaseExternalBooking();
+            await Task.Delay(1000); // a round in progress ends while the stand-in still answers
             suiteConfiguration.ConnectionSetting = new SuiteConnectionSettings { Url = shippedUrl };
             await suite.StopAsync();
             await WaitUntil(() => !connectionStatus.IsConnected);
             stop.Cancel();
             await tokenKeeper;
+        }
+    }
+
+    [Fact]
+    public async Task TheDrawerCommandsFollowTheRobotsBookingAndTheDrawersState()
+    {
+        IDrawerModule drawer = ReadyDrawer();
+        try
+        {
+            Assert.Equal(Constants.Reason.NO_ACTIVE_BOOKING, Reason(await RunAsync("OPEN_DRAWER", DrawerName), "Reason"));
+            Assert.Equal(Constants.Reason.NO_ACTIVE_BOOKING, Reason(await RunAsync("RUN_EXPERIMENT", DrawerName), "AbortReason"));
+            Assert.Null(await RunAsync("BOOK_DRAWER", "NoSuchDrawer"));
+
+            Assert.Equal(Constants.EventType.DRAWER_BOOKED, (await RunAsync("BOOK_DRAWER", DrawerName)).EventType);
+            Assert.True(drawer.IsExternallyBooked);
+            Assert.Equal(Constants.EventType.DRAWER_CLOSED, (await RunAsync("CLOSE_DRAWER", DrawerName)).EventType);
+            Assert.Equal(DrawerModuleState.IdleRetracted, drawer.CurrentState);
+
+            Assert.Equal(Constants.EventType.DRAWER_OPENED, (await RunAsync("OPEN_DRAWER", DrawerName)).EventType);
+            Assert.Equal(DrawerModuleState.IdleEjected, drawer.CurrentState);
+            Assert.Null(await RunAsync("BOOK_DRAWER", DrawerName)); // only a retracted drawer is booked
+            Assert.Equal(Constants.Reason.NO_PLATE, Reason(await RunAsync("RUN_EXPERIMENT", DrawerName, slotId: 3), "AbortReason"));
+
+            Assert.Equal(Constants.EventType.DRAWER_BOOKING_RELEASED, (await RunAsync("RELEASE_DRAWER_BOOKING", DrawerName)).EventType);
+            Assert.False(drawer.IsExternallyBooked);
+            Assert.Equal(Constants.EventType.DRAWER_BOOKING_NOT_RELEASED, (await RunAsync("RELEASE_DRAWER_BOOKING", "NoSuchDrawer")).EventType);
+            Assert.Null(await RunAsync("SHAKE_PLATE", DrawerName));
+        }
+        finally
+        {
+            drawer.ReleaseExternalBooking();
+            if (drawer.CurrentState == DrawerModuleState.IdleEjected)
+            {
+                drawer.Retract();
+            }
         }
     }
 
@@ -96,34 +165,52 @@ public sealed class LabAutomationTests
         using var anonymous = await _host.Client.SendAsync(_host.Request(HttpMethod.Delete, path));
         Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
 
-        var token = Assert.IsType<TokenGrantedResult<TokenResponse>>(
-            await Services.GetRequiredService<ILocalTokenService>().GetUserAccessTokenAsync("DPCRService", "Service-1234"));
-        using var released = await _host.Client.SendAsync(_host.Request(HttpMethod.Delete, path, token.Value.AccessToken));
+        using var released = await _host.Client.SendAsync(_host.Request(HttpMethod.Delete, path, await LocalTokenAsync("DPCRService", "Service-1234")));
         Assert.Equal(HttpStatusCode.OK, released.StatusCode);
         Assert.False(Services.GetRequiredService<IHardwareInfo>().DrawerModules.Single().IsExternallyBooked);
     }
 
-    // what LabAutomationWorker does with a command: fetch it, run it through MediatR, acknowledge it to Suite
-    private async Task<JObject> RunNextCommandAsync(WebApplication suite, string address, string type, string drawerName)
+    // what LabAutomationWorker does with a command Suite hands out: run it through MediatR for its acknowledgement
+    private Task<AcknowledgeBase> RunAsync(string type, string drawerName, int slotId = 0)
+    {
+        var command = JsonConvert.DeserializeObject<NextCommandResult>(JsonConvert.SerializeObject(
+            new { id = Guid.NewGuid(), type, payload = new { drawerName, plateId = Guid.NewGuid(), slotId } }));
+        return Services.GetRequiredService<ILabAutomationService>().ProceedNextAutomationCommandAsync(command, CancellationToken.None);
+    }
+
+    private static string Reason(AcknowledgeBase acknowledge, string name) => JObject.Parse(acknowledge.Event).Value<string>(name);
+
+    private static async Task<Guid> QueueAsync(string address, string type, string drawerName)
     {
         var id = Guid.NewGuid();
-        using (var client = new HttpClient { BaseAddress = new Uri(address) })
+        using var client = new HttpClient { BaseAddress = new Uri(address) };
+        string command = JsonConvert.SerializeObject(new { id, type, payload = new { drawerName } });
+        using var queued = await client.PostAsync("stand-in/robot/commands", new StringContent(command, Encoding.UTF8, "application/json"));
+        queued.EnsureSuccessStatusCode();
+        return id;
+    }
+
+    // the drawer up and retracted, as the start leaves it (ApplicationInitializer)
+    private IDrawerModule ReadyDrawer()
+    {
+        IDrawerModule drawer = Services.GetRequiredService<IHardwareInfo>().DrawerModules.Single();
+        if (drawer.CurrentState == DrawerModuleState.Uninitialized)
         {
-            string command = JsonConvert.SerializeObject(new { id, type, payload = new { drawerName } });
-            using var queued = await client.PostAsync("stand-in/robot/commands", new StringContent(command, Encoding.UTF8, "application/json"));
-            queued.EnsureSuccessStatusCode();
+            drawer.Initialize();
+            drawer.Home();
+        }
+        else if (drawer.CurrentState == DrawerModuleState.IdleEjected)
+        {
+            drawer.Retract();
         }
 
-        var api = Services.GetRequiredService<ILabAutomationApiService>();
-        NextCommandResult next = await api.GetNextCommandAsync();
-        Assert.Equal(id, next.Id);
-        var acknowledge = await Services.GetRequiredService<ILabAutomationService>().ProceedNextAutomationCommandAsync(next, CancellationToken.None);
-        Assert.True((await api.AcknowledgeCommandAsync(next.Id, acknowledge)).IsCompleted);
-
-        RecordedRequest received = Assert.Single(suite.Services.GetRequiredService<SuiteState>().Requests,
-            r => r.Path == $"/instrument/v1/robot/command/complete/{id}");
-        return JObject.Parse(received.Body);
+        Assert.Equal(DrawerModuleState.IdleRetracted, drawer.CurrentState);
+        return drawer;
     }
+
+    private async Task<string> LocalTokenAsync(string user, string password) =>
+        Assert.IsType<TokenGrantedResult<TokenResponse>>(
+            await Services.GetRequiredService<ILocalTokenService>().GetUserAccessTokenAsync(user, password)).Value.AccessToken;
 
     // the instrument holds a token as if NorvoLio had issued it (a connection state change drops it)
     private async Task KeepTokenAsync(CancellationToken cancellationToken)
@@ -141,7 +228,7 @@ public sealed class LabAutomationTests
         DateTime deadline = DateTime.UtcNow + TimeSpan.FromSeconds(40);
         while (!condition())
         {
-            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for the Suite connection state");
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
             await Task.Delay(200);
         }
     }

@@ -10,8 +10,24 @@ using Flash.NorvoLio.Client.Dtos;
 using Flash.NorvoLio.Client.Services.Interfaces;
 using Flash.Module.Drawer;
 using Flash.Storages.Entities.Repositories.Interfaces;
+using Flash.Configuration.Microplate;
+using Flash.DataModel.Database.Enums;
+using Flash.DataModel.Microplate;
+using Flash.DataModel.Plates;
+using Flash.DataModel.Suite;
+using Flash.Features.Business.PlateProcessing.Abstractions;
+using Flash.Features.Business.PlateProcessing.Abstractions.TaskSequencer;
+using Flash.Features.Business.SuiteConnectionConfigurator.Abstractions;
+using Flash.Features.LowLevel.ApplicationLifecycle.Core.Interfaces;
+using Flash.Features.LowLevel.SuiteConnectionTesting.Abstractions;
+using Flash.Storages.Entities;
+using Flash.Storages.MicroplateStore.Abstractions;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SuiteServer;
 
 namespace Flash.Tests;
 
@@ -80,6 +96,203 @@ public sealed class PlateProcessingTests
         using var scope = Services.CreateScope();
         int queued = scope.ServiceProvider.GetRequiredService<IFlashTaskRepository>().GetAllQueuedTasksWithoutAuditTrail().Count();
         Assert.Equal(queued, JObject.Parse(await response.Content.ReadAsStringAsync()).Value<int>("payload"));
+    }
+
+    // a one-well plate type of the test's own (one image per channel), and a plate of it that the Suite stand-in knows
+    private const string Barcode = "0101PROCTEST00291200000001";
+
+    private const string OneWellPlateType = """
+        { "Name": "One well", "PlateType": "NP1", "Uuid": "NP1-TEST", "BarcodePattern": "^.{2}01.{22}$", "PlateHeight": 14.35,
+          "ImagingDirection": "ROW",
+          "RowDefinition": { "Count": 1, "Sections": 1, "WellPitch": 9.0, "SectionPitch": 0, "OffsetImaging": 11.24, "OffsetFilling": 11.24 },
+          "ColDefinition": { "Count": 1, "Sections": 1, "WellPitch": 9.0, "SectionPitch": 0, "OffsetImaging": 14.38, "OffsetFilling": 14.38 },
+          "Roller": { "Velocity": 20.0, "Force": 40 }, "VelocityProfiles": [ { "Uuid": "NP1-VP", "Waypoints": [] } ] }
+        """;
+
+    [Fact]
+    public async Task APlateFoundWhenTheDrawerClosesIsLinkedToItsSuitePlateRunThroughEveryStepAndReturnedToItsSlot()
+    {
+        string uuid = Guid.NewGuid().ToString();
+        string simulationPath = Path.Combine(AppContext.BaseDirectory, "Config", "Simulation.json");
+        string shippedSimulation = File.ReadAllText(simulationPath);
+        var plateTypes = Services.GetRequiredService<IMicroplateReferenceRepository>();
+        var shippedPlateTypes = plateTypes.GetAll();
+        var suiteConfiguration = Services.GetRequiredService<ISoftwareSuiteConfiguration>();
+        var shippedSuite = suiteConfiguration.ConnectionSetting;
+        var sequencer = Services.GetRequiredService<ITaskSequencer>();
+        int platesBefore = sequencer.GetAllPlates().Count(p => p != null);
+        await using var suite = SuiteServerApp.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        await suite.StartAsync();
+        string suiteAddress = suite.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        using var stop = new CancellationTokenSource();
+        var shutDowns = new List<Action>();
+        var tokenKeeper = KeepSuiteTokenAsync(stop.Token);
+        try
+        {
+            // Suite holds the plate and its run steps; the instrument is up as the start leaves it
+            var steps = JArray.Parse("""
+                [ { "index": 0, "velocityProfile": "NP1-VP" },
+                  { "index": 1, "cycles": [ { "index": 0, "numberOfCycles": 1, "cyclingSteps": [ { "index": 0, "temperature": 30, "duration": 1, "rampingSpeed": 5 } ] } ] },
+                  { "index": 2, "referenceChannelName": "Green", "imagingChannels": [
+                      { "name": "Green", "ledFilter": "GREEN", "cameraFilter": "GREEN", "gain": 1, "durationOfExposure": 100, "isReferenceChannel": true, "imageFileName": "Green" } ] } ]
+                """);
+            var plate = new JObject { ["barcode"] = Barcode, ["uuid"] = uuid, ["plateType"] = "NP1", ["plateStatus"] = "Waiting", ["dpcrRunSteps"] = steps };
+            using var suiteClient = new HttpClient { BaseAddress = new Uri(suiteAddress) };
+            (await suiteClient.PostAsync("instrument/v1/v2/plate", new StringContent(plate.ToString(), System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+            suiteConfiguration.ConnectionSetting = new SuiteConnectionSettings { Url = $"{suiteAddress}/instrument/v1/" };
+            await WaitUntil(() => Services.GetRequiredService<ISuiteConnectionStatusService>().IsConnected, "connected to the Suite stand-in");
+            plateTypes.ReplaceAll(shippedPlateTypes.Append(JsonConvert.DeserializeObject<MicroplateReference>(OneWellPlateType)).ToList());
+            shutDowns.AddRange(BringUpInstrument());
+            Services.GetRequiredService<IFlashPlateInfoDataEventHub>(); // as the start does: it links the plates found
+            StartOperator();
+
+            // the plate put into the fourth slot is found when the drawer closes, and linked
+            SetDrawerPlates(simulationPath, null, null, null, Barcode);
+            await CloseDrawerAsync();
+            var plates = Services.GetRequiredService<Flash.Storages.PlateStore.Abstractions.IFlashPlateInfoRepository>();
+            await WaitUntil(() => plates.GetPlateInfoByBarcode(Barcode)?.Uuid == uuid && sequencer.GetPlate(Barcode).RunSteps.Count == 3, "plate linked");
+
+            sequencer.RunPlate(Barcode, "tests");
+            await WaitUntil(() => sequencer.GetPlate(Barcode).ExecutionState is PlateState.Success or PlateState.Error or PlateState.Failed, "run ended", 120);
+
+            IPlate run = sequencer.GetPlate(Barcode);
+            Assert.Equal(PlateState.Success, run.ExecutionState);
+            Assert.All(run.RunSteps, step => Assert.Equal(Flash.DataModel.Tasks.TaskState.Completed, step.Status));
+            Assert.Equal(Barcode, (string)JObject.Parse(File.ReadAllText(simulationPath))["Plates"]!["Drawer1"]![3]);
+            string image = Path.Combine(AppContext.BaseDirectory, "Storage", uuid, "2-Imaging", "01", "GREEN.PNG");
+            Assert.StartsWith("Row ", Services.GetRequiredService<IPngMetadataHelper>().ReadMetadata(image)["Title"]);
+            using var scope = Services.CreateScope();
+            Assert.True(scope.ServiceProvider.GetRequiredService<FlashDbContext>().SynchronizationTasks
+                .Any(t => t.FlashPlate.PlateUuid == uuid && t.SynchronizationActivity == SynchronizationActivityEnum.UploadImage), "image upload queued");
+        }
+        finally
+        {
+            // the plate taken out again, and everything as it was
+            SetDrawerPlates(simulationPath, null, null, null, null);
+            for (int attempt = 0; attempt < 3 && sequencer.GetAllPlates().Count(p => p != null) > platesBefore; attempt++)
+            {
+                await CloseDrawerAsync();
+                await Task.Delay(TimeSpan.FromSeconds(6));
+            }
+
+            Assert.Equal(platesBefore, sequencer.GetAllPlates().Count(p => p != null));
+            shutDowns.ForEach(shutDown => shutDown());
+            File.WriteAllText(simulationPath, shippedSimulation);
+            plateTypes.ReplaceAll(shippedPlateTypes);
+            suiteConfiguration.ConnectionSetting = shippedSuite;
+            stop.Cancel();
+            await tokenKeeper;
+            if (Directory.Exists(Path.Combine(AppContext.BaseDirectory, "Storage", uuid)))
+            {
+                Directory.Delete(Path.Combine(AppContext.BaseDirectory, "Storage", uuid), true);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The modules up as the start leaves them; returns the shutdowns of those it brought up (the hand and the drawer stay up).
+    /// </summary>
+    private List<Action> BringUpInstrument()
+    {
+        var hardware = Services.GetRequiredService<IHardwareInfo>();
+        var shutDowns = new List<Action>();
+        if (hardware.HandModule.CurrentState != Flash.Module.Common.States.ModuleState.Ready)
+        {
+            hardware.HandModule.Initialize();
+            hardware.HandModule.Home();
+        }
+
+        if (Drawer.CurrentState == DrawerModuleState.Uninitialized)
+        {
+            Services.GetRequiredService<IDrawerInitializer>().PerformInitialization(Drawer);
+        }
+
+        var cycler = hardware.ThermoCyclerModules.Single();
+        if (cycler.CurrentState == TCModuleState.Uninitialized)
+        {
+            Services.GetRequiredService<IThermoCyclerInitializer>().PerformInitialization(cycler);
+            // its shutdown saves its statistics into its settings file
+            string settingsPath = Path.Combine(AppContext.BaseDirectory, "Config", $"TCModuleSettings{cycler.ID + 1}.json");
+            string settings = File.ReadAllText(settingsPath);
+            shutDowns.Add(() =>
+            {
+                cycler.ShutDown();
+                File.WriteAllText(settingsPath, settings);
+            });
+        }
+
+        if (hardware.PrimerRollerModule.CurrentState == PrimerRollerModuleState.Uninitialized)
+        {
+            Services.GetRequiredService<IPrimerRollerInitializer>().PerformInitialization();
+            shutDowns.Add(hardware.PrimerRollerModule.Shutdown);
+        }
+
+        if (hardware.ImagerModule.CurrentState == Flash.Module.Common.States.ModuleState.Uninitialized)
+        {
+            Services.GetRequiredService<IImagerInitializer>().PerformInitialization();
+            shutDowns.Add(hardware.ImagerModule.Shutdown);
+        }
+
+        if (hardware.BarcodeScannerModule.CurrentState == Flash.Module.Common.States.ModuleState.Uninitialized)
+        {
+            Services.GetRequiredService<IBarcodeScannerInitializer>().PerformInitialization();
+            shutDowns.Add(hardware.BarcodeScannerModule.ShutDown);
+        }
+
+        return shutDowns;
+    }
+
+    private void StartOperator()
+    {
+        try
+        {
+            Services.GetRequiredService<INormalOperatorInitializer>().StartWorker();
+        }
+        catch (InvalidOperationException)
+        {
+            // already started by another test
+        }
+    }
+
+    private async Task CloseDrawerAsync()
+    {
+        string token = await LocalTokenAsync();
+        (await _host.Client.SendAsync(_host.Request(HttpMethod.Post, $"api/instrument/{Drawer.Name}/eject", token))).EnsureSuccessStatusCode();
+        (await _host.Client.SendAsync(_host.Request(HttpMethod.Post, $"api/instrument/{Drawer.Name}/retract", token))).EnsureSuccessStatusCode();
+    }
+
+    // the plates of drawer 1, none elsewhere
+    private static void SetDrawerPlates(string simulationPath, params string[] barcodes)
+    {
+        var simulation = JObject.Parse(File.ReadAllText(simulationPath));
+        foreach (var device in ((JObject)simulation["Plates"]!).Properties())
+        {
+            device.Value = new JArray(device.Value.Select(_ => JValue.CreateNull()));
+        }
+
+        simulation["Plates"]!["Drawer1"] = new JArray(barcodes.Cast<object>().ToArray());
+        File.WriteAllText(simulationPath, simulation.ToString());
+    }
+
+    // NorvoLio does not answer here: the instrument holds a token as if it had issued one
+    private async Task KeepSuiteTokenAsync(CancellationToken cancellationToken)
+    {
+        var tokenStore = Services.GetRequiredService<ITokenStore>();
+        while (!cancellationToken.IsCancellationRequested)
+        {
+            tokenStore.StoreAuthDetails("{\"access_token\":\"plate-tests\",\"expires_in\":3600}");
+            await Task.Delay(100, CancellationToken.None);
+        }
+    }
+
+    private static async Task WaitUntil(Func<bool> condition, string what, int seconds = 40)
+    {
+        DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, $"timed out waiting for: {what}");
+            await Task.Delay(200);
+        }
     }
 
     private static ThermocycleProfileCycling Cycling(float temperature, float rampingSpeed) => new()

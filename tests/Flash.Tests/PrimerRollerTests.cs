@@ -1,7 +1,10 @@
 using Flash.Common.ServiceResponse;
+using Flash.Configuration.Microplate;
 using Flash.Common.Services.HardwareInfo.Abstractions;
 using Flash.DataModel.MechanicalTeaching;
+using Flash.DataModel.Microplate;
 using Flash.DataModel.Modules;
+using Flash.DataModel.Plates;
 using Flash.DataModel.Tasks;
 using Flash.Features.Business.Maintenance.Calibration.Abstractions;
 using Flash.Features.Business.Maintenance.Calibration.Abstractions.Models;
@@ -11,10 +14,13 @@ using Flash.Module.PrimerRoller;
 using Flash.Storages.Cache.Abstractions;
 using Flash.Storages.Cache.Abstractions.Extensions;
 using Flash.Storages.Cache.Core;
+using Flash.Storages.MicroplateStore.Abstractions;
+using Flash.Storages.PlateStore.Abstractions;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Talbetra.Flash.Common.Logger;
 using Talbetra.Flash.Driver.Arm;
+using Talbetra.Flash.Driver.Motor;
 
 namespace Flash.Tests;
 
@@ -26,6 +32,8 @@ namespace Flash.Tests;
 public class PrimerRollerTests
 {
     private static readonly string SimulationPath = Path.Combine(AppContext.BaseDirectory, "Config", "Simulation.json");
+
+    private static readonly string SettingsPath = Path.Combine(AppContext.BaseDirectory, "Config", "PrimerRollerModuleSettings.json");
 
     private readonly FlashHost _host;
 
@@ -43,6 +51,8 @@ public class PrimerRollerTests
         var settings = Get<ICacheService>().GetPrimerRollerModuleSettings();
         var firmware = settings.FillSetting.AxisSetting[ArmAxes.Axis1].Firmware;
         var (offset, current) = (firmware.HomeOffset, firmware.TravelCurrent);
+        string settingsText = File.ReadAllText(SettingsPath);
+        string simulation = File.ReadAllText(SimulationPath);
         var fillingSettings = new FillingCalibrationSettings { Offset = 7, MotorTravelCurrent = 0.8f, Destination = 10, Velocity = 5, Acceleration = 50 };
         bool initialized = false;
         try
@@ -53,16 +63,16 @@ public class PrimerRollerTests
             SetPrimerPlate("CAL-PLATE-1");
             primer.UnClamp();
             Assert.Equal(ServiceResponseCode.Success, await filling.StartCalibrationAsync(fillingSettings));
-            Assert.Equal(new PrimerFillingCalibrationState(true, false, false, ServiceResponseCode.Success, TaskState.Done),
-                filling.GetCurrentCalibrationState());
             Assert.Equal(ServiceResponseCode.Success, await roll.StartCalibrationAsync(new RollCalibrationSettings { Offset = 1.5, Force = 40 }));
-            Assert.Equal(new PrimerRollCalibrationState(false, ServiceResponseCode.Success, TaskState.Done), roll.GetCurrentCalibrationState());
+            var status = (await MaintenanceHttp.SendAsync(_host, HttpMethod.Get, "api/calibration/primer/status"))["payload"]!;
+            Assert.Equal((true, false, false, ServiceResponseCode.Success, TaskState.Done, false, ServiceResponseCode.Success, TaskState.Done),
+                (status.Value<bool>("isPlateDetected"), status.Value<bool>("isUnClamped"), status.Value<bool>("isFillingCalibrating"),
+                    status["fillingResult"]!.ToObject<ServiceResponseCode>(), status["fillingStatus"]!.ToObject<TaskState>(),
+                    status.Value<bool>("isRollCalibrating"), status["rollResult"]!.ToObject<ServiceResponseCode>(),
+                    status["rollStatus"]!.ToObject<TaskState>()));
 
-            Assert.Equal(ServiceResponseCode.Success, filling.SaveCalibration(out var before, out var after));
-            Assert.Contains($"\"HomeOffset\":{offset}", before);
-            Assert.Contains("\"HomeOffset\":7", after);
-            Assert.Equal(ServiceResponseCode.Success, roll.SaveCalibration(out before, out after));
-            Assert.Equal("null", before);
+            Assert.Equal(ServiceResponseCode.Success, await MaintenanceHttp.PostAsync(_host, "api/calibration/primer/save/filling"));
+            Assert.Equal(ServiceResponseCode.Success, await MaintenanceHttp.PostAsync(_host, "api/calibration/primer/save/roll"));
 
             var read = new CacheService().GetPrimerRollerModuleSettings();
             Assert.Equal((short)7, read.FillSetting.AxisSetting[ArmAxes.Axis1].Firmware.HomeOffset);
@@ -75,8 +85,62 @@ public class PrimerRollerTests
         {
             (firmware.HomeOffset, firmware.TravelCurrent) = (offset, current);
             settings.RollCalibration = null;
-            Get<IConfigFileSaver>().Save(settings, ConfigCacheKey.PrimerRollerModuleSettings);
-            SetPrimerPlate(null);
+            File.WriteAllText(SettingsPath, settingsText);
+            File.WriteAllText(SimulationPath, simulation);
+            ShutDown(primer, initialized);
+        }
+    }
+
+    [Fact]
+    public async Task APlateIsStoredInThePrimerPrimedWithAVelocityProfileOfItsPlateTypeAndReturnedOverApiServicingPrimerRoller()
+    {
+        const string barcode = "PRIME-TEST-0001";
+        var primer = Get<IHardwareInfo>().PrimerRollerModule;
+        var tracker = Get<IBarcodesTracker>();
+        var microplates = Get<IMicroplateReferenceRepository>();
+        var references = microplates.GetAll();
+        string simulation = File.ReadAllText(SimulationPath);
+        bool initialized = false;
+        try
+        {
+            initialized = BringUp(primer);
+            Assert.Equal(ServiceResponseCode.PlatePositionAtDrawerNotFound810, await MaintenanceHttp.PostAsync(_host, $"api/servicing/primer-roller/store/{barcode}"));
+
+            // an empty slot (index 1) of drawer 1 gets the plate, its barcode known as the drawer scan finds it
+            SetPlate("Drawer1", 1, barcode);
+            tracker.SetPlateBarcodeAt(0, 1, barcode);
+            microplates.ReplaceAll(references.Append(new MicroplateReference
+            {
+                Name = "Priming test plate", BarcodePattern = $"^{barcode}$", VelocityProfiles = new List<VelocityProfile>
+                {
+                    new() { Uuid = "prime-test", Name = "Prime test", Waypoints = new List<FlashMotorTarget> { new() { Position = 10, Velocity = 5, Acceleration = 50 } } }
+                }
+            }).ToList());
+
+            Assert.Equal(ServiceResponseCode.Success, await MaintenanceHttp.PostAsync(_host, $"api/servicing/primer-roller/store/{barcode}"));
+            Assert.Equal(PrimerRollerModuleState.Clamped, primer.CurrentState);
+            Assert.Equal(barcode, tracker.GetPlateInfo(primer.Name)?.Barcode);
+            SetPlate("Drawer1", 1, null);
+            SetPlate("Fill", 0, barcode);
+
+            Assert.Equal(ServiceResponseCode.NotFound, await MaintenanceHttp.PostAsync(_host, "api/servicing/primer-roller/run/no-such-profile"));
+            Assert.Equal(ServiceResponseCode.Success, await MaintenanceHttp.PostAsync(_host, "api/servicing/primer-roller/run/prime-test"));
+            Assert.Equal(PrimerRollerModuleState.Clamped, primer.CurrentState);
+
+            Assert.Equal(ServiceResponseCode.Success, await MaintenanceHttp.PostAsync(_host, $"api/servicing/primer-roller/return/{barcode}"));
+            Assert.Null(tracker.GetPlateInfo(primer.Name));
+            Assert.Equal(new PlatePositionAtDrawer(Get<IHardwareInfo>().DrawerModules[0], 1).GetTargetName(), tracker.SearchBarcodeInDrawer(barcode)?.GetTargetName());
+        }
+        finally
+        {
+            File.WriteAllText(SimulationPath, simulation);
+            microplates.ReplaceAll(references);
+            tracker.SetPlateBarcodeAt(0, 1, null);
+            if (primer.CurrentState == PrimerRollerModuleState.Unclamped)
+            {
+                primer.Clamp();
+            }
+
             ShutDown(primer, initialized);
         }
     }
@@ -86,6 +150,7 @@ public class PrimerRollerTests
     {
         var exchange = Get<IExchangeRollerService>();
         var primer = Get<IHardwareInfo>().PrimerRollerModule;
+        string simulation = File.ReadAllText(SimulationPath);
         bool initialized = false;
         try
         {
@@ -106,7 +171,7 @@ public class PrimerRollerTests
         }
         finally
         {
-            SetPrimerPlate(null);
+            File.WriteAllText(SimulationPath, simulation);
             ShutDown(primer, initialized);
         }
     }
@@ -134,10 +199,16 @@ public class PrimerRollerTests
         }
     }
 
-    private static void SetPrimerPlate(string barcode)
+    private static void SetPrimerPlate(string barcode) => SetPlate("Fill", 0, barcode);
+
+    /// <summary>
+    /// Places (or with null takes away) a plate the simulated sensors see: stands for the plate moves of the hand until
+    /// the simulation follows them.
+    /// </summary>
+    private static void SetPlate(string device, int index, string barcode)
     {
         var simulation = JObject.Parse(File.ReadAllText(SimulationPath));
-        simulation["Plates"]!["Fill"] = new JArray(barcode is null ? JValue.CreateNull() : new JValue(barcode));
+        simulation["Plates"]![device]![index] = barcode is null ? JValue.CreateNull() : new JValue(barcode);
         File.WriteAllText(SimulationPath, simulation.ToString());
     }
 

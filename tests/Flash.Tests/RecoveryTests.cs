@@ -103,6 +103,7 @@ public class RecoveryTests
         finally
         {
             Environment.SetEnvironmentVariable("PATH", path);
+            File.Delete(log);
         }
     }
 
@@ -118,7 +119,8 @@ public class RecoveryTests
     [Fact]
     public async Task TheStartInitializesTheInstrumentOnceTheHostRunsAndShutsItDownOnStopping()
     {
-        await using (WebApplication app = await StartProgramAsync())
+        using var config = new ConfigFilesRestorer();
+        await using (WebApplication app = await StartProgramAsync(config))
         {
             var hardware = app.Services.GetRequiredService<IHardwareInfo>();
             Assert.Equal(ModuleState.Idle, hardware.HandModule.CurrentState);
@@ -134,7 +136,8 @@ public class RecoveryTests
     [Fact]
     public async Task AFaultThatNeedsARestartIsAnsweredAsSuchAndClearedOnlyBeforeTheRestart()
     {
-        await using WebApplication app = await StartProgramAsync();
+        using var config = new ConfigFilesRestorer();
+        await using WebApplication app = await StartProgramAsync(config);
         var cycler = Assert.Single(app.Services.GetRequiredService<IHardwareInfo>().ThermoCyclerModules);
         cycler.SetFault(ServiceResponseCode.TemperatureControllerFailure);
         var handler = app.Services.GetRequiredService<IErrorClearingRequestHandler>();
@@ -153,14 +156,41 @@ public class RecoveryTests
         await app.StopAsync();
     }
 
+    [Fact]
+    public async Task ClearingWithoutRestartHomesTheFaultedModuleReturnsThePlateLeftInItAndRescans()
+    {
+        using var config = new ConfigFilesRestorer();
+        await using WebApplication app = await StartProgramAsync(config);
+        using var hub = await HubClient.ConnectAsync(app);
+        var cycler = Assert.Single(app.Services.GetRequiredService<IHardwareInfo>().ThermoCyclerModules);
+        config.SetPlates("Cycler1", ""); // a plate without a readable barcode: nothing to link to Suite
+        cycler.SetFault(ServiceResponseCode.CyclerDriverError);
+        const string storedToAFreeSlot = "Store plate to Module: Drawer, Slot: 0";
+        int storedBefore = CountOccurrences(await ReadShared(LogPath), storedToAFreeSlot);
+
+        var result = app.Services.GetRequiredService<IErrorClearingRequestHandler>().ClearAllModulesErrorsWithoutRestart();
+
+        Assert.True(result.ClearingSuccessful);
+        Assert.Equal(new ModuleError(cycler.Name, (int)ServiceResponseCode.CyclerDriverError), Assert.Single(result.ModulesWithClearedErrors));
+        Assert.True(result.EscapingPlatesSuccessful);
+        Assert.True(result.ScanningBarcodesSuccessful);
+        Assert.False(cycler.IsFaulted);
+        Assert.True(CountOccurrences(await ReadShared(LogPath), storedToAFreeSlot) > storedBefore);
+        string messages = await hub.ReceiveUntilAsync("\"Step\":\"BarcodeScanning\",\"ModuleName\":null,\"State\":1");
+        Assert.Contains($"\"Step\":\"{cycler.Name}\",\"ModuleName\":\"{cycler.Name}\",\"State\":1", messages);
+        await app.StopAsync();
+    }
+
     private string LogPath => Path.Combine(_host.LogDirectory, "Flash.log");
 
     /// <summary>
     /// A second program, started as Main starts it (its own instrument, which no other test touches), once its
-    /// initialization has finished.
+    /// initialization and its scan of the (emptied) drawer have finished: no plate of it is linked to Suite and its hand
+    /// does not move after it stops.
     /// </summary>
-    private async Task<WebApplication> StartProgramAsync()
+    private async Task<WebApplication> StartProgramAsync(ConfigFilesRestorer config)
     {
+        config.SetPlates("Drawer1", null, null, null, null);
         const string finished = "Application initializer finished";
         int finishedBefore = CountOccurrences(await ReadShared(LogPath), finished);
         WebApplication app = Program.CreateApplication(new[] { "--urls", "http://127.0.0.1:0" });
@@ -172,6 +202,8 @@ public class RecoveryTests
             await Task.Delay(200);
         }
 
+        using var hub = await HubClient.ConnectAsync(app);
+        await hub.ReceiveUntilAsync("{\"IsDone\":true,\"DrawerID\":0},\"Topic\":\"ScanBarcodeOperation\"");
         return app;
     }
 
@@ -188,4 +220,74 @@ public class RecoveryTests
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(testFile)!, "../../stubs/ServiceManager"));
 
     private T Get<T>() => _host.App.Services.GetRequiredService<T>();
+}
+
+/// <summary>
+/// Puts back the settings files a started program writes (a fault saves the module's latching error and error count)
+/// and the simulated plates a test places.
+/// </summary>
+internal sealed class ConfigFilesRestorer : IDisposable
+{
+    private static readonly string Folder = Path.Combine(AppContext.BaseDirectory, "Config");
+    private readonly Dictionary<string, byte[]> _files = Directory.GetFiles(Folder, "*.json").ToDictionary(f => f, File.ReadAllBytes);
+
+    public void SetPlates(string device, params string[] barcodes)
+    {
+        string path = Path.Combine(Folder, "Simulation.json");
+        var simulation = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path));
+        simulation["Plates"]![device] = new Newtonsoft.Json.Linq.JArray(barcodes);
+        File.WriteAllText(path, simulation.ToString());
+    }
+
+    public void Dispose()
+    {
+        foreach (var (path, content) in _files.Where(f => !File.ReadAllBytes(f.Key).SequenceEqual(f.Value)))
+        {
+            File.WriteAllBytes(path, content);
+        }
+    }
+}
+
+/// <summary>
+/// A UI of the program: a SignalR client of its hub (JSON protocol over a WebSocket) that keeps what it receives.
+/// </summary>
+internal sealed class HubClient : IDisposable
+{
+    private readonly System.Net.WebSockets.ClientWebSocket _socket = new();
+    private readonly System.Text.StringBuilder _received = new();
+
+    public static async Task<HubClient> ConnectAsync(WebApplication app)
+    {
+        var client = new HubClient();
+        var address = new Uri(app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>().Features
+            .Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()!.Addresses.First());
+        await client._socket.ConnectAsync(new Uri($"ws://{address.Authority}{Program.HubRoute}"), CancellationToken.None);
+        await client._socket.SendAsync("{\"protocol\":\"json\",\"version\":1}\u001e"u8.ToArray(),
+            System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken.None);
+        return client;
+    }
+
+    /// <summary>
+    /// What it has received once a message holds the text (or after 30 s).
+    /// </summary>
+    public async Task<string> ReceiveUntilAsync(string text)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var buffer = new byte[8192];
+        while (!_received.ToString().Contains(text) && !timeout.IsCancellationRequested)
+        {
+            try
+            {
+                var frame = await _socket.ReceiveAsync(buffer, timeout.Token);
+                _received.Append(System.Text.Encoding.UTF8.GetString(buffer, 0, frame.Count));
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+
+        return _received.ToString();
+    }
+
+    public void Dispose() => _socket.Dispose();
 }

@@ -2,6 +2,14 @@ using System.IO.Compression;
 using Flash.Common.ServiceResponse;
 using Flash.Common.Services.JournalLogs.Abstractions;
 using Flash.Configuration;
+using Flash.Configuration.Extensions;
+using Flash.DataModel.Database.Interface;
+using Flash.DataModel.Suite;
+using Flash.Features.Business.SuiteConnectionConfigurator.Abstractions;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using SuiteServer;
 using Flash.DataModel.Database.Enums;
 using Flash.Features.Business.ResourcesAvailability.Abstractions;
 using Flash.Features.Business.ResourcesAvailability.Core;
@@ -121,6 +129,66 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
+    public async Task CancelStopsARunningCopyAndRemovesIt()
+    {
+        // A package made before (as the scheduled upload does) leaves nothing for the cancel to wait for.
+        DateTime now = DateTime.UtcNow;
+        File.Delete(Services.GetRequiredService<ISupportPackageService>().GeneratePackage(now.AddMinutes(-1), now).PackagePath);
+        WritePackage(HigherVersion(), 1);
+        for (var i = 0; i < 40; i++)
+        {
+            File.WriteAllBytes(Path.Combine(_disk, "update", "bin", $"part{i}.bin"), new byte[20_000_000]);
+        }
+
+        UpdateService.GetPackageInfo();
+
+        Task<ServiceResponse<SoftwareUpdateStartResult>> start = Controller.StartSoftwareUpdate();
+        while (UpdateService.GetPreparingUpdateStatus().CopiedFiles == 0)
+        {
+            await Task.Delay(10);
+        }
+
+        Controller.CancelSoftwareUpdate();
+
+        Assert.False((await start).Payload.Result);
+        PrepareUpdateStatusInfo status = UpdateService.GetPreparingUpdateStatus();
+        Assert.True(status.IsCancelled);
+        Assert.False(status.IsCompleted);
+        Assert.True(status.CopiedFiles < status.TotalFiles);
+        Assert.False(Directory.Exists("update"));
+    }
+
+    [Fact]
+    public async Task ASupportPackageUploadedToSuiteArrivesWhole()
+    {
+        await using WebApplication suite = SuiteServerApp.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        await suite.StartAsync();
+        string address = suite.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var suiteConfiguration = Services.GetRequiredService<ISoftwareSuiteConfiguration>();
+        string shippedUrl = suiteConfiguration.Url;
+        ApplicationSettingsConfigJson shipped = _cache.GetApplicationSettingsConfigJson();
+        var withoutSimulation = shipped.Clone<ApplicationSettingsConfigJson>();
+        withoutSimulation.SoftwareSuite.Simulation = false;
+        _cache.SetConfigCacheItem(ConfigCacheKey.ApplicationSettings, withoutSimulation);
+        suiteConfiguration.ConnectionSetting = new SuiteConnectionSettings { Url = $"{address}/instrument/v1/" };
+        try
+        {
+            DateTime now = DateTime.UtcNow;
+            ServiceResponse response = await Services.GetRequiredService<ISupportPackageService>().UploadToSuiteAsync(now.AddHours(-1), now);
+
+            // The stand-in takes a package only when the SHA1 of the file it received is the checksum sent with it.
+            Assert.Equal(ServiceResponseCode.Success, response.Code);
+            RecordedRequest upload = Assert.Single(suite.Services.GetRequiredService<SuiteState>().Requests, r => r.Path.StartsWith("/instrument/v1/service/log"));
+            Assert.Matches(@"^file:SupportPackage_SIM-0001_\d{8}_\d{6}\.zip:[1-9]\d* bytes$", upload.Body);
+        }
+        finally
+        {
+            suiteConfiguration.ConnectionSetting = new SuiteConnectionSettings { Url = shippedUrl };
+            _cache.SetConfigCacheItem(ConfigCacheKey.ApplicationSettings, shipped);
+        }
+    }
+
+    [Fact]
     public void SupportPackageHoldsTheLogsTheSettingsWithoutPasswordsAndTheCommandOutputs()
     {
         DateTime now = DateTime.UtcNow;
@@ -212,6 +280,11 @@ public sealed class UpdateTests : IDisposable
             Assert.Equal(SynchronizationStatusEnum.WaitingForProcess, task.SynchronizationStatus);
             Assert.True(File.Exists(package));
             Assert.Matches(@"^\d\d/\d{1,2}/\d{4} \d\d:\d\d:\d\d\.\d{5},\d\d/\d{1,2}/\d{4} \d\d:\d\d:\d\d\.\d{5}$", task.Parameter4);
+            // As the synchronizer reads it back: the package's range, a day and half an hour up to when it was made.
+            var upload = Assert.IsAssignableFrom<IFlashScheduledSupportPckgToUpload>(database
+                .GetRequiredService<IFlashDataModelConverter>().ConvertSynchronizationTaskToIFlashTaskParam(task));
+            Assert.Equal(TimeSpan.FromMinutes(24 * 60 + 30), upload.ToDate - upload.FromDate);
+            Assert.InRange(DateTime.UtcNow - upload.ToDate, TimeSpan.Zero, TimeSpan.FromMinutes(1));
         }
         finally
         {

@@ -45,13 +45,14 @@ namespace Flash.Module.Thermocycler
         }
 
         /// <summary>
-        /// Homes the clamper: the cycler ends open.
+        /// Homes the clamper: the cycler ends clamped, its idle state (the plate commands take a cycler that is ready to
+        /// unclamp, and open it to store a plate).
         /// </summary>
         public void Home()
         {
             StateTransition.Prerequisite.Any(TCModuleState.Idle, TCModuleState.Unclamped, TCModuleState.HalfClamped)
                 .Begin(TCModuleState.Busy)
-                .End(TCModuleState.Unclamped)
+                .End(TCModuleState.Clamped)
                 .Execute(() => RunClamperSequence(TCSequence.Home, ServiceResponseCode.ModuleHomingError));
         }
 

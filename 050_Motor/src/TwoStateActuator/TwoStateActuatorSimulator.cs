@@ -11,7 +11,8 @@ namespace Talbetra.Flash.Driver.TwoStateActuator;
 /// <summary>
 ///     The two-state actuator of the simulated instrument (<see cref="TwoStateTypes.Simulation" />): a simulated
 ///     motor that goes to the limit switch of the requested state. <see cref="PressButton" /> and
-///     <see cref="Push" /> stand for the drawer's HMI button and a manual push of the drawer.
+///     <see cref="Push" /> stand for the drawer's HMI button and a manual push of the drawer. The hand's gripper
+///     takes or leaves plates in the simulation file (<see cref="PlateSimulation.GripperMoved" />).
 /// </summary>
 public class TwoStateActuatorSimulator : ITwoStateActuator<bool>, ISimulatedDevice
 {
@@ -85,6 +86,11 @@ public class TwoStateActuatorSimulator : ITwoStateActuator<bool>, ISimulatedDevi
     {
         _logger.LogInfo($"{this}, SetValue {(activate ? "activated" : "de-activated")} position");
         MoveToLimitSwitch(GetDirection(activate), double.NaN, double.NaN, true);
+        // the hand's gripper (its motor is the TwoStateArmBase device, as HandModule reads its diagnostics)
+        if (_setting.DeviceType == DeviceType.TwoStateArmBase)
+        {
+            PlateSimulation.GripperMoved(activate);
+        }
     }
 
     /// <summary>

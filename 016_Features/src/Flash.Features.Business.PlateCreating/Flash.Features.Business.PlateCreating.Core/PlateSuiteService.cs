@@ -140,6 +140,7 @@ namespace Flash.Features.Business.PlateCreating.Core
             switch (lastQueuedLockRelatedTask)
             {
                 // When latest activity is pending request, TryGetPlateLockAsync is called and the plate should be locked
+                case null:
                 case SynchronizationActivityEnum.LockedRequestPending:
                     _logger.LogDebug($"Locking {plateInfo.Barcode}");
                     return await _plateApiService.LockPlateAsync(plateInfo);

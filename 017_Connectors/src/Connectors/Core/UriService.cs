@@ -41,6 +41,8 @@ namespace Flash.Connectors.SuiteConnector.Core
 
         private string FormatDate(DateTime date)
         {
+            // A date read back from the synchronization queue has no kind: it was written as UTC.
+            date = date.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(date, DateTimeKind.Utc) : date;
             return Uri.EscapeDataString(date.ToUniversalTime().ToString(_softwareSuiteConfiguration.TimeFormat, CultureInfo.InvariantCulture));
         }
     }

@@ -12,6 +12,8 @@ public static class PlateStateExtensions
             case PlateState.RUN_COMPLETED:
             case PlateState.ABORT_FAILED:
             case PlateState.STOP_FAILED:
+            case PlateState.Idle:
+            case PlateState.Success: case PlateState.Aborted: case PlateState.Error: case PlateState.AbortedWithPendingError: case PlateState.FailedWithPendingError:
                 return true;
         }
         return false;
@@ -26,6 +28,7 @@ public static class PlateStateExtensions
             case PlateState.STOPPED:
             case PlateState.ABORT_FAILED:
             case PlateState.STOP_FAILED:
+            case PlateState.Success: case PlateState.Aborted: case PlateState.Error: case PlateState.AbortedWithPendingError: case PlateState.FailedWithPendingError:
                 return true;
         }
         return false;
@@ -39,10 +42,11 @@ public static class PlateStateExtensions
             case PlateState.RUNNING:
             case PlateState.ABORT_REQUESTED:
             case PlateState.STOP_REQUESTED:
+            case PlateState.Queued: case PlateState.Running: case PlateState.Aborting: case PlateState.Failed:
                 return true;
         }
         return false;
     }
 
-    public static bool CanAbort(this PlateState me) => me == PlateState.RUN_REQUESTED || me == PlateState.RUNNING;
+    public static bool CanAbort(this PlateState me) => me is PlateState.RUN_REQUESTED or PlateState.RUNNING or PlateState.Queued or PlateState.Running;
 }

@@ -30,12 +30,15 @@ public enum TaskState
     TransportError,
     Warning,
 
+    // an imaging started that waits in the operator's queue to go on (NormalOperator puts it back there); not the
+    // state a command starts its task with
+    InProgress,
+
     Queued = Idle,
     Ready = Idle,
     Submitted = Idle,
     ToDo = Idle,
     Transporting = Pending,
-    InProgress = Running,
     Processing = Running,
     ProcessActionRunning = Running,
     Started = Running,

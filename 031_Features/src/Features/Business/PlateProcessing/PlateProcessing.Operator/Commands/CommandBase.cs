@@ -27,9 +27,13 @@ namespace Flash.Features.Business.PlateProcessing.Operator.Commands
 
         protected TNotifier Notifier { get; }
 
+        /// <summary>
+        /// The task runs; a plate move is transporting from its start (the plate sequencer takes a return task that
+        /// has started but not ended only in that state).
+        /// </summary>
         protected void NotifyTaskStart()
         {
-            CommandTask.State = TaskState.Running;
+            CommandTask.State = CommandTask is MovePlateTask ? TaskState.Transporting : TaskState.Running;
             NotifyTaskEnd();
         }
 

@@ -98,18 +98,22 @@ namespace Flash.Features.Business.PlateProcessing.Operator.Commands
             (processDone?.GetValue(this) as ManualResetEvent)?.Set();
         }
 
+        /// <summary>
+        /// Takes the plate out of its module, which is opened for it (an idle primer/roller or cycler stands clamped)
+        /// and closed again once empty.
+        /// </summary>
         protected virtual void Retrieve(PlatePosition positionFrom, bool useAlternativeUnClamp = false, bool isSensorCheck = false)
         {
             CommandTask.PlateTransportState = PlateTransportState.Retrieving;
-            if (positionFrom.Module is IModuleWithClamper clamper && clamper.IsReadyToUnclamp())
-            {
-                if (useAlternativeUnClamp && clamper is ITCModule tcModule)
-                    tcModule.ShortUnClamp();
-                else
-                    clamper.UnClamp();
-            }
+            UnClamp(positionFrom, useAlternativeUnClamp);
 
             HandModule.Retrieve(positionFrom);
+            if (positionFrom.Module is IModuleWithClamper emptied && emptied.CanBeClamped())
+            {
+                emptied.Clamp();
+            }
+
+            CheckDrawerSlot(positionFrom);
 
             CurrentPlatePosition = new PlatePosition(HandModule);
             BarcodesTracker.ReportPlatePosition(HandModule.Name, CommandTask.PlateInfo);
@@ -119,8 +123,10 @@ namespace Flash.Features.Business.PlateProcessing.Operator.Commands
         protected void Store(PlatePosition positionTo, bool useAlternativeUnClamp = false)
         {
             CommandTask.PlateTransportState = PlateTransportState.Storing;
+            UnClamp(positionTo, useAlternativeUnClamp);
 
             HandModule.Store(positionTo);
+            CheckDrawerSlot(positionTo);
 
             CurrentPlatePosition = positionTo;
             if (positionTo is PlatePositionAtDrawer atDrawer)
@@ -134,6 +140,28 @@ namespace Flash.Features.Business.PlateProcessing.Operator.Commands
             }
 
             CommandTask.PlateTransportState = PlateTransportState.PlateInTargetModule;
+        }
+
+        /// <summary>
+        /// A drawer slot the plate left or came to reads its plate sensor again (the return checks the slot is free).
+        /// </summary>
+        private static void CheckDrawerSlot(PlatePosition position)
+        {
+            if (position is PlatePositionAtDrawer atDrawer && atDrawer.Module is IDrawerModuleWithPlate drawer)
+            {
+                drawer.HasPlateInSlot(atDrawer.DrawerSlot);
+            }
+        }
+
+        private static void UnClamp(PlatePosition position, bool useAlternativeUnClamp)
+        {
+            if (position.Module is IModuleWithClamper clamper && clamper.IsReadyToUnclamp())
+            {
+                if (useAlternativeUnClamp && clamper is ITCModule tcModule)
+                    tcModule.ShortUnClamp();
+                else
+                    clamper.UnClamp();
+            }
         }
 
         private void Release(IModule module)

@@ -179,7 +179,14 @@ namespace Flash.Features.Business.SupportPackages.Core.Service
         public SupportPackageGenerationResult GeneratePackage(DateTime since, DateTime until)
         {
             RecreateCancellationTokenSource();
-            return GeneratePackageInternal(since, until);
+            try
+            {
+                return GeneratePackageInternal(since, until);
+            }
+            finally
+            {
+                _mreExportOrUploadComplete.Set();
+            }
         }
 
         public async Task<ServiceResponse> UploadToSuiteAsync(DateTime fromDate, DateTime toDate)

@@ -61,7 +61,7 @@ namespace Flash.Features.Business.HandCalibration.Core.AutomaticCalibration
             var currentCommand = _commandContainer.GetCommand<AutomaticHandCalibrationCommand>();
             if (currentCommand is not null) return ServiceResponseCode.CommandInProgress;
 
-            if (drawer.Booked || drawer.CurrentState != DataModel.Modules.DrawerModuleState.Open || !_handModule.Free) return ServiceResponseCode.ModuleBooked;
+            if (drawer.Booked || drawer.CurrentState != DataModel.Modules.DrawerModuleState.IdleRetracted || !_handModule.Free) return ServiceResponseCode.ModuleBooked;
 
             var task = new HandToCalibrationTask(new DataModel.Plates.PlatePositionAtDrawer(drawer, slot), true);
             var calibrationCommand = new AutomaticHandCalibrationCommand(_handModule, task, _griperCalibrationProgress,

@@ -28,8 +28,26 @@ namespace Flash.Features.Business.PlateProcessing.Core.TaskSequencer
             };
 
             task.IsAutomaticSealerUsed = isAutomaticSealerUsed;
+            progressInfo.EstimatedTotalStepTime = EstimateMilliseconds(task, progressInfo.EstimatedTotalStepTime);
+            if (runStep.IsCompleted)
+            {
+                progressInfo.ElapsedStepTime = progressInfo.EstimatedTotalStepTime;
+            }
+
             return task;
         }
+
+        /// <summary>
+        /// The step's time (ms) as far as the step tells it (progress and remaining times are shares of it): the holds of
+        /// every cycle of a thermocycling, one exposure (µs) per image of an imaging, at least 1 ms.
+        /// </summary>
+        private static int EstimateMilliseconds(ProgressiveTaskBase task, int estimate) => task switch
+        {
+            ThermocycleTask thermocycle => thermocycle.Cycles.Sum(c => c.NumberOfCycles * c.CyclingSteps.Sum(s => s.Duration)) * 1000,
+            ImagingTask { PlateInfo.MicroplateReference: not null } imaging when imaging.ImagingChannels.Count > 0 =>
+                Math.Max(1, (int)(imaging.ImagesToCaptureCount * imaging.ImagingChannels.Average(c => c.DurationOfExposure) / 1000)),
+            _ => estimate
+        };
 
         /// <summary>
         /// The fill follows the waypoints of the run step's velocity profile (of the plate's microplate reference); the

@@ -19,8 +19,9 @@ using Talbetra.Flash.Common.Logger;
 namespace Flash.Features.Business.HandCalibration.Core.AutomaticCalibration.Concrete;
 
 /// <summary>
-///     The automatic teach of the hand to a target: the hand retrieves the calibration plate from the target once per
-///     calibrated axis (<see cref="IHandModule.RetrieveWithAutoCalibrationAxis" />) and puts it back; the positions it
+///     The automatic teach of the hand to a target: from the search start of each calibrated axis (the teaching
+///     settings' initial position and search start offset) the hand retrieves the calibration plate from the target
+///     (<see cref="IHandModule.RetrieveWithAutoCalibrationAxis" />) and puts it back; the positions it
 ///     gripped at, with the teaching offsets, give the target's pickup position, from which the target's hand sequences
 ///     are made.
 /// </summary>
@@ -99,6 +100,7 @@ public class AutomaticHandCalibrationCommand : ICommand
             {
                 CalibratedAxis = step.Calibrated;
                 Notify(GripperCalibrationStatus.Start);
+                _handModule.MoveTo(SearchStart(step.Calibrated, step.Axis), new HandMovementSettings { SequentialAxisMove = true });
                 var result = _handModule.RetrieveWithAutoCalibrationAxis(step.Axis, target, step.Raise, step.Direction, ref _aborted);
                 if (result.Code != ServiceResponseCode.None)
                 {
@@ -133,6 +135,24 @@ public class AutomaticHandCalibrationCommand : ICommand
         {
             _handModule.BookedBy = null;
         }
+    }
+
+    /// <summary>
+    ///     Where the search along an axis starts: the target's initial position of the teaching settings, moved along
+    ///     the axis by the search start offset of the calibrated axis.
+    /// </summary>
+    private Coordinates SearchStart(GripperCalibrationAxis calibrated, Axis axis)
+    {
+        var offset = _teachingSettings.SearchStartPositionOffset;
+        var start = _teachingSettings.InitialPosition;
+        start[axis] += calibrated switch
+        {
+            GripperCalibrationAxis.X1 => offset.X1,
+            GripperCalibrationAxis.X2 => offset.X2,
+            GripperCalibrationAxis.Y => offset.Y,
+            _ => offset.Z
+        };
+        return start;
     }
 
     private void Notify(GripperCalibrationStatus status)
