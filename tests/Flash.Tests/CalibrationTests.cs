@@ -32,6 +32,8 @@ public class CalibrationTests : IDisposable
     private readonly FlashHost _host;
     private readonly string _disk = Path.Combine(Path.GetTempPath(), "flash-tests-disk-" + Guid.NewGuid().ToString("N"));
     private readonly RemovableDiskSettings _shippedDisk;
+    // the simulated hand moves plates in the simulation file (a store, a return): it is put back as it was
+    private readonly string _simulation = File.ReadAllText(SimulationPath);
 
     public CalibrationTests(FlashHost host)
     {
@@ -212,7 +214,7 @@ public class CalibrationTests : IDisposable
 
     private void RemovePlateFromCycler(ITCModule cycler)
     {
-        SetCyclerPlate(null);
+        File.WriteAllText(SimulationPath, _simulation);
         Get<IBarcodesTracker>().PlateLeftModule(Barcode);
         if (cycler.CurrentState == TCModuleState.Clamped)
         {
@@ -223,12 +225,6 @@ public class CalibrationTests : IDisposable
     private static void SetCyclerPlate(string barcode)
     {
         var simulation = JObject.Parse(File.ReadAllText(SimulationPath));
-        // the simulated hand moves the plate in the file: a return leaves it in its drawer slot
-        foreach (var place in simulation.SelectTokens("Plates.*[*]").Where(p => (string)p == Barcode).ToList())
-        {
-            place.Replace(JValue.CreateNull());
-        }
-
         simulation["Plates"]!["Cycler1"] = new JArray(barcode is null ? JValue.CreateNull() : new JValue(barcode));
         File.WriteAllText(SimulationPath, simulation.ToString());
     }
