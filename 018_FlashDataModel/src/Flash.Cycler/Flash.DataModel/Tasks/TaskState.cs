@@ -24,7 +24,6 @@ public enum TaskState
     PartiallyProcessed,
     Postponed,
     Skipped,
-    SubsequentError,
     Termated,
     Timeout,
     TransportError,
@@ -34,6 +33,9 @@ public enum TaskState
     // state a command starts its task with
     InProgress,
 
+    // a move that ended with the plate left between hand and module (NormalOperator's subsequent error handling):
+    // the plate sequencer fails the plate and its return as for a task to be redone
+    SubsequentError = MustBeRedone,
     Queued = Idle,
     Ready = Idle,
     Submitted = Idle,
