@@ -50,7 +50,7 @@ namespace Flash.Module.Thermocycler
         /// </summary>
         public void Home()
         {
-            StateTransition.Prerequisite.Any(TCModuleState.Idle, TCModuleState.Unclamped, TCModuleState.HalfClamped)
+            StateTransition.Prerequisite.Except(TCModuleState.Uninitialized)
                 .Begin(TCModuleState.Busy)
                 .End(TCModuleState.Clamped)
                 .Execute(() => RunClamperSequence(TCSequence.Home, ServiceResponseCode.ModuleHomingError));
