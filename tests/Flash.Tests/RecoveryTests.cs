@@ -264,6 +264,8 @@ internal sealed class HubClient : IDisposable
         await client._socket.ConnectAsync(new Uri($"ws://{address.Authority}{Program.HubRoute}"), CancellationToken.None);
         await client._socket.SendAsync("{\"protocol\":\"json\",\"version\":1}\u001e"u8.ToArray(),
             System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken.None);
+        // the hub's OnConnected sends the first message: from then on the connection gets what is sent to all
+        await client.ReceiveUntilAsync("ApiMessageBusMessageReceived");
         return client;
     }
 
