@@ -4,9 +4,12 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Flash.Common.ServiceResponse;
+using Flash.Common.Services.HardwareInfo.Abstractions;
 using Flash.DataModel.Modules;
 using Flash.DataModel.Plates;
-using Flash.Module.Hand;
+using Flash.DataModel.Tasks;
+using Flash.Features.Business.PlateProcessing.Operator.Commands.Concrete.Normal.MovePlateCommand;
+using Flash.Infrastructure.Messaging.Abstractions;
 using Flash.Module.Thermocycler;
 using Flash.Storages.PlateStore.Abstractions;
 using Talbetra.Flash.Common.Logger;
@@ -18,25 +21,29 @@ namespace Flash.Features.Business.Maintenance.Servicing.Core.Thermocycler.Concre
     /// Thermocycler servicing with a plate: the plate goes from its drawer slot into the cycler and is clamped, may be
     /// heated there (the cycler's temperature logs of each heat are written to a CSV file under <see cref="LOGS_DIRECTORY" />),
     /// and goes back to the same slot. The maintenance container holds the command while the plate is in the cycler.
+    /// The plate is moved by a <see cref="MovePlateCommand" />, which opens the cycler for the hand and closes it again
+    /// once empty (its idle state).
     /// </summary>
     public class ThermocycleServicingCommand : ICommand
     {
         public const string LOGS_DIRECTORY = "Logs/ThermocyclerServicing";
 
-        private readonly IHandModule _handModule;
+        private readonly IModulesAccessor _modules;
         private readonly ITCModule _tcModule;
         private readonly IBarcodesTracker _barcodesTracker;
+        private readonly IMessageBus _messageBus;
         private readonly ICSWLogger _logger;
         private readonly PlatePosition _cyclerPosition;
         private CancellationTokenSource _heatCancellation;
         private Task _heating = Task.CompletedTask;
 
-        public ThermocycleServicingCommand(IHandModule handModule, ITCModule tcModule, string barcode,
-            PlatePositionAtDrawer drawerPosition, IBarcodesTracker barcodesTracker, ICSWLogger logger)
+        public ThermocycleServicingCommand(IModulesAccessor modules, ITCModule tcModule, string barcode,
+            PlatePositionAtDrawer drawerPosition, IBarcodesTracker barcodesTracker, IMessageBus messageBus, ICSWLogger logger)
         {
-            _handModule = handModule;
+            _modules = modules;
             _tcModule = tcModule;
             _barcodesTracker = barcodesTracker;
+            _messageBus = messageBus;
             _logger = logger;
             Barcode = barcode;
             DrawerPosition = drawerPosition;
@@ -61,22 +68,17 @@ namespace Flash.Features.Business.Maintenance.Servicing.Core.Thermocycler.Concre
             return Task.Run(() => Run($"moving plate {Barcode} to {ModuleName}", () =>
             {
                 MovePlate(DrawerPosition, _cyclerPosition);
-                _barcodesTracker.ReportPlatePosition(ModuleName, new PlateInfo(Barcode, null, null, DrawerPosition));
                 _tcModule.Clamp();
             }));
         }
 
         /// <summary>
-        /// Unclamps and brings the plate back to its drawer slot.
+        /// Brings the plate back to its drawer slot; the cycler stands clamped again.
         /// </summary>
         public Task ReturnAsync()
         {
             return Task.Run(() => Run($"returning plate {Barcode} from {ModuleName}", () =>
-            {
-                _tcModule.UnClamp();
-                MovePlate(_cyclerPosition, DrawerPosition);
-                _barcodesTracker.PlateLeftModule(Barcode);
-            }));
+                MovePlate(_cyclerPosition, DrawerPosition)));
         }
 
         /// <summary>
@@ -141,15 +143,14 @@ namespace Flash.Features.Business.Maintenance.Servicing.Core.Thermocycler.Concre
 
         private void MovePlate(PlatePosition from, PlatePosition to)
         {
-            _handModule.BookedBy = this;
-            try
+            var move = new MovePlateCommand(_modules.HandModule, from, to,
+                new MovePlateTask(new PlateInfo(Barcode, null, null, DrawerPosition), ReturnTaskType.AtDrawer, true),
+                _modules.DrawerModules[DrawerPosition.Module.ID], null, _modules.ThermoCyclerModules,
+                _modules.BarcodeScannerModule, _logger, _messageBus, _barcodesTracker);
+            move.RunAsync().GetAwaiter().GetResult();
+            if (move.ProtocolTask.State == TaskState.Error)
             {
-                _handModule.Retrieve(from);
-                _handModule.Store(to);
-            }
-            finally
-            {
-                _handModule.BookedBy = null;
+                throw new ServiceResponseException(move.ProtocolTask.ErrorMessage, move.ProtocolTask.ErrorCode);
             }
         }
 
@@ -164,7 +165,7 @@ namespace Flash.Features.Business.Maintenance.Servicing.Core.Thermocycler.Concre
             catch (ServiceResponseException e)
             {
                 _logger.LogException($"Thermocycler servicing: {what} failed.", e);
-                ErrorCode = e.ResponseCode;
+                ErrorCode = e.ResponseCode == ServiceResponseCode.Success ? ServiceResponseCode.Failed : e.ResponseCode;
             }
             catch (Exception e)
             {

@@ -5,6 +5,7 @@ using Flash.Common.Services.HardwareInfo.Abstractions;
 using Flash.Features.Business.Maintenance.Common;
 using Flash.Features.Business.Maintenance.Servicing.Abstractions;
 using Flash.Features.Business.Maintenance.Servicing.Core.Thermocycler.Concrete;
+using Flash.Infrastructure.Messaging.Abstractions;
 using Flash.Module.Thermocycler;
 using Flash.Storages.PlateStore.Abstractions;
 using Talbetra.Flash.Common.Logger;
@@ -17,15 +18,18 @@ namespace Flash.Features.Business.Maintenance.Servicing.Core.Thermocycler
         private readonly IBarcodesTracker _barcodesTracker;
         private readonly IMaintenanceCommandEvaluator _commandEvaluator;
         private readonly IMaintenanceCommandContainer _commandContainer;
+        private readonly IMessageBus _messageBus;
         private readonly ICSWLogger _logger;
 
         public ThermocyclerServicingService(IHardwareInfo hardwareInfo, IBarcodesTracker barcodesTracker,
-            IMaintenanceCommandEvaluator commandEvaluator, IMaintenanceCommandContainer commandContainer, ICSWLogger logger)
+            IMaintenanceCommandEvaluator commandEvaluator, IMaintenanceCommandContainer commandContainer,
+            IMessageBus messageBus, ICSWLogger logger)
         {
             _hardwareInfo = hardwareInfo;
             _barcodesTracker = barcodesTracker;
             _commandEvaluator = commandEvaluator;
             _commandContainer = commandContainer;
+            _messageBus = messageBus;
             _logger = logger;
         }
 
@@ -40,8 +44,8 @@ namespace Flash.Features.Business.Maintenance.Servicing.Core.Thermocycler
                 .IsDrawerWithPlateReady(barcode)
                 .CheckAndProceed(() =>
                 {
-                    var servicing = new ThermocycleServicingCommand(_hardwareInfo.HandModule, cycler, barcode,
-                        _barcodesTracker.SearchBarcodeInDrawer(barcode), _barcodesTracker, _logger);
+                    var servicing = new ThermocycleServicingCommand(_hardwareInfo, cycler, barcode,
+                        _barcodesTracker.SearchBarcodeInDrawer(barcode), _barcodesTracker, _messageBus, _logger);
                     _commandContainer.SetCommand(servicing, moduleName);
                     return (servicing, servicing.RunAsync());
                 }, out var checkResultCode);

@@ -4,6 +4,7 @@ using Flash.Configuration;
 using Flash.DataModel.Modules;
 using Flash.Features.Business.Maintenance.Calibration.Abstractions;
 using Flash.Features.Business.Maintenance.Calibration.Abstractions.Models;
+using Flash.Features.Business.Maintenance.ErrorClearing.Abstractions;
 using Flash.Features.Business.Maintenance.Servicing.Abstractions;
 using Flash.Features.LowLevel.ApplicationLifecycle.Core;
 using Flash.Module.Thermocycler;
@@ -123,9 +124,18 @@ public class CalibrationTests : IDisposable
         var token = await TokenAsync();
         try
         {
+            // a faulted cycler refuses the store (the route clears and homes it first); homed, it stands clamped as the start leaves it
+            cycler.SetFault(ServiceResponseCode.CyclerDriverError);
+            Assert.Equal(ServiceResponseCode.CyclerDriverError, await servicing.MovePlateToCyclerAsync(Barcode, cycler.Name));
+            Assert.True(Get<IErrorClearingService>().ClearErrorsAndHome(cycler));
+            Assert.Equal(TCModuleState.Clamped, cycler.CurrentState);
+
+            long logLength = new FileInfo(LogPath).Length;
             var store = new JObject { ["Barcode"] = Barcode, ["ModuleName"] = cycler.Name };
             Assert.Equal(ServiceResponseCode.Success, await PostAsync("api/servicing/cycler/store", token, store));
+            Assert.DoesNotContain($"moving plate {Barcode} to {cycler.Name} failed", ReadLogFrom(logLength));
             Assert.Equal(TCModuleState.Clamped, cycler.CurrentState);
+            Assert.True(cycler.HasPlate());
             Assert.Equal(Barcode, await GetPayloadAsync<string>("api/servicing/cycler/info/plate", token));
             Assert.Equal(ServiceResponseCode.ThereIsOtherServicingCommandInProgress813,
                 (await Get<IThermocycleCalibrationService>().StartThermoCalibrationAsync(cycler.Name)).Item1);
@@ -149,6 +159,9 @@ public class CalibrationTests : IDisposable
 
             Assert.Equal(ServiceResponseCode.Success, await PostAsync($"api/servicing/cycler/return/{cycler.Name}", token));
             Assert.Null(servicing.GetSelectedModuleName(cycler.Name));
+            Assert.Equal(TCModuleState.Clamped, cycler.CurrentState);
+            Assert.False(cycler.HasPlate());
+            Assert.Equal(0, Get<IBarcodesTracker>().SearchBarcodeInDrawer(Barcode).DrawerSlot);
         }
         finally
         {
@@ -220,6 +233,15 @@ public class CalibrationTests : IDisposable
         {
             cycler.UnClamp();
         }
+    }
+
+    private string LogPath => Path.Combine(_host.LogDirectory, "Flash.log");
+
+    private string ReadLogFrom(long offset)
+    {
+        using var stream = new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        stream.Seek(offset, SeekOrigin.Begin);
+        return new StreamReader(stream).ReadToEnd();
     }
 
     private static void SetCyclerPlate(string barcode)
