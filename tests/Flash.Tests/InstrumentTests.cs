@@ -1,3 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
 using Flash.Common.ServiceResponse;
 using Flash.Common.Services.HardwareInfo.Abstractions;
 using Flash.Common.Coordinate;
@@ -111,6 +115,62 @@ public class InstrumentTests
 
         statistics.ResetStatistic(cycler);
         Assert.Equal(0, statistics.GetHardwareStatistics().Thermocycler0Statistic.HardwareStatistic.ModuleUsageCount);
+    }
+
+    [Fact]
+    public void TheImagersLiveStreamServesJpegFramesToTwoClientsUntilItStops()
+    {
+        var imager = Hardware.ImagerModule;
+        if (imager.CurrentState == ModuleState.Uninitialized)
+        {
+            new ImagerInitializer(Hardware, Logger, Cache).PerformInitialization();
+        }
+
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+
+        imager.StartLiveStreaming(port, (_, _) => { });
+        using var first = new TcpClient("127.0.0.1", port);
+        using var second = new TcpClient("127.0.0.1", port);
+        foreach (var client in new[] { first, second })
+        {
+            var stream = client.GetStream();
+            stream.ReadTimeout = 10000;
+            stream.Write("GET / HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"u8);
+            string jpeg = ReadFirstJpeg(stream);
+            Assert.StartsWith("\xFF\xD8", jpeg);
+            Assert.EndsWith("\xFF\xD9", jpeg);
+            // baseline frame header: height, width of the simulated camera's live frames (2448 x 2048 binned by 4)
+            int frame = jpeg.IndexOf("\xFF\xC0", StringComparison.Ordinal);
+            Assert.Equal((612, 512), (jpeg[frame + 7] << 8 | jpeg[frame + 8], jpeg[frame + 5] << 8 | jpeg[frame + 6]));
+        }
+
+        imager.StopLiveStreaming();
+
+        first.GetStream().CopyTo(Stream.Null);
+        listener.Start();
+        listener.Stop();
+    }
+
+    // the response read as Latin-1 text, one char per byte, up to the end of the first JPEG part
+    private static string ReadFirstJpeg(Stream stream)
+    {
+        var buffer = new byte[4096];
+        string text = "";
+        Match part;
+        while (!(part = Regex.Match(text, "Content-Type: image/jpeg\r\nContent-Length: (\\d+)\r\n\r\n")).Success
+               || text.Length < part.Index + part.Length + int.Parse(part.Groups[1].Value))
+        {
+            int read = stream.Read(buffer);
+            Assert.NotEqual(0, read);
+            text += Encoding.Latin1.GetString(buffer, 0, read);
+        }
+
+        Assert.StartsWith("HTTP/1.1 200 OK", text);
+        Assert.Contains("Content-Type: multipart/x-mixed-replace; boundary=frame", text);
+        return text.Substring(part.Index + part.Length, int.Parse(part.Groups[1].Value));
     }
 
     private T Get<T>() => _host.App.Services.GetRequiredService<T>();
