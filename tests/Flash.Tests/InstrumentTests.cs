@@ -121,7 +121,8 @@ public class InstrumentTests
     public void TheImagersLiveStreamServesJpegFramesToTwoClientsUntilItStops()
     {
         var imager = Hardware.ImagerModule;
-        if (imager.CurrentState == ModuleState.Uninitialized)
+        bool initializing = imager.CurrentState == ModuleState.Uninitialized;
+        if (initializing)
         {
             new ImagerInitializer(Hardware, Logger, Cache).PerformInitialization();
         }
@@ -152,6 +153,11 @@ public class InstrumentTests
         first.GetStream().CopyTo(Stream.Null);
         listener.Start();
         listener.Stop();
+        if (initializing)
+        {
+            // as the other tests find it
+            imager.Shutdown();
+        }
     }
 
     // the response read as Latin-1 text, one char per byte, up to the end of the first JPEG part
