@@ -39,6 +39,8 @@ using Flash.Features.LowLevel.Logging.Registrations;
 using Flash.Features.LowLevel.PlateOwnership.Abstractions;
 using Flash.Features.Business.PlateCreating.Abstractions;
 using Flash.Features.Business.PlateCreating.Core;
+using Flash.Features.Business.PlateSchedule.Abstractions;
+using Flash.Features.Business.PlateSchedule.Core;
 using Flash.Common.Configuration;
 using Flash.Module.ThermoCycler;
 using Flash.Features.LowLevel.PlateOwnership.Core;
@@ -259,6 +261,8 @@ namespace Flash.UIService
             // Plate creating and linking with Suite (issue 8): SuiteController and the plate processing's linking.
             services.AddSingleton<IPlateSuiteService, PlateSuiteService>();
             services.AddScoped<IPlateService, PlateService>();
+            // The run queue (ScheduleController) over the one task sequencer.
+            services.AddSingleton<IPlateScheduleService, PlateScheduleService>();
             services.AddSingleton<IAuditTrailService, AuditTrailService>();
             services.AddMaintenanceAndCyclerCalibration();
             services.AddPrimerRollerMaintenance();

@@ -23,7 +23,7 @@ public static class NorvoLioEndpoints
         {
             ["labmanager"] = ("labmanager", new[] { "CSW_USER_LOGIN", "RunTask", "SettingsAccess", "ChangeSettings", "Maintenance", "ManageBarcodes",
                 "LibraryTubePartialUnloading", "OverrideDrawerStatus", "RW_CREATE_NEW_PLATE", "RW_EDIT_PLATE_INFO", "RW_LOAD_PLATE",
-                "R_LINK_SUITE_PLATE", "RW_PLATE_UPLOAD", "RW_PLATE_RELOAD" }),
+                "R_LINK_SUITE_PLATE", "RW_PLATE_UPLOAD", "RW_PLATE_RELOAD", "ViewScheduled", "Schedule" }),
             ["guest"] = ("guest", new[] { "CSW_USER_LOGIN" })
         };
 

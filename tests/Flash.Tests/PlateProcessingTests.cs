@@ -45,6 +45,8 @@ public sealed class PlateProcessingTests
         _host = host;
     }
 
+    private static readonly string SimulationPath = Path.Combine(AppContext.BaseDirectory, "Config", "Simulation.json");
+
     private IServiceProvider Services => _host.App.Services;
 
     private IDrawerModule Drawer => Services.GetRequiredService<IHardwareInfo>().DrawerModules.Single();
@@ -113,10 +115,98 @@ public sealed class PlateProcessingTests
     public async Task APlateFoundWhenTheDrawerClosesIsLinkedToItsSuitePlateRunThroughEveryStepAndReturnedToItsSlot()
     {
         string uuid = Guid.NewGuid().ToString();
-        string simulationPath = Path.Combine(AppContext.BaseDirectory, "Config", "Simulation.json");
-        string shippedSimulation = File.ReadAllText(simulationPath);
         var plateTypes = Services.GetRequiredService<IMicroplateReferenceRepository>();
         var shippedPlateTypes = plateTypes.GetAll();
+        var sequencer = Services.GetRequiredService<ITaskSequencer>();
+        try
+        {
+            // Suite holds the plate and its run steps; the plate put into the fourth slot is found when the drawer closes, and linked
+            var steps = JArray.Parse("""
+                [ { "index": 0, "velocityProfile": "NP1-VP" },
+                  { "index": 1, "cycles": [ { "index": 0, "numberOfCycles": 1, "cyclingSteps": [ { "index": 0, "temperature": 30, "duration": 1, "rampingSpeed": 5 } ] } ] },
+                  { "index": 2, "referenceChannelName": "Green", "imagingChannels": [
+                      { "name": "Green", "ledFilter": "GREEN", "cameraFilter": "GREEN", "gain": 1, "durationOfExposure": 100, "isReferenceChannel": true, "imageFileName": "Green" } ] } ]
+                """);
+            // the test's plate type, once the labware files of the Suite are in
+            Action connected = () => plateTypes.ReplaceAll(shippedPlateTypes.Append(JsonConvert.DeserializeObject<MicroplateReference>(OneWellPlateType)).ToList());
+            await WithLinkedPlatesAsync(new (string, string, JArray)?[] { null, null, null, (Barcode, uuid, steps) }, connected, async () =>
+            {
+                sequencer.RunPlate(Barcode, "tests");
+                await WaitUntil(() => sequencer.GetPlate(Barcode).ExecutionState is PlateState.Success or PlateState.Error or PlateState.Failed, "run ended", 120);
+
+                IPlate run = sequencer.GetPlate(Barcode);
+                Assert.Equal(PlateState.Success, run.ExecutionState);
+                Assert.All(run.RunSteps, step => Assert.Equal(Flash.DataModel.Tasks.TaskState.Completed, step.Status));
+                Assert.Equal(Barcode, (string)JObject.Parse(File.ReadAllText(SimulationPath))["Plates"]!["Drawer1"]![3]);
+                string image = Path.Combine(AppContext.BaseDirectory, "Storage", uuid, "2-Imaging", "01", "GREEN.PNG");
+                Assert.StartsWith("Row ", Services.GetRequiredService<IPngMetadataHelper>().ReadMetadata(image)["Title"]);
+                using var scope = Services.CreateScope();
+                Assert.True(scope.ServiceProvider.GetRequiredService<FlashDbContext>().SynchronizationTasks
+                    .Any(t => t.FlashPlate.PlateUuid == uuid && t.SynchronizationActivity == SynchronizationActivityEnum.UploadImage), "image upload queued");
+            });
+        }
+        finally
+        {
+            plateTypes.ReplaceAll(shippedPlateTypes);
+            if (Directory.Exists(Path.Combine(AppContext.BaseDirectory, "Storage", uuid)))
+            {
+                Directory.Delete(Path.Combine(AppContext.BaseDirectory, "Storage", uuid), true);
+            }
+        }
+    }
+
+    [Fact]
+    public async Task TheScheduleListsTheStartedPlatesMovesOneAfterTheOtherAndBackAndTakesOneOff()
+    {
+        // two 24-well plates primed and cycled: the second waits for the cycler while the first is in it
+        var steps = JArray.Parse("""
+            [ { "index": 0, "velocityProfile": "NP24-VP-MANUAL" },
+              { "index": 1, "cycles": [ { "index": 0, "numberOfCycles": 2, "cyclingSteps": [ { "index": 0, "temperature": 30, "duration": 3, "rampingSpeed": 5 } ] } ] } ]
+            """);
+        string[] barcodes = { "0124SCHEDULE01291200000001", "0124SCHEDULE03291200000003" };
+        var sequencer = Services.GetRequiredService<ITaskSequencer>();
+        await WithLinkedPlatesAsync(new (string, string, JArray)?[] { (barcodes[0], Guid.NewGuid().ToString(), steps), null, (barcodes[1], Guid.NewGuid().ToString(), steps), null }, () => { }, async () =>
+        {
+            string token = await LocalTokenAsync();
+            async Task<(int Code, string Order)> Schedule(HttpMethod method, string path)
+            {
+                using var response = await _host.Client.SendAsync(_host.Request(method, "api/schedule" + path, token));
+                var answer = JObject.Parse(await response.Content.ReadAsStringAsync());
+                return (answer.Value<int>("code"), string.Join(",", answer["payload"]!.Select(plate => (string)plate["barcode"])));
+            }
+
+            try
+            {
+                foreach (string barcode in barcodes)
+                {
+                    sequencer.RunPlate(barcode, "tests"); // as RUN_EXPERIMENT does
+                }
+
+                await WaitUntil(() => barcodes.All(b => sequencer.GetPlate(b).ExecutionState == PlateState.Running), "both plates started");
+                string order = string.Join(",", barcodes);
+                Assert.Equal((0, order), await Schedule(HttpMethod.Get, ""));
+                Assert.Equal((0, string.Join(",", barcodes.Reverse())), await Schedule(HttpMethod.Post, $"/move-down/{barcodes[0]}"));
+                Assert.Equal((0, order), await Schedule(HttpMethod.Post, $"/move-up/{barcodes[0]}"));
+                Assert.Equal((int)ServiceResponseCode.PlateNotFoundError, (await Schedule(HttpMethod.Post, "/move-up/0124NOTSCHEDULED91200000009")).Code);
+                Assert.Equal(0, (await Schedule(HttpMethod.Post, $"/remove/{barcodes[1]}")).Code);
+                await WaitUntil(() => sequencer.GetPlate(barcodes[1]).ExecutionState == PlateState.Aborted, "second plate taken off");
+                Assert.Equal(barcodes[0], (await Schedule(HttpMethod.Get, "")).Order);
+            }
+            finally
+            {
+                await WaitUntil(() => !sequencer.IsAnyRunningPlates(), "runs ended", 90);
+            }
+        });
+    }
+
+    /// <summary>
+    /// Suite (the stand-in) holds the given plates with their run steps; they are put into the drawer's slots, found when
+    /// the drawer closes and linked, with the instrument up and the operator running; afterwards the drawer is emptied
+    /// and everything is as it was.
+    /// </summary>
+    private async Task WithLinkedPlatesAsync((string Barcode, string Uuid, JArray Steps)?[] slots, Action connected, Func<Task> body)
+    {
+        string shippedSimulation = File.ReadAllText(SimulationPath);
         var suiteConfiguration = Services.GetRequiredService<ISoftwareSuiteConfiguration>();
         var shippedSuite = suiteConfiguration.ConnectionSetting;
         var sequencer = Services.GetRequiredService<ITaskSequencer>();
@@ -127,48 +217,33 @@ public sealed class PlateProcessingTests
         using var stop = new CancellationTokenSource();
         var shutDowns = new List<Action>();
         var tokenKeeper = KeepSuiteTokenAsync(stop.Token);
+        var plates = slots.Where(slot => slot != null).Select(slot => slot!.Value).ToList();
         try
         {
-            // Suite holds the plate and its run steps; the instrument is up as the start leaves it
-            var steps = JArray.Parse("""
-                [ { "index": 0, "velocityProfile": "NP1-VP" },
-                  { "index": 1, "cycles": [ { "index": 0, "numberOfCycles": 1, "cyclingSteps": [ { "index": 0, "temperature": 30, "duration": 1, "rampingSpeed": 5 } ] } ] },
-                  { "index": 2, "referenceChannelName": "Green", "imagingChannels": [
-                      { "name": "Green", "ledFilter": "GREEN", "cameraFilter": "GREEN", "gain": 1, "durationOfExposure": 100, "isReferenceChannel": true, "imageFileName": "Green" } ] } ]
-                """);
-            var plate = new JObject { ["barcode"] = Barcode, ["uuid"] = uuid, ["plateType"] = "NP1", ["plateStatus"] = "Waiting", ["dpcrRunSteps"] = steps };
             using var suiteClient = new HttpClient { BaseAddress = new Uri(suiteAddress) };
-            (await suiteClient.PostAsync("instrument/v1/v2/plate", new StringContent(plate.ToString(), System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+            foreach (var (barcode, uuid, steps) in plates)
+            {
+                var plate = new JObject { ["barcode"] = barcode, ["uuid"] = uuid, ["plateType"] = barcode.Substring(2, 2) == "24" ? "NP24" : "NP1", ["plateStatus"] = "Waiting", ["dpcrRunSteps"] = steps };
+                (await suiteClient.PostAsync("instrument/v1/v2/plate", new StringContent(plate.ToString(), System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+            }
+
             suiteConfiguration.ConnectionSetting = new SuiteConnectionSettings { Url = $"{suiteAddress}/instrument/v1/" };
             await WaitUntil(() => Services.GetRequiredService<ISuiteConnectionStatusService>().IsConnected, "connected to the Suite stand-in");
-            plateTypes.ReplaceAll(shippedPlateTypes.Append(JsonConvert.DeserializeObject<MicroplateReference>(OneWellPlateType)).ToList());
+            connected();
             shutDowns.AddRange(BringUpInstrument());
             Services.GetRequiredService<IFlashPlateInfoDataEventHub>(); // as the start does: it links the plates found
             StartOperator();
 
-            // the plate put into the fourth slot is found when the drawer closes, and linked
-            SetDrawerPlates(simulationPath, null, null, null, Barcode);
+            SetDrawerPlates(SimulationPath, slots.Select(slot => slot?.Barcode).ToArray());
             await CloseDrawerAsync();
-            var plates = Services.GetRequiredService<Flash.Storages.PlateStore.Abstractions.IFlashPlateInfoRepository>();
-            await WaitUntil(() => plates.GetPlateInfoByBarcode(Barcode)?.Uuid == uuid && sequencer.GetPlate(Barcode).RunSteps.Count == 3, "plate linked");
-
-            sequencer.RunPlate(Barcode, "tests");
-            await WaitUntil(() => sequencer.GetPlate(Barcode).ExecutionState is PlateState.Success or PlateState.Error or PlateState.Failed, "run ended", 120);
-
-            IPlate run = sequencer.GetPlate(Barcode);
-            Assert.Equal(PlateState.Success, run.ExecutionState);
-            Assert.All(run.RunSteps, step => Assert.Equal(Flash.DataModel.Tasks.TaskState.Completed, step.Status));
-            Assert.Equal(Barcode, (string)JObject.Parse(File.ReadAllText(simulationPath))["Plates"]!["Drawer1"]![3]);
-            string image = Path.Combine(AppContext.BaseDirectory, "Storage", uuid, "2-Imaging", "01", "GREEN.PNG");
-            Assert.StartsWith("Row ", Services.GetRequiredService<IPngMetadataHelper>().ReadMetadata(image)["Title"]);
-            using var scope = Services.CreateScope();
-            Assert.True(scope.ServiceProvider.GetRequiredService<FlashDbContext>().SynchronizationTasks
-                .Any(t => t.FlashPlate.PlateUuid == uuid && t.SynchronizationActivity == SynchronizationActivityEnum.UploadImage), "image upload queued");
+            var plateInfos = Services.GetRequiredService<Flash.Storages.PlateStore.Abstractions.IFlashPlateInfoRepository>();
+            await WaitUntil(() => plates.All(p => plateInfos.GetPlateInfoByBarcode(p.Barcode)?.Uuid == p.Uuid && sequencer.GetPlate(p.Barcode).RunSteps.Count == p.Steps.Count), "plates linked");
+            await body();
         }
         finally
         {
-            // the plate taken out again, and everything as it was
-            SetDrawerPlates(simulationPath, null, null, null, null);
+            // the plates taken out again, and everything as it was
+            SetDrawerPlates(SimulationPath, null, null, null, null);
             for (int attempt = 0; attempt < 3 && sequencer.GetAllPlates().Count(p => p != null) > platesBefore; attempt++)
             {
                 await CloseDrawerAsync();
@@ -177,15 +252,10 @@ public sealed class PlateProcessingTests
 
             Assert.Equal(platesBefore, sequencer.GetAllPlates().Count(p => p != null));
             shutDowns.ForEach(shutDown => shutDown());
-            File.WriteAllText(simulationPath, shippedSimulation);
-            plateTypes.ReplaceAll(shippedPlateTypes);
+            File.WriteAllText(SimulationPath, shippedSimulation);
             suiteConfiguration.ConnectionSetting = shippedSuite;
             stop.Cancel();
             await tokenKeeper;
-            if (Directory.Exists(Path.Combine(AppContext.BaseDirectory, "Storage", uuid)))
-            {
-                Directory.Delete(Path.Combine(AppContext.BaseDirectory, "Storage", uuid), true);
-            }
         }
     }
 

@@ -7,9 +7,6 @@ using Flash.DataModel.Modules;
 using Flash.DataModel.Norvolio.Enums.Permissions;
 using Flash.DataModel.Plates;
 using Flash.DataModel.Suite;
-using Flash.Features.Business.PlateProcessing.Abstractions.TaskSequencer;
-using Flash.Features.Business.PlateSchedule.Core;
-using Flash.Features.Business.PlateSchedule.WebApi;
 using Flash.Features.LowLevel.AuditTrail.Abstractions;
 using Flash.Features.LowLevel.PlateOwnership.Abstractions;
 using Flash.Storages.Entities;
@@ -129,36 +126,6 @@ public class PlateTests
         Assert.True(tracker.IsPlateInDrawer("TRACK-1"));
     }
 
-    [Fact]
-    public void ScheduleControllerListsMovesAndRemovesQueuedPlatesAndAuditsTheNewOrder()
-    {
-        string run = Guid.NewGuid().ToString("N");
-        var calls = new List<string>();
-        var plates = new[] { Plate("SCH-A", run, 1, true), Plate("SCH-B", run, 0, true), Plate("SCH-C", run, 2, false) };
-        var sequencer = Fake.Of<ITaskSequencer>(
-            ("GetAllPlates", (Func<object[], object>)(_ => plates)),
-            ("GetPlate", (Func<object[], object>)(a => plates.FirstOrDefault(p => p.PlateInfo.Barcode == (string)a[0]))),
-            ("IncreasePriority", (Func<object[], object>)(a => { calls.Add("up " + a[0]); return ServiceResponseCode.Ok; })),
-            ("AbortRunningPlate", (Func<object[], object>)(a => { calls.Add("abort " + a[0]); return null; })));
-        var controller = new ScheduleController(
-            new PlateScheduleService(sequencer, _host.App.Services.GetRequiredService<ICSWLogger>()),
-            _host.App.Services.GetRequiredService<IAuditTrailService>());
-
-        Assert.Equal(new[] { "SCH-B", "SCH-A" }, controller.GetListOfRunningSchedule().Payload.Select(t => t.Barcode));
-        Assert.Equal(ServiceResponseCode.Ok, controller.MoveUpSpecificSchedule("SCH-A").Code);
-        Assert.Equal(ServiceResponseCode.Ok, controller.RemoveSpecificSchedule("SCH-B").Code);
-        Assert.Equal(ServiceResponseCode.PlateNotFoundError, controller.MoveDownSpecificSchedule("UNKNOWN").Code);
-        Assert.Equal(new[] { "up SCH-A", "abort SCH-B" }, calls);
-
-        using var scope = _host.App.Services.CreateScope();
-        var audits = scope.ServiceProvider.GetRequiredService<FlashDbContext>().SynchronizationTasks
-            .Where(t => t.SynchronizationActivity == SynchronizationActivityEnum.CreateAuditTrail &&
-                        t.SynchronizationAudit == SynchronizationAuditEnum.PlateScheduleUpdate &&
-                        t.Parameter4 == $"{run}-SCH-B,{run}-SCH-A")
-            .ToList();
-        Assert.Equal(2, audits.Count);
-    }
-
     private static void Edit([OwnershipSource] FlashPlateInfo plate)
     {
     }
@@ -173,12 +140,6 @@ public class PlateTests
     {
         var identity = new ClaimsIdentity(new[] { new Claim("user_name", name), new Claim("role", permission.ToString()) }, "test");
         _host.App.Services.GetRequiredService<ILoggedUserService>().SetUser(identity);
-    }
-
-    private static IPlate Plate(string barcode, string run, int priority, bool running)
-    {
-        var info = new PlateInfo(barcode, null, null, null) { Uuid = $"{run}-{barcode}", Priority = priority };
-        return Fake.Of<IPlate>(("get_PlateInfo", info), ("IsRunning", running));
     }
 
     /// <summary>

@@ -119,7 +119,6 @@ namespace Flash.DataModel.Plates
         Completed,
         Faulted,
         Waiting,
-        Ready,
         None,
         Preparing,
         Stopped,
@@ -129,6 +128,9 @@ namespace Flash.DataModel.Plates
         Successful,
         RunSuccessful,
         InProgress,
-        Repeating
+        Repeating,
+
+        // the task sequencer swaps the priorities of started plates (a plate waiting for a module is Running too)
+        Ready = Running
     }
 }
