@@ -35,10 +35,20 @@ namespace Flash.Connectors.SuiteConnector.Core.Api.Plate
             return response.Content ?? new List<FlashPlateInfo>();
         }
 
+        /// <summary>
+        /// The plate of that uuid; null when the Suite does not know it (404).
+        /// </summary>
         public async Task<FlashPlateInfo> GetPlateUuidAsync(string uuid)
         {
             string uri = _uriService.CreateUri(SuiteEndpoints.Templates.INSTRUMENT_GET_PLATE_UUID_V2, uuid);
-            return (await SendAsync(() => _commonHttpClient.SendGetAsync<FlashPlateInfo>(uri))).Content;
+            try
+            {
+                return (await SendAsync(() => _commonHttpClient.SendGetAsync<FlashPlateInfo>(uri))).Content;
+            }
+            catch (HttpRequestException e) when (e.StatusCode == HttpStatusCode.NotFound)
+            {
+                return null;
+            }
         }
 
         public async Task<FlashPlateInfo> PostPlateAsync(FlashPlateInfoParamHelper plate)

@@ -46,15 +46,13 @@ namespace Flash.Storages.Entities.Repositories
             SynchronizationActivityEnum.UNLOCK_PLATE_EXPERIMENT,
         };
 
+        /// <summary>
+        /// The pending lock requests, the activities PlateSuiteService.TryGetPlateLockAsync decides by.
+        /// </summary>
         private static readonly SynchronizationActivityEnum[] LockRelatedActivities =
         {
-            SynchronizationActivityEnum.LockPlate,
-            SynchronizationActivityEnum.LockPlateToUpload,
             SynchronizationActivityEnum.LockedRequestPending,
             SynchronizationActivityEnum.LockedExpendedRequestPending,
-            SynchronizationActivityEnum.UnlockPlate,
-            SynchronizationActivityEnum.UnlockPlateToUpload,
-            SynchronizationActivityEnum.UNLOCK_PLATE_EXPERIMENT,
         };
 
         private static readonly SynchronizationActivityEnum[] ImageActivities =
