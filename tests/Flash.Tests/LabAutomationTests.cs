@@ -15,6 +15,7 @@ using Flash.Features.LowLevel.SuiteConnectionTesting.Abstractions;
 using Flash.Module.Drawer;
 using Flash.NorvoLio.Client.Dtos;
 using Flash.NorvoLio.Client.Services.Interfaces;
+using Flash.Storages.PlateStore.Abstractions;
 using Flash.Storages.Cache.Abstractions;
 using Flash.Storages.Cache.Abstractions.Extensions;
 using Microsoft.AspNetCore.Builder;
@@ -155,6 +156,43 @@ public sealed class LabAutomationTests
             {
                 drawer.Retract();
             }
+        }
+    }
+
+    [Fact]
+    public async Task ARunExperimentForAPlateSuiteDoesNotKnowIsAbortedAsIssueWithLinkingThePlate()
+    {
+        IDrawerModule drawer = ReadyDrawer();
+        var suiteConfiguration = Services.GetRequiredService<ISoftwareSuiteConfiguration>();
+        var connectionStatus = Services.GetRequiredService<ISuiteConnectionStatusService>();
+        var plates = Services.GetRequiredService<IFlashPlateUpdateNotifier>();
+        string shippedUrl = suiteConfiguration.Url;
+        await using WebApplication suite = SuiteServerApp.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        await suite.StartAsync();
+        string address = suite.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        using var stop = new CancellationTokenSource();
+        Task tokenKeeper = KeepTokenAsync(stop.Token);
+        suiteConfiguration.ConnectionSetting = new SuiteConnectionSettings { Url = $"{address}/instrument/v1/" };
+        try
+        {
+            await WaitUntil(() => connectionStatus.IsConnected);
+            await plates.NotifyUpdatePlateAt(drawer.ID, 3, new FlashPlateInfo { Barcode = "0124LATEST0001291200000001", PlateType = "NP24" });
+            Assert.Equal(Constants.EventType.DRAWER_BOOKED, (await RunAsync("BOOK_DRAWER", DrawerName)).EventType);
+
+            // Suite answers 404 for the command's plateId
+            AcknowledgeBase aborted = await RunAsync("RUN_EXPERIMENT", DrawerName, slotId: 3);
+            Assert.Equal(Constants.EventType.EXPERIMENT_ABORTED, aborted?.EventType);
+            Assert.Equal(Constants.Reason.ISSUE_WITH_LINKING_PLATE, Reason(aborted, "AbortReason"));
+        }
+        finally
+        {
+            await plates.NotifyClearPlateAt(drawer.ID, 3);
+            drawer.ReleaseExternalBooking();
+            suiteConfiguration.ConnectionSetting = new SuiteConnectionSettings { Url = shippedUrl };
+            await suite.StopAsync();
+            await WaitUntil(() => !connectionStatus.IsConnected);
+            stop.Cancel();
+            await tokenKeeper;
         }
     }
 

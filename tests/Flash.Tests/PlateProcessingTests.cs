@@ -25,6 +25,8 @@ using Flash.Storages.MicroplateStore.Abstractions;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Flash.Feature.LowLevel.SuiteSynchronization.Core.Worker;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SuiteServer;
@@ -189,6 +191,68 @@ public sealed class PlateProcessingTests
         }
     }
 
+    [Fact]
+    public async Task ItsOwnerEditsAPlateRightAfterLinkingItAndSuitesPlateTakesTheNewName()
+    {
+        const string barcode = "0124EDITTEST01291200000001"; // of the shipped 24-well type
+        string uuid = Guid.NewGuid().ToString();
+        string simulationPath = Path.Combine(AppContext.BaseDirectory, "Config", "Simulation.json");
+        string shippedSimulation = File.ReadAllText(simulationPath);
+        var suiteConfiguration = Services.GetRequiredService<ISoftwareSuiteConfiguration>();
+        var shippedSuite = suiteConfiguration.ConnectionSetting;
+        var plates = Services.GetRequiredService<Flash.Storages.PlateStore.Abstractions.IFlashPlateInfoRepository>();
+        // the lock task a link queues stays queued: the instrument sends no synchronization task meanwhile
+        var synchronizer = Services.GetServices<IHostedService>().OfType<SuiteSynchronizerWorker>().Single();
+        await using var suite = SuiteServerApp.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        await suite.StartAsync();
+        string suiteAddress = suite.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        using var stop = new CancellationTokenSource();
+        var tokenKeeper = KeepSuiteTokenAsync(stop.Token);
+        var shutDowns = new List<Action>();
+        try
+        {
+            var runSteps = new[] { new { index = 0, velocityProfile = "NP24-VP-MANUAL" } };
+            using var suiteClient = new HttpClient { BaseAddress = new Uri(suiteAddress) };
+            (await suiteClient.PostAsync("instrument/v1/v2/plate", Json(new
+                { barcode, uuid, name = "before", plateType = "NP24", plateOwners = new[] { new { name = "DPCRService" } }, dpcrRunSteps = runSteps }))).EnsureSuccessStatusCode();
+            suiteConfiguration.ConnectionSetting = new SuiteConnectionSettings { Url = $"{suiteAddress}/instrument/v1/" };
+            await WaitUntil(() => Services.GetRequiredService<ISuiteConnectionStatusService>().IsConnected, "connected to the Suite stand-in");
+            synchronizer.Suspend();
+            shutDowns.AddRange(BringUpInstrument());
+            Services.GetRequiredService<IFlashPlateInfoDataEventHub>();
+            StartOperator();
+            SetDrawerPlates(simulationPath, null, null, null, barcode);
+            await CloseDrawerAsync();
+            await WaitUntil(() => plates.GetPlateInfoByBarcode(barcode)?.Uuid == uuid, "plate found and linked");
+
+            string token = await LocalTokenAsync();
+            using var link = _host.Request(HttpMethod.Post, "api/suite/plates/link", token);
+            link.Content = Json(new { barcode, plateUuid = uuid });
+            using var linked = await _host.Client.SendAsync(link);
+            Assert.Equal(HttpStatusCode.OK, linked.StatusCode);
+            using var edit = _host.Request(HttpMethod.Post, "api/suite/plates/edit", token);
+            edit.Content = Json(new { barcode, name = "edited", dpcrRunSteps = runSteps });
+            using var edited = await _host.Client.SendAsync(edit);
+            Assert.Equal(HttpStatusCode.OK, edited.StatusCode);
+            Assert.Equal("edited", (string)suite.Services.GetRequiredService<SuiteState>().Plates[uuid]["name"]);
+        }
+        finally
+        {
+            // the plate taken out of the open drawer, and everything as it was
+            synchronizer.Resume();
+            await CloseDrawerAsync(() => SetDrawerPlates(simulationPath, null, null, null, null));
+            await WaitUntil(() => plates.GetPlateInfoByBarcode(barcode) == null, "plate taken out");
+            shutDowns.ForEach(shutDown => shutDown());
+            File.WriteAllText(simulationPath, shippedSimulation);
+            suiteConfiguration.ConnectionSetting = shippedSuite;
+            stop.Cancel();
+            await tokenKeeper;
+        }
+    }
+
+    private static StringContent Json(object body) =>
+        new(JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
+
     /// <summary>
     /// The modules up as the start leaves them; returns the shutdowns of those it brought up (the hand and the drawer stay up).
     /// </summary>
@@ -254,10 +318,12 @@ public sealed class PlateProcessingTests
         }
     }
 
-    private async Task CloseDrawerAsync()
+    // ejects and retracts the drawer; whileOpen changes its plates meanwhile
+    private async Task CloseDrawerAsync(Action whileOpen = null)
     {
         string token = await LocalTokenAsync();
         (await _host.Client.SendAsync(_host.Request(HttpMethod.Post, $"api/instrument/{Drawer.Name}/eject", token))).EnsureSuccessStatusCode();
+        whileOpen?.Invoke();
         (await _host.Client.SendAsync(_host.Request(HttpMethod.Post, $"api/instrument/{Drawer.Name}/retract", token))).EnsureSuccessStatusCode();
     }
 
