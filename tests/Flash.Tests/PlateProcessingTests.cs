@@ -201,6 +201,8 @@ public sealed class PlateProcessingTests
         var suiteConfiguration = Services.GetRequiredService<ISoftwareSuiteConfiguration>();
         var shippedSuite = suiteConfiguration.ConnectionSetting;
         var plates = Services.GetRequiredService<Flash.Storages.PlateStore.Abstractions.IFlashPlateInfoRepository>();
+        var sequencer = Services.GetRequiredService<ITaskSequencer>();
+        int platesBefore = sequencer.GetAllPlates().Count(p => p != null);
         // the lock task a link queues stays queued: the instrument sends no synchronization task meanwhile
         var synchronizer = Services.GetServices<IHostedService>().OfType<SuiteSynchronizerWorker>().Single();
         await using var suite = SuiteServerApp.Create(new[] { "--urls", "http://127.0.0.1:0" });
@@ -238,10 +240,15 @@ public sealed class PlateProcessingTests
         }
         finally
         {
-            // the plate taken out of the open drawer, and everything as it was
+            // the plate taken out of the open drawer (the next opening drops it from the sequencer), and everything as it was
             synchronizer.Resume();
-            await CloseDrawerAsync(() => SetDrawerPlates(simulationPath, null, null, null, null));
-            await WaitUntil(() => plates.GetPlateInfoByBarcode(barcode) == null, "plate taken out");
+            for (int attempt = 0; attempt < 3 && sequencer.GetAllPlates().Count(p => p != null) > platesBefore; attempt++)
+            {
+                await CloseDrawerAsync(() => SetDrawerPlates(simulationPath, null, null, null, null));
+                await Task.Delay(TimeSpan.FromSeconds(6));
+            }
+
+            Assert.Equal(platesBefore, sequencer.GetAllPlates().Count(p => p != null));
             shutDowns.ForEach(shutDown => shutDown());
             File.WriteAllText(simulationPath, shippedSimulation);
             suiteConfiguration.ConnectionSetting = shippedSuite;
