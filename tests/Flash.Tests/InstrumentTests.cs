@@ -1,12 +1,18 @@
 using Flash.Common.ServiceResponse;
 using Flash.Common.Services.HardwareInfo.Abstractions;
 using Flash.Common.Coordinate;
+using Flash.DataModel.AuditTrail;
+using Flash.DataModel.Database.Enums;
 using Flash.DataModel.Modules;
 using Flash.Features.Business.HardwareStatistics.Abstractions;
 using Flash.Features.LowLevel.ApplicationLifecycle.Core;
 using Flash.Module.Common.States;
+using Flash.NorvoLio.Client.Dtos;
+using Flash.NorvoLio.Client.Services.Interfaces;
 using Flash.Storages.Cache.Abstractions;
+using Flash.Storages.Entities;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Talbetra.Flash.Common.Logger;
 
 namespace Flash.Tests;
@@ -98,6 +104,33 @@ public class InstrumentTests
     }
 
     [Fact]
+    public async Task AnEjectAndARetractOverTheApiAuditTheDrawerEjectedThenRetracted()
+    {
+        var drawer = Assert.Single(Hardware.DrawerModules);
+        if (drawer.CurrentState == DrawerModuleState.Uninitialized)
+        {
+            new DrawerInitializer(Hardware, Cache, Logger).PerformInitialization(drawer);
+        }
+        else if (drawer.CurrentState == DrawerModuleState.IdleEjected)
+        {
+            drawer.Retract();
+        }
+
+        string token = Assert.IsType<TokenGrantedResult<TokenResponse>>(
+            await Get<ILocalTokenService>().GetUserAccessTokenAsync("DPCRService", "Service-1234")).Value.AccessToken;
+        int before = DrawerAudits().Select(audit => audit.Id).DefaultIfEmpty().Max();
+
+        foreach (string action in new[] { "eject", "retract" })
+        {
+            using var response = await _host.Client.SendAsync(_host.Request(HttpMethod.Post, $"api/instrument/{drawer.Name}/{action}", token));
+            response.EnsureSuccessStatusCode();
+        }
+
+        Assert.Equal(new[] { DrawerState.Open, DrawerState.Close }, DrawerAudits().Where(audit => audit.Id > before)
+            .Select(audit => JObject.Parse(audit.Parameter4)["State"]!.ToObject<DrawerState>()));
+    }
+
+    [Fact]
     public void HardwareStatisticsCountAModulesUseAndAResetZeroesIt()
     {
         var statistics = Get<IHardwareStatisticsService>();
@@ -111,6 +144,13 @@ public class InstrumentTests
 
         statistics.ResetStatistic(cycler);
         Assert.Equal(0, statistics.GetHardwareStatistics().Thermocycler0Statistic.HardwareStatistic.ModuleUsageCount);
+    }
+
+    private List<Flash.Storages.Entities.Models.SynchronizationTask> DrawerAudits()
+    {
+        using var scope = _host.App.Services.CreateScope();
+        return scope.ServiceProvider.GetRequiredService<FlashDbContext>().SynchronizationTasks
+            .Where(task => task.SynchronizationAudit == SynchronizationAuditEnum.Drawer).OrderBy(task => task.Id).ToList();
     }
 
     private T Get<T>() => _host.App.Services.GetRequiredService<T>();

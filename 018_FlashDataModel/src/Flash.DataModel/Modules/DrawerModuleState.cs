@@ -61,13 +61,13 @@ namespace Flash.DataModel.Modules
         InternalServiceError,
         Faulted = InternalServiceError, // the module's fault state (StateOnFault) as its users name it
         Open,
-        Opened,
         OPENED,
         OpenedNoCarrier,
         OpenedWithCarrier,
         Closed,
         ClosedNoCarrier,
         RETRACTED,
-        Faulty
+        Opened = IdleEjected, // the ejected drawer as the drawer button handling names it
+        Faulty = InternalServiceError // the faulted drawer as the drawer commands name it
     }
 }

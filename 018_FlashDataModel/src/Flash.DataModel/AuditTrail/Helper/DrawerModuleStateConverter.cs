@@ -14,9 +14,9 @@ namespace Flash.DataModel.AuditTrail.Helper
         {
             switch (state)
             {
-                case DrawerModuleState.Ejected:
+                case DrawerModuleState.OpenedNoCarrier:
                     return DrawerState.Close;
-                case DrawerModuleState.Retracted:
+                case DrawerModuleState.ClosedNoCarrier:
                     return DrawerState.Open;
                 default:
                     return DrawerState.Other;
