@@ -132,6 +132,23 @@ public sealed class DatabaseTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task APlateSavedAfterItsLoadIsFoundInTheRowItsLoadNotificationStarted()
+    {
+        using IServiceScope scope = _services.CreateScope();
+        var service = scope.ServiceProvider.GetRequiredService<IFlashPlateManagementService>();
+
+        // the load as RepositoryBridge.NotifyPlateAdded queues it
+        await service.CreatePlateObjectsChainAsync(
+            SynchronizationActivityEnum.PlateNotifications, string.Empty, "uuid-5", "BC-uuid-5", -1, string.Empty,
+            NotificationStatus.Added.ToString(), 0, -1, -1, "operator", SynchronizationStatusEnum.Queued, false,
+            StateChangeEnum.NoAction);
+        int plateId = await service.SavePlateExperimentAsync(Plate("uuid-5", 0, 1), "SN-1", "operator");
+
+        FlashDbContext context = scope.ServiceProvider.GetRequiredService<FlashDbContext>();
+        Assert.Equal(plateId, Assert.Single(await context.FlashPlates.Where(x => x.PlateUuid == "uuid-5").ToListAsync()).Id);
+    }
+
+    [Fact]
     public async Task AfterARestartAnUnfinishedPlateIsCancelledRemovedAndUnlockedOnce()
     {
         using IServiceScope scope = _services.CreateScope();

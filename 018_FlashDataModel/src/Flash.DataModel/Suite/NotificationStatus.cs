@@ -82,7 +82,6 @@ namespace Flash.DataModel.Suite
         FLUORESCENCE_ACQUISITION_FAILED,
         IMAGE_X_Y_MOTION_FAIL,
         TCB_MOTION_FAIL,
-        Added,
         Removed,
         Active,
         Inactive,
@@ -97,6 +96,9 @@ namespace Flash.DataModel.Suite
         ImagesTransferStarted,
         ImagesTransferCompleted,
         ImageTransferCompleted,
-        ProtocolCompleted
+        ProtocolCompleted,
+
+        // A plate loaded, as the repository bridge names it; the plate storage reads INITIALIZING (both give "Added").
+        Added = INITIALIZING
     }
 }
