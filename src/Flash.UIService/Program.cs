@@ -61,7 +61,10 @@ using Flash.Features.Business.PlateProcessing.Registrations;
 using Flash.Features.LowLevel.AutoFocus.Registrations;
 using Flash.Features.LowLevel.ImagingPosition.Abstractions;
 using Flash.Features.LowLevel.ImagingPosition.Core;
+using Flash.DataModel.EventArguments;
 using Flash.Infrastructure.Messaging.Abstractions;
+using Flash.Infrastructure.Messaging.Abstractions.Messages;
+using MediatR;
 using Flash.Infrastructure.Messaging.Core;
 using Flash.Infrastructure.SignalRMessaging.Abstractions;
 using Flash.NorvoLio.Client;
@@ -189,9 +192,12 @@ namespace Flash.UIService
             services.AddMediatR(cfg =>
             {
                 cfg.RegisterServicesFromAssembly(typeof(Program).Assembly);
-                // ConfigureFlashEntitiesServices registers this handler itself, as one singleton.
-                cfg.TypeEvaluator = type => type != typeof(ImageCapturedHandler);
+                // ConfigureFlashEntitiesServices registers this handler itself, as one singleton; the plate info hub
+                // (it subscribes to the task sequencer when made) handles the run step changes as the one singleton too.
+                cfg.TypeEvaluator = type => type != typeof(ImageCapturedHandler) && type != typeof(FlashPlateInfoDataEventHub);
             });
+            services.AddSingleton<INotificationHandler<RunStepStateChangedMessage<RunStepStateChangedData>>>(sp =>
+                (FlashPlateInfoDataEventHub)sp.GetRequiredService<IFlashPlateInfoDataEventHub>());
             services.AddSingleton<IMessageBus, MessageBus>();
             services.AddSingleton<IJsonConverter, JsonNetSerializer>();
             services.ConfigureFlashEntitiesServices();

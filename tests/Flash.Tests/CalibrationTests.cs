@@ -187,7 +187,7 @@ public class CalibrationTests : IDisposable
     }
 
     /// <summary>
-    /// The hand homed and the drawer retracted, the calibration plate known in its first slot.
+    /// The hand homed and the drawer retracted, the calibration plate known in its first slot and put there.
     /// </summary>
     private void BringUpHandAndDrawer()
     {
@@ -209,6 +209,9 @@ public class CalibrationTests : IDisposable
         }
 
         Get<IBarcodesTracker>().SetPlateBarcodeAt(0, 0, Barcode);
+        var simulation = JObject.Parse(File.ReadAllText(SimulationPath));
+        simulation["Plates"]!["Drawer1"]![0] = Barcode;
+        File.WriteAllText(SimulationPath, simulation.ToString());
     }
 
     /// <summary>

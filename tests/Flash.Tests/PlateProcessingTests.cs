@@ -163,7 +163,7 @@ public sealed class PlateProcessingTests
         // two 24-well plates primed and cycled: the second waits for the cycler while the first is in it
         var steps = JArray.Parse("""
             [ { "index": 0, "velocityProfile": "NP24-VP-MANUAL" },
-              { "index": 1, "cycles": [ { "index": 0, "numberOfCycles": 2, "cyclingSteps": [ { "index": 0, "temperature": 30, "duration": 3, "rampingSpeed": 5 } ] } ] } ]
+              { "index": 1, "cycles": [ { "index": 0, "numberOfCycles": 2, "cyclingSteps": [ { "index": 0, "temperature": 30, "duration": 10, "rampingSpeed": 5 } ] } ] } ]
             """);
         string[] barcodes = { "0124SCHEDULE01291200000001", "0124SCHEDULE03291200000003" };
         var sequencer = Services.GetRequiredService<ITaskSequencer>();
@@ -190,6 +190,7 @@ public sealed class PlateProcessingTests
                 Assert.Equal((0, string.Join(",", barcodes.Reverse())), await Schedule(HttpMethod.Post, $"/move-down/{barcodes[0]}"));
                 Assert.Equal((0, order), await Schedule(HttpMethod.Post, $"/move-up/{barcodes[0]}"));
                 Assert.Equal((int)ServiceResponseCode.PlateNotFoundError, (await Schedule(HttpMethod.Post, "/move-up/0124NOTSCHEDULED91200000009")).Code);
+                await WaitUntil(() => sequencer.GetPlate(barcodes[1]).RunSteps[0].Status == Flash.DataModel.Tasks.TaskState.Completed, "second plate primed, waiting for the cycler");
                 Assert.Equal(0, (await Schedule(HttpMethod.Post, $"/remove/{barcodes[1]}")).Code);
                 await WaitUntil(() => sequencer.GetPlate(barcodes[1]).ExecutionState == PlateState.Aborted, "second plate taken off");
                 Assert.Equal(barcodes[0], (await Schedule(HttpMethod.Get, "")).Order);
