@@ -10,7 +10,7 @@ namespace Flash.Common.Services.JournalLogs.Core
 {
     /// <summary>
     /// Writes the system journal of a time range (journalctl, timestamps as the support package has them) to
-    /// Logs/Journal_&lt;end&gt;.log, where the support packages take it from. Without journalctl it logs a warning.
+    /// Logs/Journal_&lt;end&gt;.log, where the support packages take it from. Without journalctl the file holds the reason.
     /// </summary>
     public class JournalLogsService : IJournalLogsService
     {
@@ -39,7 +39,7 @@ namespace Flash.Common.Services.JournalLogs.Core
             }
             catch (Win32Exception e)
             {
-                File.Delete(path);
+                File.WriteAllText(path, $"journalctl could not be run: {e.Message}");
                 _logger.LogWarn($"Journal logs not written, journalctl could not be run: {e.Message}");
                 return;
             }

@@ -329,7 +329,15 @@ namespace Flash.UIService
 
             var handler = new JwtSecurityTokenHandler();
             string token = authorization[bearer.Length..].Trim();
-            return handler.CanReadToken(token) && handler.ReadJwtToken(token).Issuer == LocalIssuer;
+            try
+            {
+                return handler.CanReadToken(token) && handler.ReadJwtToken(token).Issuer == LocalIssuer;
+            }
+            catch (ArgumentException)
+            {
+                // not a token at all: scheme-norvolio refuses it as any other invalid token (401)
+                return false;
+            }
         }
     }
 }

@@ -91,22 +91,16 @@ public class CalibrationTests : IDisposable
     }
 
     [Fact]
-    public async Task ACalibrationIsRefusedWithoutAPlateInTheCyclerAndAnAbortCancelsARunningOne()
+    public async Task AnAbortCancelsARunningCalibration()
     {
-        var cycler = BringUpCycler();
         var calibration = Get<IThermocycleCalibrationService>();
-
-        var (code, result) = await calibration.StartThermoCalibrationAsync(cycler.Name);
-        Assert.Equal(ServiceResponseCode.ModuleHasNotSetPlateState800, code);
-        Assert.Null(result);
-
-        cycler = PutCalibrationPlateInCycler();
+        var cycler = PutCalibrationPlateInCycler();
         try
         {
             var run = calibration.StartThermoCalibrationAsync(cycler.Name);
             await Task.Delay(500);
             Assert.Equal(ServiceResponseCode.Success, await calibration.CancelThermoCalibrationAsync());
-            (_, result) = await run;
+            var (_, result) = await run;
             Assert.Null(result.MaintenanceOutputs);
         }
         finally

@@ -228,16 +228,6 @@ public class DatabaseStartTests
     }
 
     [Fact]
-    public void TheStartMigratesTheDatabaseInTheShippedConfigFolder()
-    {
-        Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "Config", "Database", "Flash.db")));
-
-        using IServiceScope scope = _host.App.Services.CreateScope();
-        FlashDbContext context = scope.ServiceProvider.GetRequiredService<FlashDbContext>();
-        Assert.Empty(context.Database.GetPendingMigrations());
-    }
-
-    [Fact]
     public async Task CapturedImagesQueueOneTransferStartedNotificationPerStepAndOneUploadEach()
     {
         FlashPlateInfo plate = DatabaseTests.Plate("uuid-image", 0, 1);

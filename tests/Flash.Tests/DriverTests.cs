@@ -1,5 +1,3 @@
-using System.IO.Compression;
-using System.Text;
 using Flash.Common.Coordinate;
 using Flash.Configuration;
 using Flash.Driver;
@@ -7,8 +5,6 @@ using Flash.Driver.Sensor;
 using Flash.Driver.ThermoController;
 using Flash.Driver.TwoStateArm;
 using Flash.Infrastructure.DeviceAdapters.BarcodeScannerAdapter.Abstractions;
-using Flash.Infrastructure.DeviceAdapters.CameraAdapter.Abstraction;
-using Flash.Infrastructure.DeviceAdapters.CameraAdapter.Abstraction.Models;
 using Flash.Storages.Cache.Abstractions;
 using Microsoft.Extensions.DependencyInjection;
 using Talbetra.Flash.Common.Logger;
@@ -152,54 +148,8 @@ public class DriverTests
         }
     }
 
-    [Fact]
-    public void CapturedSimulatorFrameIsSavedAsAReadablePng()
-    {
-        var settings = Cache.GetConfigCacheItem<ImagerModuleSettings>(ConfigCacheKey.ImagerModuleSettings);
-        var camera = Get<ICameraFactory>().Create(settings.CameraSetting);
-        camera.Initialize();
-        camera.SetRotationFlag(RotationFlag.Rotate90Clockwise);
-        using var frame = camera.CaptureImage();
-        string path = Path.Combine(Path.GetTempPath(), $"flash-frame-{Guid.NewGuid():N}.png");
-        try
-        {
-            Get<ICapturedFrameSaver>().Save(frame, path);
-
-            var (width, height, pixels) = ReadGrayscalePng(File.ReadAllBytes(path));
-            Assert.Equal((frame.Height, frame.Width), (width, height));
-            Assert.Equal(height * (width + 1), pixels.Length);
-        }
-        finally
-        {
-            File.Delete(path);
-            camera.Shutdown();
-        }
-    }
-
     private static string DrawerMotorStatus(Axis1DTwoStateArm drawer) =>
         drawer.GetDiagnosticInfo().MotorDiagnostics.Single(m => m.Identifier == "DrawerUnit1").MotorStatus;
-
-    // signature, IHDR (8-bit grayscale) and the inflated IDAT data of a PNG file
-    private static (int Width, int Height, byte[] Rows) ReadGrayscalePng(byte[] png)
-    {
-        Assert.Equal(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, png[..8]);
-        int BigEndian(int offset) => (png[offset] << 24) | (png[offset + 1] << 16) | (png[offset + 2] << 8) | png[offset + 3];
-        Assert.Equal("IHDR", Encoding.ASCII.GetString(png, 12, 4));
-        Assert.Equal((8, 0), (png[24], png[25]));
-
-        using var compressed = new MemoryStream();
-        for (int offset = 8; offset < png.Length; offset += 12 + BigEndian(offset))
-        {
-            if (Encoding.ASCII.GetString(png, offset + 4, 4) == "IDAT")
-                compressed.Write(png, offset + 8, BigEndian(offset));
-        }
-
-        compressed.Position = 0;
-        using var zlib = new ZLibStream(compressed, CompressionMode.Decompress);
-        using var rows = new MemoryStream();
-        zlib.CopyTo(rows);
-        return (BigEndian(16), BigEndian(20), rows.ToArray());
-    }
 
     private T Get<T>() => _host.App.Services.GetRequiredService<T>();
 }

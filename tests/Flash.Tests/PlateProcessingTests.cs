@@ -84,11 +84,13 @@ public sealed class PlateProcessingTests
     }
 
     [Fact]
-    public async Task AnInstrumentCommandWithoutTokenIsUnauthorized()
+    public async Task AnInstrumentCommandWithoutTokenOrWithAMalformedOneIsUnauthorized()
     {
         using var response = await _host.Client.SendAsync(_host.Request(HttpMethod.Post, $"api/instrument/{Drawer.Name}/eject"));
+        using var malformed = await _host.Client.SendAsync(_host.Request(HttpMethod.Post, $"api/instrument/{Drawer.Name}/eject", "not.a.token"));
 
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, malformed.StatusCode);
     }
 
     [Fact]

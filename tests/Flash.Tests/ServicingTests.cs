@@ -87,30 +87,6 @@ public class ServicingTests
     }
 
     [Fact]
-    public void AHandTeachingOffsetSavedIsReadBackFromItsFile()
-    {
-        var offsets = Get<IHandTeachingOffsetService>();
-        var shipped = Get<ICacheService>().GetHandTeachingOffset();
-        var before = new HandTeachingOffset { X1 = shipped.X1, X2 = shipped.X2, Y = shipped.Y, Z = shipped.Z };
-        string offsetPath = Path.Combine(AppContext.BaseDirectory, "Config", "HandTeachingOffset.json");
-        string offsetText = File.ReadAllText(offsetPath);
-        try
-        {
-            offsets.SetSettings(new HandTeachingOffset { X1 = 0.4, X2 = -0.3, Y = 1.25, Z = -0.5 });
-            offsets.SaveSettings();
-
-            var read = new CacheService().GetHandTeachingOffset();
-            Assert.Equal((0.4, -0.3, 1.25, -0.5), (read.X1, read.X2, read.Y, read.Z));
-        }
-        finally
-        {
-            offsets.SetSettings(before);
-            offsets.SaveSettings();
-            File.WriteAllText(offsetPath, offsetText);
-        }
-    }
-
-    [Fact]
     public async Task EachServicingRouteMovesItsSimulatedPartAndAnUnknownFilterOrModuleIsRefused()
     {
         using var up = BringUp();

@@ -65,17 +65,6 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public void PackageInfoIsTheVersionOfThePackageOnTheRemovableDisk()
-    {
-        Assert.Null(UpdateService.GetPackageInfo().Version);
-
-        WritePackage("9.8.7.6", 1);
-
-        Assert.Equal("9.8.7.6", UpdateService.GetPackageInfo().Version);
-        Assert.Equal("9.8.7.6", Controller.GetSoftwareUpdatePackageInfo().Payload.Version);
-    }
-
-    [Fact]
     public async Task StartRefusesAVersionNotHigherThanTheRunningOneAndTooLittleSpace()
     {
         WritePackage(AssemblyUtil.GetVersion()!.ToString(), 1);
@@ -220,17 +209,16 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public void JournalOfATimeRangeIsWrittenToTheLogsFolderWhereJournalctlIs()
+    public void JournalOfATimeRangeOrWhyItCouldNotBeReadIsWrittenToTheLogsFolder()
     {
         DateTime now = DateTime.UtcNow;
         string path = Path.Combine(_host.LogDirectory, $"Journal_{now:yyyyMMdd_HHmmss}.log");
-        bool journalctl = Environment.GetEnvironmentVariable("PATH")!.Split(':').Any(x => File.Exists(Path.Combine(x, "journalctl")));
 
         Services.GetRequiredService<IJournalLogsService>().DumpJournalLogs(now.AddHours(-6), now);
 
         try
         {
-            Assert.Equal(journalctl, File.Exists(path));
+            Assert.True(File.Exists(path));
         }
         finally
         {

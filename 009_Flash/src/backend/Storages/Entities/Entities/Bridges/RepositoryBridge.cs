@@ -293,7 +293,7 @@ namespace Flash.Storages.Entities.Bridges
             {
                 // Non-S31: Only CycleCompleted includes cycling info
                 return notificationStatus == NotificationStatus.CycleCompleted
-                    ? _jsonConverter.SerializeObject(new CyclingInfo(null, thermocycleRunStep.LastIteration?.ProfileCyclingIndex))
+                    ? _jsonConverter.SerializeObject(new CyclingInfo(null, thermocycleRunStep.LastIteration.ProfileCyclingIndex))
                     : null;
             }
 
@@ -302,7 +302,7 @@ namespace Flash.Storages.Entities.Bridges
 
             var parameter = notificationStatus switch
             {
-                NotificationStatus.CycleCompleted => _jsonConverter.SerializeObject(new CyclingInfo(moduleUsed, thermocycleRunStep.LastIteration?.ProfileCyclingIndex)),
+                NotificationStatus.CycleCompleted => _jsonConverter.SerializeObject(new CyclingInfo(moduleUsed, thermocycleRunStep.LastIteration.ProfileCyclingIndex)),
                 NotificationStatus.CycleStarted => _jsonConverter.SerializeObject(new CyclingInfo(moduleUsed, null)),
                 _ => null
             };

@@ -782,12 +782,12 @@ namespace Flash.Features.Business.PlateProcessing.Core.TaskSequencer
             PlateSequencer plateSequencer = FindPlate(task.PlateInfo.Barcode);
             if (plateSequencer != null)
             {
-                NotifyRunStepChanged(task, plateSequencer);
                 if (!plateSequencer.ExecutionState.IsCompleted())
                 {
                     //plate is not completed, we can post messages related to them
                     plateSequencer.NotifyTaskStateChanged(task);
                 }
+                NotifyRunStepChanged(task, plateSequencer);
             }
 
             switch (task.State)

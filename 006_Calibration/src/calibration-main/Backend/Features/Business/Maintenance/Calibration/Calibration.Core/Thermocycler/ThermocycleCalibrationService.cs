@@ -275,7 +275,7 @@ namespace Flash.Features.Business.Maintenance.Calibration.Core.Thermocycler
         {
             var targetModule = _thermoCyclerModules.First(tc => tc.Name == moduleName);
             var plateInfo = _barcodesTracker.GetPlateInfo(moduleName);
-            var barcode = plateInfo?.Barcode;
+            var barcode = plateInfo.Barcode;
 
             var (calibrationCommand, calibrationProcess) = _commandEvaluator
                 .IsNoOtherCommandRun(moduleName, nameof(ThermocycleCalibrationCommand))
