@@ -22,6 +22,7 @@ using Flash.Features.LowLevel.ApplicationLifecycle.Core.Interfaces;
 using Flash.Features.LowLevel.SuiteConnectionTesting.Abstractions;
 using Flash.Storages.Entities;
 using Flash.Storages.MicroplateStore.Abstractions;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
@@ -133,7 +134,7 @@ public sealed class PlateProcessingTests
                 """);
             // the test's plate type, once the labware files of the Suite are in
             Action connected = () => plateTypes.ReplaceAll(shippedPlateTypes.Append(JsonConvert.DeserializeObject<MicroplateReference>(OneWellPlateType)).ToList());
-            await WithLinkedPlatesAsync(new (string, string, JArray)?[] { null, null, null, (Barcode, uuid, steps) }, connected, async () =>
+            await WithLinkedPlatesAsync(new[] { null, null, null, SuitePlate(Barcode, uuid, "NP1", steps) }, connected, async _ =>
             {
                 sequencer.RunPlate(Barcode, "tests");
                 await WaitUntil(() => sequencer.GetPlate(Barcode).ExecutionState is PlateState.Success or PlateState.Error or PlateState.Failed, "run ended", 120);
@@ -169,7 +170,8 @@ public sealed class PlateProcessingTests
             """);
         string[] barcodes = { "0124SCHEDULE01291200000001", "0124SCHEDULE03291200000003" };
         var sequencer = Services.GetRequiredService<ITaskSequencer>();
-        await WithLinkedPlatesAsync(new (string, string, JArray)?[] { (barcodes[0], Guid.NewGuid().ToString(), steps), null, (barcodes[1], Guid.NewGuid().ToString(), steps), null }, () => { }, async () =>
+        var slots = new[] { SuitePlate(barcodes[0], Guid.NewGuid().ToString(), "NP24", steps), null, SuitePlate(barcodes[1], Guid.NewGuid().ToString(), "NP24", steps), null };
+        await WithLinkedPlatesAsync(slots, () => { }, async _ =>
         {
             string token = await LocalTokenAsync();
             async Task<(int Code, string Order)> Schedule(HttpMethod method, string path)
@@ -205,11 +207,11 @@ public sealed class PlateProcessingTests
     }
 
     /// <summary>
-    /// Suite (the stand-in) holds the given plates with their run steps; they are put into the drawer's slots, found when
+    /// Suite (the stand-in) holds the given plates (by drawer slot) with their run steps; they are put into the drawer's slots, found when
     /// the drawer closes and linked, with the instrument up and the operator running; afterwards the drawer is emptied
     /// and everything is as it was.
     /// </summary>
-    private async Task WithLinkedPlatesAsync((string Barcode, string Uuid, JArray Steps)?[] slots, Action connected, Func<Task> body)
+    private async Task WithLinkedPlatesAsync(JObject[] slots, Action connected, Func<WebApplication, Task> body)
     {
         string shippedSimulation = File.ReadAllText(SimulationPath);
         var suiteConfiguration = Services.GetRequiredService<ISoftwareSuiteConfiguration>();
@@ -222,13 +224,12 @@ public sealed class PlateProcessingTests
         using var stop = new CancellationTokenSource();
         var shutDowns = new List<Action>();
         var tokenKeeper = KeepSuiteTokenAsync(stop.Token);
-        var plates = slots.Where(slot => slot != null).Select(slot => slot!.Value).ToList();
+        var plates = slots.Where(slot => slot != null).ToList();
         try
         {
             using var suiteClient = new HttpClient { BaseAddress = new Uri(suiteAddress) };
-            foreach (var (barcode, uuid, steps) in plates)
+            foreach (var plate in plates)
             {
-                var plate = new JObject { ["barcode"] = barcode, ["uuid"] = uuid, ["plateType"] = barcode.Substring(2, 2) == "24" ? "NP24" : "NP1", ["plateStatus"] = "Waiting", ["dpcrRunSteps"] = steps };
                 (await suiteClient.PostAsync("instrument/v1/v2/plate", new StringContent(plate.ToString(), System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
             }
 
@@ -239,19 +240,19 @@ public sealed class PlateProcessingTests
             Services.GetRequiredService<IFlashPlateInfoDataEventHub>(); // as the start does: it links the plates found
             StartOperator();
 
-            SetDrawerPlates(SimulationPath, slots.Select(slot => slot?.Barcode).ToArray());
+            SetDrawerPlates(SimulationPath, slots.Select(slot => (string)slot?["barcode"]).ToArray());
             await CloseDrawerAsync();
             var plateInfos = Services.GetRequiredService<Flash.Storages.PlateStore.Abstractions.IFlashPlateInfoRepository>();
-            await WaitUntil(() => plates.All(p => plateInfos.GetPlateInfoByBarcode(p.Barcode)?.Uuid == p.Uuid && sequencer.GetPlate(p.Barcode).RunSteps.Count == p.Steps.Count), "plates linked");
-            await body();
+            await WaitUntil(() => plates.All(p => plateInfos.GetPlateInfoByBarcode((string)p["barcode"])?.Uuid == (string)p["uuid"]
+                                                  && sequencer.GetPlate((string)p["barcode"]).RunSteps.Count == p["dpcrRunSteps"]!.Count()), "plates linked");
+            await body(suite);
         }
         finally
         {
-            // the plates taken out again, and everything as it was
-            SetDrawerPlates(SimulationPath, null, null, null, null);
+            // the plates taken out of the open drawer again (the next opening drops them from the sequencer), and everything as it was
             for (int attempt = 0; attempt < 3 && sequencer.GetAllPlates().Count(p => p != null) > platesBefore; attempt++)
             {
-                await CloseDrawerAsync();
+                await CloseDrawerAsync(() => SetDrawerPlates(SimulationPath, null, null, null, null));
                 await Task.Delay(TimeSpan.FromSeconds(6));
             }
 
@@ -269,69 +270,37 @@ public sealed class PlateProcessingTests
     {
         const string barcode = "0124EDITTEST01291200000001"; // of the shipped 24-well type
         string uuid = Guid.NewGuid().ToString();
-        string simulationPath = Path.Combine(AppContext.BaseDirectory, "Config", "Simulation.json");
-        string shippedSimulation = File.ReadAllText(simulationPath);
-        var suiteConfiguration = Services.GetRequiredService<ISoftwareSuiteConfiguration>();
-        var shippedSuite = suiteConfiguration.ConnectionSetting;
-        var plates = Services.GetRequiredService<Flash.Storages.PlateStore.Abstractions.IFlashPlateInfoRepository>();
-        var sequencer = Services.GetRequiredService<ITaskSequencer>();
-        int platesBefore = sequencer.GetAllPlates().Count(p => p != null);
+        var runSteps = new[] { new { index = 0, velocityProfile = "NP24-VP-MANUAL" } };
+        var plate = JObject.FromObject(new { barcode, uuid, name = "before", plateType = "NP24", plateOwners = new[] { new { name = "DPCRService" } }, dpcrRunSteps = runSteps });
         // the lock task a link queues stays queued: the instrument sends no synchronization task meanwhile
         var synchronizer = Services.GetServices<IHostedService>().OfType<SuiteSynchronizerWorker>().Single();
-        await using var suite = SuiteServerApp.Create(new[] { "--urls", "http://127.0.0.1:0" });
-        await suite.StartAsync();
-        string suiteAddress = suite.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        using var stop = new CancellationTokenSource();
-        var tokenKeeper = KeepSuiteTokenAsync(stop.Token);
-        var shutDowns = new List<Action>();
-        try
+        await WithLinkedPlatesAsync(new[] { null, null, null, plate }, synchronizer.Suspend, async suite =>
         {
-            var runSteps = new[] { new { index = 0, velocityProfile = "NP24-VP-MANUAL" } };
-            using var suiteClient = new HttpClient { BaseAddress = new Uri(suiteAddress) };
-            (await suiteClient.PostAsync("instrument/v1/v2/plate", Json(new
-                { barcode, uuid, name = "before", plateType = "NP24", plateOwners = new[] { new { name = "DPCRService" } }, dpcrRunSteps = runSteps }))).EnsureSuccessStatusCode();
-            suiteConfiguration.ConnectionSetting = new SuiteConnectionSettings { Url = $"{suiteAddress}/instrument/v1/" };
-            await WaitUntil(() => Services.GetRequiredService<ISuiteConnectionStatusService>().IsConnected, "connected to the Suite stand-in");
-            synchronizer.Suspend();
-            shutDowns.AddRange(BringUpInstrument());
-            Services.GetRequiredService<IFlashPlateInfoDataEventHub>();
-            StartOperator();
-            SetDrawerPlates(simulationPath, null, null, null, barcode);
-            await CloseDrawerAsync();
-            await WaitUntil(() => plates.GetPlateInfoByBarcode(barcode)?.Uuid == uuid, "plate found and linked");
-
-            string token = await LocalTokenAsync();
-            using var link = _host.Request(HttpMethod.Post, "api/suite/plates/link", token);
-            link.Content = Json(new { barcode, plateUuid = uuid });
-            using var linked = await _host.Client.SendAsync(link);
-            Assert.Equal(HttpStatusCode.OK, linked.StatusCode);
-            using var edit = _host.Request(HttpMethod.Post, "api/suite/plates/edit", token);
-            edit.Content = Json(new { barcode, name = "edited", dpcrRunSteps = runSteps });
-            using var edited = await _host.Client.SendAsync(edit);
-            Assert.Equal(HttpStatusCode.OK, edited.StatusCode);
-            Assert.Equal("edited", (string)suite.Services.GetRequiredService<SuiteState>().Plates[uuid]["name"]);
-        }
-        finally
-        {
-            // the plate taken out of the open drawer (the next opening drops it from the sequencer), and everything as it was
-            synchronizer.Resume();
-            for (int attempt = 0; attempt < 3 && sequencer.GetAllPlates().Count(p => p != null) > platesBefore; attempt++)
+            try
             {
-                await CloseDrawerAsync(() => SetDrawerPlates(simulationPath, null, null, null, null));
-                await Task.Delay(TimeSpan.FromSeconds(6));
+                string token = await LocalTokenAsync();
+                using var link = _host.Request(HttpMethod.Post, "api/suite/plates/link", token);
+                link.Content = Json(new { barcode, plateUuid = uuid });
+                using var linked = await _host.Client.SendAsync(link);
+                Assert.Equal(HttpStatusCode.OK, linked.StatusCode);
+                using var edit = _host.Request(HttpMethod.Post, "api/suite/plates/edit", token);
+                edit.Content = Json(new { barcode, name = "edited", dpcrRunSteps = runSteps });
+                using var edited = await _host.Client.SendAsync(edit);
+                Assert.Equal(HttpStatusCode.OK, edited.StatusCode);
+                Assert.Equal("edited", (string)suite.Services.GetRequiredService<SuiteState>().Plates[uuid]["name"]);
             }
-
-            Assert.Equal(platesBefore, sequencer.GetAllPlates().Count(p => p != null));
-            shutDowns.ForEach(shutDown => shutDown());
-            File.WriteAllText(simulationPath, shippedSimulation);
-            suiteConfiguration.ConnectionSetting = shippedSuite;
-            stop.Cancel();
-            await tokenKeeper;
-        }
+            finally
+            {
+                synchronizer.Resume();
+            }
+        });
     }
 
     private static StringContent Json(object body) =>
         new(JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
+
+    private static JObject SuitePlate(string barcode, string uuid, string plateType, JArray steps) =>
+        new() { ["barcode"] = barcode, ["uuid"] = uuid, ["plateType"] = plateType, ["plateStatus"] = "Waiting", ["dpcrRunSteps"] = steps };
 
     /// <summary>
     /// The modules up as the start leaves them; returns the shutdowns of those it brought up (the hand and the drawer stay up).
