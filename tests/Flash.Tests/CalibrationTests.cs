@@ -62,7 +62,7 @@ public class CalibrationTests : IDisposable
             Assert.Equal(ServiceResponseCode.Success, await PostAsync("api/calibration/cycler/store", token, store));
             Assert.Equal(Barcode, Get<IBarcodesTracker>().GetPlateInfo(cycler.Name).Barcode);
             Assert.True(Get<ICalibrationStatusService>().IsCalibrationInProgress);
-            SetCyclerPlate(Barcode);
+            PutPlate("Cycler1");
 
             var (code, result) = await calibration.StartThermoCalibrationAsync(cycler.Name);
             Assert.Equal(ServiceResponseCode.Success, code);
@@ -203,9 +203,7 @@ public class CalibrationTests : IDisposable
         }
 
         Get<IBarcodesTracker>().SetPlateBarcodeAt(0, 0, Barcode);
-        var simulation = JObject.Parse(File.ReadAllText(SimulationPath));
-        simulation["Plates"]!["Drawer1"]![0] = Barcode;
-        File.WriteAllText(SimulationPath, simulation.ToString());
+        PutPlate("Drawer1");
     }
 
     /// <summary>
@@ -214,7 +212,7 @@ public class CalibrationTests : IDisposable
     private ITCModule PutCalibrationPlateInCycler()
     {
         var cycler = BringUpCycler();
-        SetCyclerPlate(Barcode);
+        PutPlate("Cycler1");
         var drawer = Hardware.DrawerModules[0];
         Get<IBarcodesTracker>().ReportPlatePosition(cycler.Name,
             new Flash.DataModel.Plates.PlateInfo(Barcode, null, null, new Flash.DataModel.Plates.PlatePositionAtDrawer(drawer, 0)));
@@ -241,10 +239,11 @@ public class CalibrationTests : IDisposable
         return new StreamReader(stream).ReadToEnd();
     }
 
-    private static void SetCyclerPlate(string barcode)
+    // the calibration plate at the first index of the device in the simulation file
+    private static void PutPlate(string device)
     {
         var simulation = JObject.Parse(File.ReadAllText(SimulationPath));
-        simulation["Plates"]!["Cycler1"] = new JArray(barcode is null ? JValue.CreateNull() : new JValue(barcode));
+        simulation["Plates"]![device]![0] = Barcode;
         File.WriteAllText(SimulationPath, simulation.ToString());
     }
 

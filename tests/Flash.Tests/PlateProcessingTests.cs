@@ -230,7 +230,7 @@ public sealed class PlateProcessingTests
             using var suiteClient = new HttpClient { BaseAddress = new Uri(suiteAddress) };
             foreach (var plate in plates)
             {
-                (await suiteClient.PostAsync("instrument/v1/v2/plate", new StringContent(plate.ToString(), System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                (await suiteClient.PostAsync("instrument/v1/v2/plate", Json(plate))).EnsureSuccessStatusCode();
             }
 
             suiteConfiguration.ConnectionSetting = new SuiteConnectionSettings { Url = $"{suiteAddress}/instrument/v1/" };
