@@ -206,6 +206,35 @@ public sealed class PlateProcessingTests
         });
     }
 
+    [Fact]
+    public async Task APlateTakenOffTheScheduleWhileItThermocyclesIsAbortedAndReturnedToItsSlot()
+    {
+        const string barcode = "0124ABORTTST01291200000001";
+        var steps = JArray.Parse("""
+            [ { "index": 0, "velocityProfile": "NP24-VP-MANUAL" },
+              { "index": 1, "cycles": [ { "index": 0, "numberOfCycles": 2, "cyclingSteps": [ { "index": 0, "temperature": 30, "duration": 10, "rampingSpeed": 5 } ] } ] } ]
+            """);
+        var sequencer = Services.GetRequiredService<ITaskSequencer>();
+        await WithLinkedPlatesAsync(new[] { SuitePlate(barcode, Guid.NewGuid().ToString(), "NP24", steps), null, null, null }, () => { }, async _ =>
+        {
+            try
+            {
+                sequencer.RunPlate(barcode, "tests"); // as RUN_EXPERIMENT does
+                await WaitUntil(() => sequencer.GetPlate(barcode).RunSteps[1].Status == Flash.DataModel.Tasks.TaskState.Running, "thermocycling", 60);
+                using var removed = await _host.Client.SendAsync(_host.Request(HttpMethod.Post, $"api/schedule/remove/{barcode}", await LocalTokenAsync()));
+                Assert.Equal(0, JObject.Parse(await removed.Content.ReadAsStringAsync()).Value<int>("code"));
+
+                await WaitUntil(() => sequencer.GetPlate(barcode).ExecutionState == PlateState.Aborted, "aborted and returned", 60);
+                Assert.Equal(barcode, (string)JObject.Parse(File.ReadAllText(SimulationPath))["Plates"]!["Drawer1"]![0]);
+                Assert.NotEqual(TCModuleState.Faulted, Services.GetRequiredService<IHardwareInfo>().ThermoCyclerModules.Single().CurrentState);
+            }
+            finally
+            {
+                await WaitUntil(() => !sequencer.IsAnyRunningPlates(), "runs ended", 90);
+            }
+        });
+    }
+
     /// <summary>
     /// Suite (the stand-in) holds the given plates (by drawer slot) with their run steps; they are put into the drawer's slots, found when
     /// the drawer closes and linked, with the instrument up and the operator running; afterwards the drawer is emptied

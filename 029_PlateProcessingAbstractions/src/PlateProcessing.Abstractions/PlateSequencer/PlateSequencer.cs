@@ -254,6 +254,10 @@ public sealed class PlateSequencer : IPlate
                 case TaskState.CompletedDueError:
                 case TaskState.MustBeRedone:
                 case TaskState.Timeout:
+                case TaskState.Aborted:
+                case TaskState.AbortFailed:
+                case TaskState.FinishedAfterAbortDuringTransport:
+                case TaskState.PartiallyProcessed:
                     canDeque = true;
                     break;
 

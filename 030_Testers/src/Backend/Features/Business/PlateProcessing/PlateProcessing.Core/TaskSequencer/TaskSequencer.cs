@@ -796,6 +796,9 @@ namespace Flash.Features.Business.PlateProcessing.Core.TaskSequencer
                 case TaskState.Done:
                 case TaskState.Faulted:
                 case TaskState.Aborted:
+                case TaskState.AbortFailed:
+                case TaskState.FinishedAfterAbortDuringTransport:
+                case TaskState.PartiallyProcessed:
                 case TaskState.Termated:
                 case TaskState.Warning:
                 case TaskState.Postponed: // Should not be here, but anyway
