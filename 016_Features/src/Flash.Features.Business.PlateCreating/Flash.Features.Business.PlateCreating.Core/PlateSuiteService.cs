@@ -219,7 +219,7 @@ namespace Flash.Features.Business.PlateCreating.Core
 
             if (plateInfo == null)
             {
-                error = ServiceResponseCode.SuiteConnectionError;
+                error = ServiceResponseCode.PlateAlreadyLoaded;
                 _logger.LogWarning(error.GetDescription());
             }
 
