@@ -28,6 +28,7 @@ public static class PlateEndpoints
         app.MapPost(plates, async (SuiteState state, HttpRequest request) =>
         {
             JsonObject plate = (await JsonNode.ParseAsync(request.Body))!.AsObject();
+            plate.Remove("errorStatus"); // the instrument's own error status of the plate: Suite answers its plate without it
             if (string.IsNullOrEmpty((string)plate["uuid"]))
             {
                 plate["uuid"] = Guid.NewGuid().ToString();
