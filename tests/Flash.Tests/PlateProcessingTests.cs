@@ -209,7 +209,7 @@ public sealed class PlateProcessingTests
     /// <summary>
     /// Suite (the stand-in) holds the given plates (by drawer slot) with their run steps; they are put into the drawer's slots, found when
     /// the drawer closes and linked, with the instrument up and the operator running; afterwards the drawer is emptied
-    /// and everything is as it was.
+    /// and everything is as it was. A plate without uuid is only put into the drawer: Suite does not know it.
     /// </summary>
     private async Task WithLinkedPlatesAsync(JObject[] slots, Action connected, Func<WebApplication, Task> body)
     {
@@ -224,7 +224,7 @@ public sealed class PlateProcessingTests
         using var stop = new CancellationTokenSource();
         var shutDowns = new List<Action>();
         var tokenKeeper = KeepSuiteTokenAsync(stop.Token);
-        var plates = slots.Where(slot => slot != null).ToList();
+        var plates = slots.Where(slot => slot?["uuid"] != null).ToList();
         try
         {
             using var suiteClient = new HttpClient { BaseAddress = new Uri(suiteAddress) };
@@ -293,6 +293,33 @@ public sealed class PlateProcessingTests
             {
                 synchronizer.Resume();
             }
+        });
+    }
+
+    [Fact]
+    public async Task APlateInTheDrawerThatSuiteDoesNotKnowIsCreatedInSuiteOnceLockedAndLinked()
+    {
+        const string barcode = "0124CREATEST03291200000003"; // of the shipped 24-well type
+        var plateInfos = Services.GetRequiredService<Flash.Storages.PlateStore.Abstractions.IFlashPlateInfoRepository>();
+        await WithLinkedPlatesAsync(new[] { null, null, new JObject { ["barcode"] = barcode }, null }, () => { }, async suite =>
+        {
+            await WaitUntil(() => plateInfos.GetPlateInfoByBarcode(barcode)?.ErrorStatus == ServiceResponseCode.PlateAlreadyLoaded, "plate found, unknown to Suite");
+            string token = await LocalTokenAsync();
+            foreach (string name in new[] { "created", "created again" })
+            {
+                using var create = _host.Request(HttpMethod.Post, "api/suite/plates/create", token);
+                create.Content = Json(new { barcode, name, dpcrRunSteps = new[] { new { index = 0, velocityProfile = "NP24-VP-MANUAL" } } });
+                using var created = await _host.Client.SendAsync(create);
+                Assert.Equal(0, JObject.Parse(await created.Content.ReadAsStringAsync()).Value<int>("code"));
+            }
+
+            var plate = Assert.Single(suite.Services.GetRequiredService<SuiteState>().Plates.Values, p => (string)p["barcode"] == barcode);
+            string uuid = (string)plate["uuid"];
+            Assert.Equal(("created", true), ((string)plate["name"], (bool)plate["locked"]));
+            var info = plateInfos.GetPlateInfoByBarcode(barcode);
+            Assert.Equal((uuid, ServiceResponseCode.Success), (info.Uuid, info.ErrorStatus));
+            using var scope = Services.CreateScope();
+            Assert.True(scope.ServiceProvider.GetRequiredService<FlashDbContext>().FlashPlates.Any(p => p.PlateUuid == uuid), "FlashPlates row");
         });
     }
 
