@@ -164,10 +164,7 @@ public sealed class PlateProcessingTests
     public async Task TheScheduleListsTheStartedPlatesMovesOneAfterTheOtherAndBackAndTakesOneOff()
     {
         // two 24-well plates primed and cycled: the second waits for the cycler while the first is in it
-        var steps = JArray.Parse("""
-            [ { "index": 0, "velocityProfile": "NP24-VP-MANUAL" },
-              { "index": 1, "cycles": [ { "index": 0, "numberOfCycles": 2, "cyclingSteps": [ { "index": 0, "temperature": 30, "duration": 10, "rampingSpeed": 5 } ] } ] } ]
-            """);
+        var steps = PrimedAndCycledSteps();
         string[] barcodes = { "0124SCHEDULE01291200000001", "0124SCHEDULE03291200000003" };
         var sequencer = Services.GetRequiredService<ITaskSequencer>();
         var slots = new[] { SuitePlate(barcodes[0], Guid.NewGuid().ToString(), "NP24", steps), null, SuitePlate(barcodes[1], Guid.NewGuid().ToString(), "NP24", steps), null };
@@ -210,12 +207,8 @@ public sealed class PlateProcessingTests
     public async Task APlateTakenOffTheScheduleWhileItThermocyclesIsAbortedAndReturnedToItsSlot()
     {
         const string barcode = "0124ABORTTST01291200000001";
-        var steps = JArray.Parse("""
-            [ { "index": 0, "velocityProfile": "NP24-VP-MANUAL" },
-              { "index": 1, "cycles": [ { "index": 0, "numberOfCycles": 2, "cyclingSteps": [ { "index": 0, "temperature": 30, "duration": 10, "rampingSpeed": 5 } ] } ] } ]
-            """);
         var sequencer = Services.GetRequiredService<ITaskSequencer>();
-        await WithLinkedPlatesAsync(new[] { SuitePlate(barcode, Guid.NewGuid().ToString(), "NP24", steps), null, null, null }, () => { }, async _ =>
+        await WithLinkedPlatesAsync(new[] { SuitePlate(barcode, Guid.NewGuid().ToString(), "NP24", PrimedAndCycledSteps()), null, null, null }, () => { }, async _ =>
         {
             try
             {
@@ -354,6 +347,12 @@ public sealed class PlateProcessingTests
 
     private static StringContent Json(object body) =>
         new(JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
+
+    // run steps of a 24-well plate: primed, then cycled for 20 s, long enough to be met in the cycler
+    private static JArray PrimedAndCycledSteps() => JArray.Parse("""
+        [ { "index": 0, "velocityProfile": "NP24-VP-MANUAL" },
+          { "index": 1, "cycles": [ { "index": 0, "numberOfCycles": 2, "cyclingSteps": [ { "index": 0, "temperature": 30, "duration": 10, "rampingSpeed": 5 } ] } ] } ]
+        """);
 
     private static JObject SuitePlate(string barcode, string uuid, string plateType, JArray steps) =>
         new() { ["barcode"] = barcode, ["uuid"] = uuid, ["plateType"] = plateType, ["plateStatus"] = "Waiting", ["dpcrRunSteps"] = steps };
