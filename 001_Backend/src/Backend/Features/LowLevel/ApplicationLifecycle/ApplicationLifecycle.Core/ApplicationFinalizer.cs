@@ -89,8 +89,8 @@ namespace Flash.Features.LowLevel.ApplicationLifecycle.Core
             ShutdownStatus.SetShutdownStarted();
 
             _logger.LogInfo("Cleaning tasks...");
-            CleanTasks()
-                .GetAwaiter().GetResult();
+            MiscUtils.TryCatchAction(() => CleanTasks()
+                .GetAwaiter().GetResult(), LogException);
 
             _logger.LogInfo("Aborting all commands...");
             _commandsContainer.AbortAllCommands();
