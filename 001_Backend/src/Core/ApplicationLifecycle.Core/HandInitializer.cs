@@ -192,7 +192,7 @@ namespace Flash.Features.LowLevel.ApplicationLifecycle.Core
 
       SetFaultOnTemporaryErrors();
 
-      return ServiceResponseCode.Success;
+      return moveTask.ErrorCode;
 
     }
 
