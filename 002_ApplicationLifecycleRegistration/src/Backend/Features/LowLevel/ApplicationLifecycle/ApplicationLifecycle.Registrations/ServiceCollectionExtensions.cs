@@ -113,7 +113,6 @@ public static class ServiceCollectionExtensions
                 return;
             }
         }
-        else
         {
             if (drawerModule.IsExternallyBooked)
             {
