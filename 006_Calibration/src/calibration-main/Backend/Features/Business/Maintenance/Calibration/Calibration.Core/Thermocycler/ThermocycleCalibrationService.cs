@@ -242,7 +242,10 @@ namespace Flash.Features.Business.Maintenance.Calibration.Core.Thermocycler
                                 $"{moduleName} to " +
                                 $"{platePositionOnDrawer}, check result code {checkResultCode}");
 
-                _barcodesTracker.PlateLeftModule(barcode);
+                if (!targetModule.HasPlate())
+                {
+                    _barcodesTracker.PlateLeftModule(barcode);
+                }
                 _calibrationStatusService.SetCalibrationStopped();
 
                 return checkResultCode;
