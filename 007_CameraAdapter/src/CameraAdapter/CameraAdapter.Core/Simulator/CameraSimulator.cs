@@ -276,10 +276,16 @@ internal class CameraSimulator : ICamera
         if (freeRunCaptureComplete is null)
             throw new ArgumentNullException(nameof(FreeRunCaptureThreadWorker)+".obj is not "+nameof(CaptureComplete));
 
-        while(_freeRunCaptureThreadRunning)
+        try
         {
-            freeRunCaptureComplete.Invoke(CaptureImage());
-            Thread.Yield();
+            while(_freeRunCaptureThreadRunning)
+            {
+                freeRunCaptureComplete.Invoke(CaptureImage());
+                Thread.Yield();
+            }
+        }
+        catch (ThreadInterruptedException)
+        {
         }
     }
 }
