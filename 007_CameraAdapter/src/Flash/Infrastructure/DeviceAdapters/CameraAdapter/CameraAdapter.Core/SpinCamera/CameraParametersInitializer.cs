@@ -82,7 +82,7 @@ namespace Flash.Infrastructure.DeviceAdapters.CameraAdapter.Core.SpinCamera
                         return false;
                 }
             }
-            return false;
+            return true;
         }
 
         private int BuildCameraRequest(string propertyInterface, string propertyName, string propertyValue)
