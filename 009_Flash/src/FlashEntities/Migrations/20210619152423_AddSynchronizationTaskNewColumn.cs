@@ -29,8 +29,9 @@ namespace Flash.Entities.Migrations
 
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            migrationBuilder.DropTable(
-                name: "SynchronizationTasks");
+            migrationBuilder.RenameTable(
+                name: "SynchronizationTasks",
+                newName: "SynchronizationTasks_old");
 
             migrationBuilder.CreateTable(
                 name: "SynchronizationTasks",
@@ -42,7 +43,7 @@ namespace Flash.Entities.Migrations
                     FlashPlateId = table.Column<int>(nullable: true),
                     NotificationId = table.Column<int>(nullable: true),
                     Parameter4 = table.Column<string>(maxLength: 64, nullable: true),
-                    Path = table.Column<string>(maxLength: 64, nullable: true),
+                    Path = table.Column<string>(maxLength: 2048, nullable: true),
                     ProcessedDate = table.Column<DateTimeOffset>(nullable: true),
                     PurgedDate = table.Column<DateTimeOffset>(nullable: true),
                     RunStepId = table.Column<int>(nullable: false),
@@ -65,6 +66,13 @@ namespace Flash.Entities.Migrations
                         principalColumn: "Id",
                         onDelete: ReferentialAction.Restrict);
                 });
+
+            migrationBuilder.Sql(
+                "INSERT INTO SynchronizationTasks (Id, CreatedDate, FlashPlateId, NotificationId, Parameter4, Path, ProcessedDate, PurgedDate, RunStepId, SynchronizationActivity, SynchronizationStatus) " +
+                "SELECT Id, CreatedDate, FlashPlateId, NotificationId, Parameter4, Path, ProcessedDate, PurgedDate, RunStepId, SynchronizationActivity, SynchronizationStatus FROM SynchronizationTasks_old;");
+
+            migrationBuilder.DropTable(
+                name: "SynchronizationTasks_old");
         }
 
         protected override void BuildTargetModel(ModelBuilder modelBuilder)
