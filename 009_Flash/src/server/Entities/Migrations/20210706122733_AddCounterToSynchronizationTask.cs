@@ -19,11 +19,8 @@ namespace Flash.Entities.Migrations
 
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            migrationBuilder.DropTable(
-                name: "SynchronizationTasks");
-
             migrationBuilder.CreateTable(
-                name: "SynchronizationTasks",
+                name: "ef_temp_SynchronizationTasks",
                 columns: table => new
                 {
                     Id = table.Column<int>(nullable: false)
@@ -57,6 +54,17 @@ namespace Flash.Entities.Migrations
                         principalColumn: "Id",
                         onDelete: ReferentialAction.Restrict);
                 });
+
+            migrationBuilder.Sql(
+                "INSERT INTO \"ef_temp_SynchronizationTasks\" (\"Id\", \"CreatedDate\", \"FlashPlateId\", \"NotificationId\", \"CreatedBy\", \"Parameter4\", \"ProcessedDate\", \"PurgedDate\", \"RunStepId\", \"SynchronizationActivity\", \"SynchronizationStatus\", \"SynchronizationAudit\", \"Path\") " +
+                "SELECT \"Id\", \"CreatedDate\", \"FlashPlateId\", \"NotificationId\", \"CreatedBy\", \"Parameter4\", \"ProcessedDate\", \"PurgedDate\", \"RunStepId\", \"SynchronizationActivity\", \"SynchronizationStatus\", \"SynchronizationAudit\", \"Path\" FROM \"SynchronizationTasks\";");
+
+            migrationBuilder.DropTable(
+                name: "SynchronizationTasks");
+
+            migrationBuilder.RenameTable(
+                name: "ef_temp_SynchronizationTasks",
+                newName: "SynchronizationTasks");
         }
     }
 }
