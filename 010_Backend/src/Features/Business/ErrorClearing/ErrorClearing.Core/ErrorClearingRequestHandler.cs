@@ -116,10 +116,12 @@ namespace Flash.Features.Business.Maintenance.ErrorClearing.Core
 			_logger.LogInfo("Error clearing for all modules triggered.");
 			_memoryCache.Set("CLEARING_ERRORS_IN_PROGRESS", true);
 
-			ErrorsClearingDto result = ClearAllErrorsAndHome();
+			ErrorsClearingDto result;
 
 			try
 			{
+				result = ClearAllErrorsAndHome();
+
 				if (result.ClearingSuccessful)
 				{
 					_errorClearingProgressNotifier.NotifyPlateStoringProgress(ErrorClearingState.StartedClearingErrors);
