@@ -113,7 +113,7 @@ public class PlateService : IPlateService
             }
             else
             {
-                lockedPlate.ErrorStatus = ServiceResponseCode.Success;
+                _logger.LogError($"Setting barcode {plateInfo.Barcode} finished with error status: {lockedPlate.ErrorStatus}");
                 await _plateApiService.UnlockPlateAsync(lockedPlate.Uuid);
             }
         }
