@@ -121,12 +121,18 @@ internal class CommonHttpClient<TClient, TService> : ICommonHttpClient<TClient, 
         Dictionary<string, string>? additionalHeaders = null,
         CancellationToken cancellationToken = default)
     {
+        using var httpContentDisposable = httpContent;
+        var contentBytes = httpContent != null ? await httpContent.ReadAsByteArrayAsync() : null;
         var httpResponse = await SendAsync(async () =>
             {
                 var request = new HttpRequestMessage(HttpMethod.Post, path);
                 if (httpContent != null)
                 {
-                    request.Content = httpContent;
+                    request.Content = new ByteArrayContent(contentBytes!);
+                    foreach (var header in httpContent.Headers)
+                    {
+                        request.Content.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                    }
                 }
 
                 _commonHeaders.AddRequired(request);
@@ -361,7 +367,15 @@ internal class CommonHttpClient<TClient, TService> : ICommonHttpClient<TClient, 
 
         var rawResponseContent = await response.Content.ReadAsStringAsync();
 
-        var suiteErrorBody = JsonConvert.DeserializeObject<SuiteErrorBody>(rawResponseContent);
+        SuiteErrorBody? suiteErrorBody;
+        try
+        {
+            suiteErrorBody = JsonConvert.DeserializeObject<SuiteErrorBody>(rawResponseContent);
+        }
+        catch (JsonException)
+        {
+            return exception;
+        }
 
         if (suiteErrorBody is null)
         {

@@ -46,6 +46,7 @@ internal class UploadApiService : IUploadApiService
 
         Dictionary<string, string> headers = new()
             { { "checksum", parameter.GetSHA1ChecksumData() } };
+        parameter.FileData.Seek(0, SeekOrigin.Begin); // the checksum read the file to its end
         await _commonHttpClient.SendPostAsync<string>(uri, supportPackageContent, headers);
 
         return new ServiceResponse(ServiceResponseCode.Success);
