@@ -16,6 +16,11 @@ public class PlateTaskJsonConverter : JsonConverter
     public override object ReadJson(JsonReader reader, Type objectType, object existingValue,
         JsonSerializer serializer)
     {
+        if (reader.TokenType == JsonToken.Null)
+        {
+            return null;
+        }
+
         var plateSteps = new List<RunStepBase>();
         foreach (JObject o in JArray.Load(reader))
         {
