@@ -427,7 +427,7 @@ namespace Flash.Infrastructure.DeviceAdapters.CameraAdapter.SpinCameraClient
             bool readSuccess = true;
             while (totalRead < expectedSize && readSuccess)
             {
-                int sizeRead = ReceiveTcpMessage(buffer, expectedSize);
+                int sizeRead = ReceiveTcpMessage(buffer, expectedSize - totalRead);
                 _logger.LogDebug($"Bytes received: {sizeRead}\\{expectedSize}.");
                 if (sizeRead == 0)
                 {
