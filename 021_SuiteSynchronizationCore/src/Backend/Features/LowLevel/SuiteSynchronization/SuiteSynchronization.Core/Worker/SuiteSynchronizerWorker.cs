@@ -32,7 +32,7 @@ namespace Flash.Feature.LowLevel.SuiteSynchronization.Core.Worker
         protected override Task ExecuteAsync(CancellationToken stoppingToken)
         {
             return Task.Factory.StartNew(() => WorkerLoop(stoppingToken), CancellationToken.None,
-                TaskCreationOptions.LongRunning, TaskScheduler.Current);
+                TaskCreationOptions.LongRunning, TaskScheduler.Current).Unwrap();
         }
 
         private async Task WorkerLoop(CancellationToken stoppingToken)
