@@ -61,7 +61,7 @@ namespace Flash.Features.Business.HandCalibration.Core.ManualCalibration
 
             var targetModule = _allModules.First(m=> m.Name == moduleName);
             ServiceResponseCode checkResultCode;
-            Task process;
+            Task<ServiceResponseCode> process;
             
             if (isBarcodeScannerPositionCalibration)
             {
@@ -111,7 +111,12 @@ namespace Flash.Features.Business.HandCalibration.Core.ManualCalibration
                 throw new ServiceResponseException("Hand movement end with error.",checkResultCode);
             }
            
-            await process;
+            var moveResult = await process;
+
+            if (moveResult != ServiceResponseCode.Success)
+            {
+                throw new ServiceResponseException("Hand movement end with error.", moveResult);
+            }
 
             _logger.LogInfo($"{Constants.MANU_LOG_PREFIX} - move to initial position finished. " +
                             $"Current position:{_handModule.Position}");
