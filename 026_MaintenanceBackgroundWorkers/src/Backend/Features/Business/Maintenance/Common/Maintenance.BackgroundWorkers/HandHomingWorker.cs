@@ -22,7 +22,7 @@ namespace Flash.Features.Business.Maintenance.Common.Maintenance.BackgroundWorke
 
         protected override Task ExecuteAsync(CancellationToken cancellationToken)
         {
-            return Task.Factory.StartNew(() => WorkerLoop(cancellationToken), CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Current);
+            return Task.Factory.StartNew(() => WorkerLoop(cancellationToken), CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Current).Unwrap();
         }
 
         private async Task WorkerLoop(CancellationToken cancellationToken)
@@ -36,7 +36,14 @@ namespace Flash.Features.Business.Maintenance.Common.Maintenance.BackgroundWorke
                 if (_handModule.Free && !_taskSequencer.IsAnyRunningPlates() && !_handModule.HasPlate())
                 {
                     _cswLogger.LogDebug($"{nameof(HandHomingWorker)} will home the hand if needed");
-                    _handModule.HomeIfNeeded();
+                    try
+                    {
+                        _handModule.HomeIfNeeded();
+                    }
+                    catch (Exception e)
+                    {
+                        _cswLogger.LogException($"{nameof(HandHomingWorker)} hand homing failed", e);
+                    }
                 }
             }
         }
