@@ -210,8 +210,6 @@ internal sealed class FlashPlateInfoDataEventHub : IFlashPlateInfoDataEventHub,
         catch (Exception e)
         {
             _logger.LogError("An error occurred while handling plate removed event", e);
-
-            throw;
         }
     }
 
