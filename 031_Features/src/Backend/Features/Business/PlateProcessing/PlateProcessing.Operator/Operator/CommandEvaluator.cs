@@ -294,7 +294,14 @@ internal sealed class CommandEvaluator
         }
 
         PlatePosition? fromPlatePosition = IsCommonPTIRPrereqSatisfied(task.PlateInfo.Barcode, out code, out _);
-        bool hasPr = _modules.PrimerRollerModule.HasPlate(out ServiceResponseCode _) ?? false;
+        bool hasPr = _modules.PrimerRollerModule.HasPlate(out ServiceResponseCode prErrorCode) ?? false;
+        if (prErrorCode != ServiceResponseCode.Success)
+        {
+            busyTargetModule = null;
+            code = prErrorCode;
+            _logger.LogWarn($"{taskLoggerPrepend} Error occurred while reading primer roller plate sensor value.");
+            return null;
+        }
 
         ValidatePlateInModule(hasPr, _modules.PrimerRollerModule);
         code = _modules.PrimerRollerModule.IsFaulted ? _modules.PrimerRollerModule.ErrorCode : code;
