@@ -179,7 +179,10 @@ namespace Flash.Features.Business.PlateProcessing.Operator.Operator.State
 
     public bool OperatorProcessingTasksWithHigherExecutionCount()
     {
-      return _commands.Select(c => c.Value).Any(c => c.ProtocolTask.ExecutionCountManager.ExecutionCount > 1 && c.ProtocolTask.State != TaskState.Finished);
+      lock (_sync)
+      {
+        return _commands.Select(c => c.Value).Any(c => c.ProtocolTask.ExecutionCountManager.ExecutionCount > 1 && c.ProtocolTask.State != TaskState.Finished);
+      }
     }
 
     public override string ToString()
