@@ -696,7 +696,7 @@ public class ThermocycleCommand :
         {
             _logger.LogException($"{BarcodeSection} Keep alive cycling process error {e.Message}", e);
 
-            HandleException(e);
+            Task.Run(() => HandleException(e));
         }
         finally
         {
