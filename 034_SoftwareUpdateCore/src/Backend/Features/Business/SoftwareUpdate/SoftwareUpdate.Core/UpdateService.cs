@@ -147,6 +147,11 @@ namespace Flash.Features.Business.SoftwareUpdate.Core
 		public bool IsEnoughSpaceForUpdate()
 		{
 			var driveInfo = _diskService.GetPrimaryRemovableDisk();
+			if (driveInfo == null)
+			{
+				_logger.LogInfo(NO_REMOVABLE_DISK_FOUND_MESSAGE);
+				return false;
+			}
 			var path = Path.Combine(driveInfo.Name, _targetPath);
 			var jsonPath = Path.Combine(path, "UpdateSettings.json");
 
