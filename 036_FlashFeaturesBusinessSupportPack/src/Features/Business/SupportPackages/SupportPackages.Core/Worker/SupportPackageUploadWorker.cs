@@ -111,7 +111,7 @@ namespace Flash.Features.Business.SupportPackages.Core.Worker
                 Path = path,
                 RunStepId = -1,
                 Parameter4 = fromDate.ToString(dateFormat, CultureInfo.InvariantCulture) + "," + toDate.ToString(dateFormat, CultureInfo.InvariantCulture)
-            });
+            }).GetAwaiter().GetResult();
         }
 
         private bool IsItTimeForNextCheck()
@@ -138,8 +138,16 @@ namespace Flash.Features.Business.SupportPackages.Core.Worker
                     break;
                 }
 
-                if (!IsItTimeForNextCheck() || IsTaskAlreadyScheduled(syncTaskRepository))
+                try
                 {
+                    if (!IsItTimeForNextCheck() || IsTaskAlreadyScheduled(syncTaskRepository))
+                    {
+                        continue;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError($"Something went wrong while checking for scheduled tasks. {ex.Message}", ex);
                     continue;
                 }
 
