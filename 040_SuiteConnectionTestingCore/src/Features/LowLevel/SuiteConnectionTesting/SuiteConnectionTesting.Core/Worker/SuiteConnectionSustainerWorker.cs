@@ -32,7 +32,7 @@ public class SuiteConnectionSustainerWorker : BackgroundService
         _logger.LogDebug("Suite connection keeper started.");
         return Task.Factory.StartNew(() => WorkerLoop(cancellationToken), 
                                      cancellationToken, 
-                                     TaskCreationOptions.LongRunning, TaskScheduler.Current);
+                                     TaskCreationOptions.LongRunning, TaskScheduler.Current).Unwrap();
         
     }
 
@@ -72,6 +72,7 @@ public class SuiteConnectionSustainerWorker : BackgroundService
             {
                 _logger.LogWarning(socketException, "Socket exception - Probably suite PC is gone.");
                 requestCacheClearNextLoop = true;
+                continue;
             }
             catch (Exception e)
             {
