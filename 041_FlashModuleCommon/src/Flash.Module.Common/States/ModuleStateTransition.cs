@@ -75,6 +75,7 @@ namespace Flash.Module.Common.States
                 var proceed = _onExceptionAction.Invoke(ex);
                 if (proceed)
                 {
+                    _manualResetEventSlim?.Set();
                     HandleError(ex);
                 }
             }
