@@ -966,6 +966,7 @@ namespace Flash.Module.PrimerRoller
                     $"acc={_rollerExchangeSettings.PressureArmUnclamp.Acceleration} " +
                     $"for roller exchange, exception occur.",
                     e);
+                throw;
             }
         }
 
@@ -992,6 +993,7 @@ namespace Flash.Module.PrimerRoller
                 _logger.LogException(
                     $"[ExchangeRoller] During move PrimerRoller roller arm with direction=inverted, velocity={vInSteps}, acceleration={accInSteps} to limit switch position for roller exchange, exception occur.",
                     e);
+                throw;
             }
         }
 
