@@ -30,7 +30,7 @@ namespace Flash.UIService.Helpers
             WriteInputAreaPrefix();
 
             bool? answer;
-            while ((answer = ToNullableBool(Console.ReadLine())) == null)
+            while ((answer = ToNullableBool(Console.ReadLine() ?? "n")) == null)
             {
                 WriteColor("Unrecognized answer. Please try again.", ConsoleColor.Red);
                 WriteInputAreaPrefix();
