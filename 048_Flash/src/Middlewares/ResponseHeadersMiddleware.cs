@@ -27,8 +27,17 @@ namespace Flash.UIService.Middlewares
 
         public async Task InvokeAsync(HttpContext context)
         {
-            await _next(context);
+            context.Response.OnStarting(() =>
+            {
+                AddResponseHeaders(context);
+                return Task.CompletedTask;
+            });
 
+            await _next(context);
+        }
+
+        private void AddResponseHeaders(HttpContext context)
+        {
             if (context.Response.HasStarted)
             {
                 return;
@@ -46,7 +55,7 @@ namespace Flash.UIService.Middlewares
 
             Dictionary<string, string> responseHeader = new Dictionary<string, string>
             {
-                { HeaderNames.AccessControlAllowOrigin, $"http://localhost:{_cacheService.GetApplicationSettingsConfigJson().ControlSoftwareSettings.WebServicePort}/"},
+                { HeaderNames.AccessControlAllowOrigin, $"http://localhost:{_cacheService.GetApplicationSettingsConfigJson().ControlSoftwareSettings.WebServicePort}"},
                 { HeaderNames.AccessControlAllowMethods, "POST,GET,DELETE,PUT,OPTIONS,PATCH"},
                 { HeaderNames.AccessControlAllowHeaders, "Accept, Origin, Content-type, Authorization" },
                 { HeaderNames.AccessControlAllowCredentials, "true" },
