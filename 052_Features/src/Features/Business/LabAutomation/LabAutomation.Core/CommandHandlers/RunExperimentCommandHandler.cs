@@ -231,6 +231,11 @@ public sealed class RunExperimentCommandHandler : IMessageWithResponseHandler<pa
             return true;
         }
 
+        if (steps == null)
+        {
+            return false;
+        }
+
         Predicate<RunStepBase> hasError = c => c.ErrorStatus > 0;
         var lastOperationFinished = steps.FindLastIndex(hasError) != steps.Count - 1;
         var plateError = plate is { PlateStatus: PlateState.Waiting, ErrorStatus: ServiceResponseCode.Success or ServiceResponseCode.WarningResuming or ServiceResponseCode.PauseReasonPowerOff };
