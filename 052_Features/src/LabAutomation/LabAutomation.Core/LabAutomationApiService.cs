@@ -71,6 +71,7 @@ internal sealed class LabAutomationApiService : ILabAutomationApiService
             catch (Exception e)
             {
                 _logger.LogError($"{Constant.LA_LOG_PREF} Generic exception {e.Message}", e);
+                await Task.Delay(waitTilNextAttempt);
             }
         }
     }
