@@ -79,6 +79,10 @@ public class LabAutomationHeartBeatWorker
             {
                 await _delayer.DelayAsync(Interval, _cts.Token);
             }
+            else
+            {
+                await _delayer.DelayAsync(DefaultInterval, _cts.Token);
+            }
         }
 
         _logger.LogInfo($"{WORKER_PREFIX} finished. CancellationTokenRequested: {_cts?.IsCancellationRequested}");
