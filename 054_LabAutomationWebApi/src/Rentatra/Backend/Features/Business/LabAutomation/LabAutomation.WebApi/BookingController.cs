@@ -50,7 +50,7 @@ public class BookingController : ControllerBase
         {
             drawer.ReleaseExternalBooking();
             _logger.LogInfo($"Releasing external booking success. -- isConnectedToSuite:{isConnectedToSuite}, hasPermission:{hasPermission}");
-            return new ServiceResponse<bool>(ServiceResponseCode.Ok, false);
+            return new ServiceResponse<bool>(ServiceResponseCode.Ok, true);
         }
         
         return new ServiceResponse<bool>(ServiceResponseCode.Ok, false);
