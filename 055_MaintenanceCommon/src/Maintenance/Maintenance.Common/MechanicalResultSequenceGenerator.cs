@@ -126,7 +126,7 @@ namespace Flash.Features.Business.Maintenance.Common
                             ArmName = movePlateConditional.ArmName,
                             MotorName = movePlateConditional.MotorName,
                             PositionWithPlate = sequenceData.Absolute
-                                ? teachingResult[axis]
+                                ? movePlateConditional.PositionWithPlate
                                 : movePlateConditional.PositionWithPlate + teachingResult[axis],
                             PositionWithoutPlate = movePlateConditional.PositionWithoutPlate,
                             Velocity = movePlateConditional.Velocity,
