@@ -51,7 +51,7 @@ namespace Flash.Features.Business.Maintenance.Common.Maintenance.Operator
                     ImagerCalibrationCommand =>
                         (ImagerCommand = command) is T result ? result : default,
                     TransportLockCalibrationCommand =>
-                        (TransportLockCommand) is T result ? result : default,
+                        (TransportLockCommand = command) is T result ? result : default,
                     _ => throw new SwitchExpressionException($"Missing switch case for {typeof(T).Name}")
                 };
             }
