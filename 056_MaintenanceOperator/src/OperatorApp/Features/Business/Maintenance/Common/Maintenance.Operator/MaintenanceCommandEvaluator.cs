@@ -290,7 +290,7 @@ namespace Flash.Features.Business.Maintenance.Common.Maintenance.Operator
                         {
                             ThermocycleServicingCommand => ServiceResponseCode.ThereIsOtherServicingCommandInProgress813,
                             ThermocycleCalibrationCommand => ServiceResponseCode.ThereIsOtherCalibrationCommandInProgress812,
-                            _ => throw new SwitchExpressionException($"Some other undefined command in progress. {_container.ThermocyclerCommands[targetModuleName].GetType().Name}"),
+                            _ => ServiceResponseCode.ModuleIsBusy850,
                         };
 
                         return true;
@@ -306,7 +306,7 @@ namespace Flash.Features.Business.Maintenance.Common.Maintenance.Operator
                         {
                             PrimerFillingCalibrationCommand => ServiceResponseCode.ThereIsOtherLdCalibrationCommandInProgress1808,
                             PrimerRollCalibrationCommand => ServiceResponseCode.ThereIsOtherCalibrationCommandInProgress1804,
-                            _ => throw new SwitchExpressionException($"Some other undefined command in progress. {_container.PrimerCommands.FirstOrDefault().GetType().Name}"),
+                            _ => ServiceResponseCode.ModuleIsBusy850,
                         };
 
                         return true;
