@@ -78,7 +78,10 @@ namespace Flash.Module.Imager.Streamer
             try
             {
                 using (frame)
-                    Interlocked.Exchange(ref _nextFrame, NewFrameSource()).TrySetResult(Encode(frame));
+                {
+                    var jpeg = Encode(frame);
+                    Interlocked.Exchange(ref _nextFrame, NewFrameSource()).TrySetResult(jpeg);
+                }
             }
             catch (Exception exception)
             {
