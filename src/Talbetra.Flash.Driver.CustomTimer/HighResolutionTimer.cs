@@ -75,7 +75,7 @@ public class HighResolutionTimer
     {
         var stopwatch = Stopwatch.StartNew();
         double next = _intervalMilliseconds;
-        while (_isRunning)
+        while (_isRunning && Volatile.Read(ref _thread) == Thread.CurrentThread)
         {
             double wait = next - stopwatch.Elapsed.TotalMilliseconds;
             if (wait > 0)
