@@ -198,7 +198,7 @@ namespace Flash.Driver.ThermoController
 
         private void Run()
         {
-            while (_running)
+            while (_running && Volatile.Read(ref _thread) == Thread.CurrentThread)
             {
                 Thread.Sleep(STEP_MILLISECONDS);
                 Step();
