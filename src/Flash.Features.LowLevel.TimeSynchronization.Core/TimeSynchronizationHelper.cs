@@ -46,7 +46,18 @@ internal sealed class TimeSynchronizationHelper : ITimeSynchronizationHelper
 
         using HttpClient httpClient = _httpClientFactory.CreateClient();
         httpClient.Timeout = TimeSpan.FromSeconds(2);
-        using HttpResponseMessage response = await httpClient.GetAsync(_softwareSuiteConfiguration.Url + "test-connection", cancellationToken);
+        HttpResponseMessage response;
+        try
+        {
+            response = await httpClient.GetAsync(_softwareSuiteConfiguration.Url + "test-connection", cancellationToken);
+        }
+        catch (TaskCanceledException e) when (!cancellationToken.IsCancellationRequested)
+        {
+            _logger.LogWarn($"The Suite's clock was not read: {e.Message}");
+            return;
+        }
+
+        using var _ = response;
         if (response.Headers.Date is not { } suiteTime)
         {
             return;
