@@ -79,6 +79,11 @@ public class CalibrationTests : IDisposable
             Assert.Equal(TCModuleState.Clamped, cycler.CurrentState);
             Assert.Null(cycler.BookedBy);
 
+            // a return refused while the drawer is open moves nothing: the plate stays tracked in the cycler for the next one
+            Hardware.DrawerModules[0].Eject();
+            Assert.NotEqual(ServiceResponseCode.Success, await PostAsync($"api/calibration/cycler/return/{cycler.Name}", token));
+            Assert.Equal(Barcode, Get<IBarcodesTracker>().GetPlateInfo(cycler.Name)?.Barcode);
+            Hardware.DrawerModules[0].Retract();
             Assert.Equal(ServiceResponseCode.Success, await PostAsync($"api/calibration/cycler/return/{cycler.Name}", token));
             Assert.Null(Get<IBarcodesTracker>().GetPlateInfo(cycler.Name));
         }

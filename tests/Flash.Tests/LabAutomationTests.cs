@@ -104,9 +104,11 @@ public sealed class LabAutomationTests
             string path = $"api/lab-automation/booking?drawerName={DrawerName}";
             using var denied = await _host.Client.SendAsync(_host.Request(HttpMethod.Delete, path, await LocalTokenAsync("Operator", "Operator-1234")));
             Assert.Equal(HttpStatusCode.OK, denied.StatusCode);
+            Assert.False(JObject.Parse(await denied.Content.ReadAsStringAsync()).Value<bool>("payload"));
             Assert.True(drawer.IsExternallyBooked);
             using var released = await _host.Client.SendAsync(_host.Request(HttpMethod.Delete, path, await LocalTokenAsync("DPCRService", "Service-1234")));
             Assert.Equal(HttpStatusCode.OK, released.StatusCode);
+            Assert.True(JObject.Parse(await released.Content.ReadAsStringAsync()).Value<bool>("payload"));
             Assert.False(drawer.IsExternallyBooked);
         }
         finally

@@ -319,6 +319,19 @@ public sealed class PlateProcessingTests
     }
 
     [Fact]
+    public async Task APlateOfNoKnownTypeThatSuiteKnowsIsLinkedWithAnErrorAndTheProgramGoesOn()
+    {
+        const string barcode = "0124NOTYPE01291200000000001"; // one character past the 24-well barcode: no plate type matches
+        var slots = new[] { SuitePlate(barcode, Guid.NewGuid().ToString(), "NP24", new JArray()), null, null, null };
+        await WithLinkedPlatesAsync(slots, () => { }, _ =>
+        {
+            var info = Services.GetRequiredService<Flash.Storages.PlateStore.Abstractions.IFlashPlateInfoRepository>().GetPlateInfoByBarcode(barcode);
+            Assert.NotEqual(ServiceResponseCode.Success, info.ErrorStatus);
+            return Task.CompletedTask;
+        });
+    }
+
+    [Fact]
     public async Task APlateInTheDrawerThatSuiteDoesNotKnowIsCreatedInSuiteOnceLockedAndLinked()
     {
         const string barcode = "0124CREATEST03291200000003"; // of the shipped 24-well type
