@@ -20,17 +20,17 @@ public sealed class MicroplateMetadata
 
     public MicroplateMetadata(string plateBarcode)
     {
-        if (string.IsNullOrWhiteSpace(plateBarcode) || plateBarcode.Length < 26)
+        if (string.IsNullOrWhiteSpace(plateBarcode) || plateBarcode.Length < BarcodeParts.TOTAL_LENGTH)
         {
             return;
         }
 
-        this.ProductionLineNumber = plateBarcode.Substring(0, 2);
-        this.CodeOfPlate = plateBarcode.Substring(2, 2);
-        this.LotNumber = plateBarcode.Substring(4, 10);
-        this.Expiration = new ExpirationDate(plateBarcode.Substring(14, 4));
-        this.PrimingStroke = new PrimingStroke(plateBarcode.Substring(18, 2));
-        this.Identifier = plateBarcode.Substring(20, 6);
+        this.ProductionLineNumber = plateBarcode.Substring(BarcodeParts.IDX_PROD_LINE_NUMBER, BarcodeParts.LEN_PROD_LINE_NUMBER);
+        this.CodeOfPlate = plateBarcode.Substring(BarcodeParts.IDX_CODE_OF_PLATE, BarcodeParts.LEN_CODE_OF_PLATE);
+        this.LotNumber = plateBarcode.Substring(BarcodeParts.IDX_LOT_NUMBER, BarcodeParts.LEN_LOT_NUMBER);
+        this.Expiration = new ExpirationDate(plateBarcode.Substring(BarcodeParts.IDX_EXPIRY_DATE, BarcodeParts.LEN_EXPIRY_DATE));
+        this.PrimingStroke = new PrimingStroke(plateBarcode.Substring(BarcodeParts.IDX_PRIMING_STROKE, BarcodeParts.LEN_PRIMING_STROKE));
+        this.Identifier = plateBarcode.Substring(BarcodeParts.IDX_IDENTIFIER, BarcodeParts.LEN_IDENTIFIER);
         this.Force = new Force(this.Identifier);
     }
 }
