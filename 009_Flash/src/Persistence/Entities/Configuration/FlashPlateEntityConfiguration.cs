@@ -1,3 +1,4 @@
+using Flash.Storages.Entities.Constants;
 using Flash.Storages.Entities.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
@@ -13,13 +14,13 @@ namespace Flash.Storages.Entities.Configuration
             builder.HasKey(x => x.Id);
 
             builder.Property(x => x.PlateUuid)
-                .HasMaxLength(64);
+                .HasMaxLength(EntityConfigurationConstants.NVARCHAR_64);
 
             builder.Property(x => x.InstrumentId)
-                .HasMaxLength(32);
+                .HasMaxLength(EntityConfigurationConstants.NVARCHAR_32);
 
             builder.Property(x => x.PlateBarcode)
-                .HasMaxLength(32);
+                .HasMaxLength(EntityConfigurationConstants.NVARCHAR_32);
 
             builder.HasMany(x => x.PlateTasks)
                 .WithOne(flashPlateTask => flashPlateTask.FlashPlate)

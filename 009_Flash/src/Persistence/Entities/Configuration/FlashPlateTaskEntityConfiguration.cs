@@ -1,3 +1,4 @@
+using Flash.Storages.Entities.Constants;
 using Flash.Storages.Entities.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
@@ -13,7 +14,7 @@ namespace Flash.Storages.Entities.Configuration
             builder.HasKey(x => new { x.FlashPlateId, x.RunStepId });
 
             builder.Property(x => x.ProfileDetail)
-                .HasMaxLength(4096);
+                .HasMaxLength(EntityConfigurationConstants.NVARCHAR_4096);
 
             builder.HasOne(x => x.FlashPlate)
                 .WithMany(flashPlate => flashPlate.PlateTasks)

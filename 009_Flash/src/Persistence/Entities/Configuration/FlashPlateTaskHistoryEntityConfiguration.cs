@@ -1,3 +1,4 @@
+using Flash.Storages.Entities.Constants;
 using Flash.Storages.Entities.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
@@ -13,7 +14,7 @@ namespace Flash.Storages.Entities.Configuration
             builder.HasKey(x => x.Id);
 
             builder.Property(x => x.UserId)
-                .HasMaxLength(255);
+                .HasMaxLength(EntityConfigurationConstants.NVARCHAR_255);
 
             builder.Property(x => x.ActionDate)
                 .HasDefaultValueSql("current_timestamp");

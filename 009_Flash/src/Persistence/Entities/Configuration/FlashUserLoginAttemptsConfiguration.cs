@@ -1,3 +1,4 @@
+using Flash.Storages.Entities.Constants;
 using Flash.Storages.Entities.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
@@ -13,7 +14,7 @@ namespace Flash.Storages.Entities.Configuration
             builder.HasKey(x => x.Login);
 
             builder.Property(x => x.Login)
-                .HasMaxLength(20);
+                .HasMaxLength(EntityConfigurationConstants.NVARCHAR_20);
 
             builder.Property(x => x.Attempts)
                 .IsRequired(true);

@@ -1,3 +1,4 @@
+using Flash.Storages.Entities.Constants;
 using Flash.Storages.Entities.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
@@ -13,10 +14,10 @@ namespace Flash.Storages.Entities.Configuration
             builder.HasKey(x => x.Id);
 
             builder.Property(x => x.Parameter4)
-                .HasMaxLength(64);
+                .HasMaxLength(EntityConfigurationConstants.NVARCHAR_64);
 
             builder.Property(x => x.Path)
-                .HasMaxLength(2048);
+                .HasMaxLength(EntityConfigurationConstants.NVARCHAR_2048);
 
             builder.Property(x => x.CreatedDate)
                 .HasDefaultValueSql("current_timestamp");

@@ -1,3 +1,4 @@
+using Flash.Storages.Entities.Constants;
 using Flash.Storages.Entities.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
@@ -14,7 +15,7 @@ namespace Flash.Storages.Entities.Configuration
             builder.HasKey(x => x.Current);
 
             builder.Property(x => x.Current)
-                .HasMaxLength(20);
+                .HasMaxLength(EntityConfigurationConstants.NVARCHAR_20);
         }
     }
 }
