@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Flash.DataModel.Tasks;
 
 /// <summary>
-/// Cycling logs that can be sent to cloud. #CSW-25169
+/// Cycling logs that can be sent to cloud.
 /// </summary>
 public class CyclingConsolidatedLogs
 {
