@@ -1,7 +1,6 @@
 using Flash.Configuration;
 using Flash.Features.LowLevel.AutoFocus.Abstractions.Settings;
 using Flash.Infrastructure.DeviceAdapters.CameraAdapter.Abstraction.Models;
-using Flash.Infrastructure.DeviceAdapters.CameraAdapter.Abstraction.Settings;
 using Flash.Storages.Cache.Abstractions;
 using Flash.Storages.Cache.Abstractions.Extensions;
 
@@ -14,11 +13,11 @@ namespace Flash.Features.LowLevel.AutoFocus.Core
         public AutoFocusParameters(ICacheService cache) => _cache = cache;
 
         public OpticalFilterPair AFChannel => AFSettings.AFChannel;
-        public Binning Binning => ((CaptureSettings) AFCapture).Binning;
-        public RotationFlag RotationFlag => ((CaptureSettings) AFCapture).RotationFlag;
-        public float ExposureTime => (float) ((CaptureSettings) AFCapture).ExposureTime;
-        public float Gain => (float) ((CaptureSettings) AFCapture).Gain;
-        public double IlluminationPower => ((CaptureSettings) AFCapture).IlluminationPower;
+        public Binning Binning => AFCapture.Binning;
+        public RotationFlag RotationFlag => AFCapture.RotationFlag;
+        public float ExposureTime => (float) AFCapture.ExposureTime;
+        public float Gain => (float) AFCapture.Gain;
+        public double IlluminationPower => AFCapture.IlluminationPower;
         public bool SaveToDisk => AFCapture.SaveToDisk;
         public string SaveDirectory => AFCapture.SaveDirectory;
         public string SaveFormat => AFCapture.SaveFormat;

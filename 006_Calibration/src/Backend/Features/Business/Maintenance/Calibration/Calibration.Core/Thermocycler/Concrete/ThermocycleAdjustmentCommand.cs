@@ -148,7 +148,7 @@ namespace Flash.Features.Business.Maintenance.Calibration.Core.Thermocycler.Conc
         {
             lock (_sync)
             {
-                _notifier.ReportMaintenanceProgress(BUS_TOPIC_CYCLER_ADJUSTMENT, ((TcMaintenanceTask)CommandTask).TaskProgressReport);
+                _notifier.ReportMaintenanceProgress(BUS_TOPIC_CYCLER_ADJUSTMENT, CommandTask.TaskProgressReport);
             }
         }
 

@@ -158,7 +158,7 @@ namespace Flash.Features.Business.Maintenance.Calibration.Core.Thermocycler.Conc
         {
             lock (_sync)
             {
-                _notifier.ReportMaintenanceProgress(BUS_TOPIC_CYCLER_CALIBRATION, ((TcMaintenanceTask)CommandTask).TaskProgressReport);
+                _notifier.ReportMaintenanceProgress(BUS_TOPIC_CYCLER_CALIBRATION, CommandTask.TaskProgressReport);
             }
         }
 
