@@ -109,11 +109,11 @@ internal class HardwareStatisticsService : IHardwareStatisticsService
             HardwareStatistic = _cacheService.GetThermocyclerModuleSettings(firstTcName).Item1.HardwareStatistic
         };
         
-        var drawerTcName = _modulesAccessor.DrawerModules.First().Name;
+        var firstDrawerModuleName = _modulesAccessor.DrawerModules.First().Name;
         collection.Drawer0Statistic = new HardwareErrorStatisticWithModuleName
         {
-            ModuleName = drawerTcName,
-            ErrorCounter = _cacheService.GetDrawerModuleSettings(drawerTcName).Item1.HardwareStatistic.ErrorCounter
+            ModuleName = firstDrawerModuleName,
+            ErrorCounter = _cacheService.GetDrawerModuleSettings(firstDrawerModuleName).Item1.HardwareStatistic.ErrorCounter
         };
         
         var handModuleName = _modulesAccessor.HandModule.Name;
