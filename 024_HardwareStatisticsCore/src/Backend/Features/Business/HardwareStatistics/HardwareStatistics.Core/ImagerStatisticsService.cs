@@ -42,9 +42,9 @@ internal class ImagerStatisticsService : ModulesStatisticsBase<ImagerModuleSetti
         ModuleConfig.HardwareStatistic.IlluminatorOnOffCycles++;
     }
 
-    private static void UpdateStatisticOfSelectedChannel(OpticalFilter ledChannel, FilterWheelStatistic filterStatistics)
+    private static void UpdateStatisticOfSelectedChannel(OpticalFilter channel, FilterWheelStatistic filterStatistics)
     {
-        switch (ledChannel)
+        switch (channel)
         {
             case OpticalFilter.Green:
                 filterStatistics.Green++;
