@@ -37,7 +37,7 @@ public sealed class InitializeOperator : IInitializeOperator
 	public RecoveryStateData RecoveryStateData { get; } = new();
 
 	public InitializeOperator(
-		IInstrumentFunctionLifecycleService instrumentHandle,
+		IInstrumentFunctionLifecycleService instrumentFunctionLifecycleService,
 		IFirmwareUpdater firmwareUpdater,
 		ICSWLogger logger,
 		IHandInitializer handInitializer,
@@ -49,7 +49,7 @@ public sealed class InitializeOperator : IInitializeOperator
 		ICacheService cacheService,
 		IFirmwareUpdateInfoService firmwareUpdateInfoService)
 	{
-		_ifLibLifecycleService = instrumentHandle;
+		_ifLibLifecycleService = instrumentFunctionLifecycleService;
 		_firmwareUpdater = firmwareUpdater;
 		_logger = logger;
 		_drawerInitializer = drawerInitializer;
