@@ -210,33 +210,33 @@ public sealed class FlashErrorNotification : IFlashErrorNotification
         {
             if (responseCode == ServiceResponseCode.BarcodeUnreadable)
                 return;
-            if (_errorStatusHelper.TryGetValue(responseCode, out var conflictModules))
+            if (_errorStatusHelper.TryGetValue(responseCode, out var plateNames))
             {
-                conflictModules.Add(plateName);
-                _errorStatusHelper[responseCode] = conflictModules;
+                plateNames.Add(plateName);
+                _errorStatusHelper[responseCode] = plateNames;
             }
         }
     }
 
     private void ApplyImageTransferErrors(List<IServiceResponse> errorStatus)
     {
-        var images = _imageTransferManager.GetPlateBarcodesForImageTransferFailed();
-        if (images.Any())
+        var imageTransferFailedBarcodes = _imageTransferManager.GetPlateBarcodesForImageTransferFailed();
+        if (imageTransferFailedBarcodes.Any())
         {
-            errorStatus.Add(new ServiceResponse<List<string>>(ServiceResponseCode.ImageTransferFailed, images));
+            errorStatus.Add(new ServiceResponse<List<string>>(ServiceResponseCode.ImageTransferFailed, imageTransferFailedBarcodes));
         }
 
-        var images2 = _imageTransferManager.GetPlateBarcodesForGenericImageTransferError();
-        if (images2.Any())
+        var genericImageTransferErrorBarcodes = _imageTransferManager.GetPlateBarcodesForGenericImageTransferError();
+        if (genericImageTransferErrorBarcodes.Any())
         {
-            errorStatus.Add(new ServiceResponse<List<string>>(ServiceResponseCode.ImageTransferError, images2));
+            errorStatus.Add(new ServiceResponse<List<string>>(ServiceResponseCode.ImageTransferError, genericImageTransferErrorBarcodes));
         }
 
-        var images3 = _imageTransferManager.GetPlateBarcodesForImageTransferNotificationFails();
-        if (images3.Any())
+        var imageTransferNotificationFailedBarcodes = _imageTransferManager.GetPlateBarcodesForImageTransferNotificationFails();
+        if (imageTransferNotificationFailedBarcodes.Any())
         {
             errorStatus.Add(
-                new ServiceResponse<List<string>>(ServiceResponseCode.ImageTransferNotificationFailed, images3));
+                new ServiceResponse<List<string>>(ServiceResponseCode.ImageTransferNotificationFailed, imageTransferNotificationFailedBarcodes));
         }
     }
 
