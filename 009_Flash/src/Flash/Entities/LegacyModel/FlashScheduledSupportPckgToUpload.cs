@@ -8,12 +8,12 @@ namespace Flash.Storages.Entities.LegacyModel;
 
 public class FlashScheduledSupportPckgToUpload : FlashTaskParamBase, IFlashScheduledSupportPckgToUpload
 {
-    public FlashScheduledSupportPckgToUpload(string canonicalPath, DateTime? fromDate, DateTime? date,
+    public FlashScheduledSupportPckgToUpload(string canonicalPath, DateTime? fromDate, DateTime? toDate,
         DateTime dueDate)
     {
         CanonicalPath = canonicalPath;
         FromDate = fromDate ?? DateTime.MinValue;
-        ToDate = date ?? DateTime.MinValue;
+        ToDate = toDate ?? DateTime.MinValue;
         DueDate = dueDate;
     }
 
