@@ -149,10 +149,10 @@ namespace Flash.Features.Business.PlateCreating.WebApi
         public ServiceResponse<IEnumerable<VelocityProfile>?> GetPrimingProfiles(string barcode)
         {
             var microplateReference = _microPlateReferenceRepository.GetFirstOrNull(barcode);
-            var query = microplateReference?.VelocityProfiles is null
+            var responseCode = microplateReference?.VelocityProfiles is null
                 ? ServiceResponseCode.NoPlateMicroplateReference
                 : ServiceResponseCode.None;
-            return new ServiceResponse<IEnumerable<VelocityProfile>?>(query, microplateReference?.VelocityProfiles);
+            return new ServiceResponse<IEnumerable<VelocityProfile>?>(responseCode, microplateReference?.VelocityProfiles);
         }
         
         [HttpPost("plates/link")]
