@@ -78,8 +78,8 @@ namespace Flash.Features.Business.Maintenance.ErrorClearing.Core
                     module.ClearFault();
                     isHomed = true;
 
-                    if (module is IModuleWithHome module1)
-                        module1.Home();
+                    if (module is IModuleWithHome moduleWithHome)
+                        moduleWithHome.Home();
                 }
             }
             catch (Exception e)
