@@ -98,16 +98,16 @@ namespace Flash.Features.LowLevel.ApplicationLifecycle.Core
     {
       var modulesWithPlate = _modulesWithPlate.Cast<IModuleWithPlate>();
 
-      var returnResultCsAdapters = new List<ServiceResponseCode>();
+      var returnResults = new List<ServiceResponseCode>();
 
       foreach (var moduleWithPlate in modulesWithPlate)
       {
         var itcModuleWithPlate = moduleWithPlate as ITCModuleWithPlate;
         var needReturnPlate = itcModuleWithPlate != null ? new NeedReturnPlate(itcModuleWithPlate.HasPlateAfterClamp) : new NeedReturnPlate(moduleWithPlate.HasPlate);
-        returnResultCsAdapters.Add(ReturnPlateIfNeeded(needReturnPlate, (IModule)moduleWithPlate));
+        returnResults.Add(ReturnPlateIfNeeded(needReturnPlate, (IModule)moduleWithPlate));
       }
 
-      var firstError = returnResultCsAdapters.FirstOrDefault(c => c != ServiceResponseCode.Success, ServiceResponseCode.Success);
+      var firstError = returnResults.FirstOrDefault(c => c != ServiceResponseCode.Success, ServiceResponseCode.Success);
       return firstError;
     }
 
