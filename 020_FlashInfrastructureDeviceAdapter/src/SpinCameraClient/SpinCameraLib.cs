@@ -172,10 +172,9 @@ namespace Flash.Infrastructure.DeviceAdapters.CameraAdapter.SpinCameraClient
 
         public static int KillCameraService()
         {
-            int ecKill = ProcessUtility.RunProcessAsSuperUser(app: "killall",
+            return ProcessUtility.RunProcessAsSuperUser(app: "killall",
                 args: $"-s SIGKILL {PROCESS_NAME}",
                 output: out _);
-            return ecKill;
         }
 
         public int GetParamBoolean(string param, out SpinCameraParamBoolean result,
@@ -477,8 +476,7 @@ namespace Flash.Infrastructure.DeviceAdapters.CameraAdapter.SpinCameraClient
         {
             try
             {
-                var sizeRead = _stream.Read(data, 0, size);
-                return sizeRead;
+                return _stream.Read(data, 0, size);
             }
             catch (Exception ex)
             {

@@ -107,8 +107,7 @@ namespace Flash.Features.LowLevel.ApplicationLifecycle.Core
         returnResults.Add(ReturnPlateIfNeeded(needReturnPlate, (IModule)moduleWithPlate));
       }
 
-      var firstError = returnResults.FirstOrDefault(c => c != ServiceResponseCode.Success, ServiceResponseCode.Success);
-      return firstError;
+      return returnResults.FirstOrDefault(c => c != ServiceResponseCode.Success, ServiceResponseCode.Success);
     }
 
     public ServiceResponseCode ReturnPlatesToStorage()

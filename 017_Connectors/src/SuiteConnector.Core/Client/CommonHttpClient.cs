@@ -388,8 +388,7 @@ internal class CommonHttpClient<TClient, TService> : ICommonHttpClient<TClient, 
     /// <returns>Returns true if "Accept-version" header is present in response message. Returns false if it is not</returns>
     private bool IsAcceptVersionHeaderPresent(HttpResponseMessage responseMessage)
     {
-        var successful = responseMessage.Headers.TryGetValues("Accept-version", out var values);
-        return successful;
+        return responseMessage.Headers.TryGetValues("Accept-version", out _);
     }
 
     private static readonly Regex _authRegex = new Regex(@"(Authorization:\s*Bearer\s*)(\S+)", RegexOptions.Compiled);

@@ -82,8 +82,7 @@ namespace Flash.DataModel.Converters
                 jToken[JSON_FIELD_TEMPERATURE] = new JValue(0f);
             }
 
-            var step = jToken.ToObject<ThermocycleProfileStep>();
-            return step;
+            return jToken.ToObject<ThermocycleProfileStep>();
         }
 
         private void Write(JsonWriter writer, IEnumerable<ThermocycleProfileStep> steps)

@@ -26,8 +26,7 @@ namespace Flash.Module.BarcodeScanner.Core
         {
             int deviceId = setting.ModuleID;
             var scanner = _barcodeScannerFactory.Create(setting.ScannerSetting);
-            var module = new BarcodeScannerModule(deviceId, _logger, _cacheService, scanner);
-            return module;
+            return new BarcodeScannerModule(deviceId, _logger, _cacheService, scanner);
         }
     }
 }

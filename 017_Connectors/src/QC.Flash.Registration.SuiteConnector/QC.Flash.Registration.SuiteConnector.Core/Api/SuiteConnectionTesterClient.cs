@@ -95,14 +95,11 @@ internal sealed class SuiteConnectionTesterClient : ISuiteConnectionTesterClient
             }
         };
 
-        HttpClient httpClient = new(handler);
-        return httpClient;
+        return new HttpClient(handler);
     }
 
     private bool IsAcceptVersionHeaderPresent(HttpResponseMessage responseMessage)
     {
-        bool hasAcceptVersion = responseMessage.Headers.TryGetValues("Accept-version", out _);
-
-        return hasAcceptVersion;
+        return responseMessage.Headers.TryGetValues("Accept-version", out _);
     }
 }

@@ -419,9 +419,7 @@ namespace Flash.Features.Business.Maintenance.ErrorClearing.Core
 
 			bool clearingFailed = _hardwareInfo.AllModules.Any(m => m.IsFaulted);
 
-			var result = new ErrorsClearingDto(clearedErrors, unclearedErrors, null, null, !clearingFailed);
-
-			return result;
+			return new ErrorsClearingDto(clearedErrors, unclearedErrors, null, null, !clearingFailed);
 		}
 
 		/// <summary>
@@ -532,8 +530,7 @@ namespace Flash.Features.Business.Maintenance.ErrorClearing.Core
 				}
 			}
 
-			IList<IModule> modulesToClearError = modulesWithErrors;
-			return modulesToClearError;
+			return modulesWithErrors;
 		}
 
 		/// <summary>

@@ -96,9 +96,7 @@ public sealed class InitializeOperator : IInitializeOperator
 		{
 			SetInitializationErrorsOnModules();
 
-			var returnResultSilent = new InitializeOperatorResult(ServiceResponseCode.ErrorInitializationLowLevelDriver, updatedDevicesCount);
-
-			return returnResultSilent;
+			return new InitializeOperatorResult(ServiceResponseCode.ErrorInitializationLowLevelDriver, updatedDevicesCount);
 		}
 
 		_logger.LogInfo("SaveFirmwareInfoOnDevicesForFirmwareUpdateOrDowngrade have started");

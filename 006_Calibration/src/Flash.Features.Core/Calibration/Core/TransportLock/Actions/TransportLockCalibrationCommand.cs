@@ -10,9 +10,7 @@ namespace Flash.Features.Business.Maintenance.Calibration.Core.TransportLock.Con
     {
         public Position3D GetPosition(ModuleSequence secureForTransport)
         {
-            var sequence = MechanicalResultSequenceGenerator.GetSequence3DPosition(secureForTransport);
-
-            return sequence;
+            return MechanicalResultSequenceGenerator.GetSequence3DPosition(secureForTransport);
         }
 
         public ModuleSequence SetPosition(ModuleSequence secureForTransport, Coordinates teachingResults)

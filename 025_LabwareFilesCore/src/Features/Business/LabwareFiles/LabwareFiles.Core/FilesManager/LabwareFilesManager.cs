@@ -28,9 +28,7 @@ namespace Flash.Features.Business.LabwareFiles.Core.FilesManager
                 IEnumerable<LabwareFilePath> builtIn = GetBuiltInFiles().Select(x => new LabwareFilePath(x, false));
                 IEnumerable<LabwareFilePath> externals = GetExternalFiles().Select(x => new LabwareFilePath(x, true));
 
-                List<LabwareFilePath> list = builtIn.Concat(externals).ToList();
-
-                return list;
+                return builtIn.Concat(externals).ToList();
             }
         }
 

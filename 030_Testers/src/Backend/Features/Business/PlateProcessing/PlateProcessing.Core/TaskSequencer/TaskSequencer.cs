@@ -497,9 +497,7 @@ namespace Flash.Features.Business.PlateProcessing.Core.TaskSequencer
         private bool IsAutomaticSealerUsed(PlateSequencer plateSequencer, string velocityProfile)
         {
             VelocityProfile? vp = plateSequencer.PlateInfo.MicroplateReference?.VelocityProfiles.Find(x => x.Uuid.Equals(velocityProfile, StringComparison.OrdinalIgnoreCase));
-            bool automaticSealeerUsed = vp != null && vp.Waypoints.Any(); // The velocity profile does not exist or has no points when manual plate sealer is used
-
-            return automaticSealeerUsed;
+            return vp != null && vp.Waypoints.Any(); // The velocity profile does not exist or has no points when manual plate sealer is used
         }
 
         private PlateSequencer CreatePlateAndSubscribe(string barcode, IMicroplateReference microPlateReference, ServiceResponseCode errorStatus, PlatePositionAtDrawer initialPosition)
