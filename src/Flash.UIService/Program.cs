@@ -227,12 +227,12 @@ namespace Flash.UIService
             services.AddSingleton<IHardcodedUsersProvider, HardcodedUsersProvider>();
             services.ConfigureNorvoLioServices();
             services.AddDeviceAdapters();
-            // The instrument built from the shipped settings (issue 4), its initializers and the start's initializer
+            // The instrument built from the shipped settings, its initializers and the start's initializer
             // and finalizer (Start).
             services.AddInstrument();
             services.ConfigureFlashModuleThermocyclerServices();
             services.AddApplicationLifecycleHandlers();
-            // Plate processing (issue 10): the operator and its commands, the task sequencer, autofocus and imaging positions.
+            // Plate processing: the operator and its commands, the task sequencer, autofocus and imaging positions.
             services.AddAutoFocus();
             services.AddSingleton<IImagingHandPositionService, ImagingHandPositionService>();
             services.AddSingleton<IPlateProgressService, PlateProgressService>();
@@ -243,7 +243,7 @@ namespace Flash.UIService
             services.AddSingleton<IFlashDeviceInfoCreator, FlashDeviceInfoCreator>();
             services.AddSingleton<ISystemSettingsReader, SystemSettingsReader>();
             services.AddSingleton<INetworkService, NetworkService>();
-            // Lab automation (issue 9): Suite's robot commands, the heartbeat and the booking endpoint; ApplicationInitializer starts its workers.
+            // Lab automation: Suite's robot commands, the heartbeat and the booking endpoint; ApplicationInitializer starts its workers.
             services.AddLabAutomation();
             services.AddSingleton<IErrorClearingService, ErrorClearingService>();
             services.AddSingleton<IErrorClearingProgressNotifier, ErrorClearingProgressNotifier>();
@@ -264,7 +264,7 @@ namespace Flash.UIService
             services.AddSingleton<IFlashPlateUpdateNotifier>(sp => sp.GetRequiredService<FlashPlateInfoStore>());
             services.AddSingleton<IBarcodesTracker>(sp => new BarcodesTracker(sp.GetRequiredService<IHardwareInfo>().AllModules));
             services.AddScoped<IPlatePermissionInfoService, PlatePermissionInfoService>();
-            // Plate creating and linking with Suite (issue 8): SuiteController and the plate processing's linking.
+            // Plate creating and linking with Suite: SuiteController and the plate processing's linking.
             services.AddSingleton<IPlateSuiteService, PlateSuiteService>();
             services.AddScoped<IPlateService, PlateService>();
             // The run queue (ScheduleController) over the one task sequencer.
