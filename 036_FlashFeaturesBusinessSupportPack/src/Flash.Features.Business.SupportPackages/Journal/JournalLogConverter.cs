@@ -31,7 +31,7 @@ namespace Flash.Features.Business.SupportPackages.Core.Journal
         /// e.g. 2021-10-26T16:34:44.753775-0300 to 2021-10-26T16:34:44.753Z
         /// </returns>
         /// <remarks>
-        /// This is a temporary solution until the bug J2TS-729 is fixed by the Baltic/Barents team.
+        /// This is a temporary solution.
         /// </remarks>
         public string ModifyTimestampFormat(string journalArguments, string journalLine)
         {
@@ -50,7 +50,7 @@ namespace Flash.Features.Business.SupportPackages.Core.Journal
         /// <param name="journalLogLine">A line from the journal log</param>
         /// <returns>True if the line starts with such a timestamp, otherwise false.</returns>
         /// <remarks>
-        /// This is a temporary solution until the bug J2TS-729 is fixed by the Baltic/Barents team.
+        /// This is a temporary solution.
         /// </remarks>
         bool LogLineStartsWithDate(string journalLogLine)
         {
