@@ -156,9 +156,9 @@ namespace Flash.Features.Business.PlateProcessing.Operator.Commands.Concrete.Nor
             slot = 0;
             scanFromLeftToRight = true;
 
-            var xTardigradeMin = (xMax[Axis.X] - xMin[Axis.X]) / 2d;
+            var xHalfRange = (xMax[Axis.X] - xMin[Axis.X]) / 2d;
 
-            if (_handModule.Position[Axis.X] < xTardigradeMin)
+            if (_handModule.Position[Axis.X] < xHalfRange)
             {
                 scanFromLeftToRight = false;
                 slot = _slotCount - 1;
