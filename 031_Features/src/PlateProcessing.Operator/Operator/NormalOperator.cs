@@ -711,16 +711,16 @@ namespace Flash.Features.Business.PlateProcessing.Operator.Operator
                     string barcodeAssigned = _barcodesTracker.GetPlateBarcodeAt(drawerId, i);
                     bool isPlatePresentInSlot = platesPresence[i];
                     bool plateHasPcrCommand = _commandsContainer.ContainsPcrCommand(barcodeAssigned);
-                    bool isCalibPlateNotInTerminal = IsTcCalibrationPlateInTcModule(barcodeAssigned);
+                    bool isTcCalibrationPlateInModule = IsTcCalibrationPlateInTcModule(barcodeAssigned);
 
                     if (isPlatePresentInSlot)
                     {
                         _barcodesTracker.SetPlateBarcodeAt(drawerId, i, string.Empty);
                     }
                     // This situation can happen when a plate & protocol added to the system and before plate barcode scanning, the user forcefully removed the plate from the slot. 
-                    else if (barcodeAssigned != null && !plateHasPcrCommand && !isCalibPlateNotInTerminal)
+                    else if (barcodeAssigned != null && !plateHasPcrCommand && !isTcCalibrationPlateInModule)
                     {
-                        _logger.LogInfo($"Plate removed from drawer {drawerId + 1} slot {i + 1} previousBarcode={barcodeAssigned} plateHasPcrCommand={plateHasPcrCommand} plateIsTcCalibrationPlateInModule={isCalibPlateNotInTerminal}");
+                        _logger.LogInfo($"Plate removed from drawer {drawerId + 1} slot {i + 1} previousBarcode={barcodeAssigned} plateHasPcrCommand={plateHasPcrCommand} plateIsTcCalibrationPlateInModule={isTcCalibrationPlateInModule}");
                         _barcodesTracker.SetPlateBarcodeAt(drawerId, i, null);
                         _commandsContainer.RemoveCommand(barcodeAssigned);
                     }
