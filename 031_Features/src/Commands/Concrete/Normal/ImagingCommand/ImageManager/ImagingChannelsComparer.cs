@@ -32,10 +32,10 @@ public class ImagingChannelsComparer : IComparer<ImagingChannel>
         var c1 = _module.GetAfCompensation(x.CameraFilter);
         var c2 = _module.GetAfCompensation(y.CameraFilter);
 
-        int dayComparison = c2.CompareTo(c1);
-        if (dayComparison != 0)
+        int compensationComparison = c2.CompareTo(c1);
+        if (compensationComparison != 0)
         {
-            return dayComparison;
+            return compensationComparison;
         }
 
         if (x.IsReferenceChannel && !y.IsReferenceChannel)
