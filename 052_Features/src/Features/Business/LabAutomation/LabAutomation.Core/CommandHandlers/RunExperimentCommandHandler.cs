@@ -249,14 +249,14 @@ public sealed class RunExperimentCommandHandler : IMessageWithResponseHandler<pa
         if (!_resourceAvailability.HasFreeDiskSpaceToRunAllPlates())
         {
             _logger.LogInfo($"{Constant.HandlerLogPrefix(_commandType)} done: No space on disk.");
-            var serializedEventDataExperimentAbortedIssueWithPlate =
+            var serializedEventDataExperimentAbortedNoDiskSpace =
                 _jsonConverter.SerializeObject(
                     new
                     {
                         AbortReason = nameof(ExperimentAbortReasonEnum.NO_ENOUGH_DISK_SPACE)
                     });
 
-            return new ExperimentAbortedAcknowledge(serializedEventDataExperimentAbortedIssueWithPlate);
+            return new ExperimentAbortedAcknowledge(serializedEventDataExperimentAbortedNoDiskSpace);
         }
 
         _logger.LogInfo($"{Constant.HandlerLogPrefix(_commandType)}: Starting run.");
