@@ -42,7 +42,7 @@ public sealed class CloseDrawerCommandHandler : IMessageWithResponseHandler<Clos
     public async Task<AcknowledgeBase?> Handle(CloseDrawerCommandPayload request, CancellationToken cancellationToken)
     {
         var targetDrawer = _drawers.SingleOrDefault(dw => dw.Name == request.DrawerName);
-        if (!CanOpen(request, targetDrawer, out AcknowledgeBase? responseOnFail))
+        if (!CanClose(request, targetDrawer, out AcknowledgeBase? responseOnFail))
         {
             return responseOnFail;
         }
@@ -82,7 +82,7 @@ public sealed class CloseDrawerCommandHandler : IMessageWithResponseHandler<Clos
         _logger.LogDebug($"{Constant.HandlerLogPrefix((PayloadBase)request)} Drawer Closed");
     }
 
-    private bool CanOpen(CloseDrawerCommandPayload request, IDrawerModule? targetDrawer,
+    private bool CanClose(CloseDrawerCommandPayload request, IDrawerModule? targetDrawer,
         out AcknowledgeBase? responseOnFail)
     {
         responseOnFail = null;
