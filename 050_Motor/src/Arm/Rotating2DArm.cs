@@ -14,7 +14,7 @@ public class Rotating2DArm : Axis2DArm
     public virtual Dictionary<ArmAxes, DateTime> MoveRotational(double ledFilterPosition, double cameraFilterPosition,
         double velocity = double.NaN, double acceleration = double.NaN, bool sequentialAxesMove = false)
     {
-        var moveFlashMotorCoordinate = new Dictionary<ArmAxes, DateTime>();
+        var filterSetTimes = new Dictionary<ArmAxes, DateTime>();
 
         var commandAxisPosition = new Dictionary<ArmAxes, double>
         {
@@ -41,7 +41,7 @@ public class Rotating2DArm : Axis2DArm
                     Wait(axis);
                 }
                 
-                moveFlashMotorCoordinate.Add(item.Key, DateTime.UtcNow);
+                filterSetTimes.Add(item.Key, DateTime.UtcNow);
             }
 
             if (!sequentialAxesMove)
@@ -66,6 +66,6 @@ public class Rotating2DArm : Axis2DArm
         
         InvokeMoveStopped();
 
-        return moveFlashMotorCoordinate;
+        return filterSetTimes;
     }
 }
