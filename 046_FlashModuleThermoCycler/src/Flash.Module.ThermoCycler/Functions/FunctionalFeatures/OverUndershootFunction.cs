@@ -210,15 +210,15 @@ public sealed class OverUndershootFunction : IOverUndershootFunction
         ThermocycleProfileStep? previousStep)
     {
         UndershootSettings? output = null;
-        var orderedOvershootSteps = _overUndershootSettings.UndershootSteps
+        var orderedUndershootSteps = _overUndershootSettings.UndershootSteps
             .OrderBy(o => o.UnderTimeDeltaThreshold);
-        foreach (var overshootConfigurationStep in orderedOvershootSteps)
+        foreach (var undershootConfigurationStep in orderedUndershootSteps)
         {
-            if (currentStep.Duration < overshootConfigurationStep.UnderTimeDeltaThreshold)
+            if (currentStep.Duration < undershootConfigurationStep.UnderTimeDeltaThreshold)
                 break;
 
-            if (overshootConfigurationStep.UnderTimeDeltaThreshold > (output?.UnderTimeDeltaThreshold ?? -1))
-                output = overshootConfigurationStep;
+            if (undershootConfigurationStep.UnderTimeDeltaThreshold > (output?.UnderTimeDeltaThreshold ?? -1))
+                output = undershootConfigurationStep;
             else
                 break;
         }
