@@ -66,10 +66,10 @@ public static class PlatePositionToHandSequence
         return FromString(sequenceName);
     }
 
-    private static HandSequence ToStoreSequence(this PlatePositionAtDrawer from)
+    private static HandSequence ToStoreSequence(this PlatePositionAtDrawer to)
     {
-        var drawerName = from.Module.ID + 1;
-        var slotName = from.DrawerSlot + 1;
+        var drawerName = to.Module.ID + 1;
+        var slotName = to.DrawerSlot + 1;
         var sequenceName = $"StoreToDrawer{drawerName}Slot{slotName}";
         return FromString(sequenceName);
     }
