@@ -433,15 +433,15 @@ internal sealed class CommandEvaluator
 
         if (fromPlatePosition?.Module.IsFaulted == false)
         {
-            bool drawerState = _modules.DrawerModules.All(x => x.CurrentState == DrawerModuleState.IdleRetracted);
+            bool allDrawersRetracted = _modules.DrawerModules.All(x => x.CurrentState == DrawerModuleState.IdleRetracted);
             bool drawerNotBooked = _modules.DrawerModules.All(x => x.Booked is false);
             bool imagerIdle = _modules.ImagerModule.CurrentState == ModuleState.Idle;
             bool imagerNotBooked = _modules.ImagerModule.Booked is false;
             bool operatorOkay = _operator.InvalidPlatePosition is null;
 
-            _logger.LogInfo($"{taskLoggerPrepend} code={code} allDrawerRetracted={drawerState} allDrawerNotBooked={drawerNotBooked} " +
+            _logger.LogInfo($"{taskLoggerPrepend} code={code} allDrawerRetracted={allDrawersRetracted} allDrawerNotBooked={drawerNotBooked} " +
                             $"imagerIdle={imagerIdle} imagerNotBooked={imagerNotBooked}");
-            if (drawerState && drawerNotBooked && imagerIdle && imagerNotBooked && operatorOkay)
+            if (allDrawersRetracted && drawerNotBooked && imagerIdle && imagerNotBooked && operatorOkay)
             {
                 return new ImagingCommand(
                     _modules.ImagerModule,
