@@ -9,11 +9,11 @@ public class SignalRContractResolver : IContractResolver
 {
     private readonly Assembly _assembly;
     private readonly IContractResolver _camelCaseContractResolver;
-    private readonly IContractResolver _defaultContractSerializer;
+    private readonly IContractResolver _defaultContractResolver;
 
     public SignalRContractResolver()
     {
-        _defaultContractSerializer = new DefaultContractResolver();
+        _defaultContractResolver = new DefaultContractResolver();
         _camelCaseContractResolver = new CamelCasePropertyNamesContractResolver();
         _assembly = typeof(Hub).Assembly;
     }
@@ -25,6 +25,6 @@ public class SignalRContractResolver : IContractResolver
             return _camelCaseContractResolver.ResolveContract(type);
         }
 
-        return _defaultContractSerializer.ResolveContract(type);
+        return _defaultContractResolver.ResolveContract(type);
     }
 }
