@@ -2,8 +2,8 @@ namespace Flash.Features.LowLevel.SuiteConnectionTesting.Core;
 
 public class SuiteConnectionStatus
 {
-    private readonly object _lock1 = new();
-    private readonly object _lock2 = new();
+    private readonly object _compatibleLock = new();
+    private readonly object _connectedLock = new();
 
     private bool _isSuiteConnected;
     private bool? _isSuiteCompatible;
@@ -12,14 +12,14 @@ public class SuiteConnectionStatus
     {
         get
         {
-            lock (_lock1)
+            lock (_compatibleLock)
             {
                 return _isSuiteCompatible;
             }
         }
         internal set
         {
-            lock (_lock1)
+            lock (_compatibleLock)
             {
                 _isSuiteCompatible = value;
             }
@@ -30,14 +30,14 @@ public class SuiteConnectionStatus
     {
         get
         {
-            lock (_lock2)
+            lock (_connectedLock)
             {
                 return _isSuiteConnected;
             }
         }
         internal set
         {
-            lock (_lock2)
+            lock (_connectedLock)
             {
                 _isSuiteConnected = value;
             }
