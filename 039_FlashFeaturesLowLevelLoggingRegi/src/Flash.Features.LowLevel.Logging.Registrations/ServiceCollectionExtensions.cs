@@ -28,9 +28,9 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ICSWLogger>(sp =>
         {
             ILog cswLogger = LogManager.GetLogger(assembly, LoggerNames.CSW_LOGGER_NAME);
-            var logger1 = new CSWLogger(cswLogger);
+            var innerLogger = new CSWLogger(cswLogger);
             IDiskSpaceSaver diskSpaceSaver = sp.GetRequiredService<IDiskSpaceSaver>();
-            return new DiskSpaceSavingCSWLogger(logger1, diskSpaceSaver);
+            return new DiskSpaceSavingCSWLogger(innerLogger, diskSpaceSaver);
         });
         services.AddSingleton<ILifetimePlateLogger>(_ =>
         {
@@ -42,9 +42,9 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IInstrumentLogger>(sp =>
         {
             ILog logger = LogManager.GetLogger(assembly, LoggerNames.INSTRUMENT_LOGGER_NAME);
-            var logger1 = new InstrumentLogger(logger);
+            var innerLogger = new InstrumentLogger(logger);
             IDiskSpaceSaver diskSpaceSaver = sp.GetRequiredService<IDiskSpaceSaver>();
-            return new DiskSpaceSavingInstrumentLogger(logger1, diskSpaceSaver);
+            return new DiskSpaceSavingInstrumentLogger(innerLogger, diskSpaceSaver);
         });
     }
 }
