@@ -95,8 +95,8 @@ namespace Flash.Module.Hand
                 if (_supportSequenceArm.Count != 0)
                     return _supportSequenceArm;
 
-                _supportSequenceArm[HandArm.Name] = (ISupportSequenceArm)HandArm;
-                _supportSequenceArm[GripperArm.Name] = (ISupportSequenceArm)GripperArm;
+                _supportSequenceArm[HandArm.Name] = HandArm;
+                _supportSequenceArm[GripperArm.Name] = GripperArm;
                 return _supportSequenceArm;
             } 
         }

@@ -72,7 +72,7 @@ public class InstrumentController : ControllerBase
     [HttpGet("is-plate-in-thermocycler")]
     public ServiceResponse<bool> IsPlateInThermocycler()
     {
-        return new ServiceResponse<bool>(_hardwareInfo.ThermoCyclerModules.Any(tc => ((IModuleWithPlate)tc).HasPlate()));
+        return new ServiceResponse<bool>(_hardwareInfo.ThermoCyclerModules.Any(tc => tc.HasPlate()));
     }
 
     [HttpGet("info")]

@@ -29,7 +29,7 @@ public sealed class BookDrawerCommandHandler : IMessageWithResponseHandler<BookD
         if (!CanProcessBooking(request))
         {
             _logger.LogInfo(
-                $"{Constant.HandlerLogPrefix((PayloadBase)request)} done. Drawer not meet preconditions.");
+                $"{Constant.HandlerLogPrefix(request)} done. Drawer not meet preconditions.");
             return null;
         }
 
@@ -50,18 +50,18 @@ public sealed class BookDrawerCommandHandler : IMessageWithResponseHandler<BookD
         if (drawerToBook is null)
         {
             _logger.LogInfo(
-                $"{Constant.HandlerLogPrefix((PayloadBase)request)}: drawer is null: {drawerToBook is not null}, drawer selected name: {drawerToBook?.Name}");
+                $"{Constant.HandlerLogPrefix(request)}: drawer is null: {drawerToBook is not null}, drawer selected name: {drawerToBook?.Name}");
             return false;
         }
 
         if (drawerToBook.BookExternally())
         {
-            _logger.LogInfo($"{Constant.HandlerLogPrefix((PayloadBase)request)} done. Drawer booked !!!");
+            _logger.LogInfo($"{Constant.HandlerLogPrefix(request)} done. Drawer booked !!!");
             return true;
         }
 
         _logger.LogInfo(
-            $"{Constant.HandlerLogPrefix((PayloadBase)request)}: drawer NOT booked, CurrentState {drawerToBook.CurrentState}, " +
+            $"{Constant.HandlerLogPrefix(request)}: drawer NOT booked, CurrentState {drawerToBook.CurrentState}, " +
             $"Slots: {drawerToBook.Slots.Count(c => c.IsPlatePresentInSlot is false)}");
 
         return false;

@@ -52,7 +52,7 @@ public sealed class CloseDrawerCommandHandler : IMessageWithResponseHandler<Clos
         await WaitUntilDrawerIsClosedAndPlatesScanned(request, cancellationToken, targetDrawer!);
         if (response.State == DrawerModuleState.ClosedNoCarrier)
         {
-            _logger.LogInfo($"{Constant.HandlerLogPrefix((PayloadBase)request)} done: drawer name: " +
+            _logger.LogInfo($"{Constant.HandlerLogPrefix(request)} done: drawer name: " +
                             $"{targetDrawer!.Name} is retracted !!!");
 
             RedbusMessageBus.Instance.EventBus.PublishAsync(new PayloadEvent<EjectRetractCompletedResponse>(response));
@@ -60,7 +60,7 @@ public sealed class CloseDrawerCommandHandler : IMessageWithResponseHandler<Clos
             return new DrawerClosedAcknowledge(serializedEventDataDrawerClosed);
         }
 
-        _logger.LogInfo($"{Constant.HandlerLogPrefix((PayloadBase)request)} done: unknown issue");
+        _logger.LogInfo($"{Constant.HandlerLogPrefix(request)} done: unknown issue");
         var serializedEventDataDrawerNotClosed = _jsonConverter.SerializeObject(new
         {
             drawer_name = targetDrawer!.Name,
@@ -79,7 +79,7 @@ public sealed class CloseDrawerCommandHandler : IMessageWithResponseHandler<Clos
         await timer.Wait(() => _barcodeScanner.Booked, TimeSpan.FromMinutes(1));
         await timer.Wait(() => !_barcodeScanner.Booked, TimeSpan.FromMinutes(1));
 
-        _logger.LogDebug($"{Constant.HandlerLogPrefix((PayloadBase)request)} Drawer Closed");
+        _logger.LogDebug($"{Constant.HandlerLogPrefix(request)} Drawer Closed");
     }
 
     private bool CanClose(CloseDrawerCommandPayload request, IDrawerModule? targetDrawer,
@@ -98,7 +98,7 @@ public sealed class CloseDrawerCommandHandler : IMessageWithResponseHandler<Clos
         if (!targetDrawer.IsExternallyBooked)
         {
             _logger.LogInfo(
-                $"{Constant.HandlerLogPrefix((PayloadBase)request)} done: drawer not booked by RoboApi");
+                $"{Constant.HandlerLogPrefix(request)} done: drawer not booked by RoboApi");
             var serializedEventDataDrawerNotClosedNotBooked = _jsonConverter.SerializeObject(new
                 { drawer_name = request.DrawerName, reason_code = "NO_ACTIVE_BOOKING" });
             responseOnFail = new DrawerNotClosedAcknowledge(serializedEventDataDrawerNotClosedNotBooked);
@@ -107,7 +107,7 @@ public sealed class CloseDrawerCommandHandler : IMessageWithResponseHandler<Clos
 
         if (targetDrawer.CurrentState == DrawerModuleState.IdleRetracted)
         {
-            _logger.LogInfo($"{Constant.HandlerLogPrefix((PayloadBase)request)} done: is already retracted");
+            _logger.LogInfo($"{Constant.HandlerLogPrefix(request)} done: is already retracted");
             var serializedEventDataDrawerClosed = _jsonConverter.SerializeObject(new { drawer_name = request.DrawerName });
             responseOnFail = new DrawerClosedAcknowledge(serializedEventDataDrawerClosed);
             return false;
@@ -118,11 +118,11 @@ public sealed class CloseDrawerCommandHandler : IMessageWithResponseHandler<Clos
 
     private EjectRetractCompletedResponse CloseDrawer(CloseDrawerCommandPayload request, IDrawerModule targetDrawer)
     {
-        _logger.LogDebug($"{Constant.HandlerLogPrefix((PayloadBase)request)}: begin closing a drawer name: " +
+        _logger.LogDebug($"{Constant.HandlerLogPrefix(request)}: begin closing a drawer name: " +
                          $"{targetDrawer.Name} ");
         var response = _drawerService.EjectOrRetractDrawer(targetDrawer, "Lab Automation");
         _logger.LogDebug(
-            $"{Constant.HandlerLogPrefix((PayloadBase)request)}: finished closing a drawer name: {targetDrawer.Name}, response: {response.State} ");
+            $"{Constant.HandlerLogPrefix(request)}: finished closing a drawer name: {targetDrawer.Name}, response: {response.State} ");
         return response;
     }
 }

@@ -115,7 +115,7 @@ namespace Flash.Features.Business.PlateProcessing.Operator.Commands.Concrete.Nor
     {
       if (_from.Module.ModuleType != ModuleType.Hand) return;
 
-      ((IModuleWithHome)HandModule).HomeIfNeeded();
+      HandModule.HomeIfNeeded();
     }
 
     private void UnbookPlateOrigin()
