@@ -35,8 +35,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ILifetimePlateLogger>(_ =>
         {
             ILog log = LogManager.GetLogger(assembly, LoggerNames.LIFETIME_PLATE_RUNS_LOGGER);
-            var plateLogger = new LifetimePlateLogger(log);
-            return plateLogger;
+            return new LifetimePlateLogger(log);
         });
 
         services.AddSingleton<IInstrumentLogger>(sp =>

@@ -466,8 +466,7 @@ namespace Flash.Module.Thermocycler
                 {
                     try
                     {
-                        var status = ThermoController.GetCyclerMaintenanceStatus();
-                        return status;
+                        return ThermoController.GetCyclerMaintenanceStatus();
                     }
                     catch (Exception e)
                     {
@@ -486,8 +485,7 @@ namespace Flash.Module.Thermocycler
                 {
                     try
                     {
-                        var serialNumber = ThermoController.GetCartridgeSerialNumber();
-                        return serialNumber;
+                        return ThermoController.GetCartridgeSerialNumber();
                     }
                     catch (Exception e)
                     {
@@ -527,8 +525,7 @@ namespace Flash.Module.Thermocycler
                 {
                     try
                     {
-                        var temperature = ThermoController.GetTemperature();
-                        return temperature;
+                        return ThermoController.GetTemperature();
                     }
                     catch (Exception e)
                     {

@@ -57,8 +57,7 @@ namespace Flash.Infrastructure.Messaging.Core
             where TRequest : IRequest<TResponse>
         {
             ArgumentNullException.ThrowIfNull(request);
-            var response = _mediator.Send(request).Result;
-            return response;
+            return _mediator.Send(request).Result;
         }
 
         /// <summary>
@@ -69,8 +68,7 @@ namespace Flash.Infrastructure.Messaging.Core
             where TRequest : IRequest<TResponse>
         {
             ArgumentNullException.ThrowIfNull(request);
-            TResponse response = await _mediator.Send(request, token);
-            return response;
+            return await _mediator.Send(request, token);
         }
 
         /// <summary>

@@ -38,8 +38,7 @@ namespace Flash.Features.Business.SupportPackages.Core.Journal
             if (journalArguments.Contains(JOURNAL_ISO) && LogLineStartsWithDate(journalLine))
             {
                 var journalLineWithoutDate = journalLine.Remove(23, 8);
-                var journalLineWithZ = journalLineWithoutDate.Insert(23, ZULU_TIME_SYMBOL);
-                return journalLineWithZ;
+                return journalLineWithoutDate.Insert(23, ZULU_TIME_SYMBOL);
             }
             return journalLine;
         }

@@ -93,10 +93,8 @@ namespace Flash.Module.Drawer
                 slots.Add(slot);
             }
 
-            var drawer = new DrawerModule(moduleId, drawerArm, slots, _iluminatorConfig.HmiLedEvents, _drawerSlotsStatuses,
+            return new DrawerModule(moduleId, drawerArm, slots, _iluminatorConfig.HmiLedEvents, _drawerSlotsStatuses,
                 _logger, _configFileSaver, _messageBus);
-
-            return drawer;
         }
 
         public ITwoStateActuator<bool> GetMotor() => _baseActuator;

@@ -163,8 +163,7 @@ namespace Flash.Module.Imager
                 .Except(ModuleState.Fault, ModuleState.Stopped)
                 .Execute(() =>
                 {
-                    var capturedImage = Camera.CaptureImage();
-                    return capturedImage;
+                    return Camera.CaptureImage();
                 });
         }
 

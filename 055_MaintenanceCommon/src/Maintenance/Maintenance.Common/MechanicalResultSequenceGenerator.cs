@@ -40,9 +40,7 @@ namespace Flash.Features.Business.Maintenance.Common
         {
             var axisName =
                 motorName.Substring(motorName.Length - 1); //will get X/Y/Z from alpha/beta/z/hand - since was limited to G only
-            var axis = (Axis)Enum.Parse(typeof(Axis), axisName, true);
-
-            return axis;
+            return (Axis)Enum.Parse(typeof(Axis), axisName, true);
         }
 
         public static Position3D GetSequence3DPosition(ModuleSequence moduleSequence)

@@ -153,8 +153,7 @@ namespace Flash.NorvoLio.Client.Services
                 expires: expires,
                 signingCredentials: creds);
 
-            var writtenToken = new JwtSecurityTokenHandler().WriteToken(token);
-            return writtenToken;
+            return new JwtSecurityTokenHandler().WriteToken(token);
         }
 
         private Claim[] GenerateTokenClaims(MigrationUser user)

@@ -60,8 +60,7 @@ public class PngMetadataHelper : IPngMetadataHelper
             }
         }
 
-        var metadataReadOnlyDictionary = new System.Collections.ObjectModel.ReadOnlyDictionary<string, string>(metadataDictionary);
-        return metadataReadOnlyDictionary;
+        return new System.Collections.ObjectModel.ReadOnlyDictionary<string, string>(metadataDictionary);
     }
 
     private void ApplyTextChunks(ref byte[] fileBytes, IReadOnlyDictionary<string, string> metadata)

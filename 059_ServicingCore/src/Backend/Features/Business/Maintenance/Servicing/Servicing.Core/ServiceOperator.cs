@@ -152,8 +152,7 @@ namespace Flash.Features.Business.Maintenance.Servicing.Core
 
         private IModule GetModule(string moduleName)
         {
-            var module = _hardwareInfo.AllModules.SingleOrDefault(m => m.Name.Equals(moduleName, StringComparison.InvariantCultureIgnoreCase));
-            return module;
+            return _hardwareInfo.AllModules.SingleOrDefault(m => m.Name.Equals(moduleName, StringComparison.InvariantCultureIgnoreCase));
         }
 
         private T RunWithFaultCleaningAndHoming<T>(Func<T> function, params IModule[] modules)
