@@ -28,23 +28,22 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ICSWLogger>(sp =>
         {
             ILog cswLogger = LogManager.GetLogger(assembly, LoggerNames.CSW_LOGGER_NAME);
-            var logger1 = new CSWLogger(cswLogger);
+            var innerLogger = new CSWLogger(cswLogger);
             IDiskSpaceSaver diskSpaceSaver = sp.GetRequiredService<IDiskSpaceSaver>();
-            return new DiskSpaceSavingCSWLogger(logger1, diskSpaceSaver);
+            return new DiskSpaceSavingCSWLogger(innerLogger, diskSpaceSaver);
         });
         services.AddSingleton<ILifetimePlateLogger>(_ =>
         {
             ILog log = LogManager.GetLogger(assembly, LoggerNames.LIFETIME_PLATE_RUNS_LOGGER);
-            var plateLogger = new LifetimePlateLogger(log);
-            return plateLogger;
+            return new LifetimePlateLogger(log);
         });
 
         services.AddSingleton<IInstrumentLogger>(sp =>
         {
             ILog logger = LogManager.GetLogger(assembly, LoggerNames.INSTRUMENT_LOGGER_NAME);
-            var logger1 = new InstrumentLogger(logger);
+            var innerLogger = new InstrumentLogger(logger);
             IDiskSpaceSaver diskSpaceSaver = sp.GetRequiredService<IDiskSpaceSaver>();
-            return new DiskSpaceSavingInstrumentLogger(logger1, diskSpaceSaver);
+            return new DiskSpaceSavingInstrumentLogger(innerLogger, diskSpaceSaver);
         });
     }
 }
