@@ -38,11 +38,6 @@ namespace Flash.UIService.Middlewares
 
         private void AddResponseHeaders(HttpContext context)
         {
-            if (context.Response.HasStarted)
-            {
-                return;
-            }
-
             if (_staticFilesDirectoryPath.Any(x => context.Request.Path.Value.StartsWith(x, StringComparison.InvariantCulture)))
             {
                 return;
