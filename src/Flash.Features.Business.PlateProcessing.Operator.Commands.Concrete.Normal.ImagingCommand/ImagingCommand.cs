@@ -621,9 +621,9 @@ namespace Flash.Features.Business.PlateProcessing.Operator.Commands.Concrete.Nor
 
         private static Exception WrapImagingException(Exception ex)
         {
-            return ex as ServiceResponseException 
-                                           ?? ex.InnerException as ServiceResponseException 
-                                           ?? new ServiceResponseException("Generic imaging error occurred.", ServiceResponseCode.ImagingGenericError, ex);
+            return ex as ServiceResponseException
+                   ?? ex.InnerException as ServiceResponseException
+                   ?? new ServiceResponseException("Generic imaging error occurred.", ServiceResponseCode.ImagingGenericError, ex);
         }
     }
 }
