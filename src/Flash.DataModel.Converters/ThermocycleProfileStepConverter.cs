@@ -39,11 +39,16 @@ namespace Flash.DataModel.Converters
             }
         }
 
-        public override IEnumerable<ThermocycleProfileStep> ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
             var results = new List<ThermocycleProfileStep>();
 
             var jToken = JToken.Load(reader);
+            if (objectType == typeof(ThermocycleProfileStep))
+            {
+                return Read(jToken);
+            }
+
             if (jToken is JArray jArray)
             {
                 foreach (var jArrayItem in jArray)

@@ -172,6 +172,10 @@ namespace Flash.Feature.LowLevel.SuiteSynchronization.Core.Worker
                     return;
                 }
             }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                // stopped while waiting to retry: the task stays queued for the next run
+            }
             catch (Exception ex)
             {
                 _logger.LogError($"Something wrong while processing AuditTrail task.", ex);

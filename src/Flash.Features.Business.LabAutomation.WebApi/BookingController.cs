@@ -52,7 +52,8 @@ public class BookingController : ControllerBase
             _logger.LogInfo($"Releasing external booking success. -- isConnectedToSuite:{isConnectedToSuite}, hasPermission:{hasPermission}");
             return new ServiceResponse<bool>(ServiceResponseCode.Ok, true);
         }
-        
-        return new ServiceResponse<bool>(ServiceResponseCode.Ok, false);
+
+        _logger.LogWarn($"Releasing external booking refused. -- isConnectedToSuite:{isConnectedToSuite}, hasPermission:{hasPermission}");
+        return new ServiceResponse<bool>(ServiceResponseCode.BookReject, false);
     }
 }

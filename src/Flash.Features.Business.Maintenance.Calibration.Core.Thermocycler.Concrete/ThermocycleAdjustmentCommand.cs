@@ -58,7 +58,11 @@ namespace Flash.Features.Business.Maintenance.Calibration.Core.Thermocycler.Conc
                 {
                     TcMaintenanceHelper.EnableCartridge(_tcModule);
                     _logger.LogInfo($"{_logPrefix} cartridge enabled.");
-                    if(_cancellationSource.IsCancellationRequested) return;
+                    if (_cancellationSource.IsCancellationRequested)
+                    {
+                        TcMaintenanceHelper.DisableCartridge(_tcModule);
+                        return;
+                    }
 
                     watchDog.Start();
                     StartAdjustmentProcess();
@@ -138,6 +142,8 @@ namespace Flash.Features.Business.Maintenance.Calibration.Core.Thermocycler.Conc
             }
             else
             {
+                if (_tcModule.CurrentState == Flash.DataModel.Modules.TCModuleState.Clamped) // a faulted cycler takes no cartridge command
+                    TcMaintenanceHelper.DisableCartridge(_tcModule);
                 TcMaintenanceHelper.RestartThermoCycler(_tcModule);
             }
 

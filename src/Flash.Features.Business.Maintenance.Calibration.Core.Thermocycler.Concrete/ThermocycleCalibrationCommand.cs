@@ -68,7 +68,11 @@ namespace Flash.Features.Business.Maintenance.Calibration.Core.Thermocycler.Conc
                     TcMaintenanceHelper.EnableCartridge(_tcModule);
                     CurrentTask.CalibrationResult.CartridgeSerialNumber = _tcModule.GetCartridgeSerialNumber();
                     _logger.LogInfo($"{_logPrefix} cartridge enabled.");
-                    if (_cancellationSource.IsCancellationRequested) return;
+                    if (_cancellationSource.IsCancellationRequested)
+                    {
+                        TcMaintenanceHelper.DisableCartridge(_tcModule);
+                        return;
+                    }
 
                     watchDog.Start();
                     StartCalibrationProcess();
@@ -148,6 +152,8 @@ namespace Flash.Features.Business.Maintenance.Calibration.Core.Thermocycler.Conc
             }
             else
             {
+                if (_tcModule.CurrentState == Flash.DataModel.Modules.TCModuleState.Clamped) // a faulted cycler takes no cartridge command
+                    TcMaintenanceHelper.DisableCartridge(_tcModule);
                 TcMaintenanceHelper.RestartThermoCycler(_tcModule);
             }
 

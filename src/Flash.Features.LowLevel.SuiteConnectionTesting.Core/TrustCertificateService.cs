@@ -11,7 +11,7 @@ namespace Flash.Features.LowLevel.SuiteConnectionTesting.Core;
 
 /// <summary>
 /// Asks NorvoLio (the Suite host, NorvoLioSettings.HttpsPortNumber) for its certificate; one the instrument does not trust
-/// yet, and which is in its validity time, goes into the user's root store (the top of the chain NorvoLio presents).
+/// yet, which is issued to the host and in its validity time, goes into the user's root store (NorvoLio's own certificate).
 /// </summary>
 internal sealed class TrustCertificateService : ITrustCertificateService
 {
@@ -40,12 +40,13 @@ internal sealed class TrustCertificateService : ITrustCertificateService
             using var cancellation = new CancellationTokenSource(Timeout);
             using var client = new TcpClient();
             await client.ConnectAsync(host, port, cancellation.Token);
-            await using var sslStream = new SslStream(client.GetStream(), false, (_, certificate, chain, errors) =>
+            await using var sslStream = new SslStream(client.GetStream(), false, (_, certificate, _, errors) =>
             {
                 trusted = errors == SslPolicyErrors.None;
-                presented = chain is { ChainElements.Count: > 0 }
-                    ? new X509Certificate2(chain.ChainElements[^1].Certificate)
-                    : certificate is null ? null : new X509Certificate2(certificate);
+                // only the server's own certificate, and only when it is issued to this host and is no issuer of others
+                presented = certificate is null || errors != SslPolicyErrors.RemoteCertificateChainErrors ? null : new X509Certificate2(certificate);
+                if (presented?.Extensions.OfType<X509BasicConstraintsExtension>().Any(c => c.CertificateAuthority) is true)
+                    presented = null;
                 return true;
             });
             await sslStream.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = host }, cancellation.Token);

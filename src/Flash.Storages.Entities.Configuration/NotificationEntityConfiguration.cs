@@ -21,7 +21,7 @@ namespace Flash.Storages.Entities.Configuration
 
             builder.HasOne(x => x.SynchronizationTask)
                 .WithOne(synchronizationTask => synchronizationTask.Notification)
-                .HasForeignKey<SynchronizationTask>(synchronizationTask => synchronizationTask.NotificationId)
+                .HasForeignKey<Notification>(notification => notification.SynchronizationTaskId)
                 .IsRequired(false);
         }
     }

@@ -64,8 +64,10 @@ public class CalibrationTests : IDisposable
             Assert.True(Get<ICalibrationStatusService>().IsCalibrationInProgress);
             PutPlate("Cycler1");
 
+            long logLength = new FileInfo(LogPath).Length;
             var (code, result) = await calibration.StartThermoCalibrationAsync(cycler.Name);
             Assert.Equal(ServiceResponseCode.Success, code);
+            Assert.Contains("calibration cartridge disabled", ReadLogFrom(logLength));
             Assert.Equal(cycler.ThermoController.GetSerialNumber(), result.CyclerSerialNumber);
             Assert.Equal(Barcode, Assert.Single(result.MaintenanceOutputs).CartridgeBarcode);
             Assert.True(result.GenerateCyclerCalibrationReportSuccess);
@@ -102,11 +104,13 @@ public class CalibrationTests : IDisposable
         var cycler = PutCalibrationPlateInCycler();
         try
         {
+            long logLength = new FileInfo(LogPath).Length;
             var run = calibration.StartThermoCalibrationAsync(cycler.Name);
             await Task.Delay(500);
             Assert.Equal(ServiceResponseCode.Success, await calibration.CancelThermoCalibrationAsync());
             var (_, result) = await run;
             Assert.Null(result.MaintenanceOutputs);
+            Assert.Contains("calibration cartridge disabled", ReadLogFrom(logLength));
         }
         finally
         {

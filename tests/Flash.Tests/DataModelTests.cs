@@ -1,4 +1,5 @@
 using Flash.Common.Coordinate;
+using Flash.DataModel.Converters;
 using Flash.DataModel.Plates;
 using Flash.DataModel.Profile;
 using Flash.DataModel.RunSteps;
@@ -37,6 +38,11 @@ public class DataModelTests
 
         var again = JsonConvert.DeserializeObject<FlashPlateInfo>(JsonConvert.SerializeObject(plate));
         AssertSuiteSteps(again.DpcrRunSteps);
+
+        // the step converter also reads a single step, as it says it can
+        var step = JsonConvert.DeserializeObject<ThermocycleProfileStep>(
+            """{ "temperature": 72, "duration": 30, "rampingSpeed": 2 }""", new ThermocycleProfileStepConverter());
+        Assert.Equal(Enumerable.Repeat(72f, 6), step.TemperatureArray.Temperatures);
     }
 
     private static void AssertSuiteSteps(List<RunStepBase> steps)

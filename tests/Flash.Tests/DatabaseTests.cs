@@ -1,7 +1,12 @@
+using System.Reflection;
+using Flash.Connectors.SuiteConnector.Abstractions.Api.AuditTrail;
 using Flash.DataModel.Database.Enums;
 using Flash.DataModel.EventArguments;
 using Flash.DataModel.RunSteps;
 using Flash.DataModel.Suite;
+using Flash.Feature.LowLevel.SuiteSynchronization.Abstractions;
+using Flash.Feature.LowLevel.SuiteSynchronization.Core.Worker;
+using Flash.Features.Business.SuiteConnectionConfigurator.Abstractions;
 using Flash.Features.Business.ResourcesAvailability.Abstractions;
 using Flash.Features.Business.ResourcesAvailability.Core;
 using Flash.Features.LowLevel.Logging.Registrations;
@@ -13,11 +18,14 @@ using Flash.Storages.Cache.Core;
 using Flash.Storages.Entities;
 using Flash.Storages.Entities.Bridges;
 using Flash.Storages.Entities.Configuration;
+using Flash.Storages.Entities.Models;
 using Flash.Storages.Entities.Repositories.Interfaces;
 using Flash.Storages.Entities.Services.Interfaces;
 using Flash.Utils.Serialization.Json;
+using Flash.Utils.Time;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Talbetra.Flash.Common.Logger;
 
 namespace Flash.Tests;
 
@@ -42,6 +50,8 @@ public sealed class DatabaseTests : IAsyncLifetime
         services.AddCswLogging();
         services.AddSingleton<IJsonConverter, JsonNetSerializer>();
         services.ConfigureFlashEntitiesServices();
+        services.AddSingleton(DispatchProxy.Create<IAuditTrailConnectionVerifier, SuiteSide>());
+        services.AddSingleton(DispatchProxy.Create<ISuiteSynchronizationService, SuiteSide>());
         _services = services.BuildServiceProvider();
 
         await MigrateAsync();
@@ -195,6 +205,40 @@ public sealed class DatabaseTests : IAsyncLifetime
             Assert.Equal(0, attempts.GetOrCreate("operator").Attempts);
             Assert.Null(attempts.GetOrCreate("operator").LockUntil);
         }
+    }
+
+    [Fact]
+    public async Task AnAuditTrailTaskWaitingToBeRetriedStaysQueuedWhenTheSynchronizationStops()
+    {
+        int taskId;
+        using (IServiceScope scope = _services.CreateScope())
+        {
+            var task = await scope.ServiceProvider.GetRequiredService<ISynchronizationTaskRepository>().CreateAsync(new SynchronizationTask
+            {
+                SynchronizationActivity = SynchronizationActivityEnum.CreateAuditTrail, SynchronizationAudit = SynchronizationAuditEnum.Drawer,
+                SynchronizationStatus = SynchronizationStatusEnum.Queued, Counter = 2, RunStepId = -1, Parameter4 = "{}", CreatedBy = "operator"
+            });
+            taskId = task.Id;
+        }
+
+        // the second retry waits RetryDelayAfterFirstFailedSeconds (10 s as shipped); the service stops meanwhile
+        var synchronizer = new AuditTrailSynchronizer(_services, _services.GetRequiredService<ICSWLogger>(), _services.GetRequiredService<ICacheService>(),
+            DispatchProxy.Create<ISoftwareSuiteConfiguration, SuiteSide>(), new Delayer());
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        await synchronizer.RunAsync(stop.Token);
+
+        using (IServiceScope scope = _services.CreateScope())
+        {
+            var task = await scope.ServiceProvider.GetRequiredService<FlashDbContext>().SynchronizationTasks.FindAsync(taskId);
+            Assert.Equal(SynchronizationStatusEnum.Queued, task.SynchronizationStatus);
+        }
+    }
+
+    // the Suite's side of the synchronization: its audit trail answers, the instrument is not simulating Suite
+    public class SuiteSide : DispatchProxy
+    {
+        protected override object Invoke(MethodInfo method, object[] args) =>
+            method.ReturnType == typeof(Task<bool>) ? Task.FromResult(true) : method.ReturnType == typeof(bool) ? false : throw new NotSupportedException(method.Name);
     }
 
     private async Task MigrateAsync()

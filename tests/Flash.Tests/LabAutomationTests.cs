@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
+using Flash.Common.ServiceResponse;
 using Flash.Common.Services.HardwareInfo.Abstractions;
 using Flash.Configuration;
 using Flash.DataModel.Modules;
@@ -104,7 +105,9 @@ public sealed class LabAutomationTests
             string path = $"api/lab-automation/booking?drawerName={DrawerName}";
             using var denied = await _host.Client.SendAsync(_host.Request(HttpMethod.Delete, path, await LocalTokenAsync("Operator", "Operator-1234")));
             Assert.Equal(HttpStatusCode.OK, denied.StatusCode);
-            Assert.False(JObject.Parse(await denied.Content.ReadAsStringAsync()).Value<bool>("payload"));
+            var refusal = JObject.Parse(await denied.Content.ReadAsStringAsync());
+            Assert.False(refusal.Value<bool>("payload"));
+            Assert.Equal((int)ServiceResponseCode.BookReject, refusal.Value<int>("code"));
             Assert.True(drawer.IsExternallyBooked);
             using var released = await _host.Client.SendAsync(_host.Request(HttpMethod.Delete, path, await LocalTokenAsync("DPCRService", "Service-1234")));
             Assert.Equal(HttpStatusCode.OK, released.StatusCode);
