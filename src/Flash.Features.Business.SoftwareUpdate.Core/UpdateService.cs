@@ -262,9 +262,12 @@ namespace Flash.Features.Business.SoftwareUpdate.Core
 
 		private List<UpdateLog> GetProgressLog()
 		{
-			return _isCancelled
-				? new List<UpdateLog>()
-				: _progressLog.ToList();
+			lock (_sync)
+			{
+				return _isCancelled
+					? new List<UpdateLog>()
+					: _progressLog.ToList();
+			}
 		}
 
 		private void HandlePreparingUpdateException(Exception e)

@@ -134,7 +134,7 @@ public sealed class UpdateTests : IDisposable
         Task<ServiceResponse<SoftwareUpdateStartResult>> start = Controller.StartSoftwareUpdate();
         while (UpdateService.GetPreparingUpdateStatus().CopiedFiles == 0)
         {
-            await Task.Delay(10);
+            Thread.Sleep(1); // polled on the test's own thread: an awaited delay may resume after the whole copy under load
         }
 
         Controller.CancelSoftwareUpdate();
