@@ -1,3 +1,4 @@
+using Flash.DataModel.Modules;
 using Flash.Module.Thermocycler;
 
 namespace Flash.Features.Business.Maintenance.Calibration.Core.Thermocycler.Concrete;
@@ -14,6 +15,9 @@ internal static class TcMaintenanceHelper
 
     internal static void DisableCartridge(ITCModule tcModule)
     {
+        if (tcModule.CurrentState != TCModuleState.Clamped) // a faulted cycler takes no cartridge command
+            return;
+
         Thread.Sleep(TimeSpan.FromSeconds(WAIT_TIME_SECONDS));
         tcModule.DisableCalibrationCartridge();
     }

@@ -142,8 +142,7 @@ namespace Flash.Features.Business.Maintenance.Calibration.Core.Thermocycler.Conc
             }
             else
             {
-                if (_tcModule.CurrentState == Flash.DataModel.Modules.TCModuleState.Clamped) // a faulted cycler takes no cartridge command
-                    TcMaintenanceHelper.DisableCartridge(_tcModule);
+                TcMaintenanceHelper.DisableCartridge(_tcModule);
                 TcMaintenanceHelper.RestartThermoCycler(_tcModule);
             }
 
